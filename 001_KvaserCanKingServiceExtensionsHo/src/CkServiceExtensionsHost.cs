@@ -4,7 +4,7 @@ namespace Kvaser.CanKing.ServiceExtensionsHost;
 
 public enum HostResult : int
 {
-    Ok = 0,
+    Success = 0,
     InvalidHandle = 1,
     BufferTooSmall = 2,
     NullPointer = 3,
@@ -16,8 +16,10 @@ public enum HostResult : int
 public enum FrameProtocol : byte
 {
     Unknown = 0,
+    None = 0,
     Can = 1,
-    CanFd = 2,
+    Sae = 1,
+    Canfd = 2,
     Lin = 3
 }
 
@@ -29,15 +31,17 @@ public enum FrameDirection : byte
 
 public enum CallbackResult : int
 {
-    Ok = 0,
+    Success = 0,
     Unsupported = 1,
-    Failed = 2
+    Fatal = 2
 }
 
 public enum ExtensionType : uint
 {
     DataProcessor = 0,
-    DataTarget = 1
+    Node = 1,
+    Analysis = 2,
+    Automatic = 3
 }
 
 public static unsafe class CkServiceExtensionsHost
