@@ -124,7 +124,7 @@ public sealed class Frame
     /// Protocol precedence runs LIN, then CAN FD (when FDF is set, with the underscore shown as a
     /// space), then CAN, then the protocol name given to the constructor, then None.
     /// </summary>
-    public string Protocol => LinFrameFlags.HasValue ? Protocols.LIN.ToString() : CanFrameFlags?.HasFlag(Kvaser.Sdk.Can.CanFrameFlags.FDF) ?? false ? Protocols.Can_FD.ToString().Replace("_", " ") : CanFrameFlags is not null ? Protocols.Can.ToString() : _protocol ?? Protocols.None.ToString();
+    public string Protocol => LinFrameFlags.HasValue ? Protocols.LIN.ToString() : CanFrameFlags?.HasFlag(Kvaser.Sdk.Can.CanFrameFlags.FdFdf) ?? false ? Protocols.CAN_FD.ToString().Replace("_", " ") : CanFrameFlags is not null ? Protocols.CAN.ToString() : _protocol ?? Protocols.None.ToString();
     readonly FrameDeltaTimeTracker? _deltaTimeTracker;
     readonly string _sourceId;
     readonly string _sourceName;
@@ -138,18 +138,18 @@ public sealed class Frame
     public string MessageName { get => _messageName; set => Interlocked.Exchange(ref _messageName, value); }
     public string MatchedMessageQualifiedName { get => _matchedMessageQualifiedName; set => Interlocked.Exchange(ref _matchedMessageQualifiedName, value); }
     
-    public bool StandardId => CanFrameFlags?.HasFlag(Kvaser.Sdk.Can.CanFrameFlags.Standard) ?? false;
-    public bool ExtendedId => CanFrameFlags?.HasFlag(Kvaser.Sdk.Can.CanFrameFlags.Extended) ?? false;
-    public bool ErrorFrame => (CanFrameFlags?.HasFlag(Kvaser.Sdk.Can.CanFrameFlags.Error) ?? false)
-                              || (LinFrameFlags?.HasFlag(Kvaser.Sdk.Lin.LinFrameFlags.BadChecksum) ?? false)
-                              || (LinFrameFlags?.HasFlag(Kvaser.Sdk.Lin.LinFrameFlags.NoAnswer) ?? false)
-                              || (LinFrameFlags?.HasFlag(Kvaser.Sdk.Lin.LinFrameFlags.NoBaudrate) ?? false)
-                              || (LinFrameFlags?.HasFlag(Kvaser.Sdk.Lin.LinFrameFlags.NoBus) ?? false);
-    public bool Tx => (CanFrameFlags?.HasFlag(Kvaser.Sdk.Can.CanFrameFlags.Tx) ?? false)
-                      || (CanFrameFlags?.HasFlag(Kvaser.Sdk.Can.CanFrameFlags.LocalTx) ?? false)
+    public bool StandardId => CanFrameFlags?.HasFlag(Kvaser.Sdk.Can.CanFrameFlags.Std) ?? false;
+    public bool ExtendedId => CanFrameFlags?.HasFlag(Kvaser.Sdk.Can.CanFrameFlags.Ext) ?? false;
+    public bool ErrorFrame => (CanFrameFlags?.HasFlag(Kvaser.Sdk.Can.CanFrameFlags.ErrorFrame) ?? false)
+                              || (LinFrameFlags?.HasFlag(Kvaser.Sdk.Lin.LinFrameFlags.ChecksumError) ?? false)
+                              || (LinFrameFlags?.HasFlag(Kvaser.Sdk.Lin.LinFrameFlags.NoData) ?? false)
+                              || (LinFrameFlags?.HasFlag(Kvaser.Sdk.Lin.LinFrameFlags.SynchError) ?? false)
+                              || (LinFrameFlags?.HasFlag(Kvaser.Sdk.Lin.LinFrameFlags.BitError) ?? false);
+    public bool Tx => (CanFrameFlags?.HasFlag(Kvaser.Sdk.Can.CanFrameFlags.TxAck) ?? false)
+                      || (CanFrameFlags?.HasFlag(Kvaser.Sdk.Can.CanFrameFlags.LocalTxAck) ?? false)
                       || (LinFrameFlags?.HasFlag(Kvaser.Sdk.Lin.LinFrameFlags.Tx) ?? false);
-    public bool Overrun => (CanFrameFlags?.HasFlag(Kvaser.Sdk.Can.CanFrameFlags.HwOverrun) ?? false)
-                           || (CanFrameFlags?.HasFlag(Kvaser.Sdk.Can.CanFrameFlags.SwOverrun) ?? false);
+    public bool Overrun => (CanFrameFlags?.HasFlag(Kvaser.Sdk.Can.CanFrameFlags.ErrHwOverrun) ?? false)
+                           || (CanFrameFlags?.HasFlag(Kvaser.Sdk.Can.CanFrameFlags.ErrSwOverrun) ?? false);
     
     public CanFrameProtobuf ToProtobufFrame(string streamId, bool skipSignalValues = false)
     {
@@ -224,7 +224,7 @@ public sealed class Frame
             // count rather than the Dlc property.
             var canMsg = new LogCanMsg { id = Id, timeStamp = (long)TimeUs * 1000, channel = channel, dlc = Data.Length, flags = (int)(CanFrameFlags ?? 0) };
             if (Tx)
-                canMsg.flags |= (int)Kvaser.Sdk.Can.CanFrameFlags.Tx;
+                canMsg.flags |= (int)Kvaser.Sdk.Can.CanFrameFlags.TxAck;
             if (Data.Length != 0)
                 Array.Copy(Data, 0, canMsg.data, 0, Data.Length);
             return canMsg;
@@ -266,7 +266,7 @@ public sealed class Frame
         // separate display rows; transmit direction is carried by the separate tx character
         // instead.
         if (canFrameFlags is not null)
-            canFlags = (int)canFrameFlags & ~(int)(Kvaser.Sdk.Can.CanFrameFlags.Tx | Kvaser.Sdk.Can.CanFrameFlags.LocalTx | Kvaser.Sdk.Can.CanFrameFlags.Esi);
+            canFlags = (int)canFrameFlags & ~(int)(Kvaser.Sdk.Can.CanFrameFlags.TxAck | Kvaser.Sdk.Can.CanFrameFlags.LocalTxAck | Kvaser.Sdk.Can.CanFrameFlags.FdEsi);
         var linFlags = -1;
         if (linFrameFlags is not null)
             linFlags = (int)linFrameFlags & ~(int)Kvaser.Sdk.Lin.LinFrameFlags.Tx;
@@ -290,7 +290,7 @@ public sealed class Frame
         return $"{mux:x8}{txValue:x1}{sourceId.Replace("-", "")}|{messageQualifiedName}";
     }
 
-    public string CalculateEnvelopeCacheKey(int? muxValue)
+    public string CalculateEnvelopeCacheKey(int? muxValue = null)
     {
         // A frame with a matched message name is keyed by that name; only unmatched frames fall
         // back to the id-and-flags key.
@@ -312,7 +312,7 @@ public static class FrameExtensions
         var index = Array.IndexOf(CanFrame.ValidCanFdDataLengths, data.Length);
         // When Brs is set the DLC is instead taken as the data length minus one, which overrides
         // the table lookup.
-        if (canFrameFlags != null && (canFrameFlags.Value.HasFlag(CanFrameFlags.Brs)) == true)
+        if (canFrameFlags != null && (canFrameFlags.Value.HasFlag(CanFrameFlags.FdBrs)) == true)
             index = data.Length - 1;
         // An id of -1 from the remote format marks an error frame, as written by ToProtobufFrame,
         // and is mapped back to 0. The channel is unknown here and is set to -1.

@@ -47,7 +47,7 @@ public static class NodeStatusExtensions
     {
         return level switch
         {
-            StatusLevel.NotAvailable => Kvaser.CanKing.Protos.Status.StatusLevel.NotAvailable,
+            StatusLevel.None => Kvaser.CanKing.Protos.Status.StatusLevel.NotAvailable,
             StatusLevel.Ok => Kvaser.CanKing.Protos.Status.StatusLevel.Ok,
             StatusLevel.Warning => Kvaser.CanKing.Protos.Status.StatusLevel.Warning,
             StatusLevel.Error => Kvaser.CanKing.Protos.Status.StatusLevel.Error,
@@ -121,11 +121,11 @@ public static class NodeStatusExtensions
     {
         return level switch
         {
-            Kvaser.CanKing.Protos.Status.StatusLevel.NotAvailable => Kvaser.Sdk.StatusLevel.NotAvailable,
+            Kvaser.CanKing.Protos.Status.StatusLevel.NotAvailable => Kvaser.Sdk.StatusLevel.None,
             Kvaser.CanKing.Protos.Status.StatusLevel.Ok => Kvaser.Sdk.StatusLevel.Ok,
             Kvaser.CanKing.Protos.Status.StatusLevel.Warning => Kvaser.Sdk.StatusLevel.Warning,
             Kvaser.CanKing.Protos.Status.StatusLevel.Error => Kvaser.Sdk.StatusLevel.Error,
-            _ => Kvaser.Sdk.StatusLevel.NotAvailable,
+            _ => Kvaser.Sdk.StatusLevel.None,
         };
     }
 }

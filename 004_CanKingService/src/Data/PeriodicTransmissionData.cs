@@ -104,13 +104,13 @@ public class PeriodicTransmissionData : IDisposable
     {
         ArgumentNullException.ThrowIfNull(frameWriter);
         // The flags lambda runs on every send, so the CAN flags follow later Settings changes.
-        Start(Kvaser.Sdk.Protocols.Can, (id, data, dataLength) => frameWriter(id, data, dataLength, CanFlags));
+        Start(Kvaser.Sdk.Protocols.CAN, (id, data, dataLength) => frameWriter(id, data, dataLength, CanFlags));
     }
 
     public void Start(LinWriteDelegate frameWriter)
     {
         ArgumentNullException.ThrowIfNull(frameWriter);
-        Start(Kvaser.Sdk.Protocols.Lin, (id, data, dataLength) => frameWriter(id, data, dataLength, LinFlags));
+        Start(Kvaser.Sdk.Protocols.LIN, (id, data, dataLength) => frameWriter(id, data, dataLength, LinFlags));
     }
 
     private void Start(Kvaser.Sdk.Protocols protocol, FrameWriter frameWriter)
@@ -150,7 +150,7 @@ public class PeriodicTransmissionData : IDisposable
     private TimeSpan TransmitFnc(Kvaser.Sdk.Protocols protocol, FrameWriter output)
     {
         var frame = Settings.Frame;
-        bool linTransmit = protocol == Kvaser.Sdk.Protocols.Lin;
+        bool linTransmit = protocol == Kvaser.Sdk.Protocols.LIN;
         var canFlags = CanFlags;
         // An invalid random range (min or max not positive, or min not below max) falls back to
         // ConstantBurstSize; for example, min 2 and max 5 gives 2 to 5 frames.
@@ -177,7 +177,7 @@ public class PeriodicTransmissionData : IDisposable
                         int maxLinDataLength = Settings.RandomMessageData ? MaxLinDataLength : Math.Min(dataLength, MaxLinDataLength);
                         dataLength = _random.Next(0, maxLinDataLength + 1);
                     }
-                    else if (canFlags.HasFlag(Kvaser.Sdk.Can.CanFrameFlags.Fd))
+                    else if (canFlags.HasFlag(Kvaser.Sdk.Can.CanFrameFlags.FdFdf))
                     {
                         int maxFdDataLength = Settings.RandomMessageData ? MaxFdDataLength : dataLength;
                         // Lengths are drawn until one is a valid CAN FD size; for example, 13 is
@@ -187,7 +187,7 @@ public class PeriodicTransmissionData : IDisposable
                             dataLength = _random.Next(0, maxFdDataLength + 1);
                         } while (!Kvaser.Sdk.Can.CanFrame.ValidCanFdDataLengths.Contains(dataLength));
                     }
-                    else if (canFlags.HasFlag(Kvaser.Sdk.Can.CanFrameFlags.Xl))
+                    else if (canFlags.HasFlag(Kvaser.Sdk.Can.CanFrameFlags.XlXlf))
                     {
                         // XL frames need at least one byte, so the minimum is MinXlDataLength and
                         // not zero.
@@ -213,7 +213,7 @@ public class PeriodicTransmissionData : IDisposable
                 // 0x3F for LIN, 0x7FF for standard and 0x1FFFFFFF for extended CAN.
                 int identifierLimit = linTransmit
                     ? MaxLinIdentifier
-                    : canFlags.HasFlag(Kvaser.Sdk.Can.CanFrameFlags.IdentifierIsExtended)
+                    : canFlags.HasFlag(Kvaser.Sdk.Can.CanFrameFlags.Ext)
                         ? MaxExtendedIdentifier
                         : MaxStandardIdentifier;
 

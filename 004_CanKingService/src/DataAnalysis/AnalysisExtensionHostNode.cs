@@ -7,12 +7,14 @@ using CanKingService.Extensions;
 using CanKingService.Services;
 using Kvaser.CanKing.Protos.Frame;
 using Kvaser.CanKing.Protos.Measurement;
+using Kvaser.CanKing.ServiceExtensionsHost;
 using Microsoft.Extensions.Logging;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Threading.Channels;
 using System.Threading.Tasks;
+using Frame = CanKingService.Data.Frame;
 
 namespace CanKingService.DataAnalysis;
 

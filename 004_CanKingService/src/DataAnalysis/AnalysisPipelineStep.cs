@@ -10,6 +10,7 @@ using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Frame = CanKingService.Data.Frame;
 
 namespace CanKingService.DataAnalysis;
 

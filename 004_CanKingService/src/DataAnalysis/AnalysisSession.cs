@@ -1,5 +1,6 @@
 using CanKingService.Data;
 using CanKingService.Misc;
+using CanKingService.Services;
 using Kvaser.CanKing.Protos;
 using Kvaser.CanKing.Protos.DataAnalysis;
 using Kvaser.CanKing.Protos.Frame;
@@ -8,6 +9,8 @@ using Kvaser.KvmLib.Kvmlib;
 using Kvaser.Sdk.Can;
 using Kvaser.Sdk.Lin;
 using Microsoft.Extensions.Logging;
+using Frame = CanKingService.Data.Frame;
+using LinFrameFlags = Kvaser.Sdk.Lin.LinFrameFlags;
 
 // The session reads the log file forwards in chunks and passes the frames through the pipeline.
 // Each demand first looks in the frame cache, which retains a window of consecutive frames.
@@ -748,7 +751,7 @@ internal sealed class AnalysisSession : IAsyncDisposable
             {
                 if ((m.id & 0x80000000L) != 0) {
                     m.id &= int.MaxValue;       // The high bit marks an extended id.
-                    m.flags |= (int)Kvaser.Sdk.Can.CanFrameFlags.XtdId;
+                    m.flags |= (int)Kvaser.Sdk.Can.CanFrameFlags.Ext;
                 }
 
                 var sourceIdentifier = m.channel.ToString();

@@ -10,6 +10,7 @@ using CanKingService.Services;
 using Grpc.Core;
 using Microsoft.Extensions.Logging;
 using System.ComponentModel;
+using Frame = CanKingService.Data.Frame;
 
 namespace CanKingService.DataFlows
 {

@@ -1,4 +1,5 @@
 using CanKingService.Data;
+using CanKingService.DataFlows.Sources;
 using CanKingService.Misc;
 using CanKingService.Services;
 using Microsoft.Extensions.Logging;

@@ -4,6 +4,7 @@ namespace CanKingService.DataFlows;
 
 
 using CanKingService.Extensions;
+using Kvaser.CanKing.ServiceExtensionsHost;
 
 /// <summary>
 /// A subscriber node that can also set errors, write log entries, add frames and run commands.

@@ -1,6 +1,7 @@
 using System.Threading.Channels;
 using CanKingService.Data;
 using CanKingService.Misc;
+using CanKingService.Service;
 using Grpc.Core;
 using Protos = Kvaser.CanKing.Protos;
 
@@ -39,7 +40,7 @@ public sealed class SubscribableDataSink
             return;
         }
 
-        var subscriber = new ChannelWriterSubscriber<Frame[]>(channelWriter);
+        var subscriber = new ChannelWriterSubscriber<Frame[]> { ChannelWriter = channelWriter };
         _subscribers.Add(subscriber);
         if (IsStarted)
         {

@@ -64,7 +64,7 @@ internal sealed class ServiceFrameContainer : IDisposable
         {
             // The FDF bit is the only thing separating CAN FD from classic CAN here; without it an
             // FD frame would be reported as plain CAN.
-            if (frame.CanFrameFlags.Value.HasFlag(CanFrameFlags.Fdf))
+            if (frame.CanFrameFlags.Value.HasFlag(CanFrameFlags.FdFdf))
             {
                 return FrameProtocol.Canfd;
             }

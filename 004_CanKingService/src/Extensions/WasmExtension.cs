@@ -6,12 +6,12 @@ using CanKingService.Data;
 using CanKingService.DataFlows;
 using CanKingService.DataFlows.Sources;
 using CanKingService.Services;
-using CanKingService.Utils;
 using Kvaser.CanKing.Protos;
 using Kvaser.CanKing.Protos.App;
 using Kvaser.CanKing.Protos.Frame;
 using Kvaser.CanKing.ServiceExtensionsHost;
 using Kvaser.Sdk.Can;
+using Frame = CanKingService.Data.Frame;
 
 namespace CanKingService.Extensions;
 
@@ -65,6 +65,15 @@ public sealed class WasmExtension : IDisposable
 
     private bool _entitlementDenied;
     private readonly Dictionary<string, DateTime> _entitlementGrants = [];
+
+    /// <summary>
+    /// Opens a component on its own, with the hosting mode auto-detected, to read its information.
+    /// </summary>
+    /// <param name="wasmComponentPath">Path to the Wasm component file.</param>
+    public WasmExtension(string wasmComponentPath)
+        : this(wasmComponentPath, null, null, null)
+    {
+    }
 
     /// <summary>
     /// Initializes a new instance of the <see cref="WasmExtension"/> class.

@@ -9,6 +9,7 @@ using Kvaser.CanKing.Protos.Frame;
 using Kvaser.CanKing.Protos.Signal;
 using Kvaser.KvadbLib;
 using Kvaser.Sdk.Database;
+using Frame = CanKingService.Data.Frame;
 
 namespace CanKingService.Misc
 {
@@ -147,7 +148,7 @@ namespace CanKingService.Misc
             // Lookup by id and frame flags comes first; the PGN lookup is a fallback tried only
             // when usePgnLookup is set.
             if (!messages.TryGetMessageById(message.Id, message.CanFrameFlags ?? 0, out var msgDef) &&
-                !(usePgnLookup && messages.TryGetMessageByPgn(message.Id, ref msgDef)))
+                !(usePgnLookup && messages.TryGetMessageByPgn(message.Id, out msgDef)))
             {
                 return message;
             }
@@ -306,7 +307,7 @@ namespace CanKingService.Misc
             return result;
         }
 
-        internal static FrameDefinitions ToFrameDefinitions(this MessageCollection? messages, string[] sourceIdentifiers)
+        internal static FrameDefinitions ToFrameDefinitions(this MessageCollection? messages, params string[] sourceIdentifiers)
         {
             if (messages == null)
             {
@@ -403,7 +404,7 @@ namespace CanKingService.Misc
 
                 // The message type is always STANDARD and the database type always DBC, whatever
                 // the source of the definitions.
-                var message = new Message(frameDefinition.Id, frameDefinition.MessageName, frameDefinition.MessageQualifiedName, frameDefinition.DataLength, Kvadblib.MESSAGE.STANDARD, canFlags, DatabaseType.DBC);
+                var message = new Message(frameDefinition.Id, frameDefinition.MessageName, frameDefinition.MessageQualifiedName, frameDefinition.DataLength, Kvadblib.MESSAGE.STANDARD, canFlags, DatabaseType.CAN);
                 foreach (var signalDefinition in frameDefinition.Signals)
                 {
                     var signal = new Signal(

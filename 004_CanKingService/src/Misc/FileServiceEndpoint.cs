@@ -101,7 +101,7 @@ namespace CanKingService.Misc
         {
             try
             {
-                return ConnectNamedPipe(IpcConnection.FileServicePipeName(sid, Elevated: false), sid, asynchronous);
+                return ConnectNamedPipe(IpcConnection.FileServicePipeName(sid, elevated: false), sid, asynchronous);
             }
             catch (Exception ex) when (ex is IOException or TimeoutException or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
             {

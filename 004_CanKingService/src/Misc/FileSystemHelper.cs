@@ -321,6 +321,24 @@ namespace CanKingService.Misc
             DeleteFile(sourcePath, logger, resolved);
         }
 
+        /// <summary>
+        /// Reads a whole file as the caller, through a temporary copy made the way
+        /// <see cref="CopyFileUserToSystem"/> makes it.
+        /// </summary>
+        public static byte[] ReadAllBytes(string filePath, FileAccessCaller? caller = null)
+        {
+            string tempPath = Path.GetTempFileName();
+            try
+            {
+                StreamFileUserToSystem(filePath, tempPath, ResolveCaller(caller));
+                return File.ReadAllBytes(tempPath);
+            }
+            finally
+            {
+                File.Delete(tempPath);
+            }
+        }
+
         private static void StreamFileUserToSystem(string sourcePath, string destPath, FileAccessCaller caller,
             CancellationToken cancellationToken = default, IProgress<FileCopyProgress>? progress = null)
         {

@@ -9,7 +9,6 @@ using Kvaser.CanKing.Protos.DataAnalysis;
 using Kvaser.CanKing.Protos.Frame;
 using Kvaser.CanKing.Protos.Measurement;
 using Kvaser.KvlcLib;
-using Kvaser.KvlcLib.Interfaces;
 using Kvaser.Sdk;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
@@ -76,7 +75,7 @@ public sealed class DataAnalysisManager(
         // the current culture.
         string extension = Path.GetExtension(path).Replace(".", "");
         // Disabled formats are included so that a file in any known readable format still opens.
-        GetLogFileFormatsResponse formatsResponse = _measurementManager.GetLogFileFormats(includeReaders: true, includeWriters: false, includeDisabled: true);
+        GetLogFileFormatsResponse formatsResponse = _measurementManager.GetLogFileFormats(true, false, true);
         LogFileFormatInfo? formatInfo = formatsResponse.Formats.FirstOrDefault(f => f.Extension.Equals(extension, StringComparison.CurrentCultureIgnoreCase));
 
         if (formatInfo is null)
@@ -138,11 +137,11 @@ public sealed class DataAnalysisManager(
                     string? protocol = string.Empty;
                     if ((readerInfo.Value.canChannelMask & (1 << i)) != 0)
                     {
-                        protocol = Kvaser.Sdk.Protocols.Can.ToString();
+                        protocol = Kvaser.Sdk.Protocols.CAN.ToString();
                     }
                     else if ((readerInfo.Value.linChannelMask & (1 << i)) != 0)
                     {
-                        protocol = Kvaser.Sdk.Protocols.Lin.ToString();
+                        protocol = Kvaser.Sdk.Protocols.LIN.ToString();
                     }
 
                     if (!string.IsNullOrEmpty(protocol))

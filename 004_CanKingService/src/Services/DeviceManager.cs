@@ -223,8 +223,8 @@ namespace CanKingService.Services
                     response.AvailableBusSpeeds.Add(bs.ToProto());
                 }
 
-                if (canChannel.CanChannelCapabilities.HasFlag(CanChannelCapabilities.CAN_CHANNEL_CAP_CAN_FD) ||
-                    canChannel.CanChannelCapabilities.HasFlag(CanChannelCapabilities.CAN_CHANNEL_CAP_CAN_FD_NONISO))
+                if (canChannel.CanChannelCapabilities.HasFlag(CanChannelCapabilities.CanFd) ||
+                    canChannel.CanChannelCapabilities.HasFlag(CanChannelCapabilities.CanFdNoniso))
                 {
                     var cf = canChannel.ClockFrequency;
                     // The reported clock accuracy is doubled before being passed on; without a
@@ -324,8 +324,8 @@ namespace CanKingService.Services
                     if (canChannel == null)
                         throw _commandExceptionsService.ChannelNotFound();
 
-                    if (canChannel.CanChannelCapabilities.HasFlag(CanChannelCapabilities.CAN_CHANNEL_CAP_CAN_FD) ||
-                        canChannel.CanChannelCapabilities.HasFlag(CanChannelCapabilities.CAN_CHANNEL_CAP_CAN_FD_NONISO))
+                    if (canChannel.CanChannelCapabilities.HasFlag(CanChannelCapabilities.CanFd) ||
+                        canChannel.CanChannelCapabilities.HasFlag(CanChannelCapabilities.CanFdNoniso))
                     {
                         var bitRates1 = request.BitRatesArbitrationPhase;
                         var bitRates2 = request.BitRatesDataPhase;
@@ -531,7 +531,7 @@ namespace CanKingService.Services
 
                             deviceChannel.CanChannelCapacity = canChannelCapacity;
 
-                            foreach (var f in Enum.GetValues<CanChannelCapabilities>().Where(f => f != CanChannelCapabilities.CAN_CHANNEL_CAP_NONE))
+                            foreach (var f in Enum.GetValues<CanChannelCapabilities>().Where(f => f != CanChannelCapabilities.None))
                             {
                                 if (canChannel.CanChannelCapabilities.HasFlag(f))
                                 {
@@ -581,42 +581,18 @@ namespace CanKingService.Services
         {
             switch (channelCapabilities)
             {
-                case CanChannelCapabilities.CAN_CHANNEL_CAP_CAN_2_0:
+                case CanChannelCapabilities.ExtendedCan:
                     return CanChannelCap.Can20;
-                case CanChannelCapabilities.CAN_CHANNEL_CAP_CAN_FD:
+                case CanChannelCapabilities.CanFd:
                     return CanChannelCap.CanFD;
-                case CanChannelCapabilities.CAN_CHANNEL_CAP_BUS_STATISTICS:
+                case CanChannelCapabilities.BusStatistics:
                     return CanChannelCap.BusStatistics;
-                case CanChannelCapabilities.CAN_CHANNEL_CAP_SINGLE_SHOT:
+                case CanChannelCapabilities.SingleShot:
                     return CanChannelCap.SingleShot;
-                case CanChannelCapabilities.CAN_CHANNEL_CAP_REPORT_ERRORS:
-                    return CanChannelCap.ReportErrors;
-                case CanChannelCapabilities.CAN_CHANNEL_CAP_CAN_FD_NONISO:
+                case CanChannelCapabilities.CanFdNoniso:
                     return CanChannelCap.CanFdNonIso;
-                case CanChannelCapabilities.CAN_CHANNEL_CAP_HIGH_PRIORITY_TX:
-                    return CanChannelCap.HighPriorityTx;
-                case CanChannelCapabilities.CAN_CHANNEL_CAP_TX_REQUEST:
+                case CanChannelCapabilities.TxRequest:
                     return CanChannelCap.TxRequest;
-                case CanChannelCapabilities.CAN_CHANNEL_CAP_DYNAMIC_TX_BUFFER:
-                    return CanChannelCap.DynamicTxBuffer;
-                case CanChannelCapabilities.CAN_CHANNEL_CAP_SELF_RECEPTION:
-                    return CanChannelCap.SelfReception;
-                case CanChannelCapabilities.CAN_CHANNEL_CAP_CAN_RX_TX_WAIT_REJECT_NET_REQUEST:
-                    return CanChannelCap.CanRxTxWaitRejectRequest;
-                case CanChannelCapabilities.CAN_CHANNEL_CAP_CAN_RX_TX_WAIT_REJECT_NET_PREEMPT:
-                    return CanChannelCap.CanRxTxWaitRejectPreempt;
-                case CanChannelCapabilities.CAN_CHANNEL_CAP_CAN_RX_TX_WAIT_REJECT_NET_CUSTOM:
-                    return CanChannelCap.CanRxTxWaitRejectCustom;
-                case CanChannelCapabilities.CAN_CHANNEL_CAP_CAN_RX_TX_WAIT_REJECT_SOF:
-                    return CanChannelCap.CanRxTxWaitRejectSof;
-                case CanChannelCapabilities.CAN_CHANNEL_CAP_CAN_RX_TX_WAIT_REJECT_TSYNC:
-                    return CanChannelCap.CanRxTxWaitRejectTsync;
-                case CanChannelCapabilities.CAN_CHANNEL_CAP_CAN_RX_TX_WAIT_REJECT_TIMER:
-                    return CanChannelCap.CanRxTxWaitRejectTimer;
-                case CanChannelCapabilities.CAN_CHANNEL_CAP_CAN_RX_TX_WAIT_REJECT_TRIGGER:
-                    return CanChannelCap.CanRxTxWaitRejectTrigger;
-                case CanChannelCapabilities.CAN_CHANNEL_CAP_CAN_RX_TX_WAIT_REJECT_BITRATE:
-                    return CanChannelCap.CanRxTxWaitRejectBitrate;
                 default:
                     break;
             }

@@ -1,5 +1,5 @@
 using CanKingService.Misc;
-using Google.Protobuf.WellKnownTypes;
+using Empty = Google.Protobuf.WellKnownTypes.Empty;
 using Grpc.Core;
 using Kvaser.CanKing.Protos.Device;
 using Kvaser.Sdk;

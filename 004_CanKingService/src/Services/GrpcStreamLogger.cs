@@ -5,6 +5,7 @@ using System.Linq;
 using CanKingService.Misc;
 using Kvaser.CanKing.Protos.App;
 using Microsoft.Extensions.Logging;
+using LogLevel = Microsoft.Extensions.Logging.LogLevel;
 
 /// <summary>
 /// Logger per category. Writes LogMessage to the subscribed stream writers.

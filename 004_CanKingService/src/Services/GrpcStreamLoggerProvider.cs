@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using CanKingService.Misc;
 using Kvaser.CanKing.Protos.App;
 using Microsoft.Extensions.Logging;
+using LogLevel = Microsoft.Extensions.Logging.LogLevel;
 
 /// <summary>
 /// The alias is the configuration section name used for this provider's filters.

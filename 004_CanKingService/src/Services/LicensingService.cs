@@ -1,4 +1,3 @@
-using CanKingService.License;
 using LicensingClient;
 using Microsoft.Extensions.Logging;
 

@@ -5,10 +5,7 @@ using CanKingService.DataFlows.DataProcessors;
 using CanKingService.DataFlows.Sources;
 using CanKingService.DataFlows.Targets;
 using Kvaser.CanLib;
-using Kvaser.KvaDbLib;
-using Kvaser.KvlcLib.Writers.MsgFormatter;
 using Kvaser.KvmLib;
-using Kvaser.KvmLib.Converters;
 using Kvaser.Sdk;
 using CanKingService.Misc;
 using Microsoft.Extensions.Logging;
@@ -42,7 +39,7 @@ public sealed partial class MeasurementManager : PropertyChangedNotifier
                     // among the LIN channel nodes. The found node must match both the identifier
                     // and the channel kind, otherwise source stays null and the update fails as
                     // not found.
-                    source = nodeProperties.ChannelSettings.ConfigurationCase != ChannelSettings.ConfigurationOneofCase.ChannelSettingsCan
+                    source = nodeProperties.ChannelSettings.ConfigurationCase != ChannelSettings.ConfigurationOneofCase.CanConfiguration
                         ? Sources.OfType<LinChannelNode>().FirstOrDefault(ds => ds.Identifier == nodeProperties.BaseNode.Identifier)
                         : Sources.OfType<CanChannelNode>().FirstOrDefault(ds => ds.Identifier == nodeProperties.BaseNode.Identifier);
 

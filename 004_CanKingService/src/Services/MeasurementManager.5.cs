@@ -1,21 +1,16 @@
 using System.Collections.Concurrent;
 using CanKingService.Data;
-using CanKingService.Data.Configuration;
 using CanKingService.DataFlows;
 using CanKingService.DataFlows.DataProcessors;
 using CanKingService.DataFlows.Sources;
 using CanKingService.DataFlows.Targets;
 using CanKingService.Extensions;
 using CanKingService.Misc;
-using CanKingService.Services.CanDrivers;
-using CanKingService.Services.Utils;
 using Google.Protobuf;
 using Grpc.Core;
-using Kvaser.CanKing.Protos.Common;
 using Kvaser.CanKing.Protos.Frame;
 using Kvaser.CanKing.Protos.Measurement;
 using Kvaser.Sdk.Can;
-using Kvaser.Sdk.System;
 using Microsoft.Extensions.Logging;
 
 namespace CanKingService.Services;

@@ -387,7 +387,7 @@ namespace CanKingService.Services
                 }
 
                 // Enable the node, instead of starting it directly, since we want it to be started with all the other sources when the measurement is started
-                EnableNode(generator.Identifier, enabled: true);
+                EnableNode(generator.Identifier, true);
                 return generator.Identifier;
             }
         }

@@ -1,13 +1,10 @@
 using Kvaser.CanKing.Protos;
-using Kvaser.CanKing.Protos.BusStatistics;
 using Kvaser.CanKing.Protos.Frame;
 using Kvaser.CanKing.Protos.Measurement;
-using Kvaser.CanKing.Protos.Periodic;
 using Kvaser.KvlcLib;
 using Kvaser.Sdk;
 using CanKingService.DataFlows;
 using CanKingService.DataFlows.DataProcessors;
-using CanKingService.DataFlows.DataProcessors.Signal2Can;
 using CanKingService.DataFlows.Sources;
 using CanKingService.DataFlows.Targets;
 using CanKingService.Misc;
@@ -15,17 +12,8 @@ using System.Collections.Immutable;
 using static Kvaser.KvlcLib.Kvlclib;
 namespace CanKingService.Services
 {
-    public sealed class MeasurementManager : PropertyChangedNotifier
+    public sealed partial class MeasurementManager : PropertyChangedNotifier
     {
-        private readonly StringsService _stringsService;
-        private readonly CommandExceptionsService _commandExceptionsService;
-        private readonly AsyncLock _syncObject;
-
-        private List<ISourceNode> Sources { get; init; }
-        private List<IDataProcessorNode> DataProcessors { get; init; }
-        private List<ITargetNode> Targets { get; init; }
-
-
         /// <summary>
         /// Candidates are tried in order: out-channel by identifier, then by name, then a CAN
         /// channel's out-channel by identifier, then by name, then LIN by identifier, then by name.
@@ -279,38 +267,6 @@ namespace CanKingService.Services
         }
 
         /// <summary>
-        /// The method is an iterator. Files are opened only as the caller enumerates, and each
-        /// enumeration parses them again.
-        /// </summary>
-        public IEnumerable<ScheduleTable> GetScheduleTablesFromDatabaseFiles(IEnumerable<string> databaseFiles)
-        {
-            foreach (var databaseFile in databaseFiles)
-            {
-                // Only LDF files carry schedule tables. The extension check lowercases the path so
-                // ".LDF" is accepted too.
-                if (Path.GetExtension(databaseFile.ToLower()) != ".ldf")
-                {
-                    continue;
-                }
-                ScheduleTable table;
-                try
-                {
-                    // Signature matching is made case-insensitive so LDF files that differ in
-                    // keyword case still parse.
-                    var decodeConfig = DecodeConfig.Default;
-                    decodeConfig.UseCaseInsensitiveSignature = true;
-
-                    table = new ScheduleTable(databaseFile, decodeConfig);
-                }
-                catch
-                {
-                    continue;
-                }
-                yield return table;
-            }
-        }
-
-        /// <summary>
         /// Formats are listed in enum order. Only the cases named below are ever offered, and any
         /// other enum value falls to default and is left out.
         /// </summary>
@@ -534,10 +490,10 @@ namespace CanKingService.Services
                 }
                 // Plain CAN is always listed, and CAN FD is added only when the library reports
                 // the property.
-                info.SupportedProtocols.Add(Protocols.Can.ToString());
+                info.SupportedProtocols.Add(Protocols.CAN.ToString());
                 if (isSupported == 1)
                 {
-                    info.SupportedProtocols.Add(Protocols.CanFd.ToString());
+                    info.SupportedProtocols.Add(Protocols.CAN_FD.ToString());
                 }
 
                 res.Formats.Add(info);

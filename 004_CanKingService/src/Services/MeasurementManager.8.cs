@@ -1,17 +1,14 @@
 using CanKingService.DataFlows;
 using CanKingService.DataFlows.DataProcessors;
-using CanKingService.DataFlows.LogFileConverter;
 using CanKingService.DataFlows.Sources;
 using CanKingService.DataFlows.Targets;
 using CanKingService.Misc;
-using CanKingService.ServiceExtensions;
 using Google.Protobuf.WellKnownTypes;
 using Kvaser.CanKing.Protos.Frame;
 using Kvaser.CanKing.Protos.Measurement;
 using Kvaser.KvlcLib;
 using Kvaser.Sdk;
 using Kvaser.Sdk.Database;
-using Kvaser.Sdk.Nodes;
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Text.Json;

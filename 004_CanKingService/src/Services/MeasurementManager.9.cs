@@ -5,8 +5,6 @@ using CanKingService.DataFlows.DataProcessors;
 using CanKingService.DataFlows.Sources;
 using CanKingService.DataFlows.Targets;
 using CanKingService.Misc;
-using ICSharpCode.SharpZipLib.Tar;
-using ICSharpCode.SharpZipLib.Zip.Compression;
 using Kvaser.CanKing.Protos.Frame;
 using Kvaser.CanKing.Protos.Measurement;
 using Kvaser.CanLib;

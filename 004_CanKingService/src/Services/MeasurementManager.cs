@@ -6,7 +6,6 @@ using CanKingService.Data;
 using CanKingService.Exceptions;
 using CanKingService.Misc;
 using Grpc.Core;
-using Kvaser.CanKing.Protos.Blf;
 using Kvaser.CanKing.Protos.Frame;
 using Kvaser.CanKing.Protos.Measurement;
 using Kvaser.CanKing.Protos.Status;
@@ -272,7 +271,7 @@ public sealed partial class MeasurementManager : PropertyChangedNotifier
                 .Concat(Sources.OfType<LinChannelNode>().Select(cn => cn.Channel?.Id ?? -1)).ToList();
             // Virtual channels are skipped; only physical CAN channels not already used by a node
             // are added.
-            var channels = _deviceManager.Channels.Where(ch => ch.Protocols.HasFlag(Protocols.Can) && !ch.IsVirtual && !usedChannels.Contains(ch.Id)).ToArray();
+            var channels = _deviceManager.Channels.Where(ch => ch.Protocols.HasFlag(Protocols.CAN) && !ch.IsVirtual && !usedChannels.Contains(ch.Id)).ToArray();
 
             foreach (var channel in channels)
             {
@@ -354,7 +353,7 @@ public sealed partial class MeasurementManager : PropertyChangedNotifier
                 .Concat(Sources.OfType<LinChannelNode>().Select(cn => cn.Channel?.Id ?? -1)).ToList();
             // Same selection as for CAN, filtered by the LIN protocol flag. LIN nodes get no
             // transmitter target.
-            var channels = _deviceManager.Channels.Where(ch => ch.Protocols.HasFlag(Protocols.Lin) && !ch.IsVirtual && !usedChannels.Contains(ch.Id)).ToArray();
+            var channels = _deviceManager.Channels.Where(ch => ch.Protocols.HasFlag(Protocols.LIN) && !ch.IsVirtual && !usedChannels.Contains(ch.Id)).ToArray();
 
             foreach (var channel in channels)
             {

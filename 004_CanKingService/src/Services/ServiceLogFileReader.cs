@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using CanKingService.Misc;
 using Kvaser.KvlcLib;
 using Kvaser.Sdk.LogFile;
 using Microsoft.Extensions.Logging;

@@ -12,6 +12,8 @@ using Microsoft.Extensions.Logging;
 using System.Diagnostics.CodeAnalysis;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Frame = CanKingService.Data.Frame;
+using SignalValue = Kvaser.CanKing.Protos.Frame.SignalValue;
 
 
 namespace CanKingService.DataFlows.DataProcessors;
@@ -595,7 +597,7 @@ public sealed class DataProcessorExtensionNode : DataProcessorNode, IExtensionNo
 
             newValues = [];
             // Returns the values as actually encoded, which may differ from the requested ones.
-            foreach ((Signal signal, double physValue, string? enumValue) in message.EncodeSignalValues(encodedValues, data, dataLength))
+            foreach ((Signal signal, double physValue, string? enumValue) in encodedValues.EncodeSignalValues(data, dataLength))
             {
                 newValues.Add(signal.ToProtobufSignalValue(physValue, enumValue));
             }

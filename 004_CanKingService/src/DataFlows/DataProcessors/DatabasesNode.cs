@@ -7,6 +7,7 @@ using CanKingService.Services;
 using Kvaser.CanKing.Protos.Frame;
 using Kvaser.CanKing.Protos.Measurement;
 using Kvaser.Sdk.Database;
+using Frame = CanKingService.Data.Frame;
 
 namespace CanKingService.DataFlows.DataProcessors;
 

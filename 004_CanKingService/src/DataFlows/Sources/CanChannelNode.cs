@@ -12,10 +12,11 @@ using Kvaser.CanKing.Protos.Measurement;
 using Kvaser.CanLib;
 using Kvaser.Sdk;
 using Kvaser.Sdk.Can;
-using Kvaser.Sdk.Can.CanlibXL;
+using static Kvaser.Sdk.Can.CanlibXL;
 using Microsoft.Extensions.Logging;
 using CanMode = Kvaser.CanKing.Protos.Measurement.CanMode;
 using SdkCanMode = Kvaser.Sdk.Can.CanMode;
+using CanFDBusSpeedCombination = Kvaser.Sdk.Can.CanFDBusSpeedCombination;
 
 namespace CanKingService.DataFlows.Sources;
 

@@ -10,10 +10,13 @@ using Kvaser.Sdk.Database;
 using Kvaser.Sdk.Lin;
 using Microsoft.Extensions.Logging;
 using System.Diagnostics.CodeAnalysis;
+using Frame = CanKingService.Data.Frame;
+using LinFrameFlags = Kvaser.Sdk.Lin.LinFrameFlags;
+using ScheduleTable = Kvaser.Sdk.Database.ScheduleTable;
 
 namespace CanKingService.DataFlows.Sources;
 
-public sealed class LinChannelNode : SourceNode, ILinChannelNode
+public sealed class LinChannelNode : SourceNode, ILinChannelNode, IPeriodicTransmissionNode
 {
     private readonly ILogger<LinChannelNode> _logger;
     private readonly object _channelLock = new();
@@ -245,7 +248,7 @@ public sealed class LinChannelNode : SourceNode, ILinChannelNode
     /// </summary>
     public bool Write(int id, byte[] data, int dataLength, LinFrameFlags flags)
     {
-        if (flags.HasFlag(LinFrameFlags.LIN_NODATA))
+        if (flags.HasFlag(LinFrameFlags.NoData))
         {
             return RequestMessage(id);
         }
@@ -757,7 +760,7 @@ public sealed class LinChannelNode : SourceNode, ILinChannelNode
             scheduleTable = _scheduleTables.FirstOrDefault(st => st.Name == Configuration.ScheduleTable);
         }
 
-        return Channel?.Open(Configuration.MasterMode ? LinMode.LIN_MASTER : LinMode.LIN_SLAVE, Configuration.BitRate, timeDomain, scheduleTable) ?? false;
+        return Channel?.Open(Configuration.MasterMode ? LinMode.Master : LinMode.Slave, Configuration.BitRate, timeDomain, scheduleTable) ?? false;
     }
 
     private FrameDefinitions GetFrameDefinitions()

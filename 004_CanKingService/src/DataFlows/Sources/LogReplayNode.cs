@@ -4,7 +4,6 @@ using CanKingService.Misc;
 using CanKingService.Services;
 using Kvaser.CanKing.Protos.Measurement;
 using Kvaser.CanKing.Protos.Status;
-using Kvaser.KvaDbLib;
 using Kvaser.KvlcLib;
 using Kvaser.KvmLib;
 using Kvaser.Sdk.Can;

@@ -437,7 +437,7 @@ public class TrafficGeneratorNode : SourceNode, ITrafficGeneratorNode
         int dlc;
         if (!message.LinFlags.HasValue)
         {
-            bool isCanXl = message.CanFlags?.HasFlag(CanFrameFlags.Xl) ?? false;
+            bool isCanXl = message.CanFlags?.HasFlag(CanFrameFlags.XlXlf) ?? false;
             // This uses the same DLC mapping as GetCanFrameDescription, so the simulated frames
             // match the displayed DLC. For LIN the DLC is the data length itself.
             dlc = isCanXl ? message.DataLength - 1 : Array.IndexOf(CanFrame.ValidCanFdDataLengths, message.DataLength);

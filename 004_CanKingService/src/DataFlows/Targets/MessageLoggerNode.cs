@@ -1,6 +1,5 @@
 using Kvaser.CanKing.Protos.Measurement;
 using Kvaser.CanKing.Protos.Status;
-using Kvaser.KvaDbLib;
 using Kvaser.Sdk.LogFile;
 using CanKingService.Misc;
 using CanKingService.Services;
@@ -8,7 +7,6 @@ using CanKingService.Data;
 using MeasurementManager = CanKingService.Services.MeasurementManager;
 using Property = Kvaser.KvlcLib.Kvlclib.Property;
 using Microsoft.Extensions.Logging;
-using Kvaser.CanKing.Protos.Hardware;
 using CanKingService.DataFlows.Sources;
 using CanKingService.DataFlows.DataProcessors;
 using Kvaser.KvmLib;

@@ -1,5 +1,4 @@
 using CanKingService.Data;
-using CanKingService.DataFlows.Misc;
 using CanKingService.Misc;
 using CanKingService.Services;
 using Kvaser.CanKing.Protos.Measurement;

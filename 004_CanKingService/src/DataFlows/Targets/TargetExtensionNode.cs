@@ -132,7 +132,7 @@ namespace CanKingService.DataFlows.Targets
 			return _extensionService.GetExtensionInformationWithEan(ean, version);
 		}
 
-		public (bool Success, string? ErrorMessage) RunCommand(string commandId, string commandArgs)
+		public (bool, string) RunCommand(string commandId, string commandArgs)
 		{
 			if (_wasmExtension == null)
 				return (false, MeasurementManager.StringsService["CouldNotLoadExtension", ExtensionSettings.ExtensionName]);
