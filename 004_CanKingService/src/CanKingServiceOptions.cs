@@ -30,7 +30,7 @@ public sealed class CanKingServiceOptions
     public string? FileAccessRootPath { get; set; }
 
     /// <summary>Base URL of the licence server (https).</summary>
-    public string LicenseServerUrl { get; set; } = "https://localhost:9/";
+    public string LicenseServerUrl { get; set; } = "https://localhost:1/";
 
     /// <summary>Maximum number of frames an analysis session keeps in memory.</summary>
     public int AnalysisCacheMaxFrames { get; set; } = 50000;
