@@ -136,90 +136,152 @@ public static class Kvlclib
     public static Status CreateReader(out ReaderHandle handle, string path, FileFormat format)
     {
         handle = null!;
-        return Status.NotImplemented;
+        if (format != FileFormat.KME50)
+        {
+            return Status.NotImplemented;
+        }
+        Status status = Try(() => new Kme50Reader(path), out Kme50Reader? reader);
+        if (status == Status.OK)
+        {
+            handle = new ReaderHandle { Reader = reader };
+        }
+        return status;
     }
 
     /// <summary>Closes a reader.</summary>
     public static Status DeleteReader(ReaderHandle handle)
     {
-        return Status.NotImplemented;
+        if (handle?.Reader is not { } reader)
+        {
+            return Status.Param;
+        }
+        reader.Dispose();
+        handle.Reader = null;
+        return Status.OK;
     }
 
     /// <summary>Gives what the file holds; maxEvents is not needed, the file keeps its totals.</summary>
     public static Status ReadInfo(ReaderHandle handle, out ReaderInfo info, int maxEvents)
     {
-        info = default;
-        return Status.NotImplemented;
+        info = handle?.Reader?.Info ?? default;
+        return handle?.Reader is null ? Status.Param : Status.OK;
     }
 
     /// <summary>Reads the first event whose time stamp is at or after timeStamp (ns).</summary>
     public static Status ReadFirstEventAtOrAfter(ReaderHandle handle, long timeStamp, out Kvmlib.Log log)
     {
-        log = null!;
-        return Status.NotImplemented;
+        Kvmlib.Log? found = null;
+        Status status = handle?.Reader is { } reader ? Try(() => reader.FirstAtOrAfter(timeStamp, out found)) : Status.Param;
+        log = found!;
+        return status;
     }
 
     /// <summary>Reads the next event.</summary>
     public static Status ReadNextEvent(ReaderHandle handle, out Kvmlib.Log log)
     {
-        log = null!;
-        return Status.NotImplemented;
+        Kvmlib.Log? found = null;
+        Status status = handle?.Reader is { } reader ? Try(() => reader.Next(out found)) : Status.Param;
+        log = found!;
+        return status;
     }
 
-    /// <summary>Makes a converter that writes path in the given format.</summary>
+    /// <summary>Makes a converter that writes path in the given format; the file is made at the first event or at the end.</summary>
     public static Status CreateConverter(out Handle handle, string path, FileFormat format)
     {
         handle = null!;
-        return Status.NotImplemented;
+        if (Converter.Supports(format, Property.CHANNEL_MASK) is null)
+        {
+            return Status.NotImplemented;
+        }
+        if (!Directory.Exists(Path.GetDirectoryName(Path.GetFullPath(path))))
+        {
+            return Status.FileError;
+        }
+        handle = new Handle { Converter = new Converter(path, format) };
+        return Status.OK;
     }
 
     /// <summary>Finishes the output and releases the converter.</summary>
     public static Status DeleteConverter(Handle handle)
     {
-        return Status.NotImplemented;
+        if (handle?.Converter is not { } converter)
+        {
+            return Status.Param;
+        }
+        handle.Converter = null;
+        return Try(() =>
+        {
+            converter.Close();
+            return Status.OK;
+        });
     }
 
     /// <summary>Chooses the format of fed events; only MEMO_LOG.</summary>
     public static Status FeedSelectFormat(Handle handle, FileFormat format)
     {
-        return Status.NotImplemented;
+        return handle?.Converter is null ? Status.Param : format == FileFormat.MEMO_LOG ? Status.OK : Status.NotImplemented;
     }
 
-    /// <summary>Converts from a file instead of fed events.</summary>
+    /// <summary>Converts from a file instead of fed events; only KME50 files can be read.</summary>
     public static Status SetInputFile(Handle handle, string path, FileFormat format)
     {
-        return Status.NotImplemented;
+        if (handle?.Converter is not { } converter)
+        {
+            return Status.Param;
+        }
+        if (format != FileFormat.KME50)
+        {
+            return Status.NotImplemented;
+        }
+        Status status = Try(() => new Kme50Reader(path), out Kme50Reader? reader);
+        converter.Input?.Dispose();
+        converter.Input = reader;
+        return status;
     }
 
     /// <summary>Hands one event to the converter.</summary>
     public static Status FeedLogEvent(Handle handle, Kvmlib.Log log)
     {
-        return Status.NotImplemented;
+        return handle?.Converter is { } converter && log is not null ? converter.Feed(log) : Status.Param;
     }
 
     /// <summary>Writes the next event (the fed one, or the next of the input file); EOF when none is left.</summary>
     public static Status ConvertEvent(Handle handle)
     {
-        return Status.NotImplemented;
+        return handle?.Converter is { } converter ? Try(converter.Convert) : Status.Param;
     }
 
     /// <summary>Adds a DBC file whose signals CSV_SIGNAL decodes on the channels in channelMask.</summary>
     public static Status AddDatabaseFile(Handle handle, string path, int channelMask)
     {
-        return Status.NotImplemented;
+        if (handle?.Converter is not { } converter)
+        {
+            return Status.Param;
+        }
+        if (converter.Format != FileFormat.CSV_SIGNAL)
+        {
+            return Status.NotImplemented;
+        }
+        if (!File.Exists(path))
+        {
+            return Status.FileError;
+        }
+        converter.Databases.Add((path, channelMask));
+        return Status.OK;
     }
 
     /// <summary>Tells whether format takes property; a format that is not supported gives NotImplemented.</summary>
     public static Status IsPropertySupported(FileFormat format, Property property, out int supported)
     {
-        supported = 0;
-        return Status.NotImplemented;
+        bool? supports = Converter.Supports(format, property);
+        supported = supports == true ? 1 : 0;
+        return supports is null ? Status.NotImplemented : Status.OK;
     }
 
-    /// <summary>Sets a property.</summary>
+    /// <summary>Sets a property; Param when the format does not take it.</summary>
     public static Status SetProperty(Handle handle, Property property, long value)
     {
-        return Status.NotImplemented;
+        return handle?.Converter is { } converter ? converter.Set(property, value) : Status.Param;
     }
 
     /// <summary>Sets a property.</summary>
@@ -228,25 +290,50 @@ public static class Kvlclib
     /// <summary>Sets a character property.</summary>
     public static Status SetProperty(Handle handle, Property property, char value) => SetProperty(handle, property, (long)value);
 
-    /// <summary>1 when a converted message carried an overrun flag.</summary>
+    /// <summary>1 when a converted CAN message carried an overrun flag.</summary>
     public static Status IsOverrunActive(Handle handle, out int overrun)
     {
-        overrun = 0;
-        return Status.NotImplemented;
+        overrun = handle?.Converter?.Overrun == true ? 1 : 0;
+        return handle?.Converter is null ? Status.Param : Status.OK;
     }
 
     /// <summary>1 when message data was cut to LIMIT_DATA_BYTES.</summary>
     public static Status IsDataTruncated(Handle handle, out int truncated)
     {
-        truncated = 0;
-        return Status.NotImplemented;
+        truncated = handle?.Converter?.Truncated == true ? 1 : 0;
+        return handle?.Converter is null ? Status.Param : Status.OK;
     }
-}
 
-internal sealed class Converter
-{
-}
+    private static Status Try<T>(Func<T> create, out T? result)
+        where T : class
+    {
+        T? made = null;
+        Status status = Try(() =>
+        {
+            made = create();
+            return Status.OK;
+        });
+        result = made;
+        return status;
+    }
 
-internal sealed class Kme50Reader
-{
+    private static Status Try(Func<Status> action)
+    {
+        try
+        {
+            return action();
+        }
+        catch (IOException)
+        {
+            return Status.FileError;
+        }
+        catch (UnauthorizedAccessException)
+        {
+            return Status.FileError;
+        }
+        catch (InvalidDataException)
+        {
+            return Status.Fail;
+        }
+    }
 }
