@@ -45,7 +45,7 @@ internal sealed class Converter(string path, FileFormat format)
     public bool Truncated { get; set; }
     /// <summary>Unix time in ns of time stamp 0, from the last clock event or the creation date.</summary>
     public long? Epoch { get; private set; }
-    public List<(string Path, int ChannelMask)> Databases { get; } = [];
+    public List<DbMessage> Messages { get; } = [];
 
     /// <summary>Whether format can be written, or null when it is not supported.</summary>
     public static bool? Supports(FileFormat format, Property property) => format switch
@@ -148,7 +148,12 @@ internal sealed class Converter(string path, FileFormat format)
         bool parts = this[Property.SIZE_LIMIT, 0] > 0 || this[Property.TIME_LIMIT, 0] > 0;
         string file = parts ? $"{path}-part{++_part}" : path;
         _partStart = time;
-        _output = format == FileFormat.KME50 ? new Kme50Writer(file) : new TextWriter(file, this);
+        _output = format switch
+        {
+            FileFormat.KME50 => new Kme50Writer(file),
+            FileFormat.CSV_SIGNAL => new SignalWriter(file, this),
+            _ => new TextWriter(file, this),
+        };
     }
 }
 

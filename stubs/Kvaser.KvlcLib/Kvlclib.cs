@@ -262,11 +262,11 @@ public static class Kvlclib
         {
             return Status.NotImplemented;
         }
-        if (!File.Exists(path))
+        if (DbMessage.Load(path, channelMask) is not { } messages)
         {
             return Status.FileError;
         }
-        converter.Databases.Add((path, channelMask));
+        converter.Messages.AddRange(messages);
         return Status.OK;
     }
 
