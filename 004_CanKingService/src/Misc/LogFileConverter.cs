@@ -16,7 +16,7 @@ public static class LogFileConverter
         try
         {
             // Set up a converter object
-            var status = Kvlclib.CreateConverter(out var converter, outputFilename, Kvlclib.FileFormat.Kme50);
+            var status = Kvlclib.CreateConverter(out var converter, outputFilename, Kvlclib.FileFormat.KME50);
             if (status.HasError("CreateConverter", null, out var error))
             {
                 logger.LogError(AppLogEvents.Error, "Kvlclib error: {error}", error);
@@ -43,7 +43,7 @@ public static class LogFileConverter
 
             // Set the file we want to convert
             status = Kvlclib.SetInputFile(converter, tempFilePath, fileFormat);
-            if (status != Kvlclib.Status.Ok)
+            if (status != Kvlclib.Status.OK)
             {
                 logger.LogError(AppLogEvents.Error, "{ErrorDescription}", stringsService["CouldNotSetInputFile"]);
                 if (tempFileCreated)
@@ -67,11 +67,11 @@ public static class LogFileConverter
                 // Keep calling ConvertEvent until it reaches EndOfFile
                 status = Kvlclib.ConvertEvent(converter);
             }
-            while (status == Kvlclib.Status.Ok);
+            while (status == Kvlclib.Status.OK);
 
             // Any status other than EndOfFile means the loop stopped early. The method still
             // returns true, so partial output counts as success and the checks below only log.
-            if (status != Kvlclib.Status.EndOfFile)
+            if (status != Kvlclib.Status.EOF)
             {
                 // TooManyDLCsChanged skips the incomplete-conversion error, but the overrun and
                 // truncation checks still run.
@@ -80,7 +80,7 @@ public static class LogFileConverter
 
                 // Check the overrun status
                 status = Kvlclib.IsOverrunActive(converter, out var isOverrunActive);
-                if (status != Kvlclib.Status.Ok)
+                if (status != Kvlclib.Status.OK)
                     logger.LogError(AppLogEvents.Error, "{ErrorDescription}", stringsService["CouldNotGetOverrunStatus"]);
 
                 // The flag is read even when IsOverrunActive failed. In that case it holds

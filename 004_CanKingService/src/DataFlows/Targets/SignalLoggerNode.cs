@@ -384,30 +384,30 @@ public sealed class SignalLoggerNode : TargetNode
             }
         }
 
-        writer.WriteProperty(Kvlclib.Property.SecondsPart, DateTimeOffset.Now.ToUnixTimeSeconds());
+        writer.WriteProperty(Kvlclib.Property.CREATION_DATE, DateTimeOffset.Now.ToUnixTimeSeconds());
         writer.WriteProperty(Kvlclib.Property.FileType, 1);
-        writer.WriteProperty(Kvlclib.Property.WriteHeader, SignalLoggerSettings.HasWriteFileHeader ? Convert.ToInt32(SignalLoggerSettings.WriteFileHeader) : 1);
-        writer.WriteProperty(Kvlclib.Property.DataInHex, SignalLoggerSettings.HasWriteDataInHex ? Convert.ToInt32(SignalLoggerSettings.WriteDataInHex) : 1);
-        writer.WriteProperty(Kvlclib.Property.IdInHex, SignalLoggerSettings.HasWriteIdInHex ? Convert.ToInt32(SignalLoggerSettings.WriteIdInHex) : 1);
-        writer.WriteProperty(Kvlclib.Property.DecimalSeparator, SignalLoggerSettings.HasDecimalSeparator && SignalLoggerSettings.DecimalSeparator == DecimalChar.Comma ? ',' : '.');
-        writer.WriteProperty(Kvlclib.Property.Separator, SignalLoggerSettings.HasColSeparator && SignalLoggerSettings.ColSeparator == Kvaser.CanKing.Protos.Measurement.Separator.Semicolon ? ';' : ',');
-        writer.WriteProperty(Kvlclib.Property.DataBytesConverterLimit, SignalLoggerSettings.HasDataBytesConverterLimit ? SignalLoggerSettings.DataBytesConverterLimit : 64);
+        writer.WriteProperty(Kvlclib.Property.WRITE_HEADER, SignalLoggerSettings.HasWriteFileHeader ? Convert.ToInt32(SignalLoggerSettings.WriteFileHeader) : 1);
+        writer.WriteProperty(Kvlclib.Property.DATA_IN_HEX, SignalLoggerSettings.HasWriteDataInHex ? Convert.ToInt32(SignalLoggerSettings.WriteDataInHex) : 1);
+        writer.WriteProperty(Kvlclib.Property.ID_IN_HEX, SignalLoggerSettings.HasWriteIdInHex ? Convert.ToInt32(SignalLoggerSettings.WriteIdInHex) : 1);
+        writer.WriteProperty(Kvlclib.Property.DECIMAL_CHAR, SignalLoggerSettings.HasDecimalSeparator && SignalLoggerSettings.DecimalSeparator == DecimalChar.Comma ? ',' : '.');
+        writer.WriteProperty(Kvlclib.Property.SEPARATOR_CHAR, SignalLoggerSettings.HasColSeparator && SignalLoggerSettings.ColSeparator == Kvaser.CanKing.Protos.Measurement.Separator.Semicolon ? ';' : ',');
+        writer.WriteProperty(Kvlclib.Property.LIMIT_DATA_BYTES, SignalLoggerSettings.HasDataBytesConverterLimit ? SignalLoggerSettings.DataBytesConverterLimit : 64);
 
         if (SignalLoggerSettings.HasSizeLimit)
         {
-            writer.WriteProperty(Kvlclib.Property.SizeLimit, SignalLoggerSettings.SizeLimit);
+            writer.WriteProperty(Kvlclib.Property.SIZE_LIMIT, SignalLoggerSettings.SizeLimit);
         }
         writer.WriteProperty(Kvlclib.Property.NumberOfDataDecimals, SignalLoggerSettings.HasNumberOfDataDecimals ? SignalLoggerSettings.NumberOfDataDecimals : 4);
         if (SignalLoggerSettings.HasTimeLimit)
         {
-            writer.WriteProperty(Kvlclib.Property.TimeLimit, SignalLoggerSettings.TimeLimit);
+            writer.WriteProperty(Kvlclib.Property.TIME_LIMIT, SignalLoggerSettings.TimeLimit);
         }
-        writer.WriteProperty(Kvlclib.Property.NumberOfTimeDecimals, SignalLoggerSettings.HasNumberOfTimeDecimals ? SignalLoggerSettings.NumberOfTimeDecimals : 9);
+        writer.WriteProperty(Kvlclib.Property.NUMBER_OF_TIME_DECIMALS, SignalLoggerSettings.HasNumberOfTimeDecimals ? SignalLoggerSettings.NumberOfTimeDecimals : 9);
         if (SignalLoggerSettings.HasUseCalendarTime)
         {
-            writer.WriteProperty(Kvlclib.Property.UseCalendarTime, Convert.ToInt32(SignalLoggerSettings.UseCalendarTime));
+            writer.WriteProperty(Kvlclib.Property.CALENDAR_TIME_STAMPS, Convert.ToInt32(SignalLoggerSettings.UseCalendarTime));
         }
-        writer.WriteProperty(Kvlclib.Property.UseUtcTime, SignalLoggerSettings.HasUseUtcTime ? Convert.ToInt32(SignalLoggerSettings.UseUtcTime) : 1);
+        writer.WriteProperty(Kvlclib.Property.TIMEZONE, SignalLoggerSettings.HasUseUtcTime ? Convert.ToInt32(SignalLoggerSettings.UseUtcTime) : 1);
 
         // The time offset is on by default and whenever the time reference is StartTiming;
         // absolute time is used only for the Date reference.
@@ -524,7 +524,7 @@ public sealed class SignalLoggerNode : TargetNode
         // and 7 become log channels 0 and 1. An unknown channel gives IndexOf -1, which is clamped
         // to 0.
         var logChannel = Math.Max(0, _sortedChannelNumbers.IndexOf(message.ChannelNumber));
-        var logMsg = message.ToLogMsg(logChannel, _logFileWriter.Writer?.FileFormat is not Kvlclib.FileFormat.Kme);
+        var logMsg = message.ToLogMsg(logChannel, _logFileWriter.Writer?.FileFormat is not Kvlclib.FileFormat.KME50);
         if (logMsg is null)
         {
             return;
