@@ -46,7 +46,7 @@ internal sealed class J1939Interpreter : IProtocolInterpreter
             int pduFormat = (message.Id >> 16) & 0xFF; // J1939/21, Section 5.1.2.1
             int destinationAddress = (message.Id >> 8) & 0xFF; // J1939/21, Section 5.1.5.
             int priority = (message.Id >> 26) & 0b111; // J1939/21, Section 5.1.3.
-            int parameterGroupNumber = (message.Id >> 8) & 0x3FFFF; // J1939/21, Section 5.1.9.
+            int parameterGroupNumber = (message.Id >> 8) & (pduFormat < 240 ? 0x3FF00 : 0x3FFFF); // J1939/21, Section 5.1.9.
 
 
             // J1939/21, Section 5.1.2.1.
