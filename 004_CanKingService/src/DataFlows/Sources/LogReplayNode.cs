@@ -16,6 +16,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using StringsResources = CanKingService.Strings;
 
 namespace CanKingService.DataFlows.Sources
 {
