@@ -1,40 +1,29 @@
-using CanKingService.Misc;
-using Kvaser.CanKing.Protos.Status;
-using ProtoStatusLevel = Kvaser.CanKing.Protos.Status.StatusLevel;
-
-namespace CanKingService.Data
+namespace Kvaser.Sdk
 {
     /// <summary>
     /// CAN bus status data.
     /// </summary>
-    public sealed class CanBusStatusData
+    public sealed class BusStatusData
     {
         /// <summary>
         /// Gets the sync object.
         /// </summary>
-        public object SyncObject { get; } = new();
+        public Lock SyncObject { get; } = new();
 
         /// <summary>
         /// Constructor
         /// </summary>
-        /// <param name="nodeId">The NodeId.</param>
-        /// <param name="nodeName">The NodeName.</param>
-        public CanBusStatusData(string nodeId, string nodeName)
+        /// <param name="channelNumber">The channel number, or -1 for none.</param>
+        public BusStatusData(int channelNumber)
         {
-            // The identity set here survives Clear; only counters and status levels are reset.
-            NodeId = nodeId;
-            NodeName = nodeName;
+            // The channel number set here survives Clear; only counters and status levels are reset.
+            ChannelNumber = channelNumber;
         }
 
         /// <summary>
-        /// Gets or sets the node id.
+        /// Gets the channel number.
         /// </summary>
-        public string NodeId { get; set; }
-
-        /// <summary>
-        /// Gets or sets the node name.
-        /// </summary>
-        public string NodeName { get; set; }
+        public int ChannelNumber { get; }
 
         /// <summary>
         /// Gets the RX message counter.
@@ -116,7 +105,7 @@ namespace CanKingService.Data
         /// </summary>
         public void Clear()
         {
-            // Resets every counter and status under the lock, so a concurrent ToNodeStatus never
+            // Resets every counter and status under the lock, so a concurrent reader never
             // reports a mix of old and new values. The property setters take no lock, so writers
             // updating several fields together must also hold SyncObject for a report to be
             // consistent.
@@ -140,61 +129,6 @@ namespace CanKingService.Data
                 OverrunStatus = StatusLevel.None;
                 BusLoad = 0;
             }
-        }
-
-        /// <summary>
-        /// Converts the object to a <see cref="NodeStatus"/> instance.
-        /// </summary>
-        /// <returns>The node status.</returns>
-        public NodeStatus ToNodeStatus(string streamId)
-        {
-            // Copies every value into a new message while holding the lock. The returned snapshot
-            // is therefore consistent, and later counter changes do not alter it.
-            lock (SyncObject)
-            {
-                var nodeStatus = new NodeStatus
-                {
-                    NodeId = NodeId,
-                    NodeName = NodeName,
-                    StreamId = streamId,
-                    CanBusStatus = new CanBusStatus
-                    {
-                        RxMessageCounter = RxMessageCounter,
-                        RxMessagesPerSecond = RxMessagesPerSecond,
-                        TxMessageCounter = TxMessageCounter,
-                        TxMessagesPerSecond = TxMessagesPerSecond,
-                        ErrorFrameCounter = ErrorFrameCounter,
-                        ErrorFramesPerSecond = ErrorFramesPerSecond,
-                        OverrunCounter = OverrunCounter,
-                        OverrunsPerSecond = OverrunsPerSecond,
-                        RxErrorCounter = RxErrorCounter,
-                        TxErrorCounter = TxErrorCounter,
-                        OverrunErrorCounter = OverrunErrorCounter,
-                        BusOnStatus = ToProtoStatusLevel(BusOnStatus),
-                        ErrorStatus = ToProtoStatusLevel(ErrorStatus),
-                        OverrunStatus = ToProtoStatusLevel(OverrunStatus),
-                        BusLoad = BusLoad,
-                    },
-                };
-
-                return nodeStatus;
-            }
-        }
-
-        /// <summary>
-        /// Maps the internal level to the protocol level. Any value outside the four known ones is
-        /// reported as None instead of failing.
-        /// </summary>
-        private static ProtoStatusLevel ToProtoStatusLevel(StatusLevel level)
-        {
-            return level switch
-            {
-                StatusLevel.None => ProtoStatusLevel.None,
-                StatusLevel.Ok => ProtoStatusLevel.Ok,
-                StatusLevel.Warning => ProtoStatusLevel.Warning,
-                StatusLevel.Error => ProtoStatusLevel.Error,
-                _ => ProtoStatusLevel.None,
-            };
         }
     }
 }

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Kvaser.CanKing.Protos.Device;
+using static Kvaser.CanLib.Canlib;
 
-namespace CanKingService.Misc
+namespace Kvaser.Sdk.Can
 {
 	/// <summary>
 	/// Lists classic CAN bit timings for a clock: every prescaler and segment split that gets
@@ -19,45 +19,51 @@ namespace CanKingService.Misc
 		private const double _defaultClockFrequency = 16e6;
 
 		/// <summary>
-		/// Uses the built-in list of standard bit rates; a clock or prescaler of zero or less falls
-		/// back to the defaults.
+		/// The clock frequency used when none is given.
 		/// </summary>
-		public static IList<CanBusSpeedInfo> GetBusSpeeds(double clockFrequency, int maxPrescaler)
+		public static double DefaultClockFrequency => _defaultClockFrequency;
+
+		/// <summary>
+		/// Uses the built-in list of standard bit rates, with includedBitRate first when the list
+		/// lacks it; a missing clock or prescaler limit falls back to the defaults.
+		/// </summary>
+		public static IList<CanBusSpeedInfo> GetBusSpeeds(double? clockFrequency, kvBusParamLimits? limits, int? includedBitRate = null)
 		{
-			return GetBusSpeeds(_bitRates, clockFrequency, maxPrescaler);
+			int[] bitRates = includedBitRate is null || _bitRates.Contains(includedBitRate.Value) ? _bitRates : [includedBitRate.Value, .. _bitRates];
+			return GetBusSpeeds(bitRates, clockFrequency, limits);
 		}
 		
 		/// <summary>
 		/// Results are grouped by input bit rate in input order, and each group is sorted on its
 		/// own. An empty bit rate list gives an empty result.
 		/// </summary>
-		public static IList<CanBusSpeedInfo> GetBusSpeeds(IEnumerable<int> bitRates, double clockFrequency, int maxPrescaler)
+		public static IList<CanBusSpeedInfo> GetBusSpeeds(IEnumerable<int> bitRates, double? clockFrequency, kvBusParamLimits? limits)
 		{
-			var clockFreq = clockFrequency > 0 ? clockFrequency : _defaultClockFrequency;
-			var maxPresc = maxPrescaler > 0 ? maxPrescaler : _defaultMaxPrescaler;
+			var clockFreq = clockFrequency > 0 ? clockFrequency.Value : _defaultClockFrequency;
+			var maxPresc = limits?.arbitration_max.prescaler > 0 ? limits.Value.arbitration_max.prescaler : _defaultMaxPrescaler;
 
 			var allBitrates = new List<CanBusSpeedInfo>();
 			foreach (var bitRate in bitRates)
 			{
-				allBitrates.AddRange(GetBusSpeeds(clockFreq, maxPresc, bitRate));
+				allBitrates.AddRange(GetBusSpeeds(clockFreq, maxPresc, bitRate, limits));
 			}
 
 			return allBitrates;
 		}
 
-		private static IList<CanBusSpeedInfo> GetBusSpeeds(double clockFreq, int maxPrescaler, int bitRate)
+		private static IList<CanBusSpeedInfo> GetBusSpeeds(double clockFreq, int maxPrescaler, int bitRate, kvBusParamLimits? limits)
 		{
             var canBusSpeeds = new List<CanBusSpeedInfo>();
 
-            // The half is there because the time quantum here spans two clock cycles. At 16 MHz
-            // and 500 kbit/s this gives 16 cycles per half bit.
-            var clockCyclesPerHalfBit = (clockFreq / bitRate) / 2.0;
+            // A time quantum is prescaler clock cycles, so clock / prescaler / tq is the bit rate. At
+            // 16 MHz and 500 kbit/s this gives 32 cycles per bit.
+            var clockCyclesPerBit = clockFreq / bitRate;
 
             for (int prescaler = 1; prescaler <= maxPrescaler; prescaler++)
             {
-                // For the 16 MHz, 500 kbit/s case, prescaler 1 gives 16 tq and prescaler 4 gives 4
+                // For the 16 MHz, 500 kbit/s case, prescaler 1 gives 32 tq and prescaler 8 gives 4
                 // tq. Anything outside 4 to 32 is skipped below.
-                var totalTimeQuanta = clockCyclesPerHalfBit / prescaler;
+                var totalTimeQuanta = clockCyclesPerBit / prescaler;
 
                 // This should be a whole number if a valid time segment configuration can be found
                 var totalTimeQuantaRounded = (int)Math.Round(totalTimeQuanta, MidpointRounding.AwayFromZero);
@@ -94,19 +100,19 @@ namespace CanKingService.Misc
                         // Max measured bit rate error
                         var maxError = Math.Round(-rateError * 10000, MidpointRounding.AwayFromZero) / 100;
 
-                        // Collect all found bit timing configurations
-                        canBusSpeeds.Add(new CanBusSpeedInfo
+                        // Segment 1 holds the sync quantum; the rest is prop and phase 1, phase 1 as
+                        // long as phase 2 where it fits.
+                        var phase1 = Math.Min(segment2, segment1 - 2);
+                        var busParams = new kvBusParamsTq { tq = totalTimeQuantaRounded, prop = segment1 - 1 - phase1, phase1 = phase1, phase2 = segment2, sjw = sjw, prescaler = prescaler };
+                        if (limits is { } l && !(InRange(busParams.prop, l.arbitration_min.prop, l.arbitration_max.prop) &&
+                                                InRange(busParams.phase1, l.arbitration_min.phase1, l.arbitration_max.phase1) &&
+                                                InRange(busParams.phase2, l.arbitration_min.phase2, l.arbitration_max.phase2)))
                         {
-                            BitRate = bitRate,
-                            ActualBitRate = actualBitrate,
-                            BitRateError = maxError, // percent
-                            TimeSegment1 = segment1 - 1,
-                            TimeSegment2 = segment2,
-                            SamplingPoint = pctAfterSamplePoint,
-                            NumberOfSamplingPoints = 1,
-                            MaxSyncJumpWidth = sjw,
-                            Description = $"{actualBitrate / 1000} kbit/s, {pctAfterSamplePoint}%",
-                        });
+                            continue;
+                        }
+
+                        // Collect all found bit timing configurations
+                        canBusSpeeds.Add(new CanBusSpeedInfo(bitRate, actualBitrate, maxError, pctAfterSamplePoint, busParams));
                     }
                 }
             }
@@ -114,8 +120,13 @@ namespace CanKingService.Misc
             // Sort by actual bit rates, then by most number of Tqs, and return the result
             return canBusSpeeds
                 .OrderBy(bs => bs.ActualBitRate)
-                .ThenByDescending(bs => bs.TimeSegment1 + bs.TimeSegment2)
+                .ThenByDescending(bs => bs.BusParams.tq)
                 .ToArray();
 		}
+
+		/// <summary>
+		/// A maximum of 0 means no limit.
+		/// </summary>
+		private static bool InRange(int value, int min, int max) => value >= min && (max == 0 || value <= max);
 	}
 }

@@ -1,7 +1,7 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
 
-using Kvaser.CanLib.Canlib;
+using static Kvaser.CanLib.Canlib;
 
 namespace Kvaser.Sdk.Can;
 

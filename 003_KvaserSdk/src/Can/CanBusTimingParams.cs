@@ -1,4 +1,4 @@
-using Kvaser.CanLib.Canlib;
+using static Kvaser.CanLib.Canlib;
 
 namespace Kvaser.Sdk.Can;
 

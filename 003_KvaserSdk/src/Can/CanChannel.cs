@@ -1,7 +1,7 @@
 using System.Threading;
 using System.Threading.Tasks;
 
-using Kvaser.CanLib.Canlib;
+using static Kvaser.CanLib.Canlib;
 
 using Microsoft.Extensions.Logging;
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 
-using Kvaser.CanLib.Canlib;
+using static Kvaser.CanLib.Canlib;
 
 namespace Kvaser.Sdk.Can;
 

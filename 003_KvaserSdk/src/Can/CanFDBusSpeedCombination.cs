@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 
-using Kvaser.CanLib.Canlib;
+using static Kvaser.CanLib.Canlib;
 
 namespace Kvaser.Sdk.Can;
 

@@ -3,7 +3,7 @@ using System.Buffers;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 
-using Kvaser.KvmLib.Kvmlib;
+using static Kvaser.KvmLib.Kvmlib;
 
 namespace Kvaser.Sdk.Can;
 
@@ -13,6 +13,16 @@ public sealed class CanFrame : IDisposable
     /// The only payload sizes CAN FD allows. Above 8 bytes, lengths go in steps up to 64.
     /// </summary>
     public static readonly int[] ValidCanFdDataLengths = { 0, 1, 2, 3, 4, 5, 6, 7, 8, 12, 16, 20, 24, 32, 48, 64 };
+
+    /// <summary>
+    /// The largest CAN FD payload.
+    /// </summary>
+    public const int MaxCanFdDataLength = 64;
+
+    /// <summary>
+    /// The largest CAN XL payload.
+    /// </summary>
+    public const int MaxCanXlDataLength = 2048;
 
     private byte[]? _rentedArray;
     private bool _disposed;

@@ -478,7 +478,7 @@ internal sealed class CanInputChannel : ICanInputChannel
                     var dataLength = Math.Min(CanFrame.MaxCanFdDataLength, (flags & Canlib.canMSG_ERROR_FRAME) == 0 ? (int)dlc : 0);
                     // The DLC index is the position of the byte length in ValidCanFdDataLengths,
                     // or -1 when the length is not one of those values.
-                    var frame = new CanFrame(_canChannel.Number, id.ToInt32(), inData, dataLength, Array.IndexOf(CanFrame.ValidCanFdDataLengths, dataLength), (CanFrameFlags)flags, timestampSeconds);
+                    var frame = new CanFrame(_canChannel.Number, (int)id.Value, inData, dataLength, Array.IndexOf(CanFrame.ValidCanFdDataLengths, dataLength), (CanFrameFlags)flags, timestampSeconds);
 
                     lock (_canChannel.BusStatus.SyncObject)
                     {

@@ -179,8 +179,8 @@ internal sealed class CanXLInputChannel : ICanInputChannel
                                                     busConfig.XL.Value.BusParamsTq.HasValue
                                                       ? new CanlibXL.kvBitTime((uint)busConfig.XL.Value.BusParamsTq.Value.prop, (uint)busConfig.XL.Value.BusParamsTq.Value.phase1, (uint)busConfig.XL.Value.BusParamsTq.Value.phase2, (uint)busConfig.XL.Value.BusParamsTq.Value.sjw, (uint)busConfig.XL.Value.BusParamsTq.Value.prescaler)
                                                       : new CanlibXL.kvBitTime(new CLong(busConfig.XL.Value.Bitrate), busConfig.XL.Value.SamplePoint),
-                                                    busConfig.FDTdc ?? 0,
-                                                    busConfig.XLTdc ?? 0,
+                                                    busConfig.FDTdc ?? default,
+                                                    busConfig.XLTdc ?? default,
                                                     busConfig.PwmShort ?? 0,
                                                     busConfig.PwmLong ?? 0,
                                                     busConfig.PwmOffset ?? 0);
@@ -473,7 +473,7 @@ internal sealed class CanXLInputChannel : ICanInputChannel
               int length = (Event.IsErrorEvent ? 0 : Event.Length);
               length = Math.Min(CanFrame.MaxCanXlDataLength, length);
 
-              CanFrameFlags flags = Event.IdHasExtendedFlag ? CanFrameFlags.Extended : CanFrameFlags.Standard;
+              CanFrameFlags flags = Event.IdHasExtendedFlag ? CanFrameFlags.Ext : CanFrameFlags.Std;
               if (Event.IsErrorEvent)
               {
                 flags |= CanFrameFlags.ErrorFrame;

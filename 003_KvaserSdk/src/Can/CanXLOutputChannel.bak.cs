@@ -328,9 +328,8 @@ namespace Kvaser.Sdk.Can
                             // The length is cut to 16 bits.
                             xlTxArray.Length = (ushort)frame.DataLength;
 
-                            // Copies all of frame.Data, not just dataLength bytes. The buffer was
-                            // sized from DataLength, so Data must not be longer than that.
-                            xlTxArray.SetData(frame.Data.AsSpan());
+                            // Only DataLength bytes: the pooled Data array may be longer than the buffer.
+                            xlTxArray.SetData(frame.Data.AsSpan(0, frame.DataLength));
 
                             var stat = xlTxArray.WriteXL(_handle);
 
@@ -408,7 +407,7 @@ namespace Kvaser.Sdk.Can
 
                     xlTxArray.Length = (ushort)frame.DataLength;
 
-                    xlTxArray.SetData(frame.Data.AsSpan());
+                    xlTxArray.SetData(frame.Data.AsSpan(0, frame.DataLength));
 
                     var stat = xlTxArray.WriteXL(_handle);
 

@@ -537,8 +537,8 @@ public sealed class MessageCollection : Collection<Message>
     {
         // Only the extended and FD bits take part in the key, so a bitrate switch or any other
         // flag never changes which entry a lookup finds.
-        int isExtended = (flags & (int)CanFrameFlags.Extended) == (int)CanFrameFlags.Extended ? 1 : 0;
-        int isFd = (flags & (int)CanFrameFlags.Fd) == (int)CanFrameFlags.Fd ? 1 : 0;
+        int isExtended = (flags & (int)CanFrameFlags.Ext) == (int)CanFrameFlags.Ext ? 1 : 0;
+        int isFd = (flags & (int)CanFrameFlags.FdFdf) == (int)CanFrameFlags.FdFdf ? 1 : 0;
 
         // This is a hashed key, not a unique one: two different id and flag combinations that hash
         // alike share one slot, and the first one stored wins.
