@@ -176,7 +176,15 @@ public static partial class Kvadblib
             }
             _lastParseError = "";
             bool ldf = string.Equals(Path.GetExtension(file), ".ldf", StringComparison.OrdinalIgnoreCase);
-            string? error = ldf ? ReadLdf(dh, text) : ReadDbc(dh, text);
+            string? error;
+            try
+            {
+                error = ldf ? ReadLdf(dh, text) : ReadDbc(dh, text);
+            }
+            catch (Exception e) when (e is FormatException or ArgumentException or OverflowException)
+            {
+                error = e.Message;
+            }
             if (error is not null)
             {
                 _lastParseError = $"{Path.GetFileName(file)}: {error}";
