@@ -152,20 +152,20 @@ internal sealed class Converter(string path, FileFormat format)
         {
             FileFormat.KME50 => new Kme50Writer(file),
             FileFormat.CSV_SIGNAL => new SignalWriter(file, this),
-            _ => new TextWriter(file, this),
+            _ => new TextLogWriter(file, this),
         };
     }
 }
 
 /// <summary>Writes PLAIN_ASC and CSV text: one row per event, columns time, channel, id, type, direction, DLC and data.</summary>
-internal class TextWriter : EventWriter
+internal class TextLogWriter : EventWriter
 {
     private static readonly int[] s_widths = [16, 3, 10, 8, 2, 3];
     private readonly StreamWriter _writer;
     private readonly bool _csv;
     private bool _headerDone;
 
-    public TextWriter(string path, Converter converter)
+    public TextLogWriter(string path, Converter converter)
     {
         C = converter;
         _csv = converter.Format != FileFormat.PLAIN_ASC;

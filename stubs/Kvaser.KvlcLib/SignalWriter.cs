@@ -66,7 +66,7 @@ internal sealed record DbMessage(int Id, bool Extended, int ChannelMask, List<Db
 /// Writes one CSV row per message that an added database knows: the time, unless only signals are asked
 /// for the channel, id, DLC and data, then one column per database signal, filled for the signals of that message.
 /// </summary>
-internal sealed class SignalWriter(string path, Converter converter) : TextWriter(path, converter)
+internal sealed class SignalWriter(string path, Converter converter) : TextLogWriter(path, converter)
 {
     private readonly (DbMessage Message, DbSignal Signal)[] _columns =
         [.. converter.Messages.SelectMany(m => m.Signals.Select(s => (m, s)))];
