@@ -3,7 +3,7 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading;
 using Kvaser.CanKing.Protos.Frame;
-using Kvaser.KvmLib.Kvmlib;
+using static Kvaser.KvmLib.Kvmlib;
 using Kvaser.Sdk;
 using Kvaser.Sdk.Can;
 using Kvaser.Sdk.Lin;

@@ -5,7 +5,7 @@ using Kvaser.CanKing.Protos;
 using Kvaser.CanKing.Protos.DataAnalysis;
 using Kvaser.CanKing.Protos.Frame;
 using Kvaser.CanKing.Protos.Measurement;
-using Kvaser.KvmLib.Kvmlib;
+using static Kvaser.KvmLib.Kvmlib;
 using Kvaser.Sdk.Can;
 using Kvaser.Sdk.Lin;
 using Microsoft.Extensions.Logging;

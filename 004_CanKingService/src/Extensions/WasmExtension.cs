@@ -1275,7 +1275,7 @@ public sealed class WasmExtension : IDisposable
         {
             if (canFlags.HasFlag(flag))
             {
-                message.CanFrameFlags.Flags.Add(flag);
+                message.CanFrameFlags.Flags.Add((CanFrameFlag)flag);
             }
         }
 

@@ -284,7 +284,7 @@ namespace CanKingService.Misc
                     physToWrite = doubleValue;
                 }
 
-                if (physToWrite.HasValue && signal.TrySetSignalValuePhys(data, dataLength, physToWrite.Value, ref actualPhys))
+                if (physToWrite.HasValue && signal.TrySetSignalValuePhys(data, dataLength, physToWrite.Value, out actualPhys))
                 {
                     result.Add(signal.TryGetSignalValueEnum(data, dataLength, out string? actualStr)
                         ? (signal, actualPhys, actualStr)
@@ -337,7 +337,7 @@ namespace CanKingService.Misc
 
                     if ((message.CanFlags & (int)flag) != 0)
                     {
-                        frameDefinition.CanFrameFlags.Flags.Add(flag);
+                        frameDefinition.CanFrameFlags.Flags.Add((CanFrameFlag)flag);
                     }
                 }
 
@@ -350,8 +350,13 @@ namespace CanKingService.Misc
                         Name = signal.Name,
                         QualifiedName = signal.QualifiedName,
                         Comment = signal.Comment,
-                        Encoding = signal.Encoding,
-                        DataType = signal.DataType,
+                        Encoding = (SignalEncoding)signal.Encoding,
+                        DataType = signal.DataType switch
+                        {
+                            Kvadblib.SignalType.SIGNED => SignalType.Signed,
+                            Kvadblib.SignalType.UNSIGNED => SignalType.Unsigned,
+                            _ => SignalType.Floating,
+                        },
                         Startbit = signal.Startbit,
                         Length = signal.Length,
                         Unit = signal.Unit,
@@ -411,8 +416,13 @@ namespace CanKingService.Misc
                         signalDefinition.Name,
                         signalDefinition.QualifiedName,
                         signalDefinition.Comment,
-                        signalDefinition.Encoding,
-                        signalDefinition.DataType,
+                        (Kvadblib.SignalEncoding)signalDefinition.Encoding,
+                        signalDefinition.DataType switch
+                        {
+                            SignalType.Signed => Kvadblib.SignalType.SIGNED,
+                            SignalType.Unsigned => Kvadblib.SignalType.UNSIGNED,
+                            _ => signalDefinition.Length == 64 ? Kvadblib.SignalType.DOUBLE : Kvadblib.SignalType.FLOAT,
+                        },
                         signalDefinition.Startbit,
                         signalDefinition.Length,
                         signalDefinition.Unit,

@@ -1,4 +1,5 @@
 using Google.Protobuf.Collections;
+using CanKingService.Data;
 using Grpc.Core;
 using Kvaser.CanKing.Protos.Frame;
 using Microsoft.Extensions.Logging;

@@ -42,7 +42,7 @@ public static class LogFileConverter
             }
 
             // Set the file we want to convert
-            status = Kvlclib.SetInputFile(converter, tempFilePath, fileFormat);
+            status = Kvlclib.SetInputFile(converter, tempFilePath, (Kvlclib.FileFormat)fileFormat);
             if (status != Kvlclib.Status.OK)
             {
                 logger.LogError(AppLogEvents.Error, "{ErrorDescription}", stringsService["CouldNotSetInputFile"]);

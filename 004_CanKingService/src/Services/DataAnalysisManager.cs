@@ -83,7 +83,7 @@ public sealed class DataAnalysisManager(
             throw _commandExceptionsService.InvalidSettings();
         }
 
-        Kvlclib.FileFormat format = formatInfo.Format;
+        Kvlclib.FileFormat format = (Kvlclib.FileFormat)formatInfo.Format;
         ServiceLogFileReader reader;
         try
         {
@@ -371,9 +371,9 @@ public sealed class DataAnalysisManager(
     {
         return settings.SettingsCase switch
         {
-            AnalysisProcessingStep.SettingsOneofCase.DatabaseSettings =>
+            AnalysisProcessingStep.SettingsOneofCase.DatabasesSettings =>
                 new DatabasesPipelineStep(settings, _stringsService),
-            AnalysisProcessingStep.SettingsOneofCase.FilterSettings =>
+            AnalysisProcessingStep.SettingsOneofCase.CanMessageFilterSettings =>
                 new CanMessageFilterPipelineStep(settings, _commandExceptionsService),
             AnalysisProcessingStep.SettingsOneofCase.ExtensionSettings =>
                 BuildExtensionStep(sessionId, index, settings),

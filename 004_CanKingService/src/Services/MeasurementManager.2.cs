@@ -14,7 +14,6 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Threading.Tasks;
-using CanLinIds = Kvaser.CanKing.Protos.Measurement.CanLinIds;
 
 namespace CanKingService.Services;
 
@@ -180,7 +179,7 @@ public sealed partial class MeasurementManager : PropertyChangedNotifier
 
             var addedDataProcessor = nodeProperties.SettingsCase switch
             {
-                DataProcessorNodeProperties.SettingsOneofCase.CanMessageFilterSettings => new CanMessageFilterNode(_loggerFactory, this, nodeProperties),
+                DataProcessorNodeProperties.SettingsOneofCase.CanMessageFilterSettings => (IDataProcessorNode)new CanMessageFilterNode(_loggerFactory, this, nodeProperties),
                 DataProcessorNodeProperties.SettingsOneofCase.DatabasesSettings => new DatabasesNode(_loggerFactory, this, nodeProperties),
                 DataProcessorNodeProperties.SettingsOneofCase.InterpreterSettings => new InterpreterNode(_loggerFactory, this, nodeProperties),
                 DataProcessorNodeProperties.SettingsOneofCase.ExtensionSettings => new DataProcessorExtensionNode(_loggerFactory, this, _extensionService, _timestampService, nodeProperties),

@@ -37,9 +37,9 @@ namespace CanKingService.Services
         private string ResolveTrafficGeneratorChannelIdentifier(string channelIdentifier)
         {
             var channel = Targets.FirstOrDefault(n => n.Identifier == channelIdentifier) as IDataFlowNode
-                ?? Targets.OfType<OutChannelNode>().SingleOrDefault(n => n.Name == channelIdentifier || n.ChannelNode.Name == channelIdentifier)
-                ?? Sources.OfType<LinChannelNode>().FirstOrDefault(n => n.Identifier == channelIdentifier)
-                ?? Sources.OfType<LinChannelNode>().SingleOrDefault(n => n.Name == channelIdentifier)
+                ?? (IDataFlowNode?)Targets.OfType<OutChannelNode>().SingleOrDefault(n => n.Name == channelIdentifier || n.ChannelNode.Name == channelIdentifier)
+                ?? (IDataFlowNode?)Sources.OfType<LinChannelNode>().FirstOrDefault(n => n.Identifier == channelIdentifier)
+                ?? (IDataFlowNode?)Sources.OfType<LinChannelNode>().SingleOrDefault(n => n.Name == channelIdentifier)
                 ?? throw _commandExceptionsService.IdentifierNotFound();
 
             return channel.Identifier;
@@ -69,11 +69,11 @@ namespace CanKingService.Services
             // only then display name. SingleOrDefault throws if two nodes of one kind share a
             // name, so a name is accepted only while it stays unique.
             var endpoint = Sources.FirstOrDefault(n => n.Identifier == identifier) as IDataFlowNode
-                ?? DataProcessors.FirstOrDefault(n => n.Identifier == identifier)
-                ?? Targets.FirstOrDefault(n => n.Identifier == identifier)
-                ?? Sources.SingleOrDefault(n => n.Name == identifier)
-                ?? DataProcessors.SingleOrDefault(n => n.Name == identifier)
-                ?? Targets.SingleOrDefault(n => n.Name == identifier)
+                ?? (IDataFlowNode?)DataProcessors.FirstOrDefault(n => n.Identifier == identifier)
+                ?? (IDataFlowNode?)Targets.FirstOrDefault(n => n.Identifier == identifier)
+                ?? (IDataFlowNode?)Sources.SingleOrDefault(n => n.Name == identifier)
+                ?? (IDataFlowNode?)DataProcessors.SingleOrDefault(n => n.Name == identifier)
+                ?? (IDataFlowNode?)Targets.SingleOrDefault(n => n.Name == identifier)
                 ?? throw _commandExceptionsService.IdentifierNotFound();
 
             // A node that subscribes to nothing yields only its own definitions, or an empty set
@@ -191,11 +191,11 @@ namespace CanKingService.Services
             DatabaseFiles databaseFiles = new();
 
             var endpoint = Sources.FirstOrDefault(n => n.Identifier == identifier) as IDataFlowNode
-                ?? DataProcessors.FirstOrDefault(n => n.Identifier == identifier)
-                ?? Targets.FirstOrDefault(n => n.Identifier == identifier)
-                ?? Sources.SingleOrDefault(n => n.Name == identifier)
-                ?? DataProcessors.SingleOrDefault(n => n.Name == identifier)
-                ?? Targets.SingleOrDefault(n => n.Name == identifier)
+                ?? (IDataFlowNode?)DataProcessors.FirstOrDefault(n => n.Identifier == identifier)
+                ?? (IDataFlowNode?)Targets.FirstOrDefault(n => n.Identifier == identifier)
+                ?? (IDataFlowNode?)Sources.SingleOrDefault(n => n.Name == identifier)
+                ?? (IDataFlowNode?)DataProcessors.SingleOrDefault(n => n.Name == identifier)
+                ?? (IDataFlowNode?)Targets.SingleOrDefault(n => n.Name == identifier)
                 ?? throw _commandExceptionsService.IdentifierNotFound();
 
             if (endpoint is not IDataFlowSubscriberNode subscriberNode)
@@ -335,7 +335,7 @@ namespace CanKingService.Services
                 case FileFormat.KME24:
                     info = new()
                     {
-                        Format = format,
+                        Format = (LogFileFormat)format,
                         Name = _stringsService["FileFormat_KME24_Name"],
                         Description = _stringsService["FileFormat_KME24_Desc"],
                         Extension = "kme"
@@ -344,7 +344,7 @@ namespace CanKingService.Services
                 case FileFormat.KME25:
                     info = new()
                     {
-                        Format = format,
+                        Format = (LogFileFormat)format,
                         Name = _stringsService["FileFormat_KME25_Name"],
                         Description = _stringsService["FileFormat_KME25_Desc"],
                         Extension = "kme25"
@@ -353,7 +353,7 @@ namespace CanKingService.Services
                 case FileFormat.VECTOR_ASC:
                     info = new()
                     {
-                        Format = format,
+                        Format = (LogFileFormat)format,
                         Name = _stringsService["FileFormat_VECTOR_ASC_Name"],
                         Description = _stringsService["FileFormat_VECTOR_ASC_Desc"],
                         Extension = "asc"
@@ -362,7 +362,7 @@ namespace CanKingService.Services
                 case FileFormat.CSV:
                     info = new()
                     {
-                        Format = format,
+                        Format = (LogFileFormat)format,
                         Name = _stringsService["FileFormat_CSV_Name"],
                         Description = _stringsService["FileFormat_CSV_Desc"],
                         Extension = "csv"
@@ -371,7 +371,7 @@ namespace CanKingService.Services
                 case FileFormat.PLAIN_ASC:
                     info = new()
                     {
-                        Format = format,
+                        Format = (LogFileFormat)format,
                         Name = _stringsService["FileFormat_PLAIN_ASC_Name"],
                         Description = _stringsService["FileFormat_PLAIN_ASC_Desc"],
                         Extension = "txt"
@@ -380,7 +380,7 @@ namespace CanKingService.Services
                 case FileFormat.KME40:
                     info = new()
                     {
-                        Format = format,
+                        Format = (LogFileFormat)format,
                         Name = _stringsService["FileFormat_KME40_Name"],
                         Description = _stringsService["FileFormat_KME40_Desc"],
                         Extension = "kme40"
@@ -389,7 +389,7 @@ namespace CanKingService.Services
                 case FileFormat.KME50:
                     info = new()
                     {
-                        Format = format,
+                        Format = (LogFileFormat)format,
                         Name = _stringsService["FileFormat_KME50_Name"],
                         Description = _stringsService["FileFormat_KME50_Desc"],
                         Extension = "kme50"
@@ -398,7 +398,7 @@ namespace CanKingService.Services
                 case FileFormat.KME60:
                     info = new()
                     {
-                        Format = format,
+                        Format = (LogFileFormat)format,
                         Name = _stringsService["FileFormat_KME60_Name"],
                         Description = _stringsService["FileFormat_KME60_Desc"],
                         Extension = "kme60"
@@ -407,7 +407,7 @@ namespace CanKingService.Services
                 case FileFormat.MDF:
                     info = new()
                     {
-                        Format = format,
+                        Format = (LogFileFormat)format,
                         Name = _stringsService["FileFormat_MDF_Name"],
                         Description = _stringsService["FileFormat_MDF_Desc"],
                         Extension = "log"
@@ -416,7 +416,7 @@ namespace CanKingService.Services
                 case FileFormat.MDF_4X:
                     info = new()
                     {
-                        Format = format,
+                        Format = (LogFileFormat)format,
                         Name = _stringsService["FileFormat_MDF_4X_Name"],
                         Description = _stringsService["FileFormat_MDF_4X_Desc"],
                         Extension = "mf4"
@@ -425,7 +425,7 @@ namespace CanKingService.Services
                 case FileFormat.VECTOR_BLF_FD:
                     info = new()
                     {
-                        Format = format,
+                        Format = (LogFileFormat)format,
                         Name = _stringsService["FileFormat_VECTOR_BLFFD_Name"],
                         Description = _stringsService["FileFormat_VECTOR_BLFFD_Desc"],
                         Extension = "blf"
@@ -434,7 +434,7 @@ namespace CanKingService.Services
                 case FileFormat.CSV_SIGNAL:
                     info = new()
                     {
-                        Format = format,
+                        Format = (LogFileFormat)format,
                         Name = _stringsService["FileFormat_CSV_SIGNAL_Name"],
                         Description = _stringsService["FileFormat_CSV_SIGNAL_Desc"],
                         Extension = "csv"
@@ -443,7 +443,7 @@ namespace CanKingService.Services
                 case FileFormat.MATLAB:
                     info = new()
                     {
-                        Format = format,
+                        Format = (LogFileFormat)format,
                         Name = _stringsService["FileFormat_MATLAB_Name"],
                         Description = _stringsService["FileFormat_MATLAB_Desc"],
                         Extension = "mat"
@@ -452,7 +452,7 @@ namespace CanKingService.Services
                 case FileFormat.FAMOS:
                     info = new()
                     {
-                        Format = format,
+                        Format = (LogFileFormat)format,
                         Name = _stringsService["FileFormat_FAMOS_Name"],
                         Description = _stringsService["FileFormat_FAMOS_Desc"],
                         Extension = "dat"
@@ -461,7 +461,7 @@ namespace CanKingService.Services
                 case FileFormat.MDF_SIGNAL:
                     info = new()
                     {
-                        Format = format,
+                        Format = (LogFileFormat)format,
                         Name = _stringsService["FileFormat_MDF_SIGNAL_Name"],
                         Description = _stringsService["FileFormat_MDF_SIGNAL_Desc"],
                         Extension = "mdf"
@@ -470,7 +470,7 @@ namespace CanKingService.Services
                 case FileFormat.MDF_4X_SIGNAL:
                     info = new()
                     {
-                        Format = format,
+                        Format = (LogFileFormat)format,
                         Name = _stringsService["FileFormat_MDF_4X_SIGNAL_Name"],
                         Description = _stringsService["FileFormat_MDF_4X_SIGNAL_Desc"],
                         Extension = "mf4"

@@ -41,7 +41,7 @@ namespace CanKingService.Services
                 return response;
             }
 
-            var inFileFormat = format.Format;
+            var inFileFormat = (Kvlclib.FileFormat)format.Format;
 
             try
             {
@@ -50,8 +50,8 @@ namespace CanKingService.Services
                 var info = stream.GetReaderInfo(25000);
                 if (info != null)
                 {
-                    response.HasRxFrames = info.Value.directionMask.HasFlag(Kvaser.KvlcLib.Kvlclib.Directions.rx);
-                    response.HasTxFrames = info.Value.directionMask.HasFlag(Kvaser.KvlcLib.Kvlclib.Directions.tx);
+                    response.HasRxFrames = info.Value.directionMask.HasFlag(Kvaser.KvlcLib.Kvlclib.Directions.Rx);
+                    response.HasTxFrames = info.Value.directionMask.HasFlag(Kvaser.KvlcLib.Kvlclib.Directions.Tx);
 
                     // For each channel found in the log file
                     for (int i = 0; i < 32; i++)

@@ -190,7 +190,7 @@ public sealed class CanMessageFilterNode : DataProcessorNode
         }
 
         // Only the Block type shows "BLOCK". Every other FilterType value is shown as "PASS".
-        string filterType = _messageFilter.FilterType == CanMessageFilterType.CanMsgFilterTypeBlock ? "BLOCK" : "PASS";
+        string filterType = _messageFilter.FilterType == CanMessageFilterType.Match ? "BLOCK" : "PASS";
 
         Description =
         [

@@ -443,10 +443,10 @@ public sealed class CanChannelNode : SourceNode, ICanChannelNode
         // Rates are shown in kbit/s. The sample point from explicit parameters is (tq − phase2) /
         // tq × 100; for example, tq 16 and phase2 4 give 75.
         var arbitrationBitRate = Configuration.BusParamsBitRate / 1000d;
-        var dataBitRate = Configuration.CanMode == CanMode.CanMode_20B || !Configuration.HasBusParamsBitRateFd
+        var dataBitRate = Configuration.CanMode == CanMode.Can || !Configuration.HasBusParamsBitRateFd
             ? 0
             : Configuration.BusParamsBitRateFd / 1000d;
-        var xlBitRate = Configuration.CanMode != CanMode.CanMode_XLFD || !Configuration.HasBusParamsBitRateXl
+        var xlBitRate = Configuration.CanMode != CanMode.CanXl || !Configuration.HasBusParamsBitRateXl
             ? 0
             : Configuration.BusParamsBitRateXl / 1000d;
         var arbSamplePoint = Configuration.BusParams is not null
@@ -454,13 +454,13 @@ public sealed class CanChannelNode : SourceNode, ICanChannelNode
             : Configuration.HasBusParamsSamplePoint
                 ? $"{Configuration.BusParamsSamplePoint:G4}"
                 : "";
-        var dataSamplePoint = Configuration.CanMode == CanMode.CanMode_20B ? ""
+        var dataSamplePoint = Configuration.CanMode == CanMode.Can ? ""
             : Configuration.BusParamsFd is not null
                 ? $"{(Configuration.BusParamsFd.Tq - (double)Configuration.BusParamsFd.Phase2) / (double)Configuration.BusParamsFd.Tq * 100:G4}"
                 : Configuration.HasBusParamsSamplePointFd
                     ? $"{Configuration.BusParamsSamplePointFd:G4}"
                     : "";
-        var xlSamplePoint = Configuration.CanMode != CanMode.CanMode_XLFD ? ""
+        var xlSamplePoint = Configuration.CanMode != CanMode.CanXl ? ""
             : Configuration.BusParamsXl is not null
                 ? $"{(Configuration.BusParamsXl.Tq - (double)Configuration.BusParamsXl.Phase2) / (double)Configuration.BusParamsXl.Tq * 100:G4}"
                 : Configuration.HasBusParamsSamplePointXl
@@ -479,16 +479,16 @@ public sealed class CanChannelNode : SourceNode, ICanChannelNode
         }
         switch (Configuration.CanMode)
         {
-            case CanMode.CanMode_20B:
+            case CanMode.Can:
                 descriptionParts.Add(MeasurementManager.StringsService["CanChannelDescriptionName", deviceString, identifierString]);
                 descriptionParts.Add(MeasurementManager.StringsService["CanChannelDescriptionData", channelString, arbitrationBitRate, arbSamplePoint]);
                 break;
-            case CanMode.CanMode_FD:
+            case CanMode.CanFd:
                 descriptionParts.Add(MeasurementManager.StringsService["CanFdChannelDescriptionName", deviceString, identifierString]);
                 descriptionParts.Add(MeasurementManager.StringsService["CanFdChannelDescriptionArbitration", channelString, arbitrationBitRate, arbSamplePoint]);
                 descriptionParts.Add(MeasurementManager.StringsService["CanFdChannelDescriptionData", dataBitRate, dataSamplePoint]);
                 break;
-            case CanMode.CanMode_FDLON:
+            case CanMode.CanFdNonIso:
                 descriptionParts.Add(
                     MeasurementManager.StringsService["CanFdNonIsoChannelDescriptionName", deviceString, identifierString]);
                 descriptionParts.Add(
@@ -496,7 +496,7 @@ public sealed class CanChannelNode : SourceNode, ICanChannelNode
                 descriptionParts.Add(
                     MeasurementManager.StringsService["CanFdNonIsoChannelDescriptionData", dataBitRate, dataSamplePoint]);
                 break;
-            case CanMode.CanMode_XLFD:
+            case CanMode.CanXl:
                 descriptionParts.Add(deviceString + " - " + identifierString);
                 descriptionParts.Add($"{channelString}: CAN XL - {arbitrationBitRate} kbit/s, {arbSamplePoint}%");
                 descriptionParts.Add($"FD Data phase - {dataBitRate} kbit/s, {dataSamplePoint}%");
@@ -546,11 +546,6 @@ public sealed class CanChannelNode : SourceNode, ICanChannelNode
         uint? rxPwm = Configuration.HasPwms ? Configuration.Pwms : null;
         var timingConfig = new CanBusTimingConfiguration(arbTiming, dataTiming, xlTiming, canConfigModes, fdTdc, xlTdc, rxPwm, xlPwm, fdPwm);
 
-        // A CAN XL mode combined with CANFD_BOSCH is opened in the SDK's enhanced
-        // transceiver-compliant FD mode.
-        if (canMode == SdkCanMode.CanMode_XLFD && canConfigModes?.HasFlag(canMODE.CANFD_BOSCH) == true)
-            canMode = SdkCanMode.CanMode_5_CanFdEnhancedTrcompliant;
-
         return Channel?.Open(canMode, accessMode, timingConfig, Configuration.SilentMode, timeDomain) ?? false;
     }
 
@@ -560,11 +555,10 @@ public sealed class CanChannelNode : SourceNode, ICanChannelNode
     /// </summary>
     private bool VerifyBitTimings(CanChannelConfiguration canChannelConfiguration)
     {
-        // Any mode other than classic CAN 2.0B needs data-phase checks, except when the mode list
-        // contains CANFD_BOSCH, which goes through the classic path.
-        if (canChannelConfiguration.CanMode != CanMode.CanMode_20B)
+        // Any mode other than classic CAN 2.0B needs data-phase checks.
+        if (canChannelConfiguration.CanMode != CanMode.Can)
         {
-            if (canChannelConfiguration.CanMode == CanMode.CanMode_XLFD)
+            if (canChannelConfiguration.CanMode == CanMode.CanXl)
             {
                 // In CAN XL mode the XL rate comes from clock / prescaler / tq. For example, 80
                 // MHz / 1 / 20 gives 4,000,000. The sample point is (1 + prop + phase1) / tq in
@@ -584,12 +578,6 @@ public sealed class CanChannelNode : SourceNode, ICanChannelNode
                     canChannelConfiguration.BusParamsSamplePointXl = 80;
             }
 
-            // FirstOrDefault returns 0 when the value is absent, so the comparison is true only
-            // when CANFD_BOSCH itself is in the list.
-            if ((int)(canChannelConfiguration.CanConfigModes
-                    .FirstOrDefault(m => (int)m == (int)canMODE.CANFD_BOSCH)) ==
-                (int)canMODE.CANFD_BOSCH)
-                return VerifyBitTimingsClassicCan(canChannelConfiguration);
             return VerifyBitTimingsCanFd(canChannelConfiguration);
         }
 

@@ -305,7 +305,7 @@ public class TrafficGeneratorNode : SourceNode, ITrafficGeneratorNode
     public override void UpdateDescription()
     {
         var canFrameFlags = TrafficGeneratorSettings.Frame.CanFrameFlags;
-        string extSuffix = canFrameFlags?.Flags.Contains(ProtoCanFrameFlag.Ext) == true ? "x" : string.Empty;
+        string extSuffix = canFrameFlags?.Flags.Contains(ProtoCanFrameFlag.Extended) == true ? "x" : string.Empty;
 
         string idText = $"Id {TrafficGeneratorSettings.Frame.Id:X}{extSuffix}";
         // A null UseHexNumericBase is treated as decimal. The plain id is first formatted in hex,
@@ -356,7 +356,7 @@ public class TrafficGeneratorNode : SourceNode, ITrafficGeneratorNode
         var canFrameFlags = TrafficGeneratorSettings.Frame.CanFrameFlags;
         bool isErrorFrame = canFrameFlags?.Flags.Contains(ProtoCanFrameFlag.ErrorFrame) ?? false;
         bool isCanXl = canFrameFlags?.Flags.Contains(ProtoCanFrameFlag.Xl) ?? false;
-        bool isCanFd = canFrameFlags?.Flags.Contains(ProtoCanFrameFlag.Fdf) ?? false;
+        bool isCanFd = canFrameFlags?.Flags.Contains(ProtoCanFrameFlag.Fd) ?? false;
 
         // XL outranks FD, and FD outranks the error-frame label. An error flag combined with FD is
         // still labelled "CAN FD", but the details are omitted.
@@ -368,7 +368,7 @@ public class TrafficGeneratorNode : SourceNode, ITrafficGeneratorNode
                 text += " RTR";
             }
 
-            if (canFrameFlags?.Flags.Contains(ProtoCanFrameFlag.Brs) == true)
+            if (canFrameFlags?.Flags.Contains(ProtoCanFrameFlag.FdBrs) == true)
             {
                 text += " BRS";
             }

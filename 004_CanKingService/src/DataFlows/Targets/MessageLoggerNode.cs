@@ -209,7 +209,7 @@ public sealed class MessageLoggerNode : TargetNode
         }
 
         // Only write permission is checked here; free space is not.
-        if (!FileSystemHelper.IsDirectoryOfFileWritable(MessageLoggerSettings.FileName, checkSpace: false))
+        if (!FileSystemHelper.IsDirectoryOfFileWritable(MessageLoggerSettings.FileName))
         {
             Errors = (string)MeasurementManager.StringsService["MissingPermissionsToCreateFile"];
             _logger.LogError(AppLogEvents.Error, "{ErrorDescription}", Errors);
@@ -346,7 +346,7 @@ public sealed class MessageLoggerNode : TargetNode
         _logFileWriter.StopWriting();
 
         // If the file cannot be created, the state stays Stopped and no triggers are armed.
-        if (!_logFileWriter.TryCreate(MessageLoggerSettings.FileFormat)) return;
+        if (!_logFileWriter.TryCreate((Kvaser.KvlcLib.Kvlclib.FileFormat)MessageLoggerSettings.FileFormat)) return;
 
         var logFileWriter = _logFileWriter.Writer!;
         logFileWriter.WriteProperty(Property.CREATION_DATE, DateTimeOffset.Now.ToUnixTimeSeconds());
@@ -360,12 +360,12 @@ public sealed class MessageLoggerNode : TargetNode
             MessageLoggerSettings.HasWriteIdInHex ? Convert.ToInt32(MessageLoggerSettings.WriteIdInHex) : 1);
         logFileWriter.WriteProperty(Property.DECIMAL_CHAR,
             MessageLoggerSettings.HasDecimalSeparator &&
-            MessageLoggerSettings.DecimalSeparator == DecimalChar.DecimalCharPeriodComma
+            MessageLoggerSettings.DecimalSeparator == DecimalChar.Comma
                 ? ','
                 : '.');
         logFileWriter.WriteProperty(Property.SEPARATOR_CHAR,
             MessageLoggerSettings.HasColSeparator &&
-            MessageLoggerSettings.ColSeparator == Separator.SeparatorSemicolon
+            MessageLoggerSettings.ColSeparator == Separator.Semicolon
                 ? ';'
                 : ',');
         // When no limit is set, up to 64 data bytes are converted per frame.
@@ -390,12 +390,12 @@ public sealed class MessageLoggerNode : TargetNode
         // START_OF_MEASUREMENT is 1 only for the Start reference.
         logFileWriter.WriteProperty(Property.FIRST_TRIGGER,
             MessageLoggerSettings.HasTimeReference &&
-            MessageLoggerSettings.TimeReference != TimeReference.TimeReferenceNone
+            MessageLoggerSettings.TimeReference != TimeReference.None
                 ? 0
                 : 1);
         logFileWriter.WriteProperty(Property.START_OF_MEASUREMENT,
             MessageLoggerSettings.HasTimeReference &&
-            MessageLoggerSettings.TimeReference == TimeReference.TimeReferenceStart
+            MessageLoggerSettings.TimeReference == TimeReference.StartTiming
                 ? 1
                 : 0);
 
@@ -620,12 +620,12 @@ public sealed class MessageLoggerNode : TargetNode
         // An unrecognised operator never matches.
         var result = trigger.Operator switch
         {
-            SignalValueTriggerOperator.SignalValueTriggerOperatorEquals => value.Value == trigger.SignalValue,
-            SignalValueTriggerOperator.SignalValueTriggerOperatorNotEqual => !(value.Value == trigger.SignalValue),
-            SignalValueTriggerOperator.SignalValueTriggerOperatorLessThan => value.Value < trigger.SignalValue,
-            SignalValueTriggerOperator.SignalValueTriggerOperatorLessThanOrEqual => value.Value <= trigger.SignalValue,
-            SignalValueTriggerOperator.SignalValueTriggerOperatorGreaterThanOrEqual => value.Value >= trigger.SignalValue,
-            SignalValueTriggerOperator.SignalValueTriggerOperatorGreaterThan => value.Value > trigger.SignalValue,
+            SignalValueTriggerOperator.Eq => value.Value == trigger.SignalValue,
+            SignalValueTriggerOperator.Ne => !(value.Value == trigger.SignalValue),
+            SignalValueTriggerOperator.Lt => value.Value < trigger.SignalValue,
+            SignalValueTriggerOperator.Le => value.Value <= trigger.SignalValue,
+            SignalValueTriggerOperator.Ge => value.Value >= trigger.SignalValue,
+            SignalValueTriggerOperator.Gt => value.Value > trigger.SignalValue,
             _ => false,
         };
         return result;

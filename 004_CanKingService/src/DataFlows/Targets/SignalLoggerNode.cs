@@ -317,7 +317,7 @@ public sealed class SignalLoggerNode : TargetNode
 
         // Any previous writer is stopped before a new file is created.
         _logFileWriter.StopWriting();
-        if (!_logFileWriter.TryCreate(SignalLoggerSettings.FileFormat))
+        if (!_logFileWriter.TryCreate((Kvlclib.FileFormat)SignalLoggerSettings.FileFormat))
         {
             return;
         }
