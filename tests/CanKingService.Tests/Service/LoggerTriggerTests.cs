@@ -1,0 +1,64 @@
+using CanKingService.DataFlows.Targets;
+using CanKingService.Misc;
+using CanKingService.Services;
+using Kvaser.CanKing.Protos.Measurement;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using CanFrameFlags = Kvaser.Sdk.Can.CanFrameFlags;
+using static CanKingService.Tests.Service.FrameProcessingTests;
+
+namespace CanKingService.Tests.Service;
+
+[Collection(Device.VirtualBusTests.Name)]
+public sealed class LoggerTriggerTests
+{
+    [Fact]
+    public async Task A_message_logger_logs_from_its_start_trigger_through_its_stop_trigger()
+    {
+        using var services = ServiceHost.Create();
+        var folder = Directory.CreateTempSubdirectory();
+        FileSystemHelper.CurrentCaller = FileAccessCaller.ServiceProcess;
+        var settings = new MessageLoggerSettings
+        {
+            FileName = Path.Combine(folder.FullName, "log.kme50"),
+            FileFormat = LogFileFormat.Kme50,
+            StartTriggerSettings = { new TriggerSettings { FrameReceivedTrigger = new FrameReceivedTrigger { FrameId = "0x100" } } },
+            StopTriggerSettings =
+            {
+                new TriggerSettings
+                {
+                    SignalValueTrigger = new SignalValueTrigger
+                    {
+                        FrameId = "0x18FEF100", FrameIdType = "extended", SignalQualifiedName = "db.Engine.Speed",
+                        Operator = SignalValueTriggerOperator.Gt, SignalValue = 5,
+                    },
+                },
+            },
+        };
+        await using var node = new MessageLoggerNode(services.GetRequiredService<ILoggerFactory>(), services.GetRequiredService<MeasurementManager>(),
+            new TargetNodeProperties { BaseNode = new BaseNodeProperties { Identifier = "log", Name = "log" }, MessageLoggerSettings = settings },
+            services.GetRequiredService<ITimestampService>());
+        try
+        {
+            node.PreStart();
+            var frames = new[]
+            {
+                Can(0x50, timeUs: 1),
+                Can(0x100, CanFrameFlags.Ext, timeUs: 2),
+                Can(0x100, timeUs: 3),
+                Can(0x50, timeUs: 4),
+                WithSignal(Can(0x18FEF100, CanFrameFlags.Ext, timeUs: 5), "db.Engine.Speed", 5),
+                WithSignal(Can(0x18FEF100, CanFrameFlags.Ext, timeUs: 6), "db.Engine.Speed", 6),
+                Can(0x50, timeUs: 7),
+            };
+
+            Assert.Equal([3ul, 4, 5, 6], node.OnFrames(frames).Select(f => f.TimeUs));
+            node.PostStop();
+            Assert.True(new FileInfo(settings.FileName).Length > 0);
+        }
+        finally
+        {
+            folder.Delete(true);
+        }
+    }
+}
