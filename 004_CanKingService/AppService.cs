@@ -42,6 +42,8 @@ public sealed class AppService(
         _logProvider.AddWriter(writer);
         try
         {
+            // The headers tell the client that the subscription is in place.
+            await context.WriteResponseHeadersAsync([]);
             await unsubscribed.Task.WaitAsync(context.CancellationToken);
         }
         catch (OperationCanceledException)

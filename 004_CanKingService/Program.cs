@@ -64,7 +64,8 @@ public static class Program
         });
         if (OperatingSystem.IsWindows())
         {
-            builder.WebHost.UseNamedPipes(pipes => pipes.PipeSecurity = LocalPipeSecurity());
+            var pipeSecurity = LocalPipeSecurity();
+            builder.WebHost.UseNamedPipes(pipes => pipes.PipeSecurity = pipeSecurity);
         }
 
         var app = builder.Build();

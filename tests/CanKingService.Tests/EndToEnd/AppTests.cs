@@ -1,0 +1,81 @@
+using Google.Protobuf.WellKnownTypes;
+using Grpc.Core;
+using Kvaser.CanKing.Protos.App;
+using Kvaser.CanKing.Protos.Measurement;
+using LogLevel = Kvaser.CanKing.Protos.App.LogLevel;
+
+namespace CanKingService.Tests.EndToEnd;
+
+/// <summary>The App service's jobs, called over the socket: the service log stream and licences.</summary>
+[Collection(ServiceCollection.Name)]
+public sealed class AppTests(ServiceFixture service)
+{
+    private readonly AppService.AppServiceClient _app = new(service.Channel);
+
+    private static async Task<LogMessage> NextLog(IAsyncStreamReader<LogMessages> stream, List<LogMessage> seen, Func<LogMessage, bool> match)
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        while (await stream.MoveNext(timeout.Token))
+        {
+            seen.AddRange(stream.Current.Items);
+            if (stream.Current.Items.FirstOrDefault(match) is { } found)
+            {
+                return found;
+            }
+        }
+        throw new InvalidOperationException("The log stream ended.");
+    }
+
+    [Fact]
+    public async Task A_log_subscriber_gets_messages_at_or_above_its_level_until_it_unsubscribes()
+    {
+        var client = ServiceFixture.Client("log-test");
+        var measurement = new MeasurementService.MeasurementServiceClient(service.Channel);
+        var clearStream = new IdentifierRequest { Identifier = "Stream" };
+        await _app.SetLogLevelAsync(new SetLogLevelRequest { Level = LogLevel.Information });
+        using var call = _app.SubscribeForLog(new Empty(), client);
+        await call.ResponseHeadersAsync;
+        try
+        {
+            var seen = new List<LogMessage>();
+            await measurement.ClearStatusAsync(clearStream);
+            var info = await NextLog(call.ResponseStream, seen, m => m.Message.Contains("Cleared the status"));
+            Assert.Equal(LogLevel.Information, info.LogLevel);
+
+            await _app.SetLogLevelAsync(new SetLogLevelRequest { Level = LogLevel.Warning });
+            seen.Clear();
+            await measurement.ClearStatusAsync(clearStream);
+            await _app.ActivateLicenseAsync(new ActivateLicenseRequest { LicenseKey = "KEY", ProductEan = "7330130000000", Version = "1.0" });
+            await NextLog(call.ResponseStream, seen, m => m.LogLevel == LogLevel.Error);
+            Assert.DoesNotContain(seen, m => m.Message.Contains("Cleared the status"));
+
+            await _app.UnsubscribeFromLogAsync(new Empty(), client);
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+            while (await call.ResponseStream.MoveNext(timeout.Token))
+            {
+            }
+        }
+        finally
+        {
+            await _app.SetLogLevelAsync(new SetLogLevelRequest { Level = LogLevel.Information });
+        }
+    }
+
+    [Fact]
+    public async Task Licence_jobs_report_failure_against_the_refusing_server_and_store_nothing()
+    {
+        var ean = "test" + Random.Shared.NextInt64(1_000_000_000, 9_999_999_999);
+        var licenceFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Kvaser", "CanKing", "licenses", ean);
+
+        var activated = await _app.ActivateLicenseAsync(new ActivateLicenseRequest { LicenseKey = "KEY-1234", ProductEan = ean, Version = "1.0" });
+        var checkedLicence = await _app.CheckLicenseAsync(new CheckLicenseRequest { ProductEan = ean, Version = "1.0" });
+        var deactivated = await _app.DeactivateLicenseAsync(new DeactivateLicenseRequest { ProductEan = ean });
+        var licences = await _app.GetLicensesAsync(new Empty());
+
+        Assert.Null(activated.License);
+        Assert.Null(checkedLicence.License);
+        Assert.False(deactivated.Success);
+        Assert.DoesNotContain(licences.Licenses, l => l.ProductEan == ean);
+        Assert.False(File.Exists(licenceFile));
+    }
+}
