@@ -1,4 +1,4 @@
-/* Stand-in for the native canlib32 interface library: virtual CAN, CAN FD, CAN XL and LIN channels on virtual buses. */
+/* Stand-in for the native canlib32 interface library: CAN, CAN FD, CAN XL and LIN interface channels on simulated buses. */
 #include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -51,7 +51,7 @@ enum { LIN_OK = 0, LIN_NOMSG = -1, LIN_NOTRUNNING = -3, LIN_MASTERONLY = -5, LIN
 #define MAX_H 128
 #define QMAX 4096
 #define DRIVER_SILENT 1
-#define HWTYPE_VIRTUAL 1
+#define HWTYPE_STANDIN 0x30
 
 typedef struct msg { struct msg *next; int64_t t; long id; unsigned flags, dlc, len; uint8_t data[]; } msg_t;
 typedef struct { int64_t base; } domain_t;
@@ -326,7 +326,7 @@ int canGetChannelData(int ch, int item, void *buf, size_t size)
         if (chans[i].card == c.card)
             kinds[n++] = (char)(chans[i].kind - 32);
     pthread_mutex_unlock(&mu);
-    uint32_t caps = 0x1 | 0x2 | 0x4 | 0x40 | 0x80 | 0x10000 | 0x200000 | 0x400000;
+    uint32_t caps = 0x1 | 0x2 | 0x4 | 0x40 | 0x80 | 0x200000 | 0x400000;
     uint64_t u[2] = { 0, 0 };
     if (c.kind != 'c')
         caps |= 0x80000 | 0x100000;
@@ -335,7 +335,7 @@ int canGetChannelData(int ch, int item, void *buf, size_t size)
     switch (item) {
     case 1: u[0] = caps; break;
     case 2: u[0] = 1; break;
-    case 3: u[0] = HWTYPE_VIRTUAL; break;
+    case 3: u[0] = HWTYPE_STANDIN; break;
     case 4: u[0] = (uint64_t)c.card; break;
     case 5: u[0] = (uint64_t)c.on_card; break;
     case 6: u[0] = (uint64_t)c.card + 1; break;
@@ -356,7 +356,7 @@ static int open_handle(int ch, int flags, int lin)
     int slot = -1, others = 0, init_taken = 0, excl = 0;
     if (nchans < 0)
         load_channels();
-    if (ch < 0 || ch >= nchans || !(flags & O_ACCEPT_VIRTUAL))
+    if (ch < 0 || ch >= nchans)
         return ERR_NOTFOUND;
     if ((lin && chans[ch].kind != 'h') || ((flags & (O_CAN_FD | O_CAN_FD_NONISO)) && chans[ch].kind == 'c')
         || ((flags & O_CAN_XL) && chans[ch].kind != 'x'))

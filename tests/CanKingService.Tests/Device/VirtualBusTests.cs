@@ -36,13 +36,13 @@ public sealed class VirtualBusTests
         var devices = DeviceGuide.Devices();
 
         Assert.Equal(2, devices.Count);
-        Assert.All(devices, d => Assert.True(d.IsVirtual));
+        Assert.All(devices, d => Assert.False(d.IsVirtual));
         Assert.Equal([0, 1], devices[0].Channels.Select(c => c.Number));
         Assert.Equal([2, 3], devices[1].Channels.Select(c => c.Number));
         Assert.Equal(Protocols.CAN | Protocols.CAN_FD, devices[0].Protocols);
         Assert.Equal(Protocols.CAN | Protocols.CAN_FD | Protocols.LIN, devices[1].Protocols);
         var fd = Assert.IsAssignableFrom<ICanChannel>(devices[0].Channels[1]);
-        Assert.True(fd.CanChannelCapabilities.HasFlag(CanChannelCapabilities.CanFd | CanChannelCapabilities.ExBusparamsTq | CanChannelCapabilities.Virtual));
+        Assert.True(fd.CanChannelCapabilities.HasFlag(CanChannelCapabilities.CanFd | CanChannelCapabilities.ExBusparamsTq));
         Assert.False(fd.CanChannelCapabilities.HasFlag(CanChannelCapabilities.LinHybrid));
         Assert.Equal(80e6, fd.ClockFrequency);
         Assert.All(devices[1].Channels, c => Assert.IsAssignableFrom<ILinChannel>(c));
