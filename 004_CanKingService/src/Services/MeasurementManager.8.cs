@@ -229,6 +229,11 @@ namespace CanKingService.Services
             // so later code can match by identifier alone. Empty entries are left as they are. The
             // first entry that matches neither an identifier nor a name throws, and entries before
             // it stay rewritten.
+            if (signalFilter is null)
+            {
+                throw _commandExceptionsService.InvalidSettings();
+            }
+
             for (int i = 0; i < signalFilter.SourceIdentifiers.Count; i++)
             {
                 string sourceId = signalFilter.SourceIdentifiers[i];
