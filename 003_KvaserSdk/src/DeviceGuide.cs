@@ -36,6 +36,7 @@ public static class DeviceGuide
                 continue;
             }
 
+            var limits = Data(canCHANNELDATA_BUS_PARAM_LIMITS) as kvBusParamLimits?;
             var device = devices.FirstOrDefault(d => d.CardType == cardType && d.CardNumber == cardNumber && d.ProductCode == productCode && d.SerialNumber == serialNumber.ToString());
             if (device is null)
             {
@@ -44,8 +45,8 @@ public static class DeviceGuide
             }
 
             device.Channels.Add(((CanChannelCapabilities)caps).HasFlag(CanChannelCapabilities.LinHybrid)
-                ? new HybridChannel(number, (int)numberOnDevice, name, device, (int)maxBitRate, clock[1], clock[0], null, caps, capsEx)
-                : new CanChannel(number, (int)numberOnDevice, name, device, (int)maxBitRate, clock[1], clock[0], null, caps, capsEx));
+                ? new HybridChannel(number, (int)numberOnDevice, name, device, (int)maxBitRate, clock[1], clock[0], limits, caps, capsEx)
+                : new CanChannel(number, (int)numberOnDevice, name, device, (int)maxBitRate, clock[1], clock[0], limits, caps, capsEx));
         }
 
         return [.. devices];

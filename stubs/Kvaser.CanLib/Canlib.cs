@@ -127,6 +127,7 @@ public static unsafe class Canlib
     public const int canCHANNELDATA_CHANNEL_NAME = 9;
     public const int canCHANNELDATA_MAX_BITRATE = 10;
     public const int canCHANNELDATA_CLOCK_INFO = 11;
+    public const int canCHANNELDATA_BUS_PARAM_LIMITS = 12;
 
     private static readonly HashSet<kvCallbackDelegate> _callbacks = [];
 
@@ -270,7 +271,7 @@ public static unsafe class Canlib
     public static extern canStatus canGetNumberOfChannels(out int channelCount);
 
     /// <summary>Reads one item of channel data: a string for names and codes, ulong[] for capabilities (ex),
-    /// int[] { frequency, accuracy } for clock info, ulong for the serial number, otherwise uint.</summary>
+    /// int[] { frequency, accuracy } for clock info, ulong for the serial number, kvBusParamLimits, otherwise uint.</summary>
     public static canStatus canGetChannelData(int channel, int item, out object buffer)
     {
         var data = stackalloc byte[256];
@@ -281,6 +282,7 @@ public static unsafe class Canlib
             canCHANNELDATA_CHANNEL_CAP_EX => new[] { ((ulong*)data)[0], ((ulong*)data)[1] },
             canCHANNELDATA_CLOCK_INFO => new[] { (int)((ulong*)data)[0], (int)((ulong*)data)[1] },
             canCHANNELDATA_CARD_SERIAL_NO => ((ulong*)data)[0],
+            canCHANNELDATA_BUS_PARAM_LIMITS => *(kvBusParamLimits*)data,
             _ => (uint)((ulong*)data)[0],
         };
         return status;

@@ -344,6 +344,14 @@ int canGetChannelData(int ch, int item, void *buf, size_t size)
     case 9: snprintf(buf, size, "Virtual interface %d (channel %d)", c.card + 1, ch); return OK;
     case 10: u[0] = c.kind == 'c' ? 1000000 : c.kind == 'x' ? 20000000 : 8000000; break;
     case 11: u[0] = (uint64_t)clock_hz(ch); u[1] = 50; break;
+    case 12: {
+        /* Bus parameter limits: version, then arbitration min/max and data min/max as tq, phase1, phase2, sjw, prop, prescaler. */
+        int fd = c.kind != 'c', lim[25] = { 1, 0, 1, 1, 1, 0, 1, 0, fd ? 128 : 8, fd ? 64 : 8, fd ? 64 : 4, fd ? 128 : 8, fd ? 256 : 64 };
+        if (fd)
+            memcpy(lim + 13, (int[]){ 0, 1, 1, 1, 0, 1, 0, 32, 16, 16, 0, 32 }, 12 * sizeof(int));
+        memcpy(buf, lim, size < sizeof lim ? size : sizeof lim);
+        return OK;
+    }
     default: r = ERR_PARAM;
     }
     if (r == OK)

@@ -26,6 +26,12 @@ public sealed class ServiceFixture : IAsyncLifetime
     private Process? _process;
 
     public string SocketPath => Path.Combine(_folder, "canking.sock");
+
+    /// <summary>The stand-in hardware's channel set, read again at each device enumeration.</summary>
+    public string ChannelsFile => Path.Combine(_folder, "channels");
+
+    /// <summary>The service's file access root.</summary>
+    public string FileRoot => Path.Combine(_folder, "files");
     public int RemotePort { get; } = FreePort();
     public GrpcChannel Channel { get; private set; } = null!;
 
@@ -46,7 +52,9 @@ public sealed class ServiceFixture : IAsyncLifetime
         start.Environment["CanKingServiceOptions__SocketPath"] = SocketPath;
         start.Environment["Kestrel__Endpoints__Remote__Url"] = $"http://127.0.0.1:{RemotePort}";
         start.Environment["CANKING_REMOTE_API_KEY"] = ApiKey;
-        start.Environment["VCAN_CHANNELS"] = "xx@0,hh@1";
+        start.Environment["CanKingServiceOptions__FileAccessRootPath"] = FileRoot;
+        File.WriteAllText(ChannelsFile, "xx@0,hh@1");
+        start.Environment["VCAN_CHANNELS"] = "@" + ChannelsFile;
         _process = Process.Start(start)!;
         _process.OutputDataReceived += (_, e) => Append(e.Data);
         _process.ErrorDataReceived += (_, e) => Append(e.Data);
