@@ -63,9 +63,18 @@ public sealed class DeviceTests(ServiceFixture service)
         Assert.Equal([2_000_000, 4_000_000], fd.SelectMany(c => c.DataBusSpeeds).Select(s => s.BitRate).Distinct().Order());
         Assert.All(fd.SelectMany(c => c.DataBusSpeeds), s => Assert.InRange(s.BusParams.Phase2, limits.DataMin.Phase2, limits.DataMax.Phase2));
 
-        var unknown = await Assert.ThrowsAsync<RpcException>(() => _devices.GetClassicCanBusSpeedsAsync(new GetClassicCanBusSpeedsRequest { ChannelNumber = 99, BitRates = { 500_000 } }).ResponseAsync);
-        Assert.Equal(StatusCode.InvalidArgument, unknown.StatusCode);
-        Assert.Equal("The channel was not found.", unknown.Status.Detail);
+        var unknownChannelCalls = new Func<Task>[]
+        {
+            () => _devices.GetCanChannelBusSpeedsAsync(new GetCanChannelBusSpeedsRequest { ChannelNumber = 99 }).ResponseAsync,
+            () => _devices.GetClassicCanBusSpeedsAsync(new GetClassicCanBusSpeedsRequest { ChannelNumber = 99, BitRates = { 500_000 } }).ResponseAsync,
+            () => _devices.GetCanFdBusSpeeds(new GetCanFdBusSpeedsRequest { ChannelNumber = 99 }).ResponseStream.MoveNext(),
+        };
+        foreach (var unknownChannel in unknownChannelCalls)
+        {
+            var refused = await Assert.ThrowsAsync<RpcException>(unknownChannel);
+            Assert.Equal(StatusCode.InvalidArgument, refused.StatusCode);
+            Assert.Equal("The channel was not found.", refused.Status.Detail);
+        }
     }
 
     [Fact]
