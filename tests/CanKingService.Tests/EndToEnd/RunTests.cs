@@ -1,0 +1,199 @@
+using Google.Protobuf.WellKnownTypes;
+using Grpc.Core;
+using Kvaser.CanKing.Protos.Frame;
+using Kvaser.CanKing.Protos.Measurement;
+
+namespace CanKingService.Tests.EndToEnd;
+
+/// <summary>Running a measurement on the CAN FD pair (channel 0 sends, channel 1 receives) and its live streams.</summary>
+[Collection(ServiceCollection.Name)]
+public sealed class RunTests(ServiceFixture service)
+{
+    private readonly MeasurementService.MeasurementServiceClient _client = new(service.Channel);
+
+    private static WriteFrame CanFrame(int id, params uint[] data) => new()
+    {
+        Id = id,
+        Data = { data },
+        CanFrameFlags = new CanFrameFlags { Flags = { CanFrameFlag.Standard } },
+    };
+
+    private async Task<string> StreamId() =>
+        (await _client.GetSetupAsync(new Empty())).Targets.Single(t => t.BaseNode.ReadOnlyProperties && t.BaseNode.Name == "Stream").BaseNode.Identifier;
+
+    /// <summary>Adds the pair as "c0" and "c1", runs <paramref name="body"/> and leaves the service stopped and empty.</summary>
+    private async Task WithPair(Func<Task> body)
+    {
+        await _client.AddSourceAsync(new AddOrUpdateSourceRequest { Source = SetupTests.CanSource("c0", 0) });
+        await _client.AddSourceAsync(new AddOrUpdateSourceRequest { Source = SetupTests.CanSource("c1", 1) });
+        try
+        {
+            await body();
+        }
+        finally
+        {
+            if ((await _client.GetOnlineStatusAsync(new Empty())).IsOnline)
+            {
+                await _client.StopMeasurementAsync(new Empty());
+            }
+            var setup = await _client.GetSetupAsync(new Empty());
+            foreach (var processor in setup.DataProcessors)
+            {
+                await _client.DeleteDataProcessorAsync(new IdentifierRequest { Identifier = processor.BaseNode.Identifier });
+            }
+            foreach (var source in setup.Sources)
+            {
+                await _client.DeleteSourceAsync(new IdentifierRequest { Identifier = source.BaseNode.Identifier });
+            }
+        }
+    }
+
+    private static async Task<T> Poll<T>(Func<Task<T>> read, Func<T, bool> done)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(5);
+        while (true)
+        {
+            var value = await read();
+            if (done(value) || DateTime.UtcNow > deadline)
+            {
+                return value;
+            }
+            await Task.Delay(20);
+        }
+    }
+
+    private async Task<Frame[]> History() =>
+        (await _client.GetDataFramesBeforeTimestamp(new GetDataFramesBeforeTimestampRequest { TimestampUs = ulong.MaxValue, MaxCount = 1000 })
+            .ResponseStream.ReadAllAsync().ToListAsync()).SelectMany(f => f.Items).ToArray();
+
+    [Fact]
+    public Task A_measurement_starts_with_the_channels_on_bus_and_stops() => WithPair(async () =>
+    {
+        var before = await _client.GetOnlineStatusAsync(new Empty());
+        Assert.False(before.IsOnline);
+
+        await _client.StartMeasurementAsync(new Empty());
+        var online = await _client.GetOnlineStatusAsync(new Empty());
+        Assert.Equal((true, before.OnlineCounter + 1), (online.IsOnline, online.OnlineCounter));
+        var twice = await Assert.ThrowsAsync<RpcException>(() => _client.StartMeasurementAsync(new Empty()).ResponseAsync);
+        Assert.Equal(StatusCode.FailedPrecondition, twice.StatusCode);
+
+        await _client.SendMessageAsync(new SendMessageRequest { ChannelIdentifier = "c0", Frame = CanFrame(0x123, 1, 2, 3) });
+        var frames = await Poll(History, f => f.Any(x => x.SourceId == "c1"));
+        Assert.Contains(frames, f => (f.SourceId, f.Id, f.Tx) == ("c1", 0x123, false) && f.Data.SequenceEqual<uint>([1, 2, 3]));
+        Assert.Contains(frames, f => (f.SourceId, f.Id, f.Tx) == ("c0", 0x123, true));
+
+        await _client.StopMeasurementAsync(new Empty());
+        var stopped = await _client.GetOnlineStatusAsync(new Empty());
+        Assert.Equal((false, online.OnlineCounter), (stopped.IsOnline, stopped.OnlineCounter));
+        var stopTwice = await Assert.ThrowsAsync<RpcException>(() => _client.StopMeasurementAsync(new Empty()).ResponseAsync);
+        Assert.Equal(StatusCode.FailedPrecondition, stopTwice.StatusCode);
+    });
+    [Fact]
+    public Task One_channel_is_stopped_and_started_while_running() => WithPair(async () =>
+    {
+        await _client.StartMeasurementAsync(new Empty());
+        await _client.StopChannelAsync(new IdentifierRequest { Identifier = "c1" });
+        await _client.SendMessageAsync(new SendMessageRequest { ChannelIdentifier = "c0", Frame = CanFrame(0x201) });
+        await _client.StartChannelAsync(new IdentifierRequest { Identifier = "c1" });
+        await _client.SendMessageAsync(new SendMessageRequest { ChannelIdentifier = "c0", Frame = CanFrame(0x202) });
+        var received = (await Poll(History, f => f.Any(x => x.SourceId == "c1"))).Where(f => f.SourceId == "c1").Select(f => f.Id);
+        // Off bus, channel 1 missed the first frame.
+        Assert.Equal([0x202], received);
+        var unknown = await Assert.ThrowsAsync<RpcException>(() => _client.StopChannelAsync(new IdentifierRequest { Identifier = "nope" }).ResponseAsync);
+        Assert.Equal(StatusCode.InvalidArgument, unknown.StatusCode);
+    });
+
+    [Fact]
+    public async Task Events_reach_each_subscribed_client_until_it_unsubscribes()
+    {
+        using var a = _client.SubscribeForEvents(new Empty(), ServiceFixture.Client("events-a"));
+        using var b = _client.SubscribeForEvents(new Empty(), ServiceFixture.Client("events-b"));
+        // An empty setup set again changes nothing but is announced; it shows both subscriptions are in place.
+        Func<Task> poke = () => _client.SetSetupAsync(new SetMeasurementSetupRequest { Setup = new MeasurementSetup() }).ResponseAsync;
+        await Receive(a.ResponseStream, e => e.EventType == MeasurementEvent.SetupChanged, poke);
+        await Receive(b.ResponseStream, e => e.EventType == MeasurementEvent.SetupChanged, poke);
+        using var again = _client.SubscribeForEvents(new Empty(), ServiceFixture.Client("events-a"));
+        var duplicate = await Assert.ThrowsAsync<RpcException>(() => again.ResponseStream.MoveNext(new CancellationTokenSource(5000).Token));
+        Assert.Equal(StatusCode.FailedPrecondition, duplicate.StatusCode);
+
+        await WithPair(async () =>
+        {
+            Func<MeasurementEventArgs, bool> pairAdded = e => e.EventType == MeasurementEvent.SetupChanged && e.MeasurementSetup.Sources.Count == 2;
+            await Receive(a.ResponseStream, pairAdded);
+            await Receive(b.ResponseStream, pairAdded);
+            await _client.UnsubscribeFromEventsAsync(new Empty(), ServiceFixture.Client("events-b"));
+            await Ends(b.ResponseStream);
+
+            await _client.StartMeasurementAsync(new Empty());
+            var started = await Receive(a.ResponseStream, e => e.EventType == MeasurementEvent.OnlineStatus);
+            Assert.True(started.OnlineStatus.IsOnline);
+            await _client.StopMeasurementAsync(new Empty());
+            var stopped = await Receive(a.ResponseStream, e => e.EventType == MeasurementEvent.OnlineStatus);
+            Assert.Equal((false, started.OnlineStatus.OnlineCounter), (stopped.OnlineStatus.IsOnline, stopped.OnlineStatus.OnlineCounter));
+        });
+        await _client.UnsubscribeFromEventsAsync(new Empty(), ServiceFixture.Client("events-a"));
+        await Ends(a.ResponseStream);
+    }
+
+    /// <summary>Reads until an item passes <paramref name="match"/>, calling <paramref name="poke"/> while the stream is silent.</summary>
+    private static async Task<T> Receive<T>(IAsyncStreamReader<T> stream, Func<T, bool> match, Func<Task>? poke = null)
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+        while (true)
+        {
+            var next = stream.MoveNext(timeout.Token);
+            while (poke is not null && !next.IsCompleted)
+            {
+                await poke();
+                await Task.WhenAny(next, Task.Delay(50));
+            }
+            Assert.True(await next);
+            if (match(stream.Current))
+            {
+                return stream.Current;
+            }
+        }
+    }
+
+    /// <summary>Reads what was already under way until the server ends the stream.</summary>
+    private static async Task Ends<T>(IAsyncStreamReader<T> stream)
+    {
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+        while (await stream.MoveNext(timeout.Token))
+        {
+        }
+    }
+
+    [Fact]
+    public Task Live_data_follows_the_frames_and_signals_the_client_asks_for() => WithPair(async () =>
+    {
+        var dbc = Path.Combine(AppContext.BaseDirectory, "Databases", "Data", "vehicle.dbc");
+        await _client.AddDataProcessorAsync(new AddOrUpdateDataProcessorRequest
+        {
+            DataProcessor = new DataProcessorNodeProperties
+            {
+                BaseNode = new BaseNodeProperties { Identifier = "db", Name = "db" },
+                DatabasesSettings = new DatabasesSettings { DatabaseFiles = { dbc } },
+            },
+            PreviousNode = "c1",
+        });
+        await _client.StartMeasurementAsync(new Empty());
+        var headers = ServiceFixture.Client("data");
+        using var call = _client.SubscribeForData(headers);
+        await call.RequestStream.WriteAsync(new SubscribeForDataRequest { FrameIds = { new FixedPosFrameIdentifier { Id = 0x123, SourceId = "c1" } } });
+
+        // Frames flow until the subscription is in place; only the subscribed one comes back.
+        var frames = await Receive(call.ResponseStream, _ => true, () => _client.SendMessagesAsync(new SendMessagesRequest { ChannelIdentifier = "c0", Frames = { CanFrame(0x124), CanFrame(0x123, 9) } }).ResponseAsync);
+        Assert.All(frames.Items, f => Assert.Equal((0x123, "c1", false), (f.Id, f.SourceId, f.Tx)));
+
+        // A new request replaces the subscription: now a signal, decoded by the databases node.
+        await call.RequestStream.WriteAsync(new SubscribeForDataRequest { SignalQualifiedNames = { "vehicle.EngineData.Speed" } });
+        frames = await Receive(call.ResponseStream, f => f.Items.Any(x => x.Id == 0x100), () => _client.SendMessagesAsync(new SendMessagesRequest { ChannelIdentifier = "c0", Frames = { CanFrame(0x123, 1), CanFrame(0x100, 0xE8, 0x03, 0, 0, 0, 0, 0, 0) } }).ResponseAsync);
+        var frame = Assert.Single(frames.Items);
+        Assert.Equal(100.0, frame.SignalValues.Single(v => v.QualifiedName == "vehicle.EngineData.Speed").DoubleValue, 3);
+
+        await _client.UnsubscribeFromDataAsync(new Empty(), headers);
+        await Ends(call.ResponseStream);
+    });
+}
