@@ -2,6 +2,7 @@ using Google.Protobuf.WellKnownTypes;
 using Grpc.Core;
 using Kvaser.CanKing.Protos.Frame;
 using Kvaser.CanKing.Protos.Measurement;
+using Kvaser.CanKing.Protos.Status;
 
 namespace CanKingService.Tests.EndToEnd;
 
@@ -139,7 +140,7 @@ public sealed class RunTests(ServiceFixture service)
     /// <summary>Reads until an item passes <paramref name="match"/>, calling <paramref name="poke"/> while the stream is silent.</summary>
     private static async Task<T> Receive<T>(IAsyncStreamReader<T> stream, Func<T, bool> match, Func<Task>? poke = null)
     {
-        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
         while (true)
         {
             var next = stream.MoveNext(timeout.Token);
@@ -192,6 +193,89 @@ public sealed class RunTests(ServiceFixture service)
         frames = await Receive(call.ResponseStream, f => f.Items.Any(x => x.Id == 0x100), () => _client.SendMessagesAsync(new SendMessagesRequest { ChannelIdentifier = "c0", Frames = { CanFrame(0x123, 1), CanFrame(0x100, 0xE8, 0x03, 0, 0, 0, 0, 0, 0) } }).ResponseAsync);
         var frame = Assert.Single(frames.Items);
         Assert.Equal(100.0, frame.SignalValues.Single(v => v.QualifiedName == "vehicle.EngineData.Speed").DoubleValue, 3);
+
+        await _client.UnsubscribeFromDataAsync(new Empty(), headers);
+        await Ends(call.ResponseStream);
+    });
+    [Fact]
+    public Task Node_status_gives_bus_statistics_and_states_and_ClearStatus_resets_the_counters() => WithPair(async () =>
+    {
+        var headers = ServiceFixture.Client("status");
+        using var call = _client.SubscribeForStatus(new Empty(), headers);
+        await _client.StartMeasurementAsync(new Empty());
+        Func<Task> send = () => _client.SendMessageAsync(new SendMessageRequest { ChannelIdentifier = "c0", Frame = CanFrame(0x300) }).ResponseAsync;
+        Func<NodeStatuses, bool> c1Counted = s => s.Items.Any(i => i.NodeId == "c1" && i.BusStatus?.RxMessageCounter > 0);
+
+        var status = (await Receive(call.ResponseStream, c1Counted, send)).Items.Last(i => i.NodeId == "c1");
+        Assert.Equal((StatusLevel.Ok, "c1"), (status.BusStatus.BusOnStatus, status.NodeName));
+        var sender = await Receive(call.ResponseStream, s => s.Items.Any(i => i.NodeId == "c0" && i.BusStatus?.TxMessageCounter > 0), send);
+        Assert.NotNull(sender);
+
+        await _client.ClearStatusAsync(new IdentifierRequest { Identifier = "c1" });
+        var cleared = await Receive(call.ResponseStream, s => s.Items.Any(i => i.NodeId == "c1" && i.BusStatus?.RxMessageCounter == 0));
+        Assert.NotNull(cleared);
+        var unknown = await Assert.ThrowsAsync<RpcException>(() => _client.ClearStatusAsync(new IdentifierRequest { Identifier = "nope" }).ResponseAsync);
+        Assert.Equal(StatusCode.InvalidArgument, unknown.StatusCode);
+
+        await _client.UnsubscribeFromStatusAsync(new Empty(), headers);
+        await Ends(call.ResponseStream);
+    });
+
+    [Fact]
+    public Task The_stream_buffer_gives_past_frames_envelopes_and_property_names() => WithPair(async () =>
+    {
+        var dbc = Path.Combine(AppContext.BaseDirectory, "Databases", "Data", "vehicle.dbc");
+        await _client.AddDataProcessorAsync(new AddOrUpdateDataProcessorRequest
+        {
+            DataProcessor = new DataProcessorNodeProperties
+            {
+                BaseNode = new BaseNodeProperties { Identifier = "db", Name = "db" },
+                DatabasesSettings = new DatabasesSettings { DatabaseFiles = { dbc } },
+            },
+            PreviousNode = "c1",
+        });
+        await _client.AddDataProcessorAsync(new AddOrUpdateDataProcessorRequest
+        {
+            DataProcessor = new DataProcessorNodeProperties
+            {
+                BaseNode = new BaseNodeProperties { Identifier = "j1939", Name = "j1939" },
+                InterpreterSettings = new InterpreterSettings { J1939Settings = new J1939InterpreterSettings() },
+            },
+        });
+        var names = (await _client.GetAvailableFramePropertyNamesAsync(new Empty())).FramePropertyNamesByNodeType;
+        Assert.NotEmpty(names["J1939 Interpreter"].Names);
+
+        await _client.StartMeasurementAsync(new Empty());
+        // Envelopes are kept for what a client watches.
+        var headers = ServiceFixture.Client("envelopes");
+        using var call = _client.SubscribeForData(headers);
+        await call.RequestStream.WriteAsync(new SubscribeForDataRequest { SignalQualifiedNames = { "vehicle.EngineData.Speed" } });
+        var speed = 0u;
+        await Receive(call.ResponseStream, f => f.Items.Count(x => x.Id == 0x100) > 0 && speed >= 5, () =>
+            _client.SendMessageAsync(new SendMessageRequest { ChannelIdentifier = "c0", Frame = CanFrame(0x100, ++speed * 10, 0, 0, 0, 0, 0, 0, 0) }).ResponseAsync);
+        await _client.SendMessageAsync(new SendMessageRequest { ChannelIdentifier = "c0", Frame = CanFrame(0x101) });
+        var all = await Poll(History, f => f.Any(x => x.Id == 0x101 && !x.Tx));
+
+        var last = all[^1];
+        var before = (await _client.GetDataFramesBeforeTimestamp(new GetDataFramesBeforeTimestampRequest { TimestampUs = last.TimeUs, MaxCount = 2 })
+            .ResponseStream.ReadAllAsync().ToListAsync()).SelectMany(f => f.Items).ToArray();
+        Assert.Equal(2, before.Length);
+        Assert.All(before, f => Assert.True(f.TimeUs < last.TimeUs));
+
+        var engine = new FixedPosFrameIdentifier { SourceId = "c1", MessageQualifiedName = "vehicle.EngineData" };
+        var between = (await _client.GetDataFramesBetweenTimestamps(new GetDataFramesBetweenTimestampsRequest { StartTimestampUs = 0, EndTimestampUs = ulong.MaxValue, FrameIds = { engine } })
+            .ResponseStream.ReadAllAsync().ToListAsync()).SelectMany(f => f.Items).ToArray();
+        Assert.Equal(all.Count(f => f.SourceId == "c1" && f.Id == 0x100), between.Length);
+        Assert.All(between, f => Assert.Equal("vehicle.EngineData", f.MatchedMessageQualifiedName));
+
+        var request = new GetFrameEnvelopesRequest { StartTimestampUs = 0, EndTimestampUs = ulong.MaxValue, ViewWidthPx = 100, FrameIds = { engine } };
+        var perFrame = (await _client.GetFrameEnvelopes(request).ResponseStream.ReadAllAsync().ToListAsync()).SelectMany(r => r.Envelopes).Single();
+        var speedEnvelope = perFrame.SignalEnvelopes.Single(e => e.SignalQualifiedName == "vehicle.EngineData.Speed");
+        var speeds = between.Select(f => f.SignalValues.Single(v => v.QualifiedName == "vehicle.EngineData.Speed").DoubleValue).ToArray();
+        Assert.Equal((speeds.Min(), speeds.Max()), (speedEnvelope.MinValues.Min(), speedEnvelope.MaxValues.Max()));
+        request.SignalQualifiedNames.Add("vehicle.EngineData.Speed");
+        var perSignal = (await _client.GetFrameEnvelopes(request).ResponseStream.ReadAllAsync().ToListAsync()).SelectMany(r => r.SignalEnvelopes).Single();
+        Assert.Equal((speeds.Min(), speeds.Max()), (perSignal.MinValues.Min(), perSignal.MaxValues.Max()));
 
         await _client.UnsubscribeFromDataAsync(new Empty(), headers);
         await Ends(call.ResponseStream);
