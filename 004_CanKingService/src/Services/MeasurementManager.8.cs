@@ -259,7 +259,7 @@ namespace CanKingService.Services
         {
             // Only the FrameReceived and SignalValue trigger cases carry a SourceId to resolve.
             // Every other trigger case passes through unchanged.
-            if (triggerSettings.TriggerCase == TriggerSettings.TriggerOneofCase.FrameReceivedTrigger)
+            if (triggerSettings.TriggerCase == TriggerSettings.TriggerOneofCase.FrameReceivedTrigger && triggerSettings.FrameReceivedTrigger.HasSourceId)
             {
                 var trigger = triggerSettings.FrameReceivedTrigger;
 
@@ -281,7 +281,7 @@ namespace CanKingService.Services
                     }
                 }
             }
-            else if (triggerSettings.TriggerCase == TriggerSettings.TriggerOneofCase.SignalValueTrigger)
+            else if (triggerSettings.TriggerCase == TriggerSettings.TriggerOneofCase.SignalValueTrigger && triggerSettings.SignalValueTrigger.HasSourceId)
             {
                 var trigger = triggerSettings.SignalValueTrigger;
 
