@@ -47,6 +47,11 @@ public sealed class LogTests(ServiceFixture service) : IDisposable
         Assert.Matches(@"1\s+456\s+CAN\s+Rx\s+1 03", File.ReadAllText(Path.Combine(_folder.FullName, "log.txt")));
         Assert.Equal(["0,123,CAN,Tx,2,01,02", "1,123,CAN,Rx,2,01,02", "0,456,CAN,Tx,1,03", "1,456,CAN,Rx,1,03"],
             (await FramesInCsvAsync("log.csv")).Select(l => l[(l.IndexOf(',') + 1)..]));
+
+        var channels = await _client.GetChannelsFromLogFileAsync(new GetChannelsFromLogFileRequest { LogFile = Path.Combine(_folder.FullName, "log.kme50") });
+        Assert.Equal([0, 1], channels.Channels);
+        Assert.Equal(["CAN", "CAN"], channels.Protocols);
+        Assert.True(channels.HasRxFrames && channels.HasTxFrames);
     }
 
     [Fact]
@@ -100,7 +105,8 @@ public sealed class LogTests(ServiceFixture service) : IDisposable
         Assert.Contains(",101,CAN,", byFrameLog[0]);
         Assert.DoesNotContain(byFrameLog, l => l.Contains(",50,"));
         var bySignalLog = await FramesInCsvAsync("signal.csv");
-        Assert.Equal("1,100,CAN,Rx,2,64,00", bySignalLog[0][(bySignalLog[0].IndexOf(',') + 1)..]);
+        // The trigger fires on the decoded copy on channel 1; the copy from channel 0 may come just before or after.
+        Assert.Matches(",100,CAN,(Rx|Tx),2,64,00$", bySignalLog[0]);
         Assert.DoesNotContain(bySignalLog, l => l.EndsWith("1E,00"));
     }
 
@@ -123,6 +129,52 @@ public sealed class LogTests(ServiceFixture service) : IDisposable
         var error = await status.WaitForAsync(i => i.NodeId == "taken" && i.ErrorStatus is not null);
         Assert.StartsWith("Could not create the file: ", error.ErrorStatus.Errors);
         Assert.Empty(Directory.GetFileSystemEntries(taken));
+    }
+
+    [Fact]
+    public async Task A_signal_logger_writes_CSV_SIGNAL_through_a_DBC()
+    {
+        await using var setup = await Setup.CreateAsync(_client);
+        await setup.AddDatabasesAsync(Path.Combine(AppContext.BaseDirectory, "Databases", "Data", "vehicle.dbc"));
+        var file = Path.Combine(_folder.FullName, "signals.csv");
+        await setup.AddTargetAsync(new TargetNodeProperties
+        {
+            BaseNode = new BaseNodeProperties { Identifier = "signals", Name = "signals" },
+            SignalLoggerSettings = new SignalLoggerSettings
+            {
+                FileName = file, FileFormat = LogFileFormat.CsvSignal,
+                SignalFilter = new SignalFilterSettings { SelectedSignals = { "vehicle.EngineData.Speed", "vehicle.EngineData.Gear" } },
+            },
+        });
+
+        await _client.StartMeasurementAsync(new Empty());
+        await _client.SendMessageAsync(new SendMessageRequest { ChannelIdentifier = setup.Channel0, Frame = Frame(0x100, 100, 0, 0, 2, 0, 0, 0, 0) });
+        await Task.Delay(300);
+        await _client.StopMeasurementAsync(new Empty());
+
+        Assert.True(await WaitForFileAsync(file));
+        var lines = File.ReadAllLines(file);
+        Assert.Equal("Time,Speed [km/h],Gear", lines[0]);
+        Assert.EndsWith(",10.0000,2.0000", Assert.Single(lines[1..]));
+    }
+
+    [Fact]
+    public async Task GetLogFileFormats_lists_message_and_signal_formats_with_their_read_support()
+    {
+        async Task<LogFileFormatInfo[]> FormatsAsync(bool message, bool signal, bool read) =>
+            [.. (await _client.GetLogFileFormatsAsync(new GetLogFileFormatsRequest { MessageLog = message, SignalLog = signal, ReadSupport = read })).Formats];
+
+        var all = await FormatsAsync(true, true, false);
+        var kme50 = Assert.Single(all, f => f.Format == LogFileFormat.Kme50);
+        Assert.Equal("kme50", kme50.Extension);
+        Assert.Equal(["CAN", "CAN_FD"], kme50.SupportedProtocols);
+        Assert.All([LogFileFormat.PlainAsc, LogFileFormat.Csv, LogFileFormat.CsvSignal], w => Assert.Contains(all, f => f.Format == w));
+        var readable = (await FormatsAsync(true, true, true)).Select(f => f.Format).ToArray();
+        Assert.Contains(LogFileFormat.Kme50, readable);
+        Assert.DoesNotContain(LogFileFormat.Csv, readable);
+        Assert.DoesNotContain(LogFileFormat.CsvSignal, readable);
+        Assert.Equal([LogFileFormat.CsvSignal, LogFileFormat.MdfSignal, LogFileFormat.Matlab, LogFileFormat.Famos, LogFileFormat.Mdf4XSignal],
+            (await FormatsAsync(false, true, false)).Select(f => f.Format));
     }
 
     private async Task<string[]> FramesInCsvAsync(string name)
