@@ -177,6 +177,56 @@ public sealed class LogTests(ServiceFixture service) : IDisposable
             (await FormatsAsync(false, true, false)).Select(f => f.Format));
     }
 
+    [Fact]
+    public async Task A_log_replay_sends_a_KME50s_frames_onto_a_channel_in_the_recorded_order()
+    {
+        var recorded = Path.Combine(_folder.FullName, "recorded.kme50");
+        var ids = new[] { 0x30, 0x10, 0x50, 0x20, 0x40 };
+        await using (var recording = await Setup.CreateAsync(_client))
+        {
+            await recording.AddTargetAsync(new TargetNodeProperties
+            {
+                BaseNode = new BaseNodeProperties { Identifier = "recorder", Name = "recorder" },
+                MessageLoggerSettings = new MessageLoggerSettings { FileName = recorded, FileFormat = LogFileFormat.Kme50 },
+            });
+            await _client.StartMeasurementAsync(new Empty());
+            foreach (var id in ids)
+            {
+                await _client.SendMessageAsync(new SendMessageRequest { ChannelIdentifier = recording.Channel0, Frame = Frame(id, (uint)id) });
+                await Task.Delay(20);
+            }
+            await _client.StopMeasurementAsync(new Empty());
+            Assert.True(await WaitForFileAsync(recorded));
+        }
+
+        await using var status = new StatusRecorder(_client, "log-replay");
+        await using var setup = await Setup.CreateAsync(_client);
+        await setup.AddSourceAsync(new SourceNodeProperties
+        {
+            BaseNode = new BaseNodeProperties { Identifier = "replay", Name = "replay" },
+            LogReplaySettings = new LogReplaySettings { LogFile = recorded, ChannelIdentifiers = { ["0"] = "ch0" }, Iterations = 1 },
+        });
+        async Task<int[]> ReceivedAsync(int count)
+        {
+            int[] received = [];
+            for (int i = 0; i < 50 && received.Length < count; i++)
+            {
+                await Task.Delay(100);
+                var history = _client.GetDataFramesBeforeTimestamp(new GetDataFramesBeforeTimestampRequest { TimestampUs = ulong.MaxValue, MaxCount = 1000 });
+                received = [.. (await history.ResponseStream.ReadAllAsync().ToListAsync()).SelectMany(f => f.Items).Where(f => f.SourceId == "ch1" && !f.Tx).Select(f => f.Id)];
+            }
+            return received;
+        }
+
+        await _client.StartMeasurementAsync(new Empty());
+        Assert.Equal(ids, await ReceivedAsync(ids.Length));
+        await status.WaitForAsync(i => i.NodeId == "replay" && i.LogReplayStatus?.State == LogReplayState.Started);
+        await _client.StopLogReplayAsync(new IdentifierRequest { Identifier = "replay" });
+        await status.WaitForAsync(i => i.NodeId == "replay" && i.LogReplayStatus?.State == LogReplayState.Stopped);
+        await _client.StartLogReplayAsync(new IdentifierRequest { Identifier = "replay" });
+        Assert.Equal(ids.Concat(ids), await ReceivedAsync(2 * ids.Length));
+    }
+
     private async Task<string[]> FramesInCsvAsync(string name)
     {
         var path = Path.Combine(_folder.FullName, name);
@@ -283,6 +333,12 @@ public sealed class LogTests(ServiceFixture service) : IDisposable
                 setup._sources.Add(id);
             }
             return setup;
+        }
+
+        public async Task AddSourceAsync(SourceNodeProperties source)
+        {
+            await client.AddSourceAsync(new AddOrUpdateSourceRequest { Source = source });
+            _sources.Add(source.BaseNode.Identifier);
         }
 
         public async Task AddTargetAsync(TargetNodeProperties target)
