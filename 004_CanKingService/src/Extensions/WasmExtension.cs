@@ -141,8 +141,8 @@ public sealed class WasmExtension : IDisposable
             is_entitled = (delegate* unmanaged[Cdecl]<byte*, byte*, byte*, CallbackResult>)Marshal.GetFunctionPointerForDelegate(isEntitledFn),
         };
 
-        var componentPathBytes = Encoding.UTF8.GetBytes(_wasmComponentPath);
-        var dataFolderBytes = Encoding.UTF8.GetBytes(_wasmDataFolder);
+        var componentPathBytes = Encoding.UTF8.GetBytes(_wasmComponentPath + "\0");
+        var dataFolderBytes = Encoding.UTF8.GetBytes(_wasmDataFolder + "\0");
         fixed (byte* componentPathPtr = componentPathBytes)
         fixed (byte* dataFolderPtr = dataFolderBytes)
         {
@@ -380,8 +380,8 @@ public sealed class WasmExtension : IDisposable
 
         using var _ = _handleSyncObject.EnterScope();
 
-        var commandIdBytes = Encoding.UTF8.GetBytes(commandId);
-        var commandArgsBytes = Encoding.UTF8.GetBytes(commandArgs);
+        var commandIdBytes = Encoding.UTF8.GetBytes(commandId + "\0");
+        var commandArgsBytes = Encoding.UTF8.GetBytes(commandArgs + "\0");
         void* commandResult = null;
         try
         {
@@ -790,7 +790,7 @@ public sealed class WasmExtension : IDisposable
             }
         }
 
-        var configBytes = Encoding.UTF8.GetBytes(config ?? string.Empty);
+        var configBytes = Encoding.UTF8.GetBytes((config ?? string.Empty) + "\0");
         fixed (byte* configPtr = configBytes)
         {
             var result = CkServiceExtensionsHost.on_config_change(_handle, configPtr);

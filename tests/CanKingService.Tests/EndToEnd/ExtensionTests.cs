@@ -1,0 +1,198 @@
+using System.Formats.Tar;
+using System.IO.Compression;
+using System.Text;
+using Google.Protobuf.WellKnownTypes;
+using Grpc.Core;
+using Kvaser.CanKing.Protos.App;
+using Kvaser.CanKing.Protos.DataAnalysis;
+using Kvaser.CanKing.Protos.Frame;
+using Kvaser.CanKing.Protos.Measurement;
+
+namespace CanKingService.Tests.EndToEnd;
+
+/// <summary>
+/// Extensions through the running service: installed from components and bundles made here, run as
+/// measurement nodes and analysis steps on the stand-in extension host.
+/// </summary>
+[Collection(ServiceCollection.Name)]
+public sealed class ExtensionTests(ServiceFixture service) : IDisposable
+{
+    private const string Section = """
+        name=Counter
+        description=Counts frames
+        version=1.0.0
+        config={"gain":2}
+        prop=seq
+        frame=0x100,Speed
+        signal=Speed,kmh,0,16,0.5,0,km/h
+        filter=0,0,0,0,0
+        """;
+    private static readonly string Installed = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Kvaser", "CanKing", "extensions");
+    private readonly AppService.AppServiceClient _app = new(service.Channel);
+    private readonly MeasurementService.MeasurementServiceClient _measurement = new(service.Channel);
+    private readonly string _dir = Directory.CreateTempSubdirectory().FullName;
+    private readonly string _name = "ext" + Guid.NewGuid().ToString("N")[..8];
+
+    public void Dispose()
+    {
+        foreach (var name in new[] { _name, _name + "b" })
+        {
+            _app.UninstallExtension(new UninstallExtensionRequest { Name = name });
+            if (Directory.Exists(Path.Combine(Installed, name)))
+            {
+                Directory.Delete(Path.Combine(Installed, name), true);
+            }
+        }
+        Directory.Delete(_dir, true);
+    }
+
+    [Fact]
+    public async Task A_component_installs_is_listed_and_uninstalls()
+    {
+        var info = await _app.InstallExtensionAsync(new InstallExtensionRequest { Path = Component(_name, Section) });
+        Assert.Equal((_name, "Counter", "1.0.0", "{\"gain\":2}"), (info.Name, info.DisplayName, info.Version, info.Data));
+
+        var listed = (await _app.GetExtensionsAsync(new Empty())).Extensions.Single(e => e.Name == _name);
+        Assert.Equal(("Counts frames", false), (listed.Description, listed.IsVerified));
+        Assert.True(Directory.Exists(Path.Combine(Installed, _name)));
+
+        Assert.True((await _app.UninstallExtensionAsync(new UninstallExtensionRequest { Name = _name })).Success);
+        Assert.DoesNotContain((await _app.GetExtensionsAsync(new Empty())).Extensions, e => e.Name == _name);
+        Assert.False(Directory.Exists(Path.Combine(Installed, _name)));
+        Assert.False((await _app.UninstallExtensionAsync(new UninstallExtensionRequest { Name = _name })).Success);
+    }
+
+    [Fact]
+    public async Task An_unsigned_bundle_installs_only_as_Free_and_only_when_its_licence_manifest_agrees()
+    {
+        var free = await _app.InstallExtensionAsync(new InstallExtensionRequest { Path = Bundle(_name, "Free", Component(_name, Section)) });
+        Assert.Equal((_name, "Free", false), (free.Name, free.DistributionTier, free.IsVerified));
+
+        var licensed = Bundle(_name + "b", "Licensed", Component(_name + "b", Section));
+        var tampered = Bundle(_name + "b", "Free", Component(_name + "b", Section, """{"ean":"7330000000002","distributionTier":"Licensed"}"""));
+        foreach (var bundle in new[] { licensed, tampered })
+        {
+            var refused = await Assert.ThrowsAsync<RpcException>(() => _app.InstallExtensionAsync(new InstallExtensionRequest { Path = bundle }).ResponseAsync);
+            Assert.Equal(StatusCode.FailedPrecondition, refused.StatusCode);
+        }
+        Assert.Equal([_name], (await _app.GetExtensionsAsync(new Empty())).Extensions.Select(e => e.Name).Where(n => n.StartsWith(_name)));
+    }
+
+    [Fact]
+    public async Task A_data_processor_extension_passes_frames_with_its_properties_and_definitions_and_answers_commands()
+    {
+        await _app.InstallExtensionAsync(new InstallExtensionRequest { Path = Component(_name, Section) });
+        await _measurement.AddSourceAsync(new AddOrUpdateSourceRequest { Source = CanChannel("xcan0", 0) });
+        await _measurement.AddSourceAsync(new AddOrUpdateSourceRequest { Source = CanChannel("xcan1", 1) });
+        try
+        {
+            await _measurement.AddDataProcessorAsync(new AddOrUpdateDataProcessorRequest
+            {
+                DataProcessor = new DataProcessorNodeProperties { BaseNode = Node("xproc"), ExtensionSettings = new ServiceExtensionSettings { ExtensionName = _name } },
+                PreviousNode = "xcan0",
+            });
+            var names = await _measurement.GetAvailableFramePropertyNamesAsync(new Empty());
+            Assert.Equal(["seq"], names.FramePropertyNamesByNodeType["Counter"].Names);
+            var definition = (await _measurement.GetFrameDefinitionsAsync(new IdentifierRequest { Identifier = "xproc" })).Items.Single();
+            Assert.Equal((0x100, "Speed", "kmh"), (definition.Id, definition.MessageName, definition.Signals.Single().Name));
+            var echo = await _measurement.RunExtensionCommandAsync(new RunExtensionCommandRequest { ExtensionNodeId = "xproc", CommandId = "echo", CommandArgs = "hello" });
+            Assert.Equal((true, "hello"), (echo.Success, echo.Value));
+
+            await _measurement.StartMeasurementAsync(new Empty());
+            try
+            {
+                var config = await _measurement.RunExtensionCommandAsync(new RunExtensionCommandRequest { ExtensionNodeId = "xproc", CommandId = "get-config" });
+                Assert.Equal("{\"gain\":2}", config.Value);
+                var frame = await Received("xcan0", 0x100, [0x10, 0x00]);
+                Assert.Equal(1, frame.Properties["seq"].DoubleValue);
+                Assert.Equal(8, frame.SignalValues.Single(v => v.Name == "kmh").DoubleValue);
+            }
+            finally
+            {
+                await _measurement.StopMeasurementAsync(new Empty());
+            }
+            await _measurement.DeleteDataProcessorAsync(new IdentifierRequest { Identifier = "xproc" });
+        }
+        finally
+        {
+            await _measurement.DeleteSourceAsync(new IdentifierRequest { Identifier = "xcan0" });
+            await _measurement.DeleteSourceAsync(new IdentifierRequest { Identifier = "xcan1" });
+        }
+    }
+
+    private async Task<Kvaser.CanKing.Protos.Frame.Frame> Received(string sourceId, int id, uint[] data)
+    {
+        await _measurement.SendMessageAsync(new SendMessageRequest
+        {
+            ChannelIdentifier = "xcan1",
+            Frame = new WriteFrame { Id = id, Data = { data }, CanFrameFlags = new CanFrameFlags { Flags = { CanFrameFlag.Standard } } },
+        });
+        var deadline = DateTime.UtcNow.AddSeconds(5);
+        while (true)
+        {
+            using var call = _measurement.GetDataFramesBeforeTimestamp(new GetDataFramesBeforeTimestampRequest { TimestampUs = ulong.MaxValue, MaxCount = 100 });
+            await foreach (var frames in call.ResponseStream.ReadAllAsync())
+            {
+                if (frames.Items.FirstOrDefault(f => f.SourceId == sourceId && f.Id == id) is { } frame)
+                {
+                    return frame;
+                }
+            }
+            Assert.True(DateTime.UtcNow < deadline, $"No frame {id:x} from {sourceId}.");
+            await Task.Delay(50);
+        }
+    }
+
+    private static BaseNodeProperties Node(string id) => new() { Identifier = id, Name = id };
+
+    private static SourceNodeProperties CanChannel(string id, int channelNumber) => new()
+    {
+        BaseNode = Node(id),
+        ChannelSettings = new ChannelSettings
+        {
+            ChannelNumber = channelNumber,
+            CanConfiguration = new CanChannelConfiguration { CanMode = CanMode.Can, AccessMode = AccessMode.Init, BusParamsBitRate = 500000, BusParamsSamplePoint = 80 },
+        },
+    };
+
+    private string Component(string name, string section, string? licence = null)
+    {
+        var path = Path.Combine(_dir, name + ".wasm");
+        File.WriteAllBytes(path, [0, (byte)'a', (byte)'s', (byte)'m', 1, 0, 0, 0,
+            .. CustomSection("ck-standin", section), .. licence is null ? [] : CustomSection("ck-license", licence)]);
+        return path;
+    }
+
+    private static byte[] CustomSection(string name, string text)
+    {
+        byte[] body = [.. Leb(name.Length), .. Encoding.UTF8.GetBytes(name), .. Encoding.UTF8.GetBytes(text)];
+        return [0, .. Leb(body.Length), .. body];
+    }
+
+    private static IEnumerable<byte> Leb(int value)
+    {
+        do
+        {
+            var low = (byte)(value & 0x7f);
+            value >>= 7;
+            yield return value == 0 ? low : (byte)(low | 0x80);
+        }
+        while (value != 0);
+    }
+
+    private string Bundle(string name, string tier, string component)
+    {
+        var info = Path.Combine(_dir, "ck-ext-info.json");
+        File.WriteAllText(info, $$"""{"name":"{{name}}","displayName":"Counter","description":"","version":"1.0.0","author":"","extensionType":"DataProcessor","data":"{}","distributionTier":"{{tier}}"}""");
+        var path = Path.Combine(_dir, name + "-" + tier + ".ckext");
+        using (var file = File.Create(path))
+        using (var gzip = new GZipStream(file, CompressionMode.Compress))
+        using (var tar = new TarWriter(gzip))
+        {
+            tar.WriteEntry(component, Path.GetFileName(component));
+            tar.WriteEntry(info, "ck-ext-info.json");
+        }
+        return path;
+    }
+}
