@@ -1,4 +1,4 @@
-/* Stand-in for the native extension host (runs no WebAssembly). Custom section "ck-standin" holds key=value lines: name, description, version, author, config (JSON), ean, tier, and repeatable prop=<name>, frame=<id>,<name>[,x], signal=<frame>,<name>,<start>,<len>[,<factor>,<offset>,<unit>] (after its frame, Intel unsigned), filter=<proto>,<ext>,<dir>,<code>,<mask>, block=<id>, errors=1; ean/version/tier fall back to the "ck-license" section (JSON). */
+/* Stand-in for the native extension host (runs no WebAssembly). Custom section "ck-standin" holds key=value lines: name, description, version, author, config (JSON), ean, tier, and repeatable prop=<name>, frame=<id>,<name>[,x], signal=<frame>,<name>,<start>,<len>[,<factor>,<offset>,<unit>] (after its frame, Intel unsigned), filter=<proto>,<ext>,<dir>,<code>,<mask>, block=<id>, errors=1; ean/version/tier fall back to the "ck-license" section (JSON). Commands: echo, get-config, seen (frames handled). */
 #include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -284,6 +284,7 @@ int32_t on_command(int32_t h, const char *id, const char *args, void **out)
     char *value;
     if (id && !strcmp(id, "echo")) value = strdup(args ? args : "");
     else if (id && !strcmp(id, "get-config")) value = strdup(e->config);
+    else if (id && !strcmp(id, "seen") && (value = malloc(24))) sprintf(value, "%llu", (unsigned long long)e->seen);
     else
     {
         r->is_error = 1;

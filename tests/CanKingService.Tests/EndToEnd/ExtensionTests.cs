@@ -7,6 +7,10 @@ using Kvaser.CanKing.Protos.App;
 using Kvaser.CanKing.Protos.DataAnalysis;
 using Kvaser.CanKing.Protos.Frame;
 using Kvaser.CanKing.Protos.Measurement;
+using Kvaser.KvlcLib;
+using Kvaser.Sdk.LogFile;
+using SdkFlags = Kvaser.Sdk.Can.CanFrameFlags;
+using SdkFrame = Kvaser.Sdk.Can.CanFrame;
 
 namespace CanKingService.Tests.EndToEnd;
 
@@ -82,42 +86,159 @@ public sealed class ExtensionTests(ServiceFixture service) : IDisposable
     [Fact]
     public async Task A_data_processor_extension_passes_frames_with_its_properties_and_definitions_and_answers_commands()
     {
+        await InMeasurement(async () =>
+        {
+            await _measurement.AddDataProcessorAsync(new AddOrUpdateDataProcessorRequest
+            {
+                DataProcessor = new DataProcessorNodeProperties { BaseNode = Node("xproc"), ExtensionSettings = Settings() },
+                PreviousNode = "xcan0",
+            });
+            try
+            {
+                var names = await _measurement.GetAvailableFramePropertyNamesAsync(new Empty());
+                Assert.Equal(["seq"], names.FramePropertyNamesByNodeType["Counter"].Names);
+                var definition = (await _measurement.GetFrameDefinitionsAsync(new IdentifierRequest { Identifier = "xproc" })).Items.Single();
+                Assert.Equal((0x100, "Speed", "kmh"), (definition.Id, definition.MessageName, definition.Signals.Single().Name));
+                Assert.Equal("hello", await Command("xproc", "echo", "hello"));
+
+                await Running(async () =>
+                {
+                    Assert.Equal("{\"gain\":2}", await Command("xproc", "get-config"));
+                    var frame = await Received("xcan0", 0x100, [0x10, 0x00]);
+                    Assert.Equal(1, frame.Properties["seq"].DoubleValue);
+                    Assert.Equal(8, frame.SignalValues.Single(v => v.Name == "kmh").DoubleValue);
+                });
+            }
+            finally
+            {
+                await _measurement.DeleteDataProcessorAsync(new IdentifierRequest { Identifier = "xproc" });
+            }
+        });
+    }
+
+    [Fact]
+    public async Task A_target_extension_gets_its_configuration_and_the_frames_and_answers_commands()
+    {
+        await InMeasurement(async () =>
+        {
+            await _measurement.AddTargetAsync(new AddOrUpdateTargetRequest
+            {
+                Target = new TargetNodeProperties { BaseNode = Node("xtarget"), ExtensionSettings = Settings("{\"gain\":5}") },
+            });
+            try
+            {
+                var names = await _measurement.GetAvailableFramePropertyNamesAsync(new Empty());
+                Assert.Equal(["seq"], names.FramePropertyNamesByNodeType["Counter"].Names);
+
+                await Running(async () =>
+                {
+                    Assert.Equal("{\"gain\":5}", await Command("xtarget", "get-config"));
+                    await Received("xcan0", 0x100, [0x10, 0x00]);
+                    await Until(async () => await Command("xtarget", "seen") == "1");
+                });
+            }
+            finally
+            {
+                await _measurement.DeleteTargetAsync(new IdentifierRequest { Identifier = "xtarget" });
+            }
+        });
+    }
+
+    [Fact]
+    public async Task An_extension_step_in_an_analysis_session_names_decodes_and_passes_the_logged_frames()
+    {
+        await _app.InstallExtensionAsync(new InstallExtensionRequest { Path = Component(_name, Section) });
+        var analysis = new DataAnalysisService.DataAnalysisServiceClient(service.Channel);
+        var session = (await analysis.OpenAnalysisSessionAsync(new OpenAnalysisSessionRequest { LogFile = LogFile() })).SessionId;
+        try
+        {
+            var processing = await analysis.SetAnalysisProcessingAsync(new SetAnalysisProcessingRequest
+            {
+                SessionId = session,
+                Steps = { new AnalysisProcessingStep { ExtensionSettings = Settings() } },
+            });
+            Assert.Empty(processing.StepErrors);
+            Assert.Equal("Speed", processing.FrameDefinitions.Single().MessageName);
+            Assert.Equal(["seq"], processing.FramePropertyNamesByExtension["Counter"].Names);
+
+            using var call = analysis.GetAnalysisFramesAfterTimestamp(new GetAnalysisFramesAfterTimestampRequest { SessionId = session, MaxCount = 10 });
+            var frames = (await call.ResponseStream.ReadAllAsync().ToListAsync()).SelectMany(f => f.Items).ToList();
+            Assert.Equal([1.0, 2.0, 3.0], frames.Select(f => f.Properties["seq"].DoubleValue));
+            Assert.Equal([0.0, 0.5, 1.0], frames.Select(f => f.SignalValues.Single().DoubleValue));
+        }
+        finally
+        {
+            await analysis.CloseAnalysisSessionAsync(new CloseAnalysisSessionRequest { SessionId = session });
+        }
+    }
+
+    /// <summary>Three frames 0x100 with speeds 0, 1 and 2 in a KME50 file.</summary>
+    private string LogFile()
+    {
+        var path = Path.Combine(_dir, "speed.kme50");
+        using var writer = LogFileWriter.TryCreate(path, Kvlclib.FileFormat.KME50, out var error);
+        Assert.True(writer is not null, error);
+        for (byte i = 0; i < 3; i++)
+        {
+            Assert.True(writer.FeedAndConvert(new SdkFrame(0, 0x100, [i, 0], 2, 2, SdkFlags.Std, (i + 1) * 0.1).ToLogMsg(0), out error), error);
+        }
+        return path;
+    }
+
+    private ServiceExtensionSettings Settings(string? configuration = null)
+    {
+        var settings = new ServiceExtensionSettings { ExtensionName = _name };
+        if (configuration is not null)
+        {
+            settings.Configuration = configuration;
+        }
+        return settings;
+    }
+
+    /// <summary>Installs the component and adds two channel sources on one bus around <paramref name="body"/>.</summary>
+    private async Task InMeasurement(Func<Task> body)
+    {
         await _app.InstallExtensionAsync(new InstallExtensionRequest { Path = Component(_name, Section) });
         await _measurement.AddSourceAsync(new AddOrUpdateSourceRequest { Source = CanChannel("xcan0", 0) });
         await _measurement.AddSourceAsync(new AddOrUpdateSourceRequest { Source = CanChannel("xcan1", 1) });
         try
         {
-            await _measurement.AddDataProcessorAsync(new AddOrUpdateDataProcessorRequest
-            {
-                DataProcessor = new DataProcessorNodeProperties { BaseNode = Node("xproc"), ExtensionSettings = new ServiceExtensionSettings { ExtensionName = _name } },
-                PreviousNode = "xcan0",
-            });
-            var names = await _measurement.GetAvailableFramePropertyNamesAsync(new Empty());
-            Assert.Equal(["seq"], names.FramePropertyNamesByNodeType["Counter"].Names);
-            var definition = (await _measurement.GetFrameDefinitionsAsync(new IdentifierRequest { Identifier = "xproc" })).Items.Single();
-            Assert.Equal((0x100, "Speed", "kmh"), (definition.Id, definition.MessageName, definition.Signals.Single().Name));
-            var echo = await _measurement.RunExtensionCommandAsync(new RunExtensionCommandRequest { ExtensionNodeId = "xproc", CommandId = "echo", CommandArgs = "hello" });
-            Assert.Equal((true, "hello"), (echo.Success, echo.Value));
-
-            await _measurement.StartMeasurementAsync(new Empty());
-            try
-            {
-                var config = await _measurement.RunExtensionCommandAsync(new RunExtensionCommandRequest { ExtensionNodeId = "xproc", CommandId = "get-config" });
-                Assert.Equal("{\"gain\":2}", config.Value);
-                var frame = await Received("xcan0", 0x100, [0x10, 0x00]);
-                Assert.Equal(1, frame.Properties["seq"].DoubleValue);
-                Assert.Equal(8, frame.SignalValues.Single(v => v.Name == "kmh").DoubleValue);
-            }
-            finally
-            {
-                await _measurement.StopMeasurementAsync(new Empty());
-            }
-            await _measurement.DeleteDataProcessorAsync(new IdentifierRequest { Identifier = "xproc" });
+            await body();
         }
         finally
         {
             await _measurement.DeleteSourceAsync(new IdentifierRequest { Identifier = "xcan0" });
             await _measurement.DeleteSourceAsync(new IdentifierRequest { Identifier = "xcan1" });
+        }
+    }
+
+    private async Task Running(Func<Task> body)
+    {
+        await _measurement.StartMeasurementAsync(new Empty());
+        try
+        {
+            await body();
+        }
+        finally
+        {
+            await _measurement.StopMeasurementAsync(new Empty());
+        }
+    }
+
+    private async Task<string> Command(string node, string command, string args = "")
+    {
+        var response = await _measurement.RunExtensionCommandAsync(new RunExtensionCommandRequest { ExtensionNodeId = node, CommandId = command, CommandArgs = args });
+        Assert.True(response.Success, response.Value);
+        return response.Value;
+    }
+
+    private static async Task Until(Func<Task<bool>> condition)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(5);
+        while (!await condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "Timed out.");
+            await Task.Delay(50);
         }
     }
 
