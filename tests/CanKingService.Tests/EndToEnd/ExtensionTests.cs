@@ -31,8 +31,8 @@ public sealed class ExtensionTests(ServiceFixture service) : IDisposable
         signal=Speed,kmh,0,16,0.5,0,km/h
         filter=0,0,0,0,0
         """;
-    private static readonly string Installed = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Kvaser", "CanKing", "extensions");
+    private static readonly string DataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Kvaser", "CanKing");
+    private static readonly string Installed = Path.Combine(DataFolder, "extensions");
     private readonly AppService.AppServiceClient _app = new(service.Channel);
     private readonly MeasurementService.MeasurementServiceClient _measurement = new(service.Channel);
     private readonly string _dir = Directory.CreateTempSubdirectory().FullName;
@@ -43,9 +43,12 @@ public sealed class ExtensionTests(ServiceFixture service) : IDisposable
         foreach (var name in new[] { _name, _name + "b" })
         {
             _app.UninstallExtension(new UninstallExtensionRequest { Name = name });
-            if (Directory.Exists(Path.Combine(Installed, name)))
+            foreach (var folder in new[] { Path.Combine(Installed, name), Path.Combine(DataFolder, "extension-data", name) })
             {
-                Directory.Delete(Path.Combine(Installed, name), true);
+                if (Directory.Exists(folder))
+                {
+                    Directory.Delete(folder, true);
+                }
             }
         }
         Directory.Delete(_dir, true);
@@ -68,7 +71,7 @@ public sealed class ExtensionTests(ServiceFixture service) : IDisposable
     }
 
     [Fact]
-    public async Task An_unsigned_bundle_installs_only_as_Free_and_only_when_its_licence_manifest_agrees()
+    public async Task An_unsigned_bundle_installs_as_Free_but_not_as_Licensed_nor_with_a_licence_manifest_that_disagrees()
     {
         var free = await _app.InstallExtensionAsync(new InstallExtensionRequest { Path = Bundle(_name, "Free", Component(_name, Section)) });
         Assert.Equal((_name, "Free", false), (free.Name, free.DistributionTier, free.IsVerified));
@@ -172,6 +175,52 @@ public sealed class ExtensionTests(ServiceFixture service) : IDisposable
         }
     }
 
+    [Fact]
+    public async Task A_Licensed_extension_without_a_valid_licence_neither_loads_nor_starts()
+    {
+        const string ean = "7330000000003";
+        Assert.DoesNotContain((await _app.GetLicensesAsync(new Empty())).Licenses, l => l.ProductEan == ean);
+        // Laid out as an install of a signed Licensed bundle leaves it; this one's signature does not verify.
+        var licensed = Path.Combine(Installed, _name + "b");
+        Directory.CreateDirectory(licensed);
+        File.Copy(Component(_name + "b", Section), Path.Combine(licensed, _name + "b.wasm"));
+        File.Copy(Info(_name + "b", "Licensed", ean), Path.Combine(licensed, "ck-ext-info.json"));
+
+        // Installed as Free, its component asks for a Licensed entitlement when it starts.
+        await InMeasurement(async () =>
+        {
+            await _measurement.AddDataProcessorAsync(new AddOrUpdateDataProcessorRequest
+            {
+                DataProcessor = new DataProcessorNodeProperties { BaseNode = Node("xlic"), ExtensionSettings = new ServiceExtensionSettings { ExtensionName = _name + "b" } },
+                PreviousNode = "xcan0",
+            });
+            await _measurement.AddDataProcessorAsync(new AddOrUpdateDataProcessorRequest
+            {
+                DataProcessor = new DataProcessorNodeProperties { BaseNode = Node("xproc"), ExtensionSettings = Settings() },
+                PreviousNode = "xlic",
+            });
+            try
+            {
+                var notLoaded = await _measurement.RunExtensionCommandAsync(new RunExtensionCommandRequest { ExtensionNodeId = "xlic", CommandId = "echo" });
+                Assert.Equal((false, $"Could not load the extension {_name}b."), (notLoaded.Success, notLoaded.Value));
+                Assert.Equal("hello", await Command("xproc", "echo", "hello"));
+
+                await Running(async () =>
+                {
+                    var frame = await Received("xcan0", 0x100, [0x10, 0x00]);
+                    Assert.Empty(frame.Properties);
+                    var refused = await _measurement.RunExtensionCommandAsync(new RunExtensionCommandRequest { ExtensionNodeId = "xproc", CommandId = "echo" });
+                    Assert.False(refused.Success);
+                });
+            }
+            finally
+            {
+                await _measurement.DeleteDataProcessorAsync(new IdentifierRequest { Identifier = "xproc" });
+                await _measurement.DeleteDataProcessorAsync(new IdentifierRequest { Identifier = "xlic" });
+            }
+        }, Section + $"\nean={ean}\ntier=Licensed");
+    }
+
     /// <summary>Three frames 0x100 with speeds 0, 1 and 2 in a KME50 file.</summary>
     private string LogFile()
     {
@@ -196,9 +245,9 @@ public sealed class ExtensionTests(ServiceFixture service) : IDisposable
     }
 
     /// <summary>Installs the component and adds two channel sources on one bus around <paramref name="body"/>.</summary>
-    private async Task InMeasurement(Func<Task> body)
+    private async Task InMeasurement(Func<Task> body, string section = Section)
     {
-        await _app.InstallExtensionAsync(new InstallExtensionRequest { Path = Component(_name, Section) });
+        await _app.InstallExtensionAsync(new InstallExtensionRequest { Path = Component(_name, section) });
         await _measurement.AddSourceAsync(new AddOrUpdateSourceRequest { Source = CanChannel("xcan0", 0) });
         await _measurement.AddSourceAsync(new AddOrUpdateSourceRequest { Source = CanChannel("xcan1", 1) });
         try
@@ -302,10 +351,16 @@ public sealed class ExtensionTests(ServiceFixture service) : IDisposable
         while (value != 0);
     }
 
-    private string Bundle(string name, string tier, string component)
+    private string Info(string name, string tier, string ean = "")
     {
         var info = Path.Combine(_dir, "ck-ext-info.json");
-        File.WriteAllText(info, $$"""{"name":"{{name}}","displayName":"Counter","description":"","version":"1.0.0","author":"","extensionType":"DataProcessor","data":"{}","distributionTier":"{{tier}}"}""");
+        File.WriteAllText(info, $$"""{"name":"{{name}}","displayName":"Counter","description":"","version":"1.0.0","author":"","extensionType":"DataProcessor","data":"{}","ean":"{{ean}}","distributionTier":"{{tier}}"}""");
+        return info;
+    }
+
+    private string Bundle(string name, string tier, string component)
+    {
+        var info = Info(name, tier);
         var path = Path.Combine(_dir, name + "-" + tier + ".ckext");
         using (var file = File.Create(path))
         using (var gzip = new GZipStream(file, CompressionMode.Compress))
