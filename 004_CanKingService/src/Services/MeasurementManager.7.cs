@@ -91,7 +91,7 @@ namespace CanKingService.Services
                 // producing duplicate entries.
                 foreach (var branch in subscriberNode.GetBranchesToSource())
                 {
-                    foreach (var databaseNode in branch.OfType<IDatabaseNode>())
+                    foreach (var databaseNode in branch.OfType<IDatabaseNode>().Where(n => n != endpoint))
                     {
                         foreach (var frameDef in databaseNode.FrameDefinitions.Items)
                         {

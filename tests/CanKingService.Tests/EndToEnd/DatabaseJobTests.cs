@@ -1,0 +1,133 @@
+using Google.Protobuf.WellKnownTypes;
+using Grpc.Core;
+using Kvaser.CanKing.Protos.Frame;
+using Kvaser.CanKing.Protos.Measurement;
+
+namespace CanKingService.Tests.EndToEnd;
+
+/// <summary>Database, interpreter and filter jobs, called over the socket on the stand-in channels.</summary>
+[Collection(ServiceCollection.Name)]
+public sealed class DatabaseJobTests(ServiceFixture service)
+{
+    private readonly MeasurementService.MeasurementServiceClient _client = new(service.Channel);
+    private readonly string _tx = Guid.NewGuid().ToString();
+    private readonly string _rx = Guid.NewGuid().ToString();
+
+    private static string DataFile(string name) => Path.Combine(AppContext.BaseDirectory, "Databases", "Data", name);
+
+    private static BaseNodeProperties Node(string id) => new() { Identifier = id, Name = id };
+
+    private async Task AddCanChannels()
+    {
+        foreach (var (id, number) in new[] { (_tx, 0), (_rx, 1) })
+        {
+            await _client.AddSourceAsync(new AddOrUpdateSourceRequest
+            {
+                Source = new SourceNodeProperties
+                {
+                    BaseNode = Node(id),
+                    ChannelSettings = new ChannelSettings
+                    {
+                        ChannelNumber = number,
+                        CanConfiguration = new CanChannelConfiguration { CanMode = CanMode.Can, AccessMode = AccessMode.Init, BusParamsBitRate = 500000, BusParamsSamplePoint = 80 },
+                    },
+                },
+            });
+        }
+    }
+
+    private Task AddProcessor(DataProcessorNodeProperties processor, string previous = "") =>
+        _client.AddDataProcessorAsync(new AddOrUpdateDataProcessorRequest { DataProcessor = processor, PreviousNode = previous }).ResponseAsync;
+
+    /// <summary>Stops the measurement and deletes the given nodes, so the next test finds the service as before.</summary>
+    private async Task Reset(params string[] processors)
+    {
+        if ((await _client.GetOnlineStatusAsync(new Empty())).IsOnline)
+        {
+            await _client.StopMeasurementAsync(new Empty());
+        }
+        foreach (var id in processors)
+        {
+            await _client.DeleteDataProcessorAsync(new IdentifierRequest { Identifier = id });
+        }
+        foreach (var id in new[] { _tx, _rx })
+        {
+            if ((await _client.GetSetupAsync(new Empty())).Sources.Any(s => s.BaseNode.Identifier == id))
+            {
+                await _client.DeleteSourceAsync(new IdentifierRequest { Identifier = id });
+            }
+        }
+    }
+
+    /// <summary>Subscribes for live data, runs <paramref name="send"/> and collects frames until <paramref name="done"/> or a short timeout.</summary>
+    private async Task<List<Kvaser.CanKing.Protos.Frame.Frame>> Live(SubscribeForDataRequest subscription, Func<Task> send, Func<List<Kvaser.CanKing.Protos.Frame.Frame>, bool> done)
+    {
+        var client = ServiceFixture.Client("databases-" + Guid.NewGuid().ToString("N"));
+        using var call = _client.SubscribeForData(client);
+        await call.RequestStream.WriteAsync(subscription);
+        var frames = new List<Kvaser.CanKing.Protos.Frame.Frame>();
+        try
+        {
+            await Task.Delay(200);
+            await send();
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+            while (!done(frames) && await call.ResponseStream.MoveNext(timeout.Token))
+            {
+                frames.AddRange(call.ResponseStream.Current.Items);
+            }
+        }
+        catch (RpcException e) when (e.StatusCode == StatusCode.Cancelled)
+        {
+        }
+        finally
+        {
+            await _client.UnsubscribeFromDataAsync(new Empty(), client);
+            await call.RequestStream.CompleteAsync();
+        }
+        return frames;
+    }
+
+    private Task Send(string channel, int id, CanFrameFlag kind, params uint[] data) =>
+        _client.SendMessageAsync(new SendMessageRequest
+        {
+            ChannelIdentifier = channel,
+            Frame = new WriteFrame { Id = id, Data = { data }, CanFrameFlags = new CanFrameFlags { Flags = { kind } } },
+        }).ResponseAsync;
+
+    [Fact]
+    public async Task A_databases_node_decodes_live_frames_and_gives_its_frame_definitions()
+    {
+        var db = Guid.NewGuid().ToString();
+        await AddCanChannels();
+        try
+        {
+            await AddProcessor(new DataProcessorNodeProperties
+            {
+                BaseNode = Node(db),
+                DatabasesSettings = new DatabasesSettings { DatabaseFiles = { DataFile("vehicle.dbc") } },
+            }, _rx);
+
+            var own = await _client.GetFrameDefinitionsAsync(new IdentifierRequest { Identifier = db });
+            var engine = own.Items.Single(d => d.MessageQualifiedName == "vehicle.EngineData");
+            Assert.Equal([_rx], engine.SourceIdentifiers);
+            Assert.Equal(["Speed", "Temp", "Gear"], engine.Signals.Select(s => s.Name));
+            var all = await _client.GetFrameDefinitionsAsync(new IdentifierRequest());
+            Assert.Equal(own.Items.Select(d => d.MessageQualifiedName).Order(), all.Items.Select(d => d.MessageQualifiedName).Order());
+
+            await _client.StartMeasurementAsync(new Empty());
+            var frames = await Live(new SubscribeForDataRequest { SignalQualifiedNames = { "vehicle.EngineData.Speed" } },
+                () => Send(_tx, 0x100, CanFrameFlag.Standard, 0x10, 0x27, 0xF9, 0xC2, 0, 0, 0, 0),
+                f => f.Any(x => x.SourceId == _rx));
+
+            var decoded = frames.First(f => f.SourceId == _rx);
+            Assert.Equal("EngineData", decoded.MessageName);
+            Assert.Equal(1000, decoded.SignalValues.Single(v => v.Name == "Speed").DoubleValue);
+            Assert.Equal(-40, decoded.SignalValues.Single(v => v.Name == "Temp").DoubleValue);
+            Assert.Equal("Second", decoded.SignalValues.Single(v => v.Name == "Gear").StringValue);
+        }
+        finally
+        {
+            await Reset(db);
+        }
+    }
+}
