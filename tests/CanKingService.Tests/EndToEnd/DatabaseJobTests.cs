@@ -130,4 +130,56 @@ public sealed class DatabaseJobTests(ServiceFixture service)
             await Reset(db);
         }
     }
+
+    [Fact]
+    public async Task Signal_data_decodes_from_and_encodes_into_a_message_of_the_DBC()
+    {
+        var db = Guid.NewGuid().ToString();
+        await AddProcessor(new DataProcessorNodeProperties
+        {
+            BaseNode = Node(db),
+            DatabasesSettings = new DatabasesSettings { DatabaseFiles = { DataFile("vehicle.dbc") } },
+        });
+        try
+        {
+            uint[] engineData = [0x10, 0x27, 0xF9, 0xC2, 0, 0, 0, 0];
+            var decoded = await _client.GetSignalDataFromMessageDataAsync(new GetSignalDataFromMessageDataRequest { MessageQualifiedName = "vehicle.EngineData", Data = { engineData } });
+            Assert.Equal([1000, -40, 2], decoded.SignalValues.Select(v => v.DoubleValue));
+            Assert.Equal("vehicle.EngineData.Gear", decoded.SignalValues[2].QualifiedName);
+
+            var encoded = await _client.SetSignalDataToMessageDataAsync(new SetSignalDataToMessageDataRequest
+            {
+                MessageQualifiedName = "vehicle.EngineData",
+                Data = { new uint[8] },
+                SignalValues =
+                {
+                    new SignalValue { QualifiedName = "vehicle.EngineData.Speed", DoubleValue = 1000 },
+                    new SignalValue { QualifiedName = "vehicle.EngineData.Temp", DoubleValue = -40 },
+                    new SignalValue { QualifiedName = "vehicle.EngineData.Gear", StringValue = "Second" },
+                },
+            });
+            Assert.Equal(engineData, encoded.Data);
+            Assert.Equal(2, encoded.SignalValues[2].DoubleValue);
+
+            var unknown = await _client.GetSignalDataFromMessageDataAsync(new GetSignalDataFromMessageDataRequest { MessageQualifiedName = "other.EngineData", Data = { engineData } });
+            Assert.Empty(unknown.SignalValues);
+        }
+        finally
+        {
+            await Reset(db);
+        }
+    }
+
+    [Fact]
+    public async Task Database_files_give_their_protocols_and_an_LDF_its_schedule_tables()
+    {
+        var protocols = await _client.GetProtocolsInDatabaseFilesAsync(new GetProtocolsInDatabaseFilesRequest { Files = { DataFile("vehicle.dbc"), DataFile("seats.ldf") } });
+        Assert.Equal(["CAN", "LIN"], protocols.Protocols.Order());
+
+        var tables = await _client.GetScheduleTablesFromDatabaseFilesAsync(new GetScheduleTablesFromDatabaseFilesRequest { Files = { DataFile("seats.ldf") } });
+        Assert.Equal(["Normal", "Fast"], tables.Tables.Select(t => t.Name));
+        var normal = tables.Tables[0];
+        Assert.Equal(["seats.SeatControl", "seats.SeatStatus"], normal.Entries.Select(e => e.MessageQualifiedName));
+        Assert.Equal([10, 20.5], normal.Entries.Select(e => e.Delay));
+    }
 }
