@@ -182,4 +182,53 @@ public sealed class DatabaseJobTests(ServiceFixture service)
         Assert.Equal(["seats.SeatControl", "seats.SeatStatus"], normal.Entries.Select(e => e.MessageQualifiedName));
         Assert.Equal([10, 20.5], normal.Entries.Select(e => e.Delay));
     }
+
+    [Fact]
+    public async Task A_LIN_master_runs_a_schedule_table_of_the_LDF()
+    {
+        var (master, slave) = (Guid.NewGuid().ToString(), Guid.NewGuid().ToString());
+        foreach (var (id, number, isMaster) in new[] { (master, 2, true), (slave, 3, false) })
+        {
+            var lin = new LinChannelConfiguration { BitRate = 19200, MasterMode = isMaster, ProtocolVersion = "2.1", DatabaseFile = DataFile("seats.ldf") };
+            if (isMaster)
+            {
+                lin.ScheduleTable = "Normal";
+            }
+            await _client.AddSourceAsync(new AddOrUpdateSourceRequest
+            {
+                Source = new SourceNodeProperties { BaseNode = Node(id), ChannelSettings = new ChannelSettings { ChannelNumber = number, LinConfiguration = lin } },
+            });
+        }
+        try
+        {
+            await _client.StartMeasurementAsync(new Empty());
+            foreach (var (id, data) in new[] { (0x10, new uint[] { 0x15 }), (0x21, new uint[] { 100, 0x34, 0x12 }) })
+            {
+                await _client.UpdateLinMessageAsync(new UpdateLinMessageRequest
+                {
+                    ChannelIdentifier = slave,
+                    Frame = new WriteFrame { Id = id, Data = { data }, LinFrameFlags = new LinFrameFlags() },
+                });
+            }
+            // Frames from the first answered SeatStatus on, when both responses are set.
+            static List<Kvaser.CanKing.Protos.Frame.Frame> Answered(List<Kvaser.CanKing.Protos.Frame.Frame> f, string master) =>
+                [.. f.Where(x => x.SourceId == master).SkipWhile(x => x.MessageName != "SeatStatus")];
+            var frames = await Live(new SubscribeForDataRequest { SignalQualifiedNames = { "seats.SeatControl.Heater", "seats.SeatStatus.SeatPos" } },
+                () => Task.CompletedTask,
+                f => Answered(f, master).Count >= 6);
+
+            var fromMaster = Answered(frames, master);
+            Assert.True(fromMaster.Count >= 6);
+            // The table alternates its two frames, each with the slave's response decoded by the LDF.
+            Assert.All(fromMaster.Zip(fromMaster.Skip(1)), p => Assert.NotEqual(p.First.MessageName, p.Second.MessageName));
+            Assert.Equal("Low", fromMaster.First(f => f.MessageName == "SeatControl").SignalValues.Single(v => v.Name == "Heater").StringValue);
+            Assert.Equal(50, fromMaster.First(f => f.MessageName == "SeatStatus").SignalValues.Single(v => v.Name == "SeatPos").DoubleValue);
+        }
+        finally
+        {
+            await Reset();
+            await _client.DeleteSourceAsync(new IdentifierRequest { Identifier = master });
+            await _client.DeleteSourceAsync(new IdentifierRequest { Identifier = slave });
+        }
+    }
 }
