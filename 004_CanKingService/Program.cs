@@ -69,6 +69,7 @@ public static class Program
         }
 
         var app = builder.Build();
+        Kvaser.Sdk.Logging.LoggerFactory = app.Services.GetRequiredService<ILoggerFactory>();
         var logger = app.Services.GetRequiredService<ILoggerFactory>().CreateLogger("CanKingService");
         Action<string> log = message => logger.LogWarning("{Message}", message);
 

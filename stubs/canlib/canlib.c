@@ -865,9 +865,16 @@ int linWriteWakeup(int hnd, unsigned count, unsigned interval)
     LIN_LOCKED(h);
     if (!h->buson)
         DONE(LIN_NOTRUNNING);
-    for (unsigned i = 0; i < (count ? count : 1); i++)
+    /* The wakeups follow each other at the interval (at least 1 ms), so each gets its own timestamp. */
+    unsigned ms = interval ? interval : 1;
+    for (unsigned i = 0, n = count ? count : 1; i < n && h->buson; i++) {
         lin_frame(h, h, 0, NULL, 0, L_WAKEUP);
-    (void)interval;
+        if (i + 1 < n) {
+            pthread_mutex_unlock(&mu);
+            nanosleep(&(struct timespec){ ms / 1000, (long)(ms % 1000) * 1000000 }, NULL);
+            pthread_mutex_lock(&mu);
+        }
+    }
     DONE(LIN_OK);
 }
 
