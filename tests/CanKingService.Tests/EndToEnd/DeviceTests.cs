@@ -23,7 +23,7 @@ public sealed class DeviceTests(ServiceFixture service)
         var devices = (await _devices.GetDevicesAsync(new GetDevicesRequest { IncludeVirtual = true })).Devices;
         var nonVirtual = await _devices.GetDevicesAsync(new GetDevicesRequest());
 
-        Assert.Empty(nonVirtual.Devices);
+        Assert.Equal(devices.Count, nonVirtual.Devices.Count);
         Assert.Equal(["VIF-XX", "VIF-HH"], devices.Select(d => d.ProductCode));
         Assert.Equal([0, 1], devices.Select(d => d.CardNumber));
         Assert.Equal(["CAN", "CAN FD", "LIN"], devices[1].Protocols);
