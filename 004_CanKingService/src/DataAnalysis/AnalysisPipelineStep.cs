@@ -128,7 +128,7 @@ internal sealed class CanMessageFilterPipelineStep : AnalysisPipelineStep {
         try {
             _filter = new CanMessageFilter(commandExceptionsService, settings.CanMessageFilterSettings);
         } catch (CanKingException exception) {
-            Error = exception.Message;
+            Error = exception.Status.Detail;
         }
     }
 

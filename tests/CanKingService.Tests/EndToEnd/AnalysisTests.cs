@@ -75,14 +75,14 @@ public sealed class AnalysisTests(ServiceFixture service)
             for (uint n = 0; n < 10000;)
             {
                 var request = new SendMessagesRequest { ChannelIdentifier = sources[0] };
-                for (int k = 0; k < 200; k++, n++)
+                for (int k = 0; k < 100; k++, n++)
                 {
                     request.Frames.Add(n % 3 != 2
                         ? new WriteFrame { Id = 0x100, Data = { n % 256, n / 256, 0, n % 3, 0, 0, 0, 0 }, CanFrameFlags = standard }
                         : new WriteFrame { Id = 0x300, Data = { n % 2, n % 256, 0, 0, 0, 0, 0, 0 }, CanFrameFlags = standard });
                 }
                 await measurement.SendMessagesAsync(request);
-                await Task.Delay(20);
+                await Task.Delay(10);
             }
         }
         finally
@@ -139,8 +139,8 @@ public sealed class AnalysisTests(ServiceFixture service)
             Assert.Equal(["CAN", "CAN"], opened.Protocols);
             Assert.True(opened.HasRxFrames && opened.HasTxFrames);
             Assert.InRange(opened.StartOfMeasurement, (ulong)started, (ulong)started + 5);
-            var frames = await After(opened.SessionId, 0);
-            Assert.InRange(frames.Count, 10000, (int)opened.TotalEventCount);
+            int frames = (await After(opened.SessionId, 0)).Count;
+            Assert.InRange(opened.TotalEventCount, (ulong)frames, (ulong)frames + 2);
 
             var listed = Assert.Single((await _analysis.ListAnalysisSessionsAsync(new Empty())).Sessions, s => s.SessionId == opened.SessionId);
             Assert.Equal((file, LogFileFormat.Kme50, AnalysisLogKind.Vehicle), (listed.LogFile, listed.Format, listed.Kind));
@@ -152,5 +152,149 @@ public sealed class AnalysisTests(ServiceFixture service)
         }
         Assert.DoesNotContain((await _analysis.ListAnalysisSessionsAsync(new Empty())).Sessions, s => s.SessionId == opened.SessionId);
         await Close(opened.SessionId);
+    }
+
+    [Fact]
+    public async Task Processing_decodes_through_databases_filters_messages_and_reports_bad_steps()
+    {
+        string sessionId = await Open();
+        try
+        {
+            var processing = await _analysis.SetAnalysisProcessingAsync(new SetAnalysisProcessingRequest
+            {
+                SessionId = sessionId, Steps = { Databases(Data("vehicle.dbc")), Filter("0x100") },
+            });
+            Assert.Empty(processing.StepErrors);
+            var engine = Assert.Single(processing.FrameDefinitions, d => d.MessageQualifiedName == "vehicle.EngineData");
+            Assert.Equal(["0", "1"], engine.SourceIdentifiers);
+            Assert.Contains(engine.Signals, s => s.QualifiedName == Speed);
+
+            var frames = await After(sessionId, 0, 100);
+            Assert.Equal(100, frames.Count);
+            Assert.All(frames, f => Assert.Equal((256, "EngineData", (f.Data[0] + 256 * f.Data[1]) * 0.1), (f.Id, f.MessageName, SignalValue(f, Speed))));
+
+            processing = await _analysis.SetAnalysisProcessingAsync(new SetAnalysisProcessingRequest
+            {
+                SessionId = sessionId, Steps = { Databases(Data("broken.dbc")), Filter("0x800"), Databases(Data("missing.dbc")) },
+            });
+            Assert.Equal(
+                [(0, $"Could not open the file {Data("broken.dbc")}."), (1, "The node settings are not valid."), (2, "The file was not found.")],
+                processing.StepErrors.Select(e => (e.StepIndex, e.Error)));
+            frames = await After(sessionId, 0, 100);
+            Assert.Contains(frames, f => f.Id == 0x300);
+            Assert.All(frames, f => Assert.Empty(f.SignalValues));
+        }
+        finally
+        {
+            await Close(sessionId);
+        }
+    }
+
+    [Fact]
+    public async Task Frames_before_after_and_between_timestamps_come_processed_and_split_under_4_MB()
+    {
+        string sessionId = await Open();
+        try
+        {
+            await _analysis.SetAnalysisProcessingAsync(new SetAnalysisProcessingRequest { SessionId = sessionId, Steps = { Databases(Data("vehicle.dbc")) } });
+            var messages = await Messages(_analysis.GetAnalysisFramesAfterTimestamp(new GetAnalysisFramesAfterTimestampRequest
+            {
+                SessionId = sessionId, MaxCount = int.MaxValue,
+            }));
+            Assert.True(messages.Count > 2);
+            Assert.All(messages, m => Assert.InRange(m.CalculateSize(), 1, 4_000_000));
+            Assert.All(messages[..^1], m => Assert.Empty(m.FrameDefinitions));
+            Assert.Empty(messages[^1].Items);
+            Assert.Equal(["vehicle.EngineData", "vehicle.Muxed"], messages[^1].FrameDefinitions.Select(d => d.MessageQualifiedName).Order());
+            List<Frame> all = [.. messages.SelectMany(m => m.Items)];
+            Assert.Equal(all.OrderBy(f => f.TimeUs), all);
+            Assert.All(all, f => Assert.NotEmpty(f.SignalValues));
+
+            ulong a = all[1000].TimeUs, b = all[all.Count / 2].TimeUs;
+            var before = await Messages(_analysis.GetAnalysisFramesBeforeTimestamp(new GetAnalysisFramesBeforeTimestampRequest
+            {
+                SessionId = sessionId, TimestampUs = b, MaxCount = 5,
+            }));
+            Assert.Equal(all.Where(f => f.TimeUs < b).TakeLast(5), Assert.Single(before).Items);
+            Assert.Equal(all.Where(f => f.TimeUs > b).Take(5), await After(sessionId, b, 5));
+            var between = Assert.Single(await Messages(_analysis.GetAnalysisFramesBetweenTimestamps(new GetAnalysisFramesBetweenTimestampsRequest
+            {
+                SessionId = sessionId, StartTimestampUs = a, EndTimestampUs = b, MaxCount = int.MaxValue,
+            })));
+            Assert.Equal(all.Where(f => f.TimeUs >= a && f.TimeUs < b), between.Items);
+            Assert.Equal(2, between.FrameDefinitions.Count);
+        }
+        finally
+        {
+            await Close(sessionId);
+        }
+    }
+
+    [Fact]
+    public async Task Signal_envelopes_give_the_decoded_minimum_and_maximum_per_pixel()
+    {
+        string sessionId = await Open();
+        try
+        {
+            await _analysis.SetAnalysisProcessingAsync(new SetAnalysisProcessingRequest { SessionId = sessionId, Steps = { Databases(Data("vehicle.dbc")) } });
+            var all = (await After(sessionId, 0)).Where(f => f.Id == 0x100).ToList();
+
+            async Task<List<AnalysisSignalEnvelope>> Envelopes(ulong start, ulong end, uint width) =>
+                [.. (await _analysis.GetAnalysisSignalEnvelopesAsync(new GetAnalysisSignalEnvelopesRequest
+                {
+                    SessionId = sessionId, SignalQualifiedNames = { Speed, Speed }, SourceIdentifiers = { "", "1" },
+                    StartTimestampUs = start, EndTimestampUs = end, ViewWidthPx = width,
+                })).Envelopes.OrderBy(e => e.SourceIdentifier)];
+
+            // The whole file in one pixel, from the summary kept while reading.
+            var whole = await Envelopes(all[0].TimeUs, all[^1].TimeUs + 1, 1);
+            Assert.Equal([(Speed, ""), (Speed, "1")], whole.Select(e => (e.SignalQualifiedName, e.SourceIdentifier)));
+            double min = all.Min(f => SignalValue(f, Speed)!.Value), max = all.Max(f => SignalValue(f, Speed)!.Value);
+            Assert.All(whole, e => Assert.Equal((all[0].TimeUs, min, Math.Round(max, 3)), (Assert.Single(e.TimestampsUs), e.MinValues[0], Math.Round(e.MaxValues[0], 3))));
+
+            // Pixels finer than the summary, from the frames.
+            ulong start = all[all.Count / 2].TimeUs;
+            var fine = await Envelopes(start, start + 2000, 100);
+            var expected = all.Where(f => f.SourceId == "1" && f.TimeUs >= start && f.TimeUs < start + 2000)
+                .GroupBy(f => (f.TimeUs - start) / 20)
+                .Select(g => (start + g.Key * 20, g.Min(f => SignalValue(f, Speed)), g.Max(f => SignalValue(f, Speed))));
+            Assert.NotEmpty(expected);
+            Assert.Equal(expected, fine[1].TimestampsUs.Select((t, i) => (t, (double?)fine[1].MinValues[i], (double?)fine[1].MaxValues[i])));
+        }
+        finally
+        {
+            await Close(sessionId);
+        }
+    }
+
+    [Fact]
+    public async Task Unknown_sessions_and_unreadable_files_give_the_services_errors()
+    {
+        async Task Fails(string detail, Func<Task> call)
+        {
+            var error = await Assert.ThrowsAsync<RpcException>(call);
+            Assert.Equal((StatusCode.InvalidArgument, detail), (error.StatusCode, error.Status.Detail));
+        }
+
+        string missing = Path.Combine(Path.GetDirectoryName(service.SocketPath)!, "missing.kme50");
+        await Fails($"Could not open the file {missing}.", () => _analysis.OpenAnalysisSessionAsync(new OpenAnalysisSessionRequest { LogFile = missing }).ResponseAsync);
+        await Fails("The node settings are not valid.", () => _analysis.OpenAnalysisSessionAsync(new OpenAnalysisSessionRequest { LogFile = Data("vehicle.dbc") }).ResponseAsync);
+        const string unknown = "no-such-session";
+        await Fails("The identifier was not found.", () => _analysis.SetAnalysisProcessingAsync(new SetAnalysisProcessingRequest { SessionId = unknown }).ResponseAsync);
+        await Fails("The identifier was not found.", () => After(unknown, 0));
+        await Fails("The identifier was not found.", () => _analysis.GetAnalysisSignalEnvelopesAsync(new GetAnalysisSignalEnvelopesRequest { SessionId = unknown }).ResponseAsync);
+    }
+
+    [Fact]
+    public async Task The_cleanup_service_closes_an_idle_session()
+    {
+        string sessionId = await Open();
+        // The cleanup pass runs once a minute; the fixture's idle timeout is a few seconds.
+        for (int i = 0; i < 170 && (await _analysis.ListAnalysisSessionsAsync(new Empty())).Sessions.Any(s => s.SessionId == sessionId); i++)
+        {
+            await Task.Delay(500);
+        }
+        Assert.Contains($"Closing idle analysis session {sessionId}", service.Output);
+        Assert.Equal(StatusCode.InvalidArgument, (await Assert.ThrowsAsync<RpcException>(() => After(sessionId, 0))).StatusCode);
     }
 }

@@ -47,6 +47,7 @@ public sealed class ServiceFixture : IAsyncLifetime
         start.Environment["Kestrel__Endpoints__Remote__Url"] = $"http://127.0.0.1:{RemotePort}";
         start.Environment["CANKING_REMOTE_API_KEY"] = ApiKey;
         start.Environment["VCAN_CHANNELS"] = "xx@0,hh@1";
+        start.Environment["CanKingServiceOptions__IdleAnalysisSessionTimeoutMinutes"] = "0.2";
         _process = Process.Start(start)!;
         _process.OutputDataReceived += (_, e) => Append(e.Data);
         _process.ErrorDataReceived += (_, e) => Append(e.Data);
