@@ -26,7 +26,7 @@ public sealed class AnalysisTests(ServiceFixture service)
     };
 
     /// <summary>
-    /// The message logger's file of one measurement, recorded once per run: EngineData frames (Speed = running
+    /// The message logger's file of one measurement, recorded once per run: EngineData frames (raw Speed = running
     /// number) and Muxed frames sent on channel 0, logged as transmitted there and received on channel 1.
     /// </summary>
     private async Task<(string File, long StartedUnixS)> Recorded()
