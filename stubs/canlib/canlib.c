@@ -57,7 +57,7 @@ typedef struct msg { struct msg *next; int64_t t; long id; unsigned flags, dlc, 
 typedef struct { int64_t base; } domain_t;
 typedef void (*notify_cb)(int hnd, void *ctx, int event);
 typedef struct { char kind; int bus, card, on_card; } chan_t;
-typedef struct { int silent, tx_err; long nominal, data, xl; unsigned st[5], load; int64_t busy, stat_t; } chst_t;
+typedef struct { int silent, tx_err; long nominal, data, xl; unsigned st[5], load; int64_t busy, stat_t, last_t; } chst_t;
 typedef struct {
     int used, ch, bus, flags, init, buson, lin, lin_opts, local_txack, auto_reset, timer_scale, overrun;
     unsigned overruns, lin_bitrate;
@@ -257,7 +257,14 @@ static int transmit(hnd_t *h, msg_t *m)
     }
     if (s->tx_err)
         s->tx_err--;
+    /* A frame sent while the bus still carries the one before ends one frame time after it. */
     m->t = now_ns();
+    for (int c = 0; c < nchans; c++)
+        if (chans[c].bus == h->bus && m->t <= cs[c].last_t)
+            m->t = cs[c].last_t + frame_ns(h->ch, m);
+    for (int c = 0; c < nchans; c++)
+        if (chans[c].bus == h->bus)
+            cs[c].last_t = m->t;
     for (int c = 0; c < nchans; c++)
         if (chan_on(c, h->bus)) {
             cs[c].st[(m->flags & M_EXT ? 2 : 0) + (m->flags & M_RTR ? 1 : 0)]++;
