@@ -55,6 +55,7 @@ public sealed class ServiceFixture : IAsyncLifetime
         start.Environment["CanKingServiceOptions__FileAccessRootPath"] = FileRoot;
         File.WriteAllText(ChannelsFile, "xx@0,hh@1");
         start.Environment["VCAN_CHANNELS"] = "@" + ChannelsFile;
+        start.Environment["CanKingServiceOptions__IdleAnalysisSessionTimeoutMinutes"] = "0.2";
         _process = Process.Start(start)!;
         _process.OutputDataReceived += (_, e) => Append(e.Data);
         _process.ErrorDataReceived += (_, e) => Append(e.Data);
