@@ -250,9 +250,13 @@ public sealed class RunTests(ServiceFixture service)
         var headers = ServiceFixture.Client("envelopes");
         using var call = _client.SubscribeForData(headers);
         await call.RequestStream.WriteAsync(new SubscribeForDataRequest { SignalQualifiedNames = { "vehicle.EngineData.Speed" } });
-        var speed = 0u;
-        await Receive(call.ResponseStream, f => f.Items.Count(x => x.Id == 0x100) > 0 && speed >= 5, () =>
-            _client.SendMessageAsync(new SendMessageRequest { ChannelIdentifier = "c0", Frame = CanFrame(0x100, ++speed * 10, 0, 0, 0, 0, 0, 0, 0) }).ResponseAsync);
+        // Speed 0 until the subscription shows, then 1 to 5 km/h.
+        await Receive(call.ResponseStream, f => f.Items.Any(x => x.Id == 0x100), () =>
+            _client.SendMessageAsync(new SendMessageRequest { ChannelIdentifier = "c0", Frame = CanFrame(0x100, 0, 0, 0, 0, 0, 0, 0, 0) }).ResponseAsync);
+        for (var speed = 10u; speed <= 50; speed += 10)
+        {
+            await _client.SendMessageAsync(new SendMessageRequest { ChannelIdentifier = "c0", Frame = CanFrame(0x100, speed, 0, 0, 0, 0, 0, 0, 0) });
+        }
         await _client.SendMessageAsync(new SendMessageRequest { ChannelIdentifier = "c0", Frame = CanFrame(0x101) });
         var all = await Poll(History, f => f.Any(x => x.Id == 0x101 && !x.Tx));
 
@@ -271,11 +275,10 @@ public sealed class RunTests(ServiceFixture service)
         var request = new GetFrameEnvelopesRequest { StartTimestampUs = 0, EndTimestampUs = ulong.MaxValue, ViewWidthPx = 100, FrameIds = { engine } };
         var perFrame = (await _client.GetFrameEnvelopes(request).ResponseStream.ReadAllAsync().ToListAsync()).SelectMany(r => r.Envelopes).Single();
         var speedEnvelope = perFrame.SignalEnvelopes.Single(e => e.SignalQualifiedName == "vehicle.EngineData.Speed");
-        var speeds = between.Select(f => f.SignalValues.Single(v => v.QualifiedName == "vehicle.EngineData.Speed").DoubleValue).ToArray();
-        Assert.Equal((speeds.Min(), speeds.Max()), (speedEnvelope.MinValues.Min(), speedEnvelope.MaxValues.Max()));
+        Assert.Equal((0.0, 5.0), (speedEnvelope.MinValues.Min(), speedEnvelope.MaxValues.Max()));
         request.SignalQualifiedNames.Add("vehicle.EngineData.Speed");
         var perSignal = (await _client.GetFrameEnvelopes(request).ResponseStream.ReadAllAsync().ToListAsync()).SelectMany(r => r.SignalEnvelopes).Single();
-        Assert.Equal((speeds.Min(), speeds.Max()), (perSignal.MinValues.Min(), perSignal.MaxValues.Max()));
+        Assert.Equal((0.0, 5.0), (perSignal.MinValues.Min(), perSignal.MaxValues.Max()));
 
         await _client.UnsubscribeFromDataAsync(new Empty(), headers);
         await Ends(call.ResponseStream);
