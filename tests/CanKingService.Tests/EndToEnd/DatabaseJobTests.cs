@@ -39,27 +39,31 @@ public sealed class DatabaseJobTests(ServiceFixture service)
     private Task AddProcessor(DataProcessorNodeProperties processor, string previous = "") =>
         _client.AddDataProcessorAsync(new AddOrUpdateDataProcessorRequest { DataProcessor = processor, PreviousNode = previous }).ResponseAsync;
 
-    /// <summary>Stops the measurement and deletes the given nodes, so the next test finds the service as before.</summary>
-    private async Task Reset(params string[] processors)
+    /// <summary>Stops the measurement and deletes the test's nodes, so the next test finds the service as before.</summary>
+    private async Task Reset(params string[] nodes)
     {
         if ((await _client.GetOnlineStatusAsync(new Empty())).IsOnline)
         {
             await _client.StopMeasurementAsync(new Empty());
         }
-        foreach (var id in processors)
+        var setup = await _client.GetSetupAsync(new Empty());
+        foreach (var id in nodes.Append(_tx).Append(_rx))
         {
-            await _client.DeleteDataProcessorAsync(new IdentifierRequest { Identifier = id });
-        }
-        foreach (var id in new[] { _tx, _rx })
-        {
-            if ((await _client.GetSetupAsync(new Empty())).Sources.Any(s => s.BaseNode.Identifier == id))
+            if (setup.DataProcessors.Any(p => p.BaseNode.Identifier == id))
+            {
+                await _client.DeleteDataProcessorAsync(new IdentifierRequest { Identifier = id });
+            }
+            else if (setup.Sources.Any(s => s.BaseNode.Identifier == id))
             {
                 await _client.DeleteSourceAsync(new IdentifierRequest { Identifier = id });
             }
         }
     }
 
-    /// <summary>Subscribes for live data, runs <paramref name="send"/> and collects frames until <paramref name="done"/> or a short timeout.</summary>
+    /// <summary>
+    /// Subscribes for live data and collects frames until <paramref name="done"/> or a short timeout, running
+    /// <paramref name="send"/> again while nothing has come, as the subscription takes hold.
+    /// </summary>
     private async Task<List<Kvaser.CanKing.Protos.Frame.Frame>> Live(SubscribeForDataRequest subscription, Func<Task> send, Func<List<Kvaser.CanKing.Protos.Frame.Frame>, bool> done)
     {
         var client = ServiceFixture.Client("databases-" + Guid.NewGuid().ToString("N"));
@@ -68,11 +72,19 @@ public sealed class DatabaseJobTests(ServiceFixture service)
         var frames = new List<Kvaser.CanKing.Protos.Frame.Frame>();
         try
         {
-            await Task.Delay(200);
-            await send();
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
-            while (!done(frames) && await call.ResponseStream.MoveNext(timeout.Token))
+            while (!done(frames))
             {
+                var next = call.ResponseStream.MoveNext(timeout.Token);
+                while (frames.Count == 0 && !next.IsCompleted)
+                {
+                    await send();
+                    await Task.WhenAny(next, Task.Delay(50));
+                }
+                if (!await next)
+                {
+                    break;
+                }
                 frames.AddRange(call.ResponseStream.Current.Items);
             }
         }
@@ -226,9 +238,119 @@ public sealed class DatabaseJobTests(ServiceFixture service)
         }
         finally
         {
-            await Reset();
-            await _client.DeleteSourceAsync(new IdentifierRequest { Identifier = master });
-            await _client.DeleteSourceAsync(new IdentifierRequest { Identifier = slave });
+            await Reset(master, slave);
+        }
+    }
+
+    private static FixedPosFrameIdentifier Id(int id, string source) => new() { Id = id, SourceId = source };
+
+    [Fact]
+    public async Task A_J1939_interpreter_marks_the_packets_of_a_multi_packet_transfer_in_live_data()
+    {
+        var j1939 = Guid.NewGuid().ToString();
+        await AddCanChannels();
+        try
+        {
+            await AddProcessor(new DataProcessorNodeProperties { BaseNode = Node(j1939), InterpreterSettings = new InterpreterSettings { J1939Settings = new() } }, _rx);
+            await _client.StartMeasurementAsync(new Empty());
+            // A broadcast announce (TP.CM BAM) of 20 bytes of PGN 0xFEEC from address 0, then its three data packets.
+            var frames = await Live(new SubscribeForDataRequest { FrameIds = { Id(0x1CECFF00, _rx), Id(0x1CEBFF00, _rx) } },
+                async () =>
+                {
+                    await Send(_tx, 0x1CECFF00, CanFrameFlag.Extended, 0x20, 20, 0, 3, 0xFF, 0xEC, 0xFE, 0);
+                    for (uint n = 1; n <= 3; n++)
+                    {
+                        await Send(_tx, 0x1CEBFF00, CanFrameFlag.Extended, n, 1, 2, 3, 4, 5, 6, 7);
+                    }
+                },
+                f => f.Any(x => x.Id == 0x1CEBFF00));
+
+            var transfer = frames.Where(f => f.SourceId == _rx).ToList();
+            Assert.Equal([0x1CEBFF00, 0x1CECFF00], transfer.Select(f => f.Id).Distinct().Order());
+            Assert.All(transfer, f =>
+            {
+                Assert.Equal(f.Id == 0x1CECFF00 ? 60416 : 60160, f.Properties["J1939.PGN"].DoubleValue);
+                Assert.Equal((255, 0), (f.Properties["J1939.Destination"].DoubleValue, f.Properties["J1939.Source"].DoubleValue));
+            });
+        }
+        finally
+        {
+            await Reset(j1939);
+        }
+    }
+
+    [Fact]
+    public async Task A_CAN_message_filter_passes_or_blocks_frames_by_its_settings()
+    {
+        var filter = Guid.NewGuid().ToString();
+        await AddCanChannels();
+        try
+        {
+            await AddProcessor(new DataProcessorNodeProperties { BaseNode = Node(filter), CanMessageFilterSettings = new() { FilterType = CanMessageFilterType.NotMatch, StdCanIds = "0x100-0x1FF" } }, _rx);
+            foreach (var (blocked, passed) in new[] { (0x300, 0x1FF), (0x100, 0x300) })
+            {
+                await _client.StartMeasurementAsync(new Empty());
+                var frames = await Live(new SubscribeForDataRequest { FrameIds = { Id(blocked, _rx), Id(passed, _rx) } },
+                    async () =>
+                    {
+                        await Send(_tx, blocked, CanFrameFlag.Standard, 1);
+                        await Send(_tx, passed, CanFrameFlag.Standard, 2);
+                    },
+                    f => f.Any(x => x.SourceId == _rx));
+                Assert.Equal([passed], frames.Where(f => f.SourceId == _rx).Select(f => f.Id));
+
+                // Then the same ids are blocked instead.
+                await _client.StopMeasurementAsync(new Empty());
+                var properties = (await _client.GetDataProcessorAsync(new IdentifierRequest { Identifier = filter })).DataProcessor;
+                properties.CanMessageFilterSettings.FilterType = CanMessageFilterType.Match;
+                await _client.UpdateDataProcessorAsync(new AddOrUpdateDataProcessorRequest { DataProcessor = properties });
+            }
+        }
+        finally
+        {
+            await Reset(filter);
+        }
+    }
+
+    [Fact]
+    public async Task A_missing_or_broken_database_file_gives_the_errors_of_the_code()
+    {
+        var db = Guid.NewGuid().ToString();
+        var client = ServiceFixture.Client("databases-" + db);
+        using var status = _client.SubscribeForStatus(new Empty(), client);
+        try
+        {
+            await AddProcessor(new DataProcessorNodeProperties { BaseNode = Node(db), DatabasesSettings = new DatabasesSettings { DatabaseFiles = { DataFile("missing.dbc") } } });
+            // Each refused update sets the node's error, which the status stream reports as it changes.
+            string[] files = [DataFile("broken.dbc"), DataFile("missing2.dbc")];
+            var errors = new HashSet<string>();
+            var updates = 0;
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+            while (errors.Count < 2)
+            {
+                var next = status.ResponseStream.MoveNext(timeout.Token);
+                while (!next.IsCompleted)
+                {
+                    var update = new DataProcessorNodeProperties { BaseNode = Node(db), DatabasesSettings = new DatabasesSettings { DatabaseFiles = { files[updates++ % 2] } } };
+                    var refused = await Assert.ThrowsAsync<RpcException>(() => _client.UpdateDataProcessorAsync(new AddOrUpdateDataProcessorRequest { DataProcessor = update }).ResponseAsync);
+                    Assert.Equal(StatusCode.InvalidArgument, refused.StatusCode);
+                    await Task.WhenAny(next, Task.Delay(50));
+                }
+                Assert.True(await next);
+                errors.UnionWith(status.ResponseStream.Current.Items.Where(s => s.NodeId == db && s.ErrorStatus is not null).Select(s => s.ErrorStatus.Errors));
+            }
+            Assert.Equal(["Could not open the file " + files[0] + ".", "The file was not found."], errors.Order());
+
+            var protocols = await _client.GetProtocolsInDatabaseFilesAsync(new GetProtocolsInDatabaseFilesRequest { Files = { files[1], DataFile("vehicle.dbc") } });
+            Assert.Equal(["CAN"], protocols.Protocols);
+            var tables = await Assert.ThrowsAsync<RpcException>(() => _client.GetScheduleTablesFromDatabaseFilesAsync(new GetScheduleTablesFromDatabaseFilesRequest { Files = { files[1] } }).ResponseAsync);
+            Assert.Equal(StatusCode.Internal, tables.StatusCode);
+            Assert.Contains("missing2.dbc", tables.Status.Detail);
+        }
+        finally
+        {
+            await _client.UnsubscribeFromStatusAsync(new Empty(), client);
+            await Reset(db);
         }
     }
 }
