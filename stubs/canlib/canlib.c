@@ -1,4 +1,4 @@
-/* Stand-in for the native canlib32 interface library: virtual CAN, CAN FD, CAN XL and LIN channels on virtual buses. */
+/* Stand-in for the native canlib32 interface library: CAN, CAN FD, CAN XL and LIN interface channels on simulated buses. */
 #include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -51,13 +51,13 @@ enum { LIN_OK = 0, LIN_NOMSG = -1, LIN_NOTRUNNING = -3, LIN_MASTERONLY = -5, LIN
 #define MAX_H 128
 #define QMAX 4096
 #define DRIVER_SILENT 1
-#define HWTYPE_VIRTUAL 1
+#define HWTYPE_STANDIN 0x30
 
 typedef struct msg { struct msg *next; int64_t t; long id; unsigned flags, dlc, len; uint8_t data[]; } msg_t;
 typedef struct { int64_t base; } domain_t;
 typedef void (*notify_cb)(int hnd, void *ctx, int event);
 typedef struct { char kind; int bus, card, on_card; } chan_t;
-typedef struct { int silent, tx_err; long nominal, data, xl; unsigned st[5], load; int64_t busy, stat_t; } chst_t;
+typedef struct { int silent, tx_err; long nominal, data, xl; unsigned st[5], load; int64_t busy, stat_t, last_t; } chst_t;
 typedef struct {
     int used, ch, bus, flags, init, buson, lin, lin_opts, local_txack, auto_reset, timer_scale, overrun;
     unsigned overruns, lin_bitrate;
@@ -257,7 +257,14 @@ static int transmit(hnd_t *h, msg_t *m)
     }
     if (s->tx_err)
         s->tx_err--;
+    /* A frame sent while the bus still carries the one before ends one frame time after it. */
     m->t = now_ns();
+    for (int c = 0; c < nchans; c++)
+        if (chans[c].bus == h->bus && m->t <= cs[c].last_t)
+            m->t = cs[c].last_t + frame_ns(h->ch, m);
+    for (int c = 0; c < nchans; c++)
+        if (chans[c].bus == h->bus)
+            cs[c].last_t = m->t;
     for (int c = 0; c < nchans; c++)
         if (chan_on(c, h->bus)) {
             cs[c].st[(m->flags & M_EXT ? 2 : 0) + (m->flags & M_RTR ? 1 : 0)]++;
@@ -326,7 +333,7 @@ int canGetChannelData(int ch, int item, void *buf, size_t size)
         if (chans[i].card == c.card)
             kinds[n++] = (char)(chans[i].kind - 32);
     pthread_mutex_unlock(&mu);
-    uint32_t caps = 0x1 | 0x2 | 0x4 | 0x40 | 0x80 | 0x10000 | 0x200000 | 0x400000;
+    uint32_t caps = 0x1 | 0x2 | 0x4 | 0x40 | 0x80 | 0x200000 | 0x400000;
     uint64_t u[2] = { 0, 0 };
     if (c.kind != 'c')
         caps |= 0x80000 | 0x100000;
@@ -335,7 +342,7 @@ int canGetChannelData(int ch, int item, void *buf, size_t size)
     switch (item) {
     case 1: u[0] = caps; break;
     case 2: u[0] = 1; break;
-    case 3: u[0] = HWTYPE_VIRTUAL; break;
+    case 3: u[0] = HWTYPE_STANDIN; break;
     case 4: u[0] = (uint64_t)c.card; break;
     case 5: u[0] = (uint64_t)c.on_card; break;
     case 6: u[0] = (uint64_t)c.card + 1; break;
@@ -344,6 +351,14 @@ int canGetChannelData(int ch, int item, void *buf, size_t size)
     case 9: snprintf(buf, size, "Virtual interface %d (channel %d)", c.card + 1, ch); return OK;
     case 10: u[0] = c.kind == 'c' ? 1000000 : c.kind == 'x' ? 20000000 : 8000000; break;
     case 11: u[0] = (uint64_t)clock_hz(ch); u[1] = 50; break;
+    case 12: {
+        /* Bus parameter limits: version, then arbitration min/max and data min/max as tq, phase1, phase2, sjw, prop, prescaler. */
+        int fd = c.kind != 'c', lim[25] = { 1, 0, 1, 1, 1, 0, 1, 0, fd ? 128 : 8, fd ? 64 : 8, fd ? 64 : 4, fd ? 128 : 8, fd ? 256 : 64 };
+        if (fd)
+            memcpy(lim + 13, (int[]){ 0, 1, 1, 1, 0, 1, 0, 32, 16, 16, 0, 32 }, 12 * sizeof(int));
+        memcpy(buf, lim, size < sizeof lim ? size : sizeof lim);
+        return OK;
+    }
     default: r = ERR_PARAM;
     }
     if (r == OK)
@@ -356,7 +371,7 @@ static int open_handle(int ch, int flags, int lin)
     int slot = -1, others = 0, init_taken = 0, excl = 0;
     if (nchans < 0)
         load_channels();
-    if (ch < 0 || ch >= nchans || !(flags & O_ACCEPT_VIRTUAL))
+    if (ch < 0 || ch >= nchans)
         return ERR_NOTFOUND;
     if ((lin && chans[ch].kind != 'h') || ((flags & (O_CAN_FD | O_CAN_FD_NONISO)) && chans[ch].kind == 'c')
         || ((flags & O_CAN_XL) && chans[ch].kind != 'x'))
@@ -865,9 +880,16 @@ int linWriteWakeup(int hnd, unsigned count, unsigned interval)
     LIN_LOCKED(h);
     if (!h->buson)
         DONE(LIN_NOTRUNNING);
-    for (unsigned i = 0; i < (count ? count : 1); i++)
+    /* The wakeups follow each other at the interval (at least 1 ms), so each gets its own timestamp. */
+    unsigned ms = interval ? interval : 1;
+    for (unsigned i = 0, n = count ? count : 1; i < n && h->buson; i++) {
         lin_frame(h, h, 0, NULL, 0, L_WAKEUP);
-    (void)interval;
+        if (i + 1 < n) {
+            pthread_mutex_unlock(&mu);
+            nanosleep(&(struct timespec){ ms / 1000, (long)(ms % 1000) * 1000000 }, NULL);
+            pthread_mutex_lock(&mu);
+        }
+    }
     DONE(LIN_OK);
 }
 
