@@ -2,6 +2,7 @@ using Google.Protobuf.WellKnownTypes;
 using Grpc.Core;
 using Kvaser.CanKing.Protos.Frame;
 using Kvaser.CanKing.Protos.Measurement;
+using Kvaser.CanKing.Protos.Status;
 
 namespace CanKingService.Tests.EndToEnd;
 
@@ -75,17 +76,7 @@ public sealed class DatabaseJobTests(ServiceFixture service)
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
             while (!done(frames))
             {
-                var next = call.ResponseStream.MoveNext(timeout.Token);
-                while (frames.Count == 0 && !next.IsCompleted)
-                {
-                    await send();
-                    await Task.WhenAny(next, Task.Delay(50));
-                }
-                if (!await next)
-                {
-                    break;
-                }
-                frames.AddRange(call.ResponseStream.Current.Items);
+                frames.AddRange((await Next(call.ResponseStream, frames.Count == 0 ? send : null, timeout.Token)).Items);
             }
         }
         catch (RpcException e) when (e.StatusCode == StatusCode.Cancelled)
@@ -97,6 +88,19 @@ public sealed class DatabaseJobTests(ServiceFixture service)
             await call.RequestStream.CompleteAsync();
         }
         return frames;
+    }
+
+    /// <summary>The next item of a stream, running <paramref name="poke"/> while it is silent.</summary>
+    private static async Task<T> Next<T>(IAsyncStreamReader<T> stream, Func<Task>? poke, CancellationToken cancellationToken)
+    {
+        var next = stream.MoveNext(cancellationToken);
+        while (poke is not null && !next.IsCompleted)
+        {
+            await poke();
+            await Task.WhenAny(next, Task.Delay(50));
+        }
+        Assert.True(await next);
+        return stream.Current;
     }
 
     private Task Send(string channel, int id, CanFrameFlag kind, params uint[] data) =>
@@ -321,25 +325,31 @@ public sealed class DatabaseJobTests(ServiceFixture service)
         try
         {
             await AddProcessor(new DataProcessorNodeProperties { BaseNode = Node(db), DatabasesSettings = new DatabasesSettings { DatabaseFiles = { DataFile("missing.dbc") } } });
-            // Each refused update sets the node's error, which the status stream reports as it changes.
+            // Each refused update sets the node's error, which the status stream reports when it changes.
             string[] files = [DataFile("broken.dbc"), DataFile("missing2.dbc")];
-            var errors = new HashSet<string>();
+            string[] errors = ["Could not open the file " + files[0] + ".", "The file was not found."];
             var updates = 0;
-            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
-            while (errors.Count < 2)
+            async Task Update()
             {
-                var next = status.ResponseStream.MoveNext(timeout.Token);
-                while (!next.IsCompleted)
-                {
-                    var update = new DataProcessorNodeProperties { BaseNode = Node(db), DatabasesSettings = new DatabasesSettings { DatabaseFiles = { files[updates++ % 2] } } };
-                    var refused = await Assert.ThrowsAsync<RpcException>(() => _client.UpdateDataProcessorAsync(new AddOrUpdateDataProcessorRequest { DataProcessor = update }).ResponseAsync);
-                    Assert.Equal(StatusCode.InvalidArgument, refused.StatusCode);
-                    await Task.WhenAny(next, Task.Delay(50));
-                }
-                Assert.True(await next);
-                errors.UnionWith(status.ResponseStream.Current.Items.Where(s => s.NodeId == db && s.ErrorStatus is not null).Select(s => s.ErrorStatus.Errors));
+                var update = new DataProcessorNodeProperties { BaseNode = Node(db), DatabasesSettings = new DatabasesSettings { DatabaseFiles = { files[updates++ % 2] } } };
+                var refused = await Assert.ThrowsAsync<RpcException>(() => _client.UpdateDataProcessorAsync(new AddOrUpdateDataProcessorRequest { DataProcessor = update }).ResponseAsync);
+                Assert.Equal(StatusCode.InvalidArgument, refused.StatusCode);
             }
-            Assert.Equal(["Could not open the file " + files[0] + ".", "The file was not found."], errors.Order());
+            bool Reports(NodeStatuses s, string? error) => s.Items.Any(i => i.NodeId == db && (error is null || i.ErrorStatus?.Errors == error));
+
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+            // Updates go on until the stream has taken hold; then each one is awaited.
+            while (!Reports(await Next(status.ResponseStream, Update, timeout.Token), null))
+            {
+            }
+            for (var i = 0; i < 2; i++)
+            {
+                var error = errors[updates % 2];
+                await Update();
+                while (!Reports(await Next(status.ResponseStream, null, timeout.Token), error))
+                {
+                }
+            }
 
             var protocols = await _client.GetProtocolsInDatabaseFilesAsync(new GetProtocolsInDatabaseFilesRequest { Files = { files[1], DataFile("vehicle.dbc") } });
             Assert.Equal(["CAN"], protocols.Protocols);
