@@ -272,10 +272,13 @@ public sealed class RunTests(ServiceFixture service)
         var perFrame = (await _client.GetFrameEnvelopes(request).ResponseStream.ReadAllAsync().ToListAsync()).SelectMany(r => r.Envelopes).Single();
         var speedEnvelope = perFrame.SignalEnvelopes.Single(e => e.SignalQualifiedName == "vehicle.EngineData.Speed");
         var speeds = between.Select(f => f.SignalValues.Single(v => v.QualifiedName == "vehicle.EngineData.Speed").DoubleValue).ToArray();
-        Assert.Equal((speeds.Min(), speeds.Max()), (speedEnvelope.MinValues.Min(), speedEnvelope.MaxValues.Max()));
+        // Frames sent before the subscription took hold may be missing from the envelope.
+        Assert.Equal(speeds.Max(), speedEnvelope.MaxValues.Max());
+        Assert.InRange(speedEnvelope.MinValues.Min(), speeds.Min(), speeds.Max());
         request.SignalQualifiedNames.Add("vehicle.EngineData.Speed");
         var perSignal = (await _client.GetFrameEnvelopes(request).ResponseStream.ReadAllAsync().ToListAsync()).SelectMany(r => r.SignalEnvelopes).Single();
-        Assert.Equal((speeds.Min(), speeds.Max()), (perSignal.MinValues.Min(), perSignal.MaxValues.Max()));
+        Assert.Equal(speeds.Max(), perSignal.MaxValues.Max());
+        Assert.InRange(perSignal.MinValues.Min(), speeds.Min(), speeds.Max());
 
         await _client.UnsubscribeFromDataAsync(new Empty(), headers);
         await Ends(call.ResponseStream);
