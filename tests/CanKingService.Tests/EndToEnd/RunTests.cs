@@ -207,7 +207,8 @@ public sealed class RunTests(ServiceFixture service)
         Func<NodeStatuses, bool> c1Counted = s => s.Items.Any(i => i.NodeId == "c1" && i.BusStatus?.RxMessageCounter > 0);
 
         var status = (await Receive(call.ResponseStream, c1Counted, send)).Items.Last(i => i.NodeId == "c1");
-        Assert.Equal((StatusLevel.Ok, "c1"), (status.BusStatus.BusOnStatus, status.NodeName));
+        // The channel's transmitter shares its id, so the merged status may carry either name.
+        Assert.Equal((StatusLevel.Ok, "c1"), (status.BusStatus.BusOnStatus, status.NodeName[..2]));
         var sender = await Receive(call.ResponseStream, s => s.Items.Any(i => i.NodeId == "c0" && i.BusStatus?.TxMessageCounter > 0), send);
         Assert.NotNull(sender);
 
