@@ -80,7 +80,7 @@ public sealed class RunTests(ServiceFixture service)
         Assert.Equal(StatusCode.FailedPrecondition, twice.StatusCode);
 
         await _client.SendMessageAsync(new SendMessageRequest { ChannelIdentifier = "c0", Frame = CanFrame(0x123, 1, 2, 3) });
-        var frames = await Poll(History, f => f.Any(x => x.SourceId == "c1"));
+        var frames = await Poll(History, f => f.Any(x => x.SourceId == "c1") && f.Any(x => x.Tx));
         Assert.Contains(frames, f => (f.SourceId, f.Id, f.Tx) == ("c1", 0x123, false) && f.Data.SequenceEqual<uint>([1, 2, 3]));
         Assert.Contains(frames, f => (f.SourceId, f.Id, f.Tx) == ("c0", 0x123, true));
 
