@@ -84,17 +84,18 @@ public sealed class DeviceTests(ServiceFixture service)
         using var call = _devices.SubscribeForEvents(new Empty(), client);
         try
         {
-            await _devices.GetDevicesAsync(new GetDevicesRequest());
-            using var again = _devices.SubscribeForEvents(new Empty(), client);
-            var refused = await Assert.ThrowsAsync<RpcException>(() => again.ResponseStream.MoveNext());
-            Assert.Equal(StatusCode.FailedPrecondition, refused.StatusCode);
-
             File.WriteAllText(service.ChannelsFile, "xx@0,hh@1,c@2");
             var listed = await _devices.GetDevicesAsync(new GetDevicesRequest { IncludeVirtual = true });
             Assert.Equal("VIF-C", listed.Devices[2].ProductCode);
             var plugged = await NextEvent(call.ResponseStream);
             Assert.Equal(DeviceEvent.ListChanged, plugged.EventType);
             Assert.Equal([0, 1, 2, 3, 4], plugged.Devices.Items.SelectMany(d => d.Channels).Select(c => c.ChannelNumber));
+
+            // The first subscription holds now, so a second one under the same client id is refused.
+            using var again = _devices.SubscribeForEvents(new Empty(), client);
+            using var refusedTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+            var refused = await Assert.ThrowsAsync<RpcException>(() => again.ResponseStream.MoveNext(refusedTimeout.Token));
+            Assert.Equal(StatusCode.FailedPrecondition, refused.StatusCode);
 
             var classicOnly = await _devices.GetCanChannelBusSpeedsAsync(new GetCanChannelBusSpeedsRequest { ChannelNumber = 4 });
             Assert.NotEmpty(classicOnly.AvailableBusSpeeds);
