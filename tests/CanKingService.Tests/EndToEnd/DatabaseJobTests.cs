@@ -326,7 +326,9 @@ public sealed class DatabaseJobTests(ServiceFixture service)
         {
             await AddProcessor(new DataProcessorNodeProperties { BaseNode = Node(db), DatabasesSettings = new DatabasesSettings { DatabaseFiles = { DataFile("missing.dbc") } } });
             // Each refused update sets the node's error, which the status stream reports when it changes.
-            string[] files = [DataFile("broken.dbc"), DataFile("missing2.dbc")];
+            // A privileged caller's files under the temp folder are read in place, so the missing file
+            // lies outside it, wherever the tests run.
+            string[] files = [DataFile("broken.dbc"), Path.Combine("/", "ck-" + db, "missing2.dbc")];
             string[] errors = ["Could not open the file " + files[0] + ".", "The file was not found."];
             var updates = 0;
             async Task Update()
