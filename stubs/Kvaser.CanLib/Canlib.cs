@@ -63,9 +63,6 @@ public static unsafe class Canlib
         public uint overruns;
     }
 
-    /// <summary>Notification callback: handle, context and the notify flag that fired.</summary>
-    public delegate void kvCallbackDelegate(int hnd, IntPtr context, int notifyEvent);
-
     public const int canOPEN_EXCLUSIVE = 0x0008;
     public const int canOPEN_ACCEPT_VIRTUAL = 0x0020;
     public const int canOPEN_OVERRIDE_EXCLUSIVE = 0x0040;
@@ -90,30 +87,7 @@ public static unsafe class Canlib
 
     public const int canVERSION_CANLIB32_PRODVER32 = 6;
 
-    public const int canNOTIFY_RX = 0x1;
-    public const int canNOTIFY_STATUS = 0x8;
-    public const int canNOTIFY_BUSONOFF = 0x20;
-    public const int canNOTIFY_REMOVED = 0x40;
-
     public const int canHWTYPE_VIRTUAL = 1;
-
-    public const int canBITRATE_1M = -1;
-    public const int canBITRATE_500K = -2;
-    public const int canBITRATE_250K = -3;
-    public const int canBITRATE_125K = -4;
-    public const int canBITRATE_100K = -5;
-    public const int canBITRATE_62K = -6;
-    public const int canBITRATE_50K = -7;
-    public const int canBITRATE_83K = -8;
-    public const int canBITRATE_10K = -9;
-
-    public const int canFD_BITRATE_500K_80P = -1000;
-    public const int canFD_BITRATE_1M_80P = -1001;
-    public const int canFD_BITRATE_2M_80P = -1002;
-    public const int canFD_BITRATE_4M_80P = -1003;
-    public const int canFD_BITRATE_8M_60P = -1004;
-    public const int canFD_BITRATE_8M_80P = -1005;
-    public const int canFD_BITRATE_2M_60P = -1007;
 
     /// <summary>Items of <see cref="canGetChannelData"/>.</summary>
     public const int canCHANNELDATA_CHANNEL_CAP = 1;
@@ -128,8 +102,6 @@ public static unsafe class Canlib
     public const int canCHANNELDATA_MAX_BITRATE = 10;
     public const int canCHANNELDATA_CLOCK_INFO = 11;
     public const int canCHANNELDATA_BUS_PARAM_LIMITS = 12;
-
-    private static readonly HashSet<kvCallbackDelegate> _callbacks = [];
 
     /// <summary>Initializes the library.</summary>
     [DllImport(Native)]
@@ -197,20 +169,6 @@ public static unsafe class Canlib
         {
             return canWriteNative(handle, new CLong(id), p, (uint)dlc, (uint)flags);
         }
-    }
-
-    /// <summary>Reads a frame, waiting at most timeout ms.</summary>
-    public static canStatus canReadWait(int handle, out int id, byte[] msg, out int dlc, out int flags, out long time, long timeout)
-    {
-        var buffer = stackalloc byte[64];
-        var status = canReadWaitNative(handle, out var cid, buffer, out var d, out var f, out var t, new CULong((nuint)timeout));
-        (id, dlc, flags, time) = ((int)cid.Value, (int)d, (int)f, (long)t.Value);
-        if (status == canStatus.canOK)
-        {
-            new ReadOnlySpan<byte>(buffer, Math.Min(Math.Min(dlc, 64), msg.Length)).CopyTo(msg);
-        }
-
-        return status;
     }
 
     /// <summary>Reads the status word (canSTAT_* flags).</summary>
@@ -288,20 +246,6 @@ public static unsafe class Canlib
         return status;
     }
 
-    /// <summary>Calls cb on the events in notifyFlags; a null cb stops the calls.</summary>
-    public static canStatus kvSetNotifyCallback(int handle, kvCallbackDelegate? cb, IntPtr context, int notifyFlags)
-    {
-        if (cb is not null)
-        {
-            lock (_callbacks)
-            {
-                _callbacks.Add(cb);
-            }
-        }
-
-        return kvSetNotifyCallbackNative(handle, cb, context, (uint)notifyFlags);
-    }
-
     /// <summary>Creates a time domain: handles in it share one time base.</summary>
     public static canStatus kvTimeDomainCreate(out object domain)
     {
@@ -337,9 +281,6 @@ public static unsafe class Canlib
     [DllImport(Native, EntryPoint = "canWrite")]
     private static extern canStatus canWriteNative(int handle, CLong id, void* msg, uint dlc, uint flags);
 
-    [DllImport(Native, EntryPoint = "canReadWait")]
-    private static extern canStatus canReadWaitNative(int handle, out CLong id, void* msg, out uint dlc, out uint flags, out CULong time, CULong timeout);
-
     [DllImport(Native, EntryPoint = "canReadStatus")]
     private static extern canStatus canReadStatusNative(int handle, out CULong flags);
 
@@ -357,9 +298,6 @@ public static unsafe class Canlib
 
     [DllImport(Native, EntryPoint = "canGetChannelData")]
     private static extern canStatus canGetChannelDataNative(int channel, int item, void* buffer, nuint size);
-
-    [DllImport(Native, EntryPoint = "kvSetNotifyCallback")]
-    private static extern canStatus kvSetNotifyCallbackNative(int handle, kvCallbackDelegate? cb, IntPtr context, uint notifyFlags);
 
     [DllImport(Native, EntryPoint = "kvTimeDomainCreate")]
     private static extern canStatus kvTimeDomainCreateNative(out IntPtr domain);
