@@ -44,9 +44,6 @@ enum { LIN_OK = 0, LIN_NOMSG = -1, LIN_NOTRUNNING = -3, LIN_MASTERONLY = -5, LIN
 #define STAT_ERROR_ACTIVE 0x8ul
 #define STAT_RX_PENDING 0x20ul
 
-#define NOTIFY_RX 0x1u
-#define NOTIFY_BUSONOFF 0x20u
-
 #define MAX_CH 32
 #define MAX_H 128
 #define QMAX 4096
@@ -55,7 +52,6 @@ enum { LIN_OK = 0, LIN_NOMSG = -1, LIN_NOTRUNNING = -3, LIN_MASTERONLY = -5, LIN
 
 typedef struct msg { struct msg *next; int64_t t; long id; unsigned flags, dlc, len; uint8_t data[]; } msg_t;
 typedef struct { int64_t base; } domain_t;
-typedef void (*notify_cb)(int hnd, void *ctx, int event);
 typedef struct { char kind; int bus, card, on_card; } chan_t;
 typedef struct { int silent, tx_err; long nominal, data, xl; unsigned st[5], load; int64_t busy, stat_t, last_t; } chst_t;
 typedef struct {
@@ -66,7 +62,6 @@ typedef struct {
     domain_t *dom;
     msg_t *head, *tail;
     int count;
-    notify_cb cb; void *ctx; unsigned nflags;
     struct { int set; unsigned len; uint8_t d[8]; } resp[64];
 } hnd_t;
 
@@ -151,12 +146,6 @@ static int chan_on(int ch, int bus)
     return 0;
 }
 
-static void notify(int i, unsigned what)
-{
-    if (hs[i].cb && (hs[i].nflags & what))
-        hs[i].cb(i, hs[i].ctx, (int)what);
-}
-
 static void enqueue(int i, const msg_t *m, unsigned extra)
 {
     hnd_t *h = &hs[i];
@@ -179,7 +168,6 @@ static void enqueue(int i, const msg_t *m, unsigned extra)
     h->tail = c;
     h->count++;
     pthread_cond_broadcast(&cv[i]);
-    notify(i, NOTIFY_RX);
 }
 
 static msg_t *pop(hnd_t *h)
@@ -441,7 +429,6 @@ int canBusOn(int hnd)
             cs[h->ch].stat_t = now_ns();
         h->buson = 1;
         h->buson_t = now_ns();
-        notify(hnd, NOTIFY_BUSONOFF);
     }
     DONE(OK);
 }
@@ -449,10 +436,7 @@ int canBusOn(int hnd)
 int canBusOff(int hnd)
 {
     LOCKED(h);
-    if (h->buson) {
-        h->buson = 0;
-        notify(hnd, NOTIFY_BUSONOFF);
-    }
+    h->buson = 0;
     DONE(OK);
 }
 
@@ -698,15 +682,6 @@ int canGetBusStatistics(int hnd, bus_stats_t *st, size_t size)
     chst_t *s = &cs[h->ch];
     bus_stats_t v = { s->st[0], s->st[1], s->st[2], s->st[3], s->st[4], s->load, h->overruns };
     memcpy(st, &v, size < sizeof v ? size : sizeof v);
-    DONE(OK);
-}
-
-int kvSetNotifyCallback(int hnd, notify_cb cb, void *ctx, unsigned flags)
-{
-    LOCKED(h);
-    h->cb = cb;
-    h->ctx = ctx;
-    h->nflags = cb ? flags : 0;
     DONE(OK);
 }
 
