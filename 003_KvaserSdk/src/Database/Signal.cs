@@ -65,10 +65,7 @@ public sealed class Signal
     /// The database part of "db.msg.sig".
     /// </summary>
     public static string GetDatabaseName(string qualifiedSignalName)
-    {
-        var parts = qualifiedSignalName.Split('.');
-        return parts.Length < 3 ? string.Empty : string.Join('.', parts[..^2]);
-    }
+        => Message.GetDatabaseName(Message.GetDatabaseName(qualifiedSignalName));
 
     /// <summary>
     /// The message part of "db.msg.sig".
