@@ -284,12 +284,6 @@ public static class Kvlclib
         return handle?.Converter is { } converter ? converter.Set(property, value) : Status.Param;
     }
 
-    /// <summary>Sets a property.</summary>
-    public static Status SetProperty(Handle handle, Property property, int value) => SetProperty(handle, property, (long)value);
-
-    /// <summary>Sets a character property.</summary>
-    public static Status SetProperty(Handle handle, Property property, char value) => SetProperty(handle, property, (long)value);
-
     /// <summary>1 when a converted CAN message carried an overrun flag.</summary>
     public static Status IsOverrunActive(Handle handle, out int overrun)
     {
