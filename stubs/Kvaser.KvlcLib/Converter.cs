@@ -271,7 +271,7 @@ internal class TextLogWriter : EventWriter
 
     private string Seconds(string whole, long nanos, int decimals)
     {
-        return decimals == 0 ? whole.ToString() : $"{whole}{DecimalChar}{nanos.ToString("D9")[..decimals]}";
+        return decimals == 0 ? whole : $"{whole}{DecimalChar}{nanos.ToString("D9")[..decimals]}";
     }
 
     private static string Kind(Kvmlib.LogMsg m) => m switch
