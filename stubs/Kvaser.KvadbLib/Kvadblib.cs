@@ -10,7 +10,6 @@ public static partial class Kvadblib
     public enum Status
     {
         OK = 0,
-        ERR_FAIL = -1,
         ERR_NO_DATABASE = -2,
         ERR_PARAM = -3,
         ERR_NO_MSG = -4,
@@ -39,7 +38,7 @@ public static partial class Kvadblib
     public enum SignalEncoding { Intel, Motorola }
 
     /// <summary>Value representation of a signal.</summary>
-    public enum SignalType { INVALID, SIGNED, UNSIGNED, FLOAT, DOUBLE }
+    public enum SignalType { SIGNED, UNSIGNED, FLOAT, DOUBLE }
 
     /// <summary>Type of an attribute.</summary>
     public enum AttributeType { Int, Float, String, Enum, Hex }
