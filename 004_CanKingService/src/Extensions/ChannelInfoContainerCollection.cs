@@ -29,7 +29,7 @@ internal sealed class ChannelInfoContainerCollection : IDisposable
                 is_silent = (byte)(node is ICanChannelNode { Configuration.SilentMode: true } ? 1 : 0),
                 protocol = (byte)(node switch
                 {
-                    ICanChannelNode can => (Kvaser.Sdk.Can.CanMode)can.Configuration.CanMode == Kvaser.Sdk.Can.CanMode.Can ? FrameProtocol.Can : FrameProtocol.Canfd,
+                    ICanChannelNode can => can.Configuration.CanMode == Kvaser.CanKing.Protos.Measurement.CanMode.Can ? FrameProtocol.Can : FrameProtocol.Canfd,
                     _ => FrameProtocol.Lin,
                 }),
             };
