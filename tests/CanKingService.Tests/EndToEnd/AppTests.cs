@@ -14,16 +14,12 @@ public sealed class AppTests(ServiceFixture service)
 
     private static async Task<LogMessage> NextLog(IAsyncStreamReader<LogMessages> stream, List<LogMessage> seen, Func<LogMessage, bool> match)
     {
-        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-        while (await stream.MoveNext(timeout.Token))
+        var batch = await Streams.Receive(stream, b =>
         {
-            seen.AddRange(stream.Current.Items);
-            if (stream.Current.Items.FirstOrDefault(match) is { } found)
-            {
-                return found;
-            }
-        }
-        throw new InvalidOperationException("The log stream ended.");
+            seen.AddRange(b.Items);
+            return b.Items.Any(match);
+        });
+        return batch.Items.First(match);
     }
 
     [Fact]
@@ -50,10 +46,7 @@ public sealed class AppTests(ServiceFixture service)
             Assert.DoesNotContain(seen, m => m.Message.Contains("Cleared the status"));
 
             await _app.UnsubscribeFromLogAsync(new Empty(), client);
-            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-            while (await call.ResponseStream.MoveNext(timeout.Token))
-            {
-            }
+            await Streams.Ends(call.ResponseStream);
         }
         finally
         {

@@ -76,7 +76,7 @@ public sealed class DatabaseJobTests(ServiceFixture service)
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
             while (!done(frames))
             {
-                frames.AddRange((await Next(call.ResponseStream, frames.Count == 0 ? send : null, timeout.Token)).Items);
+                frames.AddRange((await Streams.Next(call.ResponseStream, frames.Count == 0 ? send : null, timeout.Token)).Items);
             }
         }
         catch (RpcException e) when (e.StatusCode == StatusCode.Cancelled)
@@ -88,19 +88,6 @@ public sealed class DatabaseJobTests(ServiceFixture service)
             await call.RequestStream.CompleteAsync();
         }
         return frames;
-    }
-
-    /// <summary>The next item of a stream, running <paramref name="poke"/> while it is silent.</summary>
-    private static async Task<T> Next<T>(IAsyncStreamReader<T> stream, Func<Task>? poke, CancellationToken cancellationToken)
-    {
-        var next = stream.MoveNext(cancellationToken);
-        while (poke is not null && !next.IsCompleted)
-        {
-            await poke();
-            await Task.WhenAny(next, Task.Delay(50));
-        }
-        Assert.True(await next);
-        return stream.Current;
     }
 
     private Task Send(string channel, int id, CanFrameFlag kind, params uint[] data) =>
@@ -341,14 +328,14 @@ public sealed class DatabaseJobTests(ServiceFixture service)
 
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
             // Updates go on until the stream has taken hold; then each one is awaited.
-            while (!Reports(await Next(status.ResponseStream, Update, timeout.Token), null))
+            while (!Reports(await Streams.Next(status.ResponseStream, Update, timeout.Token), null))
             {
             }
             for (var i = 0; i < 2; i++)
             {
                 var error = errors[updates % 2];
                 await Update();
-                while (!Reports(await Next(status.ResponseStream, null, timeout.Token), error))
+                while (!Reports(await Streams.Next(status.ResponseStream, null, timeout.Token), error))
                 {
                 }
             }

@@ -10,13 +10,6 @@ public sealed class DeviceTests(ServiceFixture service)
 {
     private readonly DeviceService.DeviceServiceClient _devices = new(service.Channel);
 
-    private static async Task<DeviceEventArgs> NextEvent(IAsyncStreamReader<DeviceEventArgs> stream)
-    {
-        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-        Assert.True(await stream.MoveNext(timeout.Token));
-        return stream.Current;
-    }
-
     [Fact]
     public async Task GetDevices_gives_each_channel_its_protocols_capabilities_clock_and_limits()
     {
@@ -87,7 +80,7 @@ public sealed class DeviceTests(ServiceFixture service)
             File.WriteAllText(service.ChannelsFile, "xx@0,hh@1,c@2");
             var listed = await _devices.GetDevicesAsync(new GetDevicesRequest { IncludeVirtual = true });
             Assert.Equal("VIF-C", listed.Devices[2].ProductCode);
-            var plugged = await NextEvent(call.ResponseStream);
+            var plugged = await Streams.Receive(call.ResponseStream, _ => true);
             Assert.Equal(DeviceEvent.ListChanged, plugged.EventType);
             Assert.Equal([0, 1, 2, 3, 4], plugged.Devices.Items.SelectMany(d => d.Channels).Select(c => c.ChannelNumber));
 
@@ -102,7 +95,7 @@ public sealed class DeviceTests(ServiceFixture service)
             Assert.Empty(classicOnly.AvailableBusSpeedsFd);
 
             File.WriteAllText(service.ChannelsFile, "xx@0,hh@1");
-            var unplugged = await NextEvent(call.ResponseStream);
+            var unplugged = await Streams.Receive(call.ResponseStream, _ => true);
             Assert.Equal(2, unplugged.Devices.Items.Count);
 
             await _devices.UnsubscribeFromEventsAsync(new Empty(), client);

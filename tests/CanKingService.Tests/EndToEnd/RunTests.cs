@@ -112,8 +112,8 @@ public sealed class RunTests(ServiceFixture service)
         using var b = _client.SubscribeForEvents(new Empty(), ServiceFixture.Client("events-b"));
         // An empty setup set again changes nothing but is announced; it shows both subscriptions are in place.
         Func<Task> poke = () => _client.SetSetupAsync(new SetMeasurementSetupRequest { Setup = new MeasurementSetup() }).ResponseAsync;
-        await Receive(a.ResponseStream, e => e.EventType == MeasurementEvent.SetupChanged, poke);
-        await Receive(b.ResponseStream, e => e.EventType == MeasurementEvent.SetupChanged, poke);
+        await Streams.Receive(a.ResponseStream, e => e.EventType == MeasurementEvent.SetupChanged, poke);
+        await Streams.Receive(b.ResponseStream, e => e.EventType == MeasurementEvent.SetupChanged, poke);
         using var again = _client.SubscribeForEvents(new Empty(), ServiceFixture.Client("events-a"));
         var duplicate = await Assert.ThrowsAsync<RpcException>(() => again.ResponseStream.MoveNext(new CancellationTokenSource(5000).Token));
         Assert.Equal(StatusCode.FailedPrecondition, duplicate.StatusCode);
@@ -121,49 +121,20 @@ public sealed class RunTests(ServiceFixture service)
         await WithPair(async () =>
         {
             Func<MeasurementEventArgs, bool> pairAdded = e => e.EventType == MeasurementEvent.SetupChanged && e.MeasurementSetup.Sources.Count == 2;
-            await Receive(a.ResponseStream, pairAdded);
-            await Receive(b.ResponseStream, pairAdded);
+            await Streams.Receive(a.ResponseStream, pairAdded);
+            await Streams.Receive(b.ResponseStream, pairAdded);
             await _client.UnsubscribeFromEventsAsync(new Empty(), ServiceFixture.Client("events-b"));
-            await Ends(b.ResponseStream);
+            await Streams.Ends(b.ResponseStream);
 
             await _client.StartMeasurementAsync(new Empty());
-            var started = await Receive(a.ResponseStream, e => e.EventType == MeasurementEvent.OnlineStatus);
+            var started = await Streams.Receive(a.ResponseStream, e => e.EventType == MeasurementEvent.OnlineStatus);
             Assert.True(started.OnlineStatus.IsOnline);
             await _client.StopMeasurementAsync(new Empty());
-            var stopped = await Receive(a.ResponseStream, e => e.EventType == MeasurementEvent.OnlineStatus);
+            var stopped = await Streams.Receive(a.ResponseStream, e => e.EventType == MeasurementEvent.OnlineStatus);
             Assert.Equal((false, started.OnlineStatus.OnlineCounter), (stopped.OnlineStatus.IsOnline, stopped.OnlineStatus.OnlineCounter));
         });
         await _client.UnsubscribeFromEventsAsync(new Empty(), ServiceFixture.Client("events-a"));
-        await Ends(a.ResponseStream);
-    }
-
-    /// <summary>Reads until an item passes <paramref name="match"/>, calling <paramref name="poke"/> while the stream is silent.</summary>
-    private static async Task<T> Receive<T>(IAsyncStreamReader<T> stream, Func<T, bool> match, Func<Task>? poke = null)
-    {
-        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-        while (true)
-        {
-            var next = stream.MoveNext(timeout.Token);
-            while (poke is not null && !next.IsCompleted)
-            {
-                await poke();
-                await Task.WhenAny(next, Task.Delay(50));
-            }
-            Assert.True(await next);
-            if (match(stream.Current))
-            {
-                return stream.Current;
-            }
-        }
-    }
-
-    /// <summary>Reads what was already under way until the server ends the stream.</summary>
-    private static async Task Ends<T>(IAsyncStreamReader<T> stream)
-    {
-        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
-        while (await stream.MoveNext(timeout.Token))
-        {
-        }
+        await Streams.Ends(a.ResponseStream);
     }
 
     [Fact]
@@ -185,17 +156,17 @@ public sealed class RunTests(ServiceFixture service)
         await call.RequestStream.WriteAsync(new SubscribeForDataRequest { FrameIds = { new FixedPosFrameIdentifier { Id = 0x123, SourceId = "c1" } } });
 
         // Frames flow until the subscription is in place; only the subscribed one comes back.
-        var frames = await Receive(call.ResponseStream, _ => true, () => _client.SendMessagesAsync(new SendMessagesRequest { ChannelIdentifier = "c0", Frames = { CanFrame(0x124), CanFrame(0x123, 9) } }).ResponseAsync);
+        var frames = await Streams.Receive(call.ResponseStream, _ => true, () => _client.SendMessagesAsync(new SendMessagesRequest { ChannelIdentifier = "c0", Frames = { CanFrame(0x124), CanFrame(0x123, 9) } }).ResponseAsync);
         Assert.All(frames.Items, f => Assert.Equal((0x123, "c1", false), (f.Id, f.SourceId, f.Tx)));
 
         // A new request replaces the subscription: now a signal, decoded by the databases node.
         await call.RequestStream.WriteAsync(new SubscribeForDataRequest { SignalQualifiedNames = { "vehicle.EngineData.Speed" } });
-        frames = await Receive(call.ResponseStream, f => f.Items.Any(x => x.Id == 0x100), () => _client.SendMessagesAsync(new SendMessagesRequest { ChannelIdentifier = "c0", Frames = { CanFrame(0x123, 1), CanFrame(0x100, 0xE8, 0x03, 0, 0, 0, 0, 0, 0) } }).ResponseAsync);
+        frames = await Streams.Receive(call.ResponseStream, f => f.Items.Any(x => x.Id == 0x100), () => _client.SendMessagesAsync(new SendMessagesRequest { ChannelIdentifier = "c0", Frames = { CanFrame(0x123, 1), CanFrame(0x100, 0xE8, 0x03, 0, 0, 0, 0, 0, 0) } }).ResponseAsync);
         var frame = Assert.Single(frames.Items);
         Assert.Equal(100.0, frame.SignalValues.Single(v => v.QualifiedName == "vehicle.EngineData.Speed").DoubleValue, 3);
 
         await _client.UnsubscribeFromDataAsync(new Empty(), headers);
-        await Ends(call.ResponseStream);
+        await Streams.Ends(call.ResponseStream);
     });
     [Fact]
     public Task Node_status_gives_bus_statistics_and_states_and_ClearStatus_resets_the_counters() => WithPair(async () =>
@@ -206,20 +177,20 @@ public sealed class RunTests(ServiceFixture service)
         Func<Task> send = () => _client.SendMessageAsync(new SendMessageRequest { ChannelIdentifier = "c0", Frame = CanFrame(0x300) }).ResponseAsync;
         Func<NodeStatuses, bool> c1Counted = s => s.Items.Any(i => i.NodeId == "c1" && i.BusStatus?.RxMessageCounter > 0);
 
-        var status = (await Receive(call.ResponseStream, c1Counted, send)).Items.Last(i => i.NodeId == "c1");
+        var status = (await Streams.Receive(call.ResponseStream, c1Counted, send)).Items.Last(i => i.NodeId == "c1");
         // The channel's transmitter shares its id, so the merged status may carry either name.
         Assert.Equal((StatusLevel.Ok, "c1"), (status.BusStatus.BusOnStatus, status.NodeName[..2]));
-        var sender = await Receive(call.ResponseStream, s => s.Items.Any(i => i.NodeId == "c0" && i.BusStatus?.TxMessageCounter > 0), send);
+        var sender = await Streams.Receive(call.ResponseStream, s => s.Items.Any(i => i.NodeId == "c0" && i.BusStatus?.TxMessageCounter > 0), send);
         Assert.NotNull(sender);
 
         await _client.ClearStatusAsync(new IdentifierRequest { Identifier = "c1" });
-        var cleared = await Receive(call.ResponseStream, s => s.Items.Any(i => i.NodeId == "c1" && i.BusStatus?.RxMessageCounter == 0));
+        var cleared = await Streams.Receive(call.ResponseStream, s => s.Items.Any(i => i.NodeId == "c1" && i.BusStatus?.RxMessageCounter == 0));
         Assert.NotNull(cleared);
         var unknown = await Assert.ThrowsAsync<RpcException>(() => _client.ClearStatusAsync(new IdentifierRequest { Identifier = "nope" }).ResponseAsync);
         Assert.Equal(StatusCode.InvalidArgument, unknown.StatusCode);
 
         await _client.UnsubscribeFromStatusAsync(new Empty(), headers);
-        await Ends(call.ResponseStream);
+        await Streams.Ends(call.ResponseStream);
     });
 
     [Fact]
@@ -252,7 +223,7 @@ public sealed class RunTests(ServiceFixture service)
         using var call = _client.SubscribeForData(headers);
         await call.RequestStream.WriteAsync(new SubscribeForDataRequest { SignalQualifiedNames = { "vehicle.EngineData.Speed" } });
         // Speed 0 until the subscription shows, then 1 to 5 km/h.
-        await Receive(call.ResponseStream, f => f.Items.Any(x => x.Id == 0x100), () =>
+        await Streams.Receive(call.ResponseStream, f => f.Items.Any(x => x.Id == 0x100), () =>
             _client.SendMessageAsync(new SendMessageRequest { ChannelIdentifier = "c0", Frame = CanFrame(0x100, 0, 0, 0, 0, 0, 0, 0, 0) }).ResponseAsync);
         for (var speed = 10u; speed <= 50; speed += 10)
         {
@@ -282,6 +253,6 @@ public sealed class RunTests(ServiceFixture service)
         Assert.Equal((0.0, 5.0), (perSignal.MinValues.Min(), perSignal.MaxValues.Max()));
 
         await _client.UnsubscribeFromDataAsync(new Empty(), headers);
-        await Ends(call.ResponseStream);
+        await Streams.Ends(call.ResponseStream);
     });
 }
