@@ -7,7 +7,7 @@ namespace CanKingService.Tests.Databases;
 
 public class DatabaseTests
 {
-    private static string DataFile(string name) => Path.Combine(AppContext.BaseDirectory, "Databases", "Data", name);
+    internal static string DataFile(string name) => Path.Combine(AppContext.BaseDirectory, "Databases", "Data", name);
 
     // Speed 1000 km/h (Intel), Temp -40 degC (Motorola, 12 bits, signed), Gear 2 "Second".
     private static readonly byte[] EngineData = [0x10, 0x27, 0xF9, 0xC2, 0, 0, 0, 0];

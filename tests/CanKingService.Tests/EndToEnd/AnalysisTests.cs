@@ -4,6 +4,7 @@ using Grpc.Core;
 using Kvaser.CanKing.Protos.DataAnalysis;
 using Kvaser.CanKing.Protos.Frame;
 using Kvaser.CanKing.Protos.Measurement;
+using static CanKingService.Tests.Databases.DatabaseTests;
 
 namespace CanKingService.Tests.EndToEnd;
 
@@ -15,8 +16,6 @@ public sealed class AnalysisTests(ServiceFixture service)
     private static readonly SemaphoreSlim RecordLock = new(1, 1);
     private static (string File, long StartedUnixS)? _recorded;
     private readonly DataAnalysisService.DataAnalysisServiceClient _analysis = new(service.Channel);
-
-    private static string Data(string name) => Path.Combine(AppContext.BaseDirectory, "Databases", "Data", name);
 
     private static AnalysisProcessingStep Databases(string file) => new() { DatabasesSettings = new DatabasesSettings { DatabaseFiles = { file } } };
 
@@ -162,7 +161,7 @@ public sealed class AnalysisTests(ServiceFixture service)
         {
             var processing = await _analysis.SetAnalysisProcessingAsync(new SetAnalysisProcessingRequest
             {
-                SessionId = sessionId, Steps = { Databases(Data("vehicle.dbc")), Filter("0x100") },
+                SessionId = sessionId, Steps = { Databases(DataFile("vehicle.dbc")), Filter("0x100") },
             });
             Assert.Empty(processing.StepErrors);
             var engine = Assert.Single(processing.FrameDefinitions, d => d.MessageQualifiedName == "vehicle.EngineData");
@@ -175,10 +174,10 @@ public sealed class AnalysisTests(ServiceFixture service)
 
             processing = await _analysis.SetAnalysisProcessingAsync(new SetAnalysisProcessingRequest
             {
-                SessionId = sessionId, Steps = { Databases(Data("broken.dbc")), Filter("0x800"), Databases(Data("missing.dbc")) },
+                SessionId = sessionId, Steps = { Databases(DataFile("broken.dbc")), Filter("0x800"), Databases(DataFile("missing.dbc")) },
             });
             Assert.Equal(
-                [(0, $"Could not open the file {Data("broken.dbc")}."), (1, "The node settings are not valid."), (2, "The file was not found.")],
+                [(0, $"Could not open the file {DataFile("broken.dbc")}."), (1, "The node settings are not valid."), (2, "The file was not found.")],
                 processing.StepErrors.Select(e => (e.StepIndex, e.Error)));
             frames = await After(sessionId, 0, 100);
             Assert.Contains(frames, f => f.Id == 0x300);
@@ -196,7 +195,7 @@ public sealed class AnalysisTests(ServiceFixture service)
         string sessionId = await Open();
         try
         {
-            await _analysis.SetAnalysisProcessingAsync(new SetAnalysisProcessingRequest { SessionId = sessionId, Steps = { Databases(Data("vehicle.dbc")) } });
+            await _analysis.SetAnalysisProcessingAsync(new SetAnalysisProcessingRequest { SessionId = sessionId, Steps = { Databases(DataFile("vehicle.dbc")) } });
             var messages = await Messages(_analysis.GetAnalysisFramesAfterTimestamp(new GetAnalysisFramesAfterTimestampRequest
             {
                 SessionId = sessionId, MaxCount = int.MaxValue,
@@ -236,7 +235,7 @@ public sealed class AnalysisTests(ServiceFixture service)
         string sessionId = await Open();
         try
         {
-            await _analysis.SetAnalysisProcessingAsync(new SetAnalysisProcessingRequest { SessionId = sessionId, Steps = { Databases(Data("vehicle.dbc")) } });
+            await _analysis.SetAnalysisProcessingAsync(new SetAnalysisProcessingRequest { SessionId = sessionId, Steps = { Databases(DataFile("vehicle.dbc")) } });
             var all = (await After(sessionId, 0)).Where(f => f.Id == 0x100).ToList();
 
             async Task<List<AnalysisSignalEnvelope>> Envelopes(ulong start, ulong end, uint width) =>
@@ -278,7 +277,7 @@ public sealed class AnalysisTests(ServiceFixture service)
 
         string missing = Path.Combine(Path.GetDirectoryName(service.SocketPath)!, "missing.kme50");
         await Fails($"Could not open the file {missing}.", () => _analysis.OpenAnalysisSessionAsync(new OpenAnalysisSessionRequest { LogFile = missing }).ResponseAsync);
-        await Fails("The node settings are not valid.", () => _analysis.OpenAnalysisSessionAsync(new OpenAnalysisSessionRequest { LogFile = Data("vehicle.dbc") }).ResponseAsync);
+        await Fails("The node settings are not valid.", () => _analysis.OpenAnalysisSessionAsync(new OpenAnalysisSessionRequest { LogFile = DataFile("vehicle.dbc") }).ResponseAsync);
         const string unknown = "no-such-session";
         await Fails("The identifier was not found.", () => _analysis.SetAnalysisProcessingAsync(new SetAnalysisProcessingRequest { SessionId = unknown }).ResponseAsync);
         await Fails("The identifier was not found.", () => After(unknown, 0));

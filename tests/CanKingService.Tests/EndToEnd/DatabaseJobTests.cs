@@ -3,6 +3,7 @@ using Grpc.Core;
 using Kvaser.CanKing.Protos.Frame;
 using Kvaser.CanKing.Protos.Measurement;
 using Kvaser.CanKing.Protos.Status;
+using static CanKingService.Tests.Databases.DatabaseTests;
 
 namespace CanKingService.Tests.EndToEnd;
 
@@ -13,8 +14,6 @@ public sealed class DatabaseJobTests(ServiceFixture service)
     private readonly MeasurementService.MeasurementServiceClient _client = new(service.Channel);
     private readonly string _tx = Guid.NewGuid().ToString();
     private readonly string _rx = Guid.NewGuid().ToString();
-
-    private static string DataFile(string name) => Path.Combine(AppContext.BaseDirectory, "Databases", "Data", name);
 
     private static BaseNodeProperties Node(string id) => new() { Identifier = id, Name = id };
 

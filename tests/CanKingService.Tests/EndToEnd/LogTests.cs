@@ -59,7 +59,7 @@ public sealed class LogTests(ServiceFixture service) : IDisposable
     {
         await using var status = new StatusRecorder(_client, "log-status");
         await using var setup = await Setup.CreateAsync(_client);
-        await setup.AddDatabasesAsync(Path.Combine(AppContext.BaseDirectory, "Databases", "Data", "vehicle.dbc"));
+        await setup.AddDatabasesAsync(Databases.DatabaseTests.DataFile("vehicle.dbc"));
         var byFrame = new TriggerSettings { FrameReceivedTrigger = new FrameReceivedTrigger { FrameId = "0x101" } };
         var bySignal = new TriggerSettings
         {
@@ -135,7 +135,7 @@ public sealed class LogTests(ServiceFixture service) : IDisposable
     public async Task A_signal_logger_writes_CSV_SIGNAL_through_a_DBC()
     {
         await using var setup = await Setup.CreateAsync(_client);
-        await setup.AddDatabasesAsync(Path.Combine(AppContext.BaseDirectory, "Databases", "Data", "vehicle.dbc"));
+        await setup.AddDatabasesAsync(Databases.DatabaseTests.DataFile("vehicle.dbc"));
         var file = Path.Combine(_folder.FullName, "signals.csv");
         await setup.AddTargetAsync(new TargetNodeProperties
         {

@@ -140,7 +140,7 @@ public sealed class RunTests(ServiceFixture service)
     [Fact]
     public Task Live_data_follows_the_frames_and_signals_the_client_asks_for() => WithPair(async () =>
     {
-        var dbc = Path.Combine(AppContext.BaseDirectory, "Databases", "Data", "vehicle.dbc");
+        var dbc = Databases.DatabaseTests.DataFile("vehicle.dbc");
         await _client.AddDataProcessorAsync(new AddOrUpdateDataProcessorRequest
         {
             DataProcessor = new DataProcessorNodeProperties
@@ -196,7 +196,7 @@ public sealed class RunTests(ServiceFixture service)
     [Fact]
     public Task The_stream_buffer_gives_past_frames_envelopes_and_property_names() => WithPair(async () =>
     {
-        var dbc = Path.Combine(AppContext.BaseDirectory, "Databases", "Data", "vehicle.dbc");
+        var dbc = Databases.DatabaseTests.DataFile("vehicle.dbc");
         await _client.AddDataProcessorAsync(new AddOrUpdateDataProcessorRequest
         {
             DataProcessor = new DataProcessorNodeProperties

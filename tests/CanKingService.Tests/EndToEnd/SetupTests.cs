@@ -157,7 +157,7 @@ public sealed class SetupTests(ServiceFixture service)
     {
         var folder = Path.Combine(Path.GetTempPath(), "ck-setup-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
-        var dbc = Path.Combine(AppContext.BaseDirectory, "Databases", "Data", "vehicle.dbc");
+        var dbc = Databases.DatabaseTests.DataFile("vehicle.dbc");
         var processors = new[]
         {
             new DataProcessorNodeProperties
@@ -330,7 +330,7 @@ public sealed class SetupTests(ServiceFixture service)
                 DataProcessor = new DataProcessorNodeProperties
                 {
                     BaseNode = new BaseNodeProperties { Identifier = "db", Name = "db" },
-                    DatabasesSettings = new DatabasesSettings { DatabaseFiles = { Path.Combine(AppContext.BaseDirectory, "Databases", "Data", "vehicle.dbc") } },
+                    DatabasesSettings = new DatabasesSettings { DatabaseFiles = { Databases.DatabaseTests.DataFile("vehicle.dbc") } },
                 },
                 PreviousNode = "can",
             });
