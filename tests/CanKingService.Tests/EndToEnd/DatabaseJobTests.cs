@@ -21,18 +21,7 @@ public sealed class DatabaseJobTests(ServiceFixture service)
     {
         foreach (var (id, number) in new[] { (_tx, 0), (_rx, 1) })
         {
-            await _client.AddSourceAsync(new AddOrUpdateSourceRequest
-            {
-                Source = new SourceNodeProperties
-                {
-                    BaseNode = Node(id),
-                    ChannelSettings = new ChannelSettings
-                    {
-                        ChannelNumber = number,
-                        CanConfiguration = new CanChannelConfiguration { CanMode = CanMode.Can, AccessMode = AccessMode.Init, BusParamsBitRate = 500000, BusParamsSamplePoint = 80 },
-                    },
-                },
-            });
+            await _client.AddSourceAsync(new AddOrUpdateSourceRequest { Source = Service.ServiceHost.CanChannel(id, number) });
         }
     }
 

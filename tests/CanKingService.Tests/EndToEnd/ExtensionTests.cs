@@ -248,8 +248,8 @@ public sealed class ExtensionTests(ServiceFixture service) : IDisposable
     private async Task InMeasurement(Func<Task> body, string section = Section)
     {
         await _app.InstallExtensionAsync(new InstallExtensionRequest { Path = Component(_name, section) });
-        await _measurement.AddSourceAsync(new AddOrUpdateSourceRequest { Source = CanChannel("xcan0", 0) });
-        await _measurement.AddSourceAsync(new AddOrUpdateSourceRequest { Source = CanChannel("xcan1", 1) });
+        await _measurement.AddSourceAsync(new AddOrUpdateSourceRequest { Source = Service.ServiceHost.CanChannel("xcan0", 0) });
+        await _measurement.AddSourceAsync(new AddOrUpdateSourceRequest { Source = Service.ServiceHost.CanChannel("xcan1", 1) });
         try
         {
             await body();
@@ -315,16 +315,6 @@ public sealed class ExtensionTests(ServiceFixture service) : IDisposable
     }
 
     private static BaseNodeProperties Node(string id) => new() { Identifier = id, Name = id };
-
-    private static SourceNodeProperties CanChannel(string id, int channelNumber) => new()
-    {
-        BaseNode = Node(id),
-        ChannelSettings = new ChannelSettings
-        {
-            ChannelNumber = channelNumber,
-            CanConfiguration = new CanChannelConfiguration { CanMode = CanMode.Can, AccessMode = AccessMode.Init, BusParamsBitRate = 500000, BusParamsSamplePoint = 80 },
-        },
-    };
 
     private string Component(string name, string section, string? licence = null)
     {
