@@ -5,7 +5,6 @@ using Google.Protobuf.WellKnownTypes;
 using Grpc.Core;
 using Kvaser.CanKing.Protos.App;
 using Kvaser.CanKing.Protos.DataAnalysis;
-using Kvaser.CanKing.Protos.Frame;
 using Kvaser.CanKing.Protos.Measurement;
 using Kvaser.KvlcLib;
 using Kvaser.Sdk.LogFile;
@@ -296,7 +295,7 @@ public sealed class ExtensionTests(ServiceFixture service) : IDisposable
         await _measurement.SendMessageAsync(new SendMessageRequest
         {
             ChannelIdentifier = "xcan1",
-            Frame = new WriteFrame { Id = id, Data = { data }, CanFrameFlags = new CanFrameFlags { Flags = { CanFrameFlag.Standard } } },
+            Frame = RunTests.CanFrame(id, data),
         });
         var deadline = DateTime.UtcNow.AddSeconds(5);
         while (true)

@@ -35,7 +35,7 @@ public sealed class LogTests(ServiceFixture service) : IDisposable
         }
 
         await _client.StartMeasurementAsync(new Empty());
-        await _client.SendMessagesAsync(new SendMessagesRequest { ChannelIdentifier = setup.Channel0, Frames = { Frame(0x123, 1, 2), Frame(0x456, 3) } });
+        await _client.SendMessagesAsync(new SendMessagesRequest { ChannelIdentifier = setup.Channel0, Frames = { RunTests.CanFrame(0x123, 1, 2), RunTests.CanFrame(0x456, 3) } });
         await Task.Delay(300);
         await _client.StopMeasurementAsync(new Empty());
 
@@ -93,9 +93,9 @@ public sealed class LogTests(ServiceFixture service) : IDisposable
         await _client.StartMeasurementAsync(new Empty());
         await WaitForAsync("frame", LoggerState.PreStart);
         await WaitForAsync("signal", LoggerState.PreStart);
-        await SendAsync(Frame(0x50), Frame(0x101));
+        await SendAsync(RunTests.CanFrame(0x50), RunTests.CanFrame(0x101));
         await WaitForAsync("frame", LoggerState.Started);
-        await SendAsync(Frame(0x100, 30, 0), Frame(0x100, 100, 0), Frame(0x60));
+        await SendAsync(RunTests.CanFrame(0x100, 30, 0), RunTests.CanFrame(0x100, 100, 0), RunTests.CanFrame(0x60));
         await WaitForAsync("signal", LoggerState.Started);
         await _client.StopMeasurementAsync(new Empty());
         await WaitForAsync("frame", LoggerState.Stopped);
@@ -123,7 +123,7 @@ public sealed class LogTests(ServiceFixture service) : IDisposable
         });
 
         await _client.StartMeasurementAsync(new Empty());
-        await _client.SendMessageAsync(new SendMessageRequest { ChannelIdentifier = setup.Channel0, Frame = Frame(0x123, 1) });
+        await _client.SendMessageAsync(new SendMessageRequest { ChannelIdentifier = setup.Channel0, Frame = RunTests.CanFrame(0x123, 1) });
         await _client.StopMeasurementAsync(new Empty());
 
         var error = await status.WaitForAsync(i => i.NodeId == "taken" && i.ErrorStatus is not null);
@@ -148,7 +148,7 @@ public sealed class LogTests(ServiceFixture service) : IDisposable
         });
 
         await _client.StartMeasurementAsync(new Empty());
-        await _client.SendMessageAsync(new SendMessageRequest { ChannelIdentifier = setup.Channel0, Frame = Frame(0x100, 100, 0, 0, 2, 0, 0, 0, 0) });
+        await _client.SendMessageAsync(new SendMessageRequest { ChannelIdentifier = setup.Channel0, Frame = RunTests.CanFrame(0x100, 100, 0, 0, 2, 0, 0, 0, 0) });
         await Task.Delay(300);
         await _client.StopMeasurementAsync(new Empty());
 
@@ -192,7 +192,7 @@ public sealed class LogTests(ServiceFixture service) : IDisposable
             await _client.StartMeasurementAsync(new Empty());
             foreach (var id in ids)
             {
-                await _client.SendMessageAsync(new SendMessageRequest { ChannelIdentifier = recording.Channel0, Frame = Frame(id, (uint)id) });
+                await _client.SendMessageAsync(new SendMessageRequest { ChannelIdentifier = recording.Channel0, Frame = RunTests.CanFrame(id, (uint)id) });
                 await Task.Delay(20);
             }
             await _client.StopMeasurementAsync(new Empty());
@@ -233,13 +233,6 @@ public sealed class LogTests(ServiceFixture service) : IDisposable
         Assert.True(await WaitForFileAsync(path), name);
         return File.ReadAllLines(path).Where(l => l.Contains(",CAN,")).ToArray();
     }
-
-    private static WriteFrame Frame(int id, params uint[] data) => new()
-    {
-        Id = id,
-        Data = { data },
-        CanFrameFlags = new CanFrameFlags { Flags = { CanFrameFlag.Standard } },
-    };
 
     /// <summary>Waits, bounded, for a file the logger saves in the background.</summary>
     private static async Task<bool> WaitForFileAsync(string path)

@@ -12,7 +12,7 @@ public sealed class RunTests(ServiceFixture service)
 {
     private readonly MeasurementService.MeasurementServiceClient _client = new(service.Channel);
 
-    private static WriteFrame CanFrame(int id, params uint[] data) => new()
+    internal static WriteFrame CanFrame(int id, params uint[] data) => new()
     {
         Id = id,
         Data = { data },
