@@ -1,6 +1,5 @@
 using System.Formats.Tar;
 using System.IO.Compression;
-using System.Text;
 using Google.Protobuf.WellKnownTypes;
 using Grpc.Core;
 using Kvaser.CanKing.Protos.App;
@@ -318,26 +317,8 @@ public sealed class ExtensionTests(ServiceFixture service) : IDisposable
     private string Component(string name, string section, string? licence = null)
     {
         var path = Path.Combine(_dir, name + ".wasm");
-        File.WriteAllBytes(path, [0, (byte)'a', (byte)'s', (byte)'m', 1, 0, 0, 0,
-            .. CustomSection("ck-standin", section), .. licence is null ? [] : CustomSection("ck-license", licence)]);
+        Extensions.ExtensionHostTests.WriteComponent(path, section, licence);
         return path;
-    }
-
-    private static byte[] CustomSection(string name, string text)
-    {
-        byte[] body = [.. Leb(name.Length), .. Encoding.UTF8.GetBytes(name), .. Encoding.UTF8.GetBytes(text)];
-        return [0, .. Leb(body.Length), .. body];
-    }
-
-    private static IEnumerable<byte> Leb(int value)
-    {
-        do
-        {
-            var low = (byte)(value & 0x7f);
-            value >>= 7;
-            yield return value == 0 ? low : (byte)(low | 0x80);
-        }
-        while (value != 0);
     }
 
     private string Info(string name, string tier, string ean = "")

@@ -100,11 +100,23 @@ public sealed unsafe class ExtensionHostTests : IDisposable
 
     private string Component(string section)
     {
-        var name = "ck-standin"u8.ToArray();
-        byte[] body = [.. Leb(name.Length), .. name, .. Encoding.UTF8.GetBytes(section)];
         var path = Path.Combine(_dir, "demo.wasm");
-        File.WriteAllBytes(path, [0, (byte)'a', (byte)'s', (byte)'m', 1, 0, 0, 0, 0, .. Leb(body.Length), .. body]);
+        WriteComponent(path, section);
         return path;
+    }
+
+    /// <summary>
+    /// Writes a component file for the stand-in host: the wasm magic, the <c>ck-standin</c> section and, when
+    /// given, a <c>ck-license</c> section.
+    /// </summary>
+    internal static void WriteComponent(string path, string section, string? licence = null) =>
+        File.WriteAllBytes(path, [0, (byte)'a', (byte)'s', (byte)'m', 1, 0, 0, 0,
+            .. CustomSection("ck-standin", section), .. licence is null ? [] : CustomSection("ck-license", licence)]);
+
+    private static byte[] CustomSection(string name, string text)
+    {
+        byte[] body = [.. Leb(name.Length), .. Encoding.UTF8.GetBytes(name), .. Encoding.UTF8.GetBytes(text)];
+        return [0, .. Leb(body.Length), .. body];
     }
 
     private static IEnumerable<byte> Leb(int value)
