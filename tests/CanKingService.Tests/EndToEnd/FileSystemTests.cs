@@ -150,7 +150,7 @@ public sealed class FileSystemTests(ServiceFixture service)
             var refused = await Assert.ThrowsAsync<RpcException>(() => Write(remoteFiles, Path.Combine(root, "remote.txt"), [1]));
             Assert.Equal(StatusCode.Unauthenticated, refused.StatusCode);
             Assert.False(File.Exists(Path.Combine(root, "remote.txt")));
-            var key = new Metadata { { "x-api-key", Convert.ToBase64String(Encoding.UTF8.GetBytes(service.ApiKey)) } };
+            var key = service.Key();
             Assert.Contains((await remoteFiles.GetEntriesAsync(new GetEntriesRequest { Path = root }, key)).Entries, e => e.Name == "link");
             var keyedOutside = await Assert.ThrowsAsync<RpcException>(() => remoteFiles.GetEntriesAsync(new GetEntriesRequest { Path = outside }, key).ResponseAsync);
             Assert.Equal(StatusCode.PermissionDenied, keyedOutside.StatusCode);

@@ -20,7 +20,7 @@ public sealed class ServiceCollection : ICollectionFixture<ServiceFixture>
 /// </summary>
 public sealed class ServiceFixture : IAsyncLifetime
 {
-    public readonly string ApiKey = Guid.NewGuid().ToString("N");
+    private readonly string _apiKey = Guid.NewGuid().ToString("N");
     private readonly string _folder = Path.Combine(Path.GetTempPath(), "ck-" + Guid.NewGuid().ToString("N")[..8]);
     private readonly StringBuilder _output = new();
     private Process? _process;
@@ -38,6 +38,9 @@ public sealed class ServiceFixture : IAsyncLifetime
     /// <summary>Headers that name the calling client, as subscriptions need.</summary>
     public static Metadata Client(string id) => new() { { "x-client-id", Convert.ToBase64String(Encoding.UTF8.GetBytes(id)) } };
 
+    /// <summary>Headers that carry the remote API key.</summary>
+    public Metadata Key() => new() { { "x-api-key", Convert.ToBase64String(Encoding.UTF8.GetBytes(_apiKey)) } };
+
     /// <summary>A channel to the TCP endpoint, the way a remote caller connects.</summary>
     public GrpcChannel Remote() => GrpcChannel.ForAddress($"http://127.0.0.1:{RemotePort}");
 
@@ -51,7 +54,7 @@ public sealed class ServiceFixture : IAsyncLifetime
         };
         start.Environment["CanKingServiceOptions__SocketPath"] = SocketPath;
         start.Environment["Kestrel__Endpoints__Remote__Url"] = $"http://127.0.0.1:{RemotePort}";
-        start.Environment["CANKING_REMOTE_API_KEY"] = ApiKey;
+        start.Environment["CANKING_REMOTE_API_KEY"] = _apiKey;
         start.Environment["CanKingServiceOptions__FileAccessRootPath"] = FileRoot;
         File.WriteAllText(ChannelsFile, "xx@0,hh@1");
         start.Environment["VCAN_CHANNELS"] = "@" + ChannelsFile;

@@ -1,4 +1,3 @@
-using System.Text;
 using Grpc.Core;
 using Kvaser.CanKing.Protos.Device;
 
@@ -29,7 +28,7 @@ public sealed class StartTests(ServiceFixture service)
         var refused = await Assert.ThrowsAsync<RpcException>(() => client.GetDevicesAsync(request).ResponseAsync);
         Assert.Equal(StatusCode.Unauthenticated, refused.StatusCode);
 
-        var key = new Metadata { { "x-api-key", Convert.ToBase64String(Encoding.UTF8.GetBytes(service.ApiKey)) } };
+        var key = service.Key();
         var response = await client.GetDevicesAsync(request, key);
         Assert.Equal(2, response.Devices.Count);
     }
