@@ -8,17 +8,19 @@ namespace CanKingService.Tests;
 /// </summary>
 internal static class DataFolderCleanup
 {
+    /// <summary>The machine-wide data folder.</summary>
+    internal static readonly string Root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Kvaser");
+
     [ModuleInitializer]
     internal static void Register()
     {
-        var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Kvaser");
-        if (!Directory.Exists(root))
+        if (!Directory.Exists(Root))
         {
             AppDomain.CurrentDomain.ProcessExit += (_, _) =>
             {
-                if (Directory.Exists(root))
+                if (Directory.Exists(Root))
                 {
-                    Directory.Delete(root, recursive: true);
+                    Directory.Delete(Root, recursive: true);
                 }
             };
         }

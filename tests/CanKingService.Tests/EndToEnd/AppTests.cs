@@ -58,7 +58,7 @@ public sealed class AppTests(ServiceFixture service)
     public async Task Licence_jobs_report_failure_against_the_refusing_server_and_store_nothing()
     {
         var ean = "test" + Random.Shared.NextInt64(1_000_000_000, 9_999_999_999);
-        var licenceFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Kvaser", "CanKing", "licenses", ean);
+        var licenceFile = Path.Combine(Licensing.LicenseStore.Directory, ean);
 
         var activated = await _app.ActivateLicenseAsync(new ActivateLicenseRequest { LicenseKey = "KEY-1234", ProductEan = ean, Version = "1.0" });
         var checkedLicence = await _app.CheckLicenseAsync(new CheckLicenseRequest { ProductEan = ean, Version = "1.0" });

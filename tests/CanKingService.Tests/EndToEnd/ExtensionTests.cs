@@ -29,7 +29,7 @@ public sealed class ExtensionTests(ServiceFixture service) : IDisposable
         signal=Speed,kmh,0,16,0.5,0,km/h
         filter=0,0,0,0,0
         """;
-    private static readonly string DataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Kvaser", "CanKing");
+    private static readonly string DataFolder = Path.Combine(DataFolderCleanup.Root, "CanKing");
     private static readonly string Installed = Path.Combine(DataFolder, "extensions");
     private readonly AppService.AppServiceClient _app = new(service.Channel);
     private readonly MeasurementService.MeasurementServiceClient _measurement = new(service.Channel);

@@ -14,11 +14,9 @@ public sealed class LicenseStoreCollection
 /// </summary>
 public sealed class LicenseStore : IDisposable
 {
-    private static readonly string Root = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Kvaser");
-    public static readonly string Directory = Path.Combine(Root, "CanKing", "licenses");
+    public static readonly string Directory = Path.Combine(DataFolderCleanup.Root, "CanKing", "licenses");
 
-    private readonly bool _existed = System.IO.Directory.Exists(Root);
+    private readonly bool _existed = System.IO.Directory.Exists(DataFolderCleanup.Root);
     private readonly List<string> _eans = [];
 
     public string NewEan()
@@ -48,9 +46,9 @@ public sealed class LicenseStore : IDisposable
         {
             LicenseFile.Delete(ean);
         }
-        if (!_existed && System.IO.Directory.Exists(Root))
+        if (!_existed && System.IO.Directory.Exists(DataFolderCleanup.Root))
         {
-            System.IO.Directory.Delete(Root, recursive: true);
+            System.IO.Directory.Delete(DataFolderCleanup.Root, recursive: true);
         }
     }
 }
