@@ -1,4 +1,5 @@
 using System.Globalization;
+using CanKingService.Tests.Licensing;
 using Kvaser.CanKing.Protos.App;
 using Kvaser.CanKing.ServiceExtensionsHost;
 using LicensingClient;
@@ -14,19 +15,13 @@ public sealed class EntitlementTests
     private static ExtensionInformation Info(string? tier, bool? verified) =>
         new("ext", "Ext", "", "1.0", "", "DataProcessor", "{}") { Ean = Ean, DistributionTier = tier, IsVerified = verified };
 
-    private static LicenseFile Licence(string ean = Ean, string version = "1.0", int daysLeft = 30) => new()
+    private static LicenseFile Licence(string ean = Ean, string version = "1.0", int daysLeft = 30)
     {
-        Active = true,
-        ActivationDate = Now.Date.AddDays(-1),
-        ExpirationDate = Now.Date.AddDays(daysLeft),
-        LastStatusCheckDate = Now.Date,
-        LicenseKey = "KEY",
-        ProductEan = ean,
-        ProductName = "Product",
-        ProductVersion = version,
-        InstanceId = "id",
-        InstanceName = "host",
-    };
+        var licence = LicenseStore.ValidLicense(ean);
+        licence.ProductVersion = version;
+        licence.ExpirationDate = Now.Date.AddDays(daysLeft);
+        return licence;
+    }
 
     private static DateTime Expires(EntitlementDecision decision) =>
         DateTime.Parse(decision.Expires, null, DateTimeStyles.RoundtripKind);
