@@ -235,7 +235,7 @@ public sealed class LogTests(ServiceFixture service) : IDisposable
     }
 
     /// <summary>Waits, bounded, for a file the logger saves in the background.</summary>
-    private static async Task<bool> WaitForFileAsync(string path)
+    internal static async Task<bool> WaitForFileAsync(string path)
     {
         for (int i = 0; i < 50 && !(File.Exists(path) && new FileInfo(path).Length > 0); i++)
         {

@@ -55,10 +55,7 @@ public sealed class LoggerTriggerTests
             Assert.Equal([3ul, 4, 5, 6], node.OnFrames(frames).Select(f => f.TimeUs));
             node.PostStop();
             // The file is written in the background.
-            for (int i = 0; i < 50 && !(File.Exists(settings.FileName) && new FileInfo(settings.FileName).Length > 0); i++)
-            {
-                await Task.Delay(100);
-            }
+            await EndToEnd.LogTests.WaitForFileAsync(settings.FileName);
             Assert.True(new FileInfo(settings.FileName).Length > 0);
         }
         finally
