@@ -1,11 +1,9 @@
 using System.Formats.Tar;
 using System.IO.Compression;
-using System.Text;
 using Google.Protobuf.WellKnownTypes;
 using Grpc.Core;
 using Kvaser.CanKing.Protos.App;
 using Kvaser.CanKing.Protos.DataAnalysis;
-using Kvaser.CanKing.Protos.Frame;
 using Kvaser.CanKing.Protos.Measurement;
 using Kvaser.KvlcLib;
 using Kvaser.Sdk.LogFile;
@@ -31,7 +29,7 @@ public sealed class ExtensionTests(ServiceFixture service) : IDisposable
         signal=Speed,kmh,0,16,0.5,0,km/h
         filter=0,0,0,0,0
         """;
-    private static readonly string DataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Kvaser", "CanKing");
+    private static readonly string DataFolder = Path.Combine(DataFolderCleanup.Root, "CanKing");
     private static readonly string Installed = Path.Combine(DataFolder, "extensions");
     private readonly AppService.AppServiceClient _app = new(service.Channel);
     private readonly MeasurementService.MeasurementServiceClient _measurement = new(service.Channel);
@@ -248,8 +246,8 @@ public sealed class ExtensionTests(ServiceFixture service) : IDisposable
     private async Task InMeasurement(Func<Task> body, string section = Section)
     {
         await _app.InstallExtensionAsync(new InstallExtensionRequest { Path = Component(_name, section) });
-        await _measurement.AddSourceAsync(new AddOrUpdateSourceRequest { Source = CanChannel("xcan0", 0) });
-        await _measurement.AddSourceAsync(new AddOrUpdateSourceRequest { Source = CanChannel("xcan1", 1) });
+        await _measurement.AddSourceAsync(new AddOrUpdateSourceRequest { Source = Service.ServiceHost.CanChannel("xcan0", 0) });
+        await _measurement.AddSourceAsync(new AddOrUpdateSourceRequest { Source = Service.ServiceHost.CanChannel("xcan1", 1) });
         try
         {
             await body();
@@ -296,7 +294,7 @@ public sealed class ExtensionTests(ServiceFixture service) : IDisposable
         await _measurement.SendMessageAsync(new SendMessageRequest
         {
             ChannelIdentifier = "xcan1",
-            Frame = new WriteFrame { Id = id, Data = { data }, CanFrameFlags = new CanFrameFlags { Flags = { CanFrameFlag.Standard } } },
+            Frame = RunTests.CanFrame(id, data),
         });
         var deadline = DateTime.UtcNow.AddSeconds(5);
         while (true)
@@ -316,39 +314,11 @@ public sealed class ExtensionTests(ServiceFixture service) : IDisposable
 
     private static BaseNodeProperties Node(string id) => new() { Identifier = id, Name = id };
 
-    private static SourceNodeProperties CanChannel(string id, int channelNumber) => new()
-    {
-        BaseNode = Node(id),
-        ChannelSettings = new ChannelSettings
-        {
-            ChannelNumber = channelNumber,
-            CanConfiguration = new CanChannelConfiguration { CanMode = CanMode.Can, AccessMode = AccessMode.Init, BusParamsBitRate = 500000, BusParamsSamplePoint = 80 },
-        },
-    };
-
     private string Component(string name, string section, string? licence = null)
     {
         var path = Path.Combine(_dir, name + ".wasm");
-        File.WriteAllBytes(path, [0, (byte)'a', (byte)'s', (byte)'m', 1, 0, 0, 0,
-            .. CustomSection("ck-standin", section), .. licence is null ? [] : CustomSection("ck-license", licence)]);
+        Extensions.ExtensionHostTests.WriteComponent(path, section, licence);
         return path;
-    }
-
-    private static byte[] CustomSection(string name, string text)
-    {
-        byte[] body = [.. Leb(name.Length), .. Encoding.UTF8.GetBytes(name), .. Encoding.UTF8.GetBytes(text)];
-        return [0, .. Leb(body.Length), .. body];
-    }
-
-    private static IEnumerable<byte> Leb(int value)
-    {
-        do
-        {
-            var low = (byte)(value & 0x7f);
-            value >>= 7;
-            yield return value == 0 ? low : (byte)(low | 0x80);
-        }
-        while (value != 0);
     }
 
     private string Info(string name, string tier, string ean = "")
