@@ -304,7 +304,7 @@ public sealed partial class MeasurementManager : PropertyChangedNotifier
                         DeviceProductCode = device.ProductCode,
                         DeviceSerialNumber = device.SerialNumber,
                         ChannelNumberOnDevice = channel.NumberOnDevice,
-                        CanConfiguration = configuration
+                        CanConfiguration = configuration.Clone()
                     }
                 };
 

@@ -1,5 +1,6 @@
 using Google.Protobuf.WellKnownTypes;
 using Grpc.Core;
+using Kvaser.CanKing.Protos.Device;
 using Kvaser.CanKing.Protos.Frame;
 using Kvaser.CanKing.Protos.Measurement;
 
@@ -83,9 +84,21 @@ public sealed class SetupTests(ServiceFixture service)
             await _client.AddAllConnectedCanChannelsAsync(new AddAllConnectedCanChannelsRequest { Configuration = new CanChannelConfiguration { CanMode = CanMode.Can, BusParamsBitRate = 500000 } });
             setup = await _client.GetSetupAsync(new Empty());
             Assert.Equal([(0, false), (1, false), (2, true), (3, true)], setup.Sources.Select(s => (s.ChannelSettings.ChannelNumber, s.ChannelSettings.LinConfiguration != null)));
+            await Clear();
+
+            // Channels of different clocks (16 and 80 MHz) each get timings of their own clock.
+            File.WriteAllText(service.ChannelsFile, "cx@0");
+            await new DeviceService.DeviceServiceClient(service.Channel).GetDevicesAsync(new GetDevicesRequest());
+            await _client.AddAllConnectedCanChannelsAsync(new AddAllConnectedCanChannelsRequest { Configuration = new CanChannelConfiguration { CanMode = CanMode.Can, BusParamsBitRate = 500000, BusParamsSamplePoint = 75 } });
+            setup = await _client.GetSetupAsync(new Empty());
+            Assert.Equal([(0, 500000), (1, 500000)], setup.Sources.Select(s => (s.ChannelSettings.ChannelNumber, s.ChannelSettings.CanConfiguration.BusParamsBitRate)));
+            var busParams = setup.Sources.Select(s => s.ChannelSettings.CanConfiguration.BusParams).ToArray();
+            Assert.Equal([500000, 500000], busParams.Zip([16_000_000, 80_000_000], (p, clock) => clock / (p.Prescaler * p.Tq)));
         }
         finally
         {
+            File.WriteAllText(service.ChannelsFile, "xx@0,hh@1");
+            await new DeviceService.DeviceServiceClient(service.Channel).GetDevicesAsync(new GetDevicesRequest());
             await Clear();
         }
     }
