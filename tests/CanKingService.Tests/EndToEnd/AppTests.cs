@@ -45,8 +45,23 @@ public sealed class AppTests(ServiceFixture service)
             await NextLog(call.ResponseStream, seen, m => m.LogLevel == LogLevel.Error);
             Assert.DoesNotContain(seen, m => m.Message.Contains("Cleared the status"));
 
+            // At Debug gRPC's own per-message lines stay out of the stream, so it goes quiet when idle.
+            await _app.SetLogLevelAsync(new SetLogLevelRequest { Level = LogLevel.Debug });
+            await measurement.ClearStatusAsync(clearStream);
+            await NextLog(call.ResponseStream, seen, m => m.Message.Contains("Cleared the status"));
+            var idle = 0;
+            var reading = Task.Run(async () =>
+            {
+                while (await call.ResponseStream.MoveNext())
+                {
+                    Interlocked.Add(ref idle, call.ResponseStream.Current.Items.Count);
+                }
+            });
+            await Task.Delay(1000);
+            Assert.InRange(Volatile.Read(ref idle), 0, 199);
+
             await _app.UnsubscribeFromLogAsync(new Empty(), client);
-            await Streams.Ends(call.ResponseStream);
+            await reading.WaitAsync(TimeSpan.FromSeconds(10));
         }
         finally
         {
