@@ -53,7 +53,7 @@ enum { LIN_OK = 0, LIN_NOMSG = -1, LIN_NOTRUNNING = -3, LIN_MASTERONLY = -5, LIN
 typedef struct msg { struct msg *next; int64_t t; long id; unsigned flags, dlc, len; uint8_t data[]; } msg_t;
 typedef struct { int64_t base; } domain_t;
 typedef struct { char kind; int bus, card, on_card; } chan_t;
-typedef struct { int silent, tx_err; long nominal, data, xl; unsigned st[5], load; int64_t busy, stat_t, last_t; } chst_t;
+typedef struct { int silent, tx_err; long nominal, data, xl; unsigned st[5], load; int64_t busy, stat_t, last_t, lin_t; } chst_t;
 typedef struct {
     int used, ch, bus, flags, init, buson, lin, lin_opts, local_txack, auto_reset, timer_scale, overrun;
     unsigned overruns, lin_bitrate;
@@ -245,10 +245,10 @@ static int transmit(hnd_t *h, msg_t *m)
     }
     if (s->tx_err)
         s->tx_err--;
-    /* A frame sent while the bus still carries the one before ends one frame time after it. */
+    /* A frame ends no earlier than one frame time after the one before it on the bus ended. */
     m->t = now_ns();
     for (int c = 0; c < nchans; c++)
-        if (chans[c].bus == h->bus && m->t <= cs[c].last_t)
+        if (chans[c].bus == h->bus && m->t < cs[c].last_t + frame_ns(h->ch, m))
             m->t = cs[c].last_t + frame_ns(h->ch, m);
     for (int c = 0; c < nchans; c++)
         if (chans[c].bus == h->bus)
@@ -744,13 +744,21 @@ static uint8_t lin_pid(unsigned id)
     return (uint8_t)(b | p0 << 6 | p1 << 7);
 }
 
-/* One LIN frame on the bus: the responder sees it as sent, every other active LIN handle as received. */
+/* One LIN frame on the bus: the responder sees it as sent, every other active LIN handle as received.
+   It ends no earlier than one LIN frame time after the LIN frame before it on the bus ended. */
 static void lin_frame(hnd_t *from, const hnd_t *responder, unsigned id, const uint8_t *data, unsigned len, unsigned flags)
 {
     msg_t *m = new_msg(id, flags, len, len, data);
     if (!m)
         return;
+    int64_t lin_ns = (int64_t)(34 + 10 * (len ? len + 1 : 0)) * 1000000000 / from->lin_bitrate;
     m->t = now_ns();
+    for (int c = 0; c < nchans; c++)
+        if (chans[c].bus == from->bus && m->t < cs[c].lin_t + lin_ns)
+            m->t = cs[c].lin_t + lin_ns;
+    for (int c = 0; c < nchans; c++)
+        if (chans[c].bus == from->bus)
+            cs[c].lin_t = m->t;
     for (int c = 0; c < nchans; c++)
         if (chan_on(c, from->bus))
             cs[c].st[0]++;

@@ -39,6 +39,12 @@ public sealed class TransmitTests(ServiceFixture service)
             [[CanFrameFlag.Standard], [CanFrameFlag.Extended], [CanFrameFlag.Rtr, CanFrameFlag.Standard],
              [CanFrameFlag.Standard, CanFrameFlag.Fd, CanFrameFlag.FdBrs], [CanFrameFlag.Standard]],
             frames.Select(f => f.CanFrameFlags.Flags.ToArray()));
+
+        // A burst of one id: each frame ends one bus frame time after the one before, so none is taken for a repeat.
+        var burst = Enumerable.Range(0, 80).Select(i => (uint)i).ToArray();
+        await _client.SendMessagesAsync(new SendMessagesRequest { ChannelIdentifier = _tx, Frames = { burst.Select(i => Can(0x180, [i], CanFrameFlag.Standard)) } });
+        var all = await run.ReceivedAsync(f => f.Length >= 5 + burst.Length);
+        Assert.Equal(burst, all.Skip(5).Select(f => f.Id == 0x180 ? f.Data.Single() : uint.MaxValue));
     }
 
     [Fact]
@@ -59,6 +65,10 @@ public sealed class TransmitTests(ServiceFixture service)
     public async Task Lin_slave_response_is_set_requested_and_cleared_and_a_wakeup_is_sent()
     {
         await using var run = await StartLinAsync();
+
+        await _client.SendMessagesAsync(new SendMessagesRequest { ChannelIdentifier = _tx, Frames = { Lin(0x20, [1]), Lin(0x20, [2]) } });
+        var sent = await run.ReceivedAsync(f => f.Count(x => x.Id == 0x20) >= 2);
+        Assert.Equal([[1u], [2u]], sent.Where(f => f.Id == 0x20).Select(f => f.Data.ToArray()));
 
         await _client.UpdateLinMessageAsync(new UpdateLinMessageRequest { ChannelIdentifier = _rx, Frame = Lin(0x10, [5, 6, 7]) });
         var response = await RequestUntilAsync(run, f => f.Data.Count > 0);
