@@ -11,6 +11,7 @@ namespace CanKingService.Tests.EndToEnd;
 public sealed class SetupTests(ServiceFixture service)
 {
     private readonly MeasurementService.MeasurementServiceClient _client = new(service.Channel);
+    private readonly DeviceService.DeviceServiceClient _devices = new(service.Channel);
 
     internal static SourceNodeProperties CanSource(string id, int channel, int bitRate = 500000) => new()
     {
@@ -88,7 +89,7 @@ public sealed class SetupTests(ServiceFixture service)
 
             // Channels of different clocks (16 and 80 MHz) each get timings of their own clock.
             File.WriteAllText(service.ChannelsFile, "cx@0");
-            await new DeviceService.DeviceServiceClient(service.Channel).GetDevicesAsync(new GetDevicesRequest());
+            await _devices.GetDevicesAsync(new GetDevicesRequest());
             await _client.AddAllConnectedCanChannelsAsync(new AddAllConnectedCanChannelsRequest { Configuration = new CanChannelConfiguration { CanMode = CanMode.Can, BusParamsBitRate = 500000, BusParamsSamplePoint = 75 } });
             setup = await _client.GetSetupAsync(new Empty());
             Assert.Equal([(0, 500000), (1, 500000)], setup.Sources.Select(s => (s.ChannelSettings.ChannelNumber, s.ChannelSettings.CanConfiguration.BusParamsBitRate)));
@@ -98,7 +99,7 @@ public sealed class SetupTests(ServiceFixture service)
         finally
         {
             File.WriteAllText(service.ChannelsFile, "xx@0,hh@1");
-            await new DeviceService.DeviceServiceClient(service.Channel).GetDevicesAsync(new GetDevicesRequest());
+            await _devices.GetDevicesAsync(new GetDevicesRequest());
             await Clear();
         }
     }
