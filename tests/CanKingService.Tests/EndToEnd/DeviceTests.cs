@@ -74,21 +74,26 @@ public sealed class DeviceTests(ServiceFixture service)
     public async Task A_plugged_and_unplugged_device_reaches_the_subscriber_until_it_unsubscribes()
     {
         var client = ServiceFixture.Client("device-events");
-        using var call = _devices.SubscribeForEvents(new Empty(), client);
+        using var first = _devices.SubscribeForEvents(new Empty(), client);
+        using var second = _devices.SubscribeForEvents(new Empty(), client);
         try
         {
+            // Only one subscription per client id holds: the other is refused, and once it is,
+            // the one that holds is registered and no device change can pass it by.
+            using var readTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+            var reads = new[] { first.ResponseStream.MoveNext(readTimeout.Token), second.ResponseStream.MoveNext(readTimeout.Token) };
+            var refusedRead = await Task.WhenAny(reads);
+            var refused = await Assert.ThrowsAsync<RpcException>(() => refusedRead);
+            Assert.Equal(StatusCode.FailedPrecondition, refused.StatusCode);
+            var (call, read) = refusedRead == reads[0] ? (second, reads[1]) : (first, reads[0]);
+
             File.WriteAllText(service.ChannelsFile, "xx@0,hh@1,c@2");
             var listed = await _devices.GetDevicesAsync(new GetDevicesRequest { IncludeVirtual = true });
             Assert.Equal("VIF-C", listed.Devices[2].ProductCode);
-            var plugged = await Streams.Receive(call.ResponseStream, _ => true);
+            Assert.True(await read);
+            var plugged = call.ResponseStream.Current;
             Assert.Equal(DeviceEvent.ListChanged, plugged.EventType);
             Assert.Equal([0, 1, 2, 3, 4], plugged.Devices.Items.SelectMany(d => d.Channels).Select(c => c.ChannelNumber));
-
-            // The first subscription holds now, so a second one under the same client id is refused.
-            using var again = _devices.SubscribeForEvents(new Empty(), client);
-            using var refusedTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-            var refused = await Assert.ThrowsAsync<RpcException>(() => again.ResponseStream.MoveNext(refusedTimeout.Token));
-            Assert.Equal(StatusCode.FailedPrecondition, refused.StatusCode);
 
             var classicOnly = await _devices.GetCanChannelBusSpeedsAsync(new GetCanChannelBusSpeedsRequest { ChannelNumber = 4 });
             Assert.NotEmpty(classicOnly.AvailableBusSpeeds);
