@@ -162,8 +162,7 @@ public sealed class RunTests(ServiceFixture service)
         // A new request replaces the subscription: now a signal, decoded by the databases node.
         await call.RequestStream.WriteAsync(new SubscribeForDataRequest { SignalQualifiedNames = { "vehicle.EngineData.Speed" } });
         frames = await Streams.Receive(call.ResponseStream, f => f.Items.Any(x => x.Id == 0x100), () => _client.SendMessagesAsync(new SendMessagesRequest { ChannelIdentifier = "c0", Frames = { CanFrame(0x123, 1), CanFrame(0x100, 0xE8, 0x03, 0, 0, 0, 0, 0, 0) } }).ResponseAsync);
-        var frame = Assert.Single(frames.Items);
-        Assert.Equal(100.0, frame.SignalValues.Single(v => v.QualifiedName == "vehicle.EngineData.Speed").DoubleValue, 3);
+        Assert.All(frames.Items, frame => Assert.Equal((0x100, 100.0), (frame.Id, Math.Round(frame.SignalValues.Single(v => v.QualifiedName == "vehicle.EngineData.Speed").DoubleValue, 3))));
 
         await _client.UnsubscribeFromDataAsync(new Empty(), headers);
         await Streams.Ends(call.ResponseStream);

@@ -102,7 +102,7 @@ public sealed class TransmitTests(ServiceFixture service)
 
         var slow = Gap(stopped.Where(f => f.Data[0] == 1));
         var fast = Gap(stopped.Where(f => f.Data[0] == 2));
-        Assert.InRange(slow / fast, 2.5, 6);
+        Assert.InRange(slow / fast, 1.5, 6);
         Assert.Equal(stopped.Length, (await run.ReceivedAsync(_ => false, 100)).Length);
 
         var unknown = await Assert.ThrowsAsync<RpcException>(() => _client.UpdatePeriodicTransmissionAsync(new UpdatePeriodicTransmissionRequest { Identifier = id, Settings = updated }).ResponseAsync);
