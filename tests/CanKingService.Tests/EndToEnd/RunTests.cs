@@ -49,6 +49,17 @@ public sealed class RunTests(ServiceFixture service)
         }
     }
 
+    /// <summary>Adds a databases node "db" with vehicle.dbc after "c1".</summary>
+    private Task AddVehicleDatabaseAsync() => _client.AddDataProcessorAsync(new AddOrUpdateDataProcessorRequest
+    {
+        DataProcessor = new DataProcessorNodeProperties
+        {
+            BaseNode = new BaseNodeProperties { Identifier = "db", Name = "db" },
+            DatabasesSettings = new DatabasesSettings { DatabaseFiles = { Databases.DatabaseTests.DataFile("vehicle.dbc") } },
+        },
+        PreviousNode = "c1",
+    }).ResponseAsync;
+
     private static async Task<T> Poll<T>(Func<Task<T>> read, Func<T, bool> done)
     {
         var deadline = DateTime.UtcNow.AddSeconds(5);
@@ -140,16 +151,7 @@ public sealed class RunTests(ServiceFixture service)
     [Fact]
     public Task Live_data_follows_the_frames_and_signals_the_client_asks_for() => WithPair(async () =>
     {
-        var dbc = Databases.DatabaseTests.DataFile("vehicle.dbc");
-        await _client.AddDataProcessorAsync(new AddOrUpdateDataProcessorRequest
-        {
-            DataProcessor = new DataProcessorNodeProperties
-            {
-                BaseNode = new BaseNodeProperties { Identifier = "db", Name = "db" },
-                DatabasesSettings = new DatabasesSettings { DatabaseFiles = { dbc } },
-            },
-            PreviousNode = "c1",
-        });
+        await AddVehicleDatabaseAsync();
         await _client.StartMeasurementAsync(new Empty());
         var headers = ServiceFixture.Client("data");
         using var call = _client.SubscribeForData(headers);
@@ -167,6 +169,7 @@ public sealed class RunTests(ServiceFixture service)
         await _client.UnsubscribeFromDataAsync(new Empty(), headers);
         await Streams.Ends(call.ResponseStream);
     });
+
     [Fact]
     public Task Node_status_gives_bus_statistics_and_states_and_ClearStatus_resets_the_counters() => WithPair(async () =>
     {
@@ -195,16 +198,7 @@ public sealed class RunTests(ServiceFixture service)
     [Fact]
     public Task The_stream_buffer_gives_past_frames_envelopes_and_property_names() => WithPair(async () =>
     {
-        var dbc = Databases.DatabaseTests.DataFile("vehicle.dbc");
-        await _client.AddDataProcessorAsync(new AddOrUpdateDataProcessorRequest
-        {
-            DataProcessor = new DataProcessorNodeProperties
-            {
-                BaseNode = new BaseNodeProperties { Identifier = "db", Name = "db" },
-                DatabasesSettings = new DatabasesSettings { DatabaseFiles = { dbc } },
-            },
-            PreviousNode = "c1",
-        });
+        await AddVehicleDatabaseAsync();
         await _client.AddDataProcessorAsync(new AddOrUpdateDataProcessorRequest
         {
             DataProcessor = new DataProcessorNodeProperties
