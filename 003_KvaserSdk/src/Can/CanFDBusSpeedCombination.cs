@@ -58,6 +58,13 @@ public class CanFDBusSpeedCombination : IEquatable<CanFDBusSpeedCombination>
 
     public override int GetHashCode()
     {
-        return HashCode.Combine(ArbitrationBusSpeed, DataBusSpeeds);
+        var hash = new HashCode();
+        hash.Add(ArbitrationBusSpeed);
+        foreach (var dataBusSpeed in DataBusSpeeds)
+        {
+            hash.Add(dataBusSpeed);
+        }
+
+        return hash.ToHashCode();
     }
 }
