@@ -273,6 +273,8 @@ internal sealed class CanInputChannel : ICanInputChannel
     {
         string message;
 
+        Stop();
+
         if (_handle < 0)
         {
             return;
