@@ -232,6 +232,15 @@ internal sealed class CanXLInputChannel : ICanInputChannel
         Logging.LogCanlibWarning(_logger, errorMsg);
       }
 
+      // Add the handle to the timestamp time domain
+      if (timeDomain is not null)
+      {
+        if (Canlib.kvTimeDomainAddHandle(timeDomain, handle).HasError(_canChannel.Number, "kvTimeDomainAddHandle", null, out errorMsg))
+        {
+          Logging.LogCanlibWarning(_logger, errorMsg);
+        }
+      }
+
       // store channel handle
       _handle = handle;
       return true;
