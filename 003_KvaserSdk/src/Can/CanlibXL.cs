@@ -56,6 +56,7 @@ namespace Kvaser.Sdk.Can
             {
                 if (handle != nint.Zero)
                     NativeMemory.Free((void*)handle);
+                handle = nint.Zero;
                 return true;
             }
             public unsafe void Clear()
