@@ -37,7 +37,10 @@ public sealed class MessageCollection : Collection<Message>
     /// <param name="messages">The list that is wrapped by the new collection.</param>
     public MessageCollection(IList<Message> messages)
         : base(messages)
-    { }
+    {
+        foreach (var message in messages)
+            IndexMessage(message);
+    }
 
     /// <summary>
     /// Attempt to retrieve the message from the collection corresponding to the specified qualified name.
@@ -428,6 +431,11 @@ public sealed class MessageCollection : Collection<Message>
     protected override void InsertItem(int index, Message item)
     {
         base.InsertItem(index, item);
+        IndexMessage(item);
+    }
+
+    private void IndexMessage(Message item)
+    {
         _messagesByQualifiedName[item.QualifiedName] = item;
 
         // J1939 V1 CAN databases can map multiple messages to the same ID (based solely on PGN).
