@@ -149,6 +149,7 @@ public class LogFileReader : IDisposable, IEnumerator<Kvmlib.Log>
             return null;
         }
 
+        IsEOF = false;
         _current = log;
         return log;
     }
@@ -177,6 +178,7 @@ public class LogFileReader : IDisposable, IEnumerator<Kvmlib.Log>
             return null;
         }
 
+        IsEOF = false;
         _current = log;
         return log;
     }
