@@ -240,7 +240,7 @@ public class PeriodicTransmissionData : IDisposable
                     else
                     {
                         id = _lastIdentifier + 1;
-                        if (id > smax) id = smin;
+                        if (id > smax || id < smin) id = smin;
                     }
                     _lastIdentifier = id;
                 }
