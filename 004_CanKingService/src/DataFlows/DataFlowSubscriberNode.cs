@@ -140,6 +140,7 @@ namespace CanKingService.DataFlows
                     if (!HasErrors && !Disabled)
                     {
                         var stopwatch = System.Diagnostics.Stopwatch.StartNew();
+                        var errorsBefore = DebugData.ErrorCounter;
                         processedList = OnFrames(framesList);
                         // Per-frame mean in whole milliseconds using integer division, e.g. 45 ms
                         // for 10 frames gives 4. Fast batches therefore report 0.
@@ -147,7 +148,10 @@ namespace CanKingService.DataFlows
                         // Each successful batch lowers the error count by the number of frames,
                         // never below zero, so only errors packed closely together reach the
                         // threshold of 10.
-                        DebugData.ErrorCounter = Math.Max(0, DebugData.ErrorCounter - framesList.Count);
+                        if (DebugData.ErrorCounter == errorsBefore)
+                        {
+                            DebugData.ErrorCounter = Math.Max(0, DebugData.ErrorCounter - framesList.Count);
+                        }
                         if (DebugData.LastExecutionTime > 20)
                         {
                             _logger.LogDebug("Data processing took too long ({name}): {time} ms (mean: {mean} ms)", Name, DebugData.LastExecutionTime, DebugData.MeanExecutionTime);
