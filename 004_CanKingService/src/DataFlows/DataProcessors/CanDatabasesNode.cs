@@ -376,18 +376,19 @@ namespace CanKingService.DataFlows.DataProcessors
                     CanFrameFlags = new CanFrameFlags()
                 };
 
-                // Flags are compared as a whole value, so a case is chosen only on an exact match.
+                // Flags are tested bit by bit, so combined flags still select a case.
                 // J1939 messages are reported as extended, and anything unmatched is reported as
                 // standard.
                 switch (messageFlags)
                 {
-                    case Kvadblib.MESSAGE.EXT:
+                    case var f when (f & (Kvadblib.MESSAGE.EXT | Kvadblib.MESSAGE.J1939)) != 0:
                         frameDefinition.CanFrameFlags.Flags.Add(CanFrameFlag.Ext);
+                        if ((f & Kvadblib.MESSAGE.WAKEUP) != 0)
+                        {
+                            frameDefinition.CanFrameFlags.Flags.Add(CanFrameFlag.Wakeup);
+                        }
                         break;
-                    case Kvadblib.MESSAGE.J1939:
-                        frameDefinition.CanFrameFlags.Flags.Add(CanFrameFlag.Ext);
-                        break;
-                    case Kvadblib.MESSAGE.WAKEUP:
+                    case var f when (f & Kvadblib.MESSAGE.WAKEUP) != 0:
                         frameDefinition.CanFrameFlags.Flags.Add(CanFrameFlag.Wakeup);
                         break;
                     default:
