@@ -15,7 +15,7 @@ namespace CanKingService.DataFlows.DataProcessors;
 public class InterpreterNode : DataProcessorNode
 {
     private readonly ILogger<InterpreterNode> _logger;
-    private readonly IProtocolInterpreter _interpreter;
+    private IProtocolInterpreter _interpreter;
 
 
     /// <param name="nodeProperties">
@@ -73,10 +73,11 @@ public class InterpreterNode : DataProcessorNode
 
 
                 // A non-J1939 protocol here is ignored silently, unlike in the constructor. Note
-                // that _interpreter is never rebuilt, so it keeps the settings from construction.
+                // that _interpreter is rebuilt with the new settings.
                 if (protocolCase == InterpreterSettings.SettingsOneofCase.J1939Settings &&
                     !Equals(DataProcessorNodeProperties, value))
                 {
+                    _interpreter = new J1939Interpreter(MeasurementManager, value.InterpreterSettings.J1939Settings);
                     base.DataProcessorNodeProperties = value;
 
 
