@@ -333,6 +333,11 @@ public sealed class ChannelNode : SourceNode, IChannelNode {
             // A channel claimed by another node is treated as not found.
             if (channel != null && (channel.DataFlowNode == null || ReferenceEquals(this, channel.DataFlowNode)))
             {
+                if (Channel != null && !ReferenceEquals(Channel, channel))
+                {
+                    Channel.Close();
+                    Channel.DataFlowNode = null;
+                }
                 Channel = channel;
                 Channel.DataFlowNode = this;
                 Channel.Settings = ChannelSettings.ChannelSettings;
@@ -381,6 +386,11 @@ public sealed class ChannelNode : SourceNode, IChannelNode {
             }
             // On failure the node is unbound but stays alive, and ValidateConfiguration then fails
             // with ChannelNotFound.
+            if (Channel != null)
+            {
+                Channel.Close();
+                Channel.DataFlowNode = null;
+            }
             Channel = null;
             UpdateDescription();
             if (_outChannelNode != null)
