@@ -136,6 +136,10 @@ namespace CanKingService.DataFlows.Sources
       var keys = LogReplaySettings.ChannelIdentifiers.Keys.ToArray();
       var mappedChannelIdentifiersArray = LogReplaySettings.ChannelIdentifiers.Values.ToArray();
 
+      // Log channels no longer present in the settings lose any channel resolved earlier.
+      foreach (var staleKey in _outChannelNodes.Keys.Where(k => !LogReplaySettings.ChannelIdentifiers.ContainsKey(k)).ToList())
+        _outChannelNodes.Remove(staleKey);
+
       foreach (var channelNumber in keys.Select((value, index) => new { index, value }))
       {
         if (string.IsNullOrWhiteSpace(mappedChannelIdentifiersArray[channelNumber.index]))
