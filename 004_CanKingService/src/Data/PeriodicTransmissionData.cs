@@ -260,6 +260,11 @@ public class PeriodicTransmissionData : IDisposable
             if (HasFinished)
             {
                 _measurementManager.StopPeriodicTransmission(_identifier);
+                // A simulated traffic generator's run belongs to no node, so it stops itself.
+                if (IsStarted)
+                {
+                    Stop();
+                }
                 // The timer is kept alive briefly while StopPeriodicTransmission disposes it; the
                 // 50 ms is only the next delay if it is still running.
                 return TimeSpan.FromMilliseconds(50); // Return a new finish decision in 50 ms

@@ -164,6 +164,35 @@ public sealed class TransmitTests(ServiceFixture service)
         Assert.All(stopped, f => Assert.Equal("600:6", $"{f.Id:X}:{string.Join(',', f.Data)}"));
     }
 
+    [Fact]
+    public async Task A_simulated_traffic_generator_stops_after_its_number_of_messages()
+    {
+        var generator = Guid.NewGuid().ToString("D");
+        var settings = Periodic("transmit 0", Can(0x601, [1], CanFrameFlag.Standard), 10);
+        settings.NumberOfMessages = 3;
+        var source = new SourceNodeProperties { BaseNode = new BaseNodeProperties { Identifier = generator, Name = "simulated" }, TrafficGeneratorSettings = settings };
+        await _client.AddSourceAsync(new AddOrUpdateSourceRequest { Source = Channel(_tx, 0, new ChannelSettings { CanConfiguration = new CanChannelConfiguration { CanMode = CanMode.Can, BusParamsBitRate = 500000 } }) });
+        await _client.AddSourceAsync(new AddOrUpdateSourceRequest { Source = source });
+        settings.ChannelIdentifier = "SimulateReceiver";
+        await _client.UpdateSourceAsync(new AddOrUpdateSourceRequest { Source = source });
+        // Simulated frames reach the stream through a data processor, here one that passes them.
+        var filter = Guid.NewGuid().ToString("D");
+        var passing = new DataProcessorNodeProperties { BaseNode = new BaseNodeProperties { Identifier = filter, Name = "filter" }, CanMessageFilterSettings = new() { FilterType = CanMessageFilterType.NotMatch, StdCanIds = "0x601" } };
+        await _client.AddDataProcessorAsync(new AddOrUpdateDataProcessorRequest { DataProcessor = passing, PreviousNode = generator });
+        await using var run = new Run(this, [_tx, generator]);
+        try
+        {
+            await _client.StartMeasurementAsync(new Empty());
+
+            Assert.Equal(3, (await run.ReceivedAsync(f => f.Length > 3, 1000, generator)).Length);
+        }
+        finally
+        {
+            await _client.StopMeasurementAsync(new Empty());
+            await _client.DeleteDataProcessorAsync(new IdentifierRequest { Identifier = filter });
+        }
+    }
+
     /// <summary>Requests frame 0x10 from the master until the master receives a frame that matches.</summary>
     private async Task<Frame> RequestUntilAsync(Run run, Func<Frame, bool> match)
     {
@@ -251,7 +280,7 @@ public sealed class TransmitTests(ServiceFixture service)
         return run;
     }
 
-    /// <summary>A started measurement on the added sources; disposing stops it and deletes them.</summary>
+    /// <summary>A started measurement on the added sources; disposing stops it if it still runs and deletes them.</summary>
     private sealed class Run(TransmitTests test, string[] sources) : IAsyncDisposable
     {
         /// <summary>
@@ -282,7 +311,10 @@ public sealed class TransmitTests(ServiceFixture service)
 
         public async ValueTask DisposeAsync()
         {
-            await test._client.StopMeasurementAsync(new Empty());
+            if ((await test._client.GetOnlineStatusAsync(new Empty())).IsOnline)
+            {
+                await test._client.StopMeasurementAsync(new Empty());
+            }
             foreach (var source in sources.Reverse())
             {
                 await test._client.DeleteSourceAsync(new IdentifierRequest { Identifier = source });

@@ -235,14 +235,13 @@ public class TrafficGeneratorNode : SourceNode, ITrafficGeneratorNode
                             pollCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
                         }
 
-                        // Disabling stops the generator, and re-enabling restarts it. In
-                        // simulation there is no HasFinished check, so a finished run is started
-                        // again.
+                        // Disabling stops the generator, and re-enabling restarts it. A finished
+                        // run is not started again.
                         if (Disabled && periodicTransmissionData.IsStarted)
                         {
                             periodicTransmissionData.Stop();
                         }
-                        else if (!Disabled && !periodicTransmissionData.IsStarted)
+                        else if (!Disabled && !periodicTransmissionData.IsStarted && !periodicTransmissionData.HasFinished)
                         {
                             StartSimulation();
                         }
