@@ -473,7 +473,6 @@ public sealed class CanMessageLoggerNode : TargetNode
                 {
                     _logger.LogError(AppLogEvents.Error, "{error}", [MeasurementManager.StringsService["CouldNotCreateFile", ex.Message]]);
                     Errors = (string)MeasurementManager.StringsService["CouldNotCreateFile", ex.Message];
-                    _filename = null;
                     return;
                 }
             }
