@@ -313,12 +313,13 @@ public sealed class MessageLoggerNode : TargetNode
         }
 
         // Check filter
-        if (_messageFilter is not null && !_messageFilter.PassFilter(frame))
+        var passesFilter = _messageFilter is null || _messageFilter.PassFilter(frame);
+        if (!passesFilter && State != CanMessageLoggerState.Stopped)
             return null;
 
-        StreamToFile(frame);
+        if (passesFilter) StreamToFile(frame);
         // The stop trigger event is written after the frame that caused it, so that frame is still
-        // part of this file. This only happens when the frame passes the filter.
+        // part of this file when it passes the filter.
         if (stopTriggerType is not null) StreamToFile(stopTriggerType.Value, frame.TimeUs);
         // The file is closed only after the triggering frame and the stop event have been queued.
         CloseFileIfLoggerHasStopped();
@@ -331,7 +332,7 @@ public sealed class MessageLoggerNode : TargetNode
             StartNewLoggerIfStopped(frame.TimeUs);
         }
 
-        return frame;
+        return passesFilter ? frame : null;
     }
 
     private void StartNewLoggerIfStopped(ulong stopTimeInUs)
@@ -530,9 +531,7 @@ public sealed class MessageLoggerNode : TargetNode
 
                 case TriggerSettings.TriggerOneofCase.TimeoutTrigger:
                     // Timeout triggers never match a frame; they fire only through the timer.
-                    // Evaluation ends at the first timeout entry, so entries after it are not
-                    // checked.
-                    return false;
+                    break;
 
                 case TriggerSettings.TriggerOneofCase.FrameReceivedTrigger:
                     if (CheckFrameReceivedTrigger(message, trigger.FrameReceivedTrigger))
