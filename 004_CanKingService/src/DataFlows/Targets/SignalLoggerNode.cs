@@ -31,6 +31,7 @@ public sealed class SignalLoggerNode : TargetNode
     private readonly ILogger<SignalLoggerNode> _logger;
     private readonly ITimestampService _timestampService;
     private readonly AsyncLock _triggerTimerLock = new();
+    private readonly object _stateLock = new();
 
     private SignalLoggerState _state;
     private readonly ServiceLogFileWriter _logFileWriter;
@@ -203,8 +204,11 @@ public sealed class SignalLoggerNode : TargetNode
     public override void PreStart()
     {
         base.PreStart();
-        State = SignalLoggerState.Stopped;
-        StartNewLoggerIfStopped(0);
+        lock (_stateLock)
+        {
+            State = SignalLoggerState.Stopped;
+            StartNewLoggerIfStopped(0);
+        }
     }
 
     public override void PostStop()
@@ -218,12 +222,15 @@ public sealed class SignalLoggerNode : TargetNode
         }
 
         base.PostStop();
-        if (State is SignalLoggerState.Started)
+        lock (_stateLock)
         {
-            _logger.LogInformation("{message}", MeasurementManager.StringsService["SignalLoggerStopped", Name]);
+            if (State is SignalLoggerState.Started)
+            {
+                _logger.LogInformation("{message}", MeasurementManager.StringsService["SignalLoggerStopped", Name]);
+            }
+            State = SignalLoggerState.Stopped;
+            CloseFileIfLoggerHasStopped();
         }
-        State = SignalLoggerState.Stopped;
-        CloseFileIfLoggerHasStopped();
     }
 
     protected override void Dispose(bool disposing)
@@ -235,9 +242,9 @@ public sealed class SignalLoggerNode : TargetNode
         base.Dispose(disposing);
     }
 
-    public override Frame? OnRxFrame(Frame frame) => CheckTriggersAndLogSignal(frame);
-    public override Frame? OnTxFrame(Frame frame) => CheckTriggersAndLogSignal(frame);
-    public override Frame? OnErrorFrame(Frame frame) => CheckTriggersAndLogSignal(frame);
+    public override Frame? OnRxFrame(Frame frame) { lock (_stateLock) { return CheckTriggersAndLogSignal(frame); } }
+    public override Frame? OnTxFrame(Frame frame) { lock (_stateLock) { return CheckTriggersAndLogSignal(frame); } }
+    public override Frame? OnErrorFrame(Frame frame) { lock (_stateLock) { return CheckTriggersAndLogSignal(frame); } }
 
     private Frame? CheckTriggersAndLogSignal(Frame frame)
     {
@@ -436,21 +443,24 @@ public sealed class SignalLoggerNode : TargetNode
                 _triggerTimer = null;
                 _triggerTimer = HighPerformanceTimer.StartOneShotTimer(() =>
                 {
-                    using (_triggerTimerLock.Lock())
+                    lock (_stateLock)
                     {
-                        _triggerTimer?.Dispose();
-                        _triggerTimer = null;
-                    }
+                        // Logging started by a trigger frame before the timeout leaves the state
+                        // Started, so a late callback does nothing.
+                        if (State is SignalLoggerState.PreStart)
+                        {
+                            using (_triggerTimerLock.Lock())
+                            {
+                                _triggerTimer?.Dispose();
+                                _triggerTimer = null;
+                            }
 
-                    // Logging started by a trigger frame before the timeout leaves the state
-                    // Started, so a late callback does nothing.
-                    if (State is SignalLoggerState.PreStart)
-                    {
-                        var timeStamp = (ulong)_timestampService.ElapsedMicroseconds;
-                        _logFileWriter.EnqueueTriggerEvent(TRIGVAR_TYPE_TIMER, timeStamp);
-                        State = SignalLoggerState.Started;
-                        _logger.LogInformation("{message}", MeasurementManager.StringsService["SignalLoggerStarted", Name]);
-                        CreateStopTriggerTimer(timeStamp);
+                            var timeStamp = (ulong)_timestampService.ElapsedMicroseconds;
+                            _logFileWriter.EnqueueTriggerEvent(TRIGVAR_TYPE_TIMER, timeStamp);
+                            State = SignalLoggerState.Started;
+                            _logger.LogInformation("{message}", MeasurementManager.StringsService["SignalLoggerStarted", Name]);
+                            CreateStopTriggerTimer(timeStamp);
+                        }
                     }
                 },
                 TimeSpan.FromMilliseconds(timeoutTrigger.TimeoutTrigger - (_timestampService.ElapsedMicroseconds - stopTimeInUs) / 1000.0));
@@ -469,25 +479,35 @@ public sealed class SignalLoggerNode : TargetNode
                 _triggerTimer = null;
                 _triggerTimer = HighPerformanceTimer.StartOneShotTimer(() =>
                 {
-                    var timeStamp = (ulong)_timestampService.ElapsedMicroseconds;
-                    // The state becomes Stopped before the file is closed, since
-                    // CloseFileIfLoggerHasStopped acts only in that state.
-                    State = SignalLoggerState.Stopped;
-                    _logger.LogInformation("{message}", MeasurementManager.StringsService["SignalLoggerStopped", Name]);
-                    _logFileWriter.EnqueueTriggerEvent(TRIGVAR_TYPE_TIMER, timeStamp);
-                    using (_triggerTimerLock.Lock())
+                    lock (_stateLock)
                     {
-                        _triggerTimer?.Dispose();
-                        _triggerTimer = null;
-                    }
-
-                    CloseFileIfLoggerHasStopped();
-                    if (State == SignalLoggerState.Stopped && SignalLoggerSettings.AutoRestartAfterStop)
-                    {
-                        if (SignalLoggerSettings.StartTriggerSettings.Any(trg => trg.TriggerCase is not TriggerSettings.TriggerOneofCase.None) ||
-                            SignalLoggerSettings.StopTriggerSettings.Any(trg => trg.TriggerCase is not TriggerSettings.TriggerOneofCase.None))
+                        // Logging stopped by a trigger frame before the timeout leaves the state
+                        // other than Started, so a late callback does nothing.
+                        if (State is not SignalLoggerState.Started)
                         {
-                            StartNewLoggerIfStopped(timeStamp);
+                            return;
+                        }
+
+                        var timeStamp = (ulong)_timestampService.ElapsedMicroseconds;
+                        // The state becomes Stopped before the file is closed, since
+                        // CloseFileIfLoggerHasStopped acts only in that state.
+                        State = SignalLoggerState.Stopped;
+                        _logger.LogInformation("{message}", MeasurementManager.StringsService["SignalLoggerStopped", Name]);
+                        _logFileWriter.EnqueueTriggerEvent(TRIGVAR_TYPE_TIMER, timeStamp);
+                        using (_triggerTimerLock.Lock())
+                        {
+                            _triggerTimer?.Dispose();
+                            _triggerTimer = null;
+                        }
+
+                        CloseFileIfLoggerHasStopped();
+                        if (State == SignalLoggerState.Stopped && SignalLoggerSettings.AutoRestartAfterStop)
+                        {
+                            if (SignalLoggerSettings.StartTriggerSettings.Any(trg => trg.TriggerCase is not TriggerSettings.TriggerOneofCase.None) ||
+                                SignalLoggerSettings.StopTriggerSettings.Any(trg => trg.TriggerCase is not TriggerSettings.TriggerOneofCase.None))
+                            {
+                                StartNewLoggerIfStopped(timeStamp);
+                            }
                         }
                     }
                 },
