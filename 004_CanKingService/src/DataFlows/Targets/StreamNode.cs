@@ -128,16 +128,19 @@ namespace CanKingService.DataFlows.Targets
         /// </summary>
         private void ClearEnvelopeCaches()
         {
-            // Dispose each per-signal cache
-            foreach (var level0SignalCaches in _dataEnvelopeCaches.Values)
+            lock (_dataEnvelopeCaches)
             {
-                foreach (var envelopeCache in level0SignalCaches.Values)
+                // Dispose each per-signal cache
+                foreach (var level0SignalCaches in _dataEnvelopeCaches.Values)
                 {
-                    envelopeCache.Dispose();
+                    foreach (var envelopeCache in level0SignalCaches.Values)
+                    {
+                        envelopeCache.Dispose();
+                    }
                 }
+                _dataEnvelopeCaches.Clear();
+                _signalEnvelopeIndex.Clear();
             }
-            _dataEnvelopeCaches.Clear();
-            _signalEnvelopeIndex.Clear();
         }
 
         public void ClearDataBuffer()
@@ -195,6 +198,7 @@ namespace CanKingService.DataFlows.Targets
                 ? cacheKey
                 : message.CalculateEnvelopeCacheKey();
 
+            lock (_dataEnvelopeCaches)
             foreach (var kvp in message.DoubleSignalValues)
             {
                 // With no matching frame subscription, only signals some client subscribed to by
@@ -251,6 +255,14 @@ namespace CanKingService.DataFlows.Targets
             }
 
             return false;
+        }
+
+        private (string name, string source)[] GetIndexedSignalNames()
+        {
+            lock (_dataEnvelopeCaches)
+            {
+                return _signalEnvelopeIndex.Keys.Select(name => (name, string.Empty)).ToArray();
+            }
         }
 
         private void AddToSignalEnvelopeIndex(string signalQualifiedName, string sourceId, SignalDataEnvelopeCache signalCache)
@@ -653,9 +665,12 @@ namespace CanKingService.DataFlows.Targets
         /// </summary>
         public void SendStatus(NodeStatus status)
         {
-            foreach (var subscriber in _statusSubscribers)
+            lock (_statusSubscribers)
             {
-                subscriber.Queue.Enqueue(status);
+                foreach (var subscriber in _statusSubscribers)
+                {
+                    subscriber.Queue.Enqueue(status);
+                }
             }
         }
         #endregion Stream data handling
@@ -711,6 +726,7 @@ namespace CanKingService.DataFlows.Targets
         {
             var result = new List<FrameDataEnvelope>();
 
+            lock (_dataEnvelopeCaches)
             foreach (var frameId in frameIdentifiers)
             {
                 // Find all cached frame keys matching this frame ID
@@ -764,10 +780,11 @@ namespace CanKingService.DataFlows.Targets
             // all sources.
             var signalIdentifiers = signalQualifiedNames.Count > 0
                 ? signalQualifiedNames.Select((name, index) => (name, source: index < sourceIdentifiers.Count ? sourceIdentifiers[index] : string.Empty)).ToArray()
-                : _signalEnvelopeIndex.Keys.Select(name => (name, string.Empty)).ToArray();
+                : GetIndexedSignalNames();
 
             var result = new List<MeasurementSignalEnvelope>();
 
+            lock (_dataEnvelopeCaches)
             foreach (var (name, source) in signalIdentifiers)
             {
                 if (_signalEnvelopeIndex.TryGetValue(name, out var bySource))
