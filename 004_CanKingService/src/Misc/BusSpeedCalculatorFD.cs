@@ -234,9 +234,9 @@ namespace CanKingService.Misc
 					while (true)
 					{
 						var bitTimes = GetBusSpeeds(dataBtc, clockFreq, dataMaxPrescaler);
-						foreach (var dataBitRate in bitTimes)
+						foreach (var dataBusSpeed in bitTimes)
 						{
-							br.BusSpeedsDataPhase.Add(dataBitRate);
+							br.BusSpeedsDataPhase.Add(dataBusSpeed);
 						}
 
 						dataSamplePointChange = IncreaseDataSamplingPoint(nominalBtc, dataBtc);
