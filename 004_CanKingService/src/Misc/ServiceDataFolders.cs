@@ -79,6 +79,7 @@ internal static class ServiceDataFolders
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidOperationException)
         {
             log($"Error: could not secure {root}: {exception.Message}");
+            throw;
         }
     }
 
