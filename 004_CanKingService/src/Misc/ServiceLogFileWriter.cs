@@ -126,7 +126,11 @@ public sealed class ServiceLogFileWriter : IDisposable
                     {
                         try
                         {
-                            SaveFile(currentFilename, targetFileName, fileConflictAction);
+                            var partTargetFileName = fileConflictAction == FileConflictAction.Overwrite
+                                ? Path.Combine(Path.GetDirectoryName(targetFileName) ?? string.Empty,
+                                    $"{Path.GetFileNameWithoutExtension(targetFileName)}-part{partIndex - 1}{Path.GetExtension(targetFileName)}")
+                                : targetFileName;
+                            SaveFile(currentFilename, partTargetFileName, fileConflictAction);
                         }
                         catch (Exception) { }
                         currentFilename = $"{filenameStart}-part{partIndex++}";

@@ -33,6 +33,11 @@ public sealed class LogTests(ServiceFixture service) : IDisposable
                 MessageLoggerSettings = new MessageLoggerSettings { FileName = Path.Combine(_folder.FullName, name), FileFormat = format },
             });
         }
+        await setup.AddTargetAsync(new TargetNodeProperties
+        {
+            BaseNode = new BaseNodeProperties { Identifier = "parts", Name = "parts" },
+            MessageLoggerSettings = new MessageLoggerSettings { FileName = Path.Combine(_folder.FullName, "parts.txt"), FileFormat = LogFileFormat.PlainAsc, SizeLimit = 1 },
+        });
 
         await _client.StartMeasurementAsync(new Empty());
         await _client.SendMessagesAsync(new SendMessagesRequest { ChannelIdentifier = setup.Channel0, Frames = { RunTests.CanFrame(0x123, 1, 2), RunTests.CanFrame(0x456, 3) } });
@@ -43,6 +48,9 @@ public sealed class LogTests(ServiceFixture service) : IDisposable
         {
             Assert.True(await WaitForFileAsync(Path.Combine(_folder.FullName, name)), name);
         }
+        // A file split at its size limit keeps each of its parts, under the part's own name.
+        Assert.True(await WaitForFileAsync(Path.Combine(_folder.FullName, "parts-part1.txt")));
+        Assert.True(File.Exists(Path.Combine(_folder.FullName, "parts-part0.txt")));
         Assert.Matches(@"0\s+123\s+CAN\s+Tx\s+2 01 02", File.ReadAllText(Path.Combine(_folder.FullName, "log.txt")));
         Assert.Matches(@"1\s+456\s+CAN\s+Rx\s+1 03", File.ReadAllText(Path.Combine(_folder.FullName, "log.txt")));
         Assert.Equal(["0,123,CAN,Tx,2,01,02", "1,123,CAN,Rx,2,01,02", "0,456,CAN,Tx,1,03", "1,456,CAN,Rx,1,03"],
