@@ -52,9 +52,9 @@ namespace CanKingService.Services
             {
                 lock (_devices)
                 {
-                    // The lock covers only the read of the reference; callers receive the live
-                    // list itself, not a copy.
-                    return _devices;
+                    // The list is copied under the lock; callers receive a snapshot, not the
+                    // live list itself.
+                    return _devices.ToList();
                 }
             }
         }
@@ -351,11 +351,10 @@ namespace CanKingService.Services
                         // anything at or under it is sent as the single response built above.
                         if (messageSize > 4_000_000)
                         {
-                            // The divisor is the remainder of the size over the limit, not the
-                            // quotient. Example: 4,500,000 bytes and 1,000 combinations give 1000
-                            // / 500000 + 1 = 1 per chunk, so each response holds one combination;
-                            // a size that is an exact multiple of 4,000,000 would divide by zero.
-                            var chunkSize = response.AvailableBusSpeedsFd.Count / (messageSize % 4_000_000) + 1;
+                            // The divisor is the number of limit-sized parts the size spans, rounded
+                            // up. Example: 4,500,000 bytes and 1,000 combinations give 1000
+                            // / 2 + 1 = 501 per chunk, so two responses are sent.
+                            var chunkSize = response.AvailableBusSpeedsFd.Count / (messageSize / 4_000_000 + 1) + 1;
                             var chucks = bsCombs.Chunk(chunkSize).ToList();
 
                             foreach (var chunk in chucks)
