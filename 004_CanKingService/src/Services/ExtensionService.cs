@@ -983,12 +983,18 @@ namespace CanKingService.Services
         /// <exception cref="Exception">Thrown if the payload or the metadata is missing.</exception>
         private bool VerifyExtensionSignature(string extensionDir)
         {
-            // A .wasm payload takes precedence over a .tgz one, and only the first match of each
-            // pattern is used. This must agree with the payload choice in InstallExtensionCore and
-            // GetExtensionInformation, or a different file would be signed than the one
-            // cross-checked.
-            string? wasmFile = Directory.GetFiles(extensionDir, "*.wasm").FirstOrDefault()
-                               ?? Directory.GetFiles(extensionDir, "*.tgz").FirstOrDefault();
+            // A .wasm payload takes precedence over a .tgz one, and more than one payload of the
+            // chosen kind counts as unsigned. This must agree with the payload choice in
+            // InstallExtensionCore and GetExtensionInformation, or a different file would be
+            // signed than the one cross-checked.
+            var wasmFiles = Directory.GetFiles(extensionDir, "*.wasm");
+            var payloadFiles = wasmFiles.Length > 0 ? wasmFiles : Directory.GetFiles(extensionDir, "*.tgz");
+            if (payloadFiles.Length > 1)
+            {
+                _logger.LogWarning("Bundle contains more than one payload file; treating it as unsigned");
+                return false;
+            }
+            string? wasmFile = payloadFiles.FirstOrDefault();
             if (wasmFile is null)
                 throw new Exception("No payload (.wasm or .tgz) found in bundle.");
 
