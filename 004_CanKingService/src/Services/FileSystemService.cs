@@ -261,7 +261,8 @@ public sealed class FileSystemService : FileSystemServiceBase {
         // cannot slip past the root check.
         string fullPath = Path.GetFullPath(request.Path);
         // Case-insensitive, so a root differing only in letter case is still protected.
-        if (fullPath.Equals(root, StringComparison.OrdinalIgnoreCase)) {
+        if (Path.TrimEndingDirectorySeparator(fullPath).Equals(
+                Path.TrimEndingDirectorySeparator(Path.GetFullPath(root)), StringComparison.OrdinalIgnoreCase)) {
             throw new RpcException(new Status(StatusCode.PermissionDenied, "The root directory cannot be deleted."));
         }
         try {

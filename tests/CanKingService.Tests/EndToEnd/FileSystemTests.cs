@@ -110,9 +110,12 @@ public sealed class FileSystemTests(ServiceFixture service)
         Assert.False(Directory.Exists(Path.Combine(root, "made")));
         var missing = await Assert.ThrowsAsync<RpcException>(() => _files.DeleteEntryAsync(new DeleteEntryRequest { Path = file }).ResponseAsync);
         Assert.Equal(StatusCode.NotFound, missing.StatusCode);
-        var rootRefused = await Assert.ThrowsAsync<RpcException>(() => _files.DeleteEntryAsync(new DeleteEntryRequest { Path = root }).ResponseAsync);
-        Assert.Equal(StatusCode.PermissionDenied, rootRefused.StatusCode);
-        Assert.True(Directory.Exists(root));
+        foreach (var rootPath in new[] { root, root + Path.DirectorySeparatorChar })
+        {
+            var rootRefused = await Assert.ThrowsAsync<RpcException>(() => _files.DeleteEntryAsync(new DeleteEntryRequest { Path = rootPath }).ResponseAsync);
+            Assert.Equal(StatusCode.PermissionDenied, rootRefused.StatusCode);
+            Assert.True(Directory.Exists(root));
+        }
     }
 
     [Fact]
