@@ -54,11 +54,11 @@ public sealed partial class MeasurementManager : PropertyChangedNotifier
                 case SourceNodeProperties.SettingsOneofCase.TrafficGeneratorSettings:
                     var trafficGenerator = Sources.OfType<TrafficGeneratorNode>().FirstOrDefault(ds => ds.Identifier == nodeProperties.BaseNode.Identifier);
 
-                    if (trafficGenerator != null)
+                    if (trafficGenerator != null && !string.Equals(nodeProperties.TrafficGeneratorSettings.ChannelIdentifier, "SimulateReceiver", StringComparison.OrdinalIgnoreCase))
                     {
-                        // The stored channel identifier is re-resolved before the assignment
-                        // below, on the node's current settings rather than on the incoming ones.
-                        trafficGenerator.TrafficGeneratorSettings.ChannelIdentifier = ResolveTrafficGeneratorChannelIdentifier(trafficGenerator.TrafficGeneratorSettings.ChannelIdentifier);
+                        // The incoming channel identifier is resolved before the assignment
+                        // below; the simulated receiver names no channel.
+                        nodeProperties.TrafficGeneratorSettings.ChannelIdentifier = ResolveTrafficGeneratorChannelIdentifier(nodeProperties.TrafficGeneratorSettings.ChannelIdentifier);
                     }
 
                     source = trafficGenerator;
