@@ -114,6 +114,8 @@ internal sealed class CanOutputChannel : ICanOutputChannel
 
     public void Close(object timeDomain)
     {
+        Stop();
+
         if (_handle < 0)
         {
             return;

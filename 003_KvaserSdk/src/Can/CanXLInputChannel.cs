@@ -248,6 +248,8 @@ internal sealed class CanXLInputChannel : ICanInputChannel
 
     public void Close(object? timeDomain)
     {
+      Stop();
+
       if (_handle < 0)
       {
         return;

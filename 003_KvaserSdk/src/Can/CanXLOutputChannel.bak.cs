@@ -132,6 +132,8 @@ namespace Kvaser.Sdk.Can
         /// </summary>
         public void Close(object? timeDomain)
         {
+            Stop();
+
             if (_handle < 0)
             {
                 return;

@@ -286,6 +286,8 @@ internal sealed class LinInputOutputChannel
 
     public void Close(object? timeDomain)
     {
+        Stop();
+
         if (_handle < 0)
         {
             return;
