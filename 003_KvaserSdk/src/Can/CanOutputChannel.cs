@@ -107,6 +107,11 @@ internal sealed class CanOutputChannel : ICanOutputChannel
             Logging.LogCanlibWarning(_logger, message);
         }
 
+        if (timeDomain != null && kvTimeDomainAddHandle(timeDomain, handle).HasError(_canChannel.Number, $"{nameof(kvTimeDomainAddHandle)}", null, out message))
+        {
+            Logging.LogCanlibWarning(_logger, message);
+        }
+
         _handle = handle;
 
         return true;
