@@ -23,6 +23,7 @@ public sealed class MessageLoggerNode : TargetNode
     private readonly ILogger<MessageLoggerNode> _logger;
     private readonly ITimestampService _timestampService;
     private readonly AsyncLock _triggerTimerLock = new AsyncLock();
+    private readonly object _stateLock = new();
     private CanMessageLoggerState _state;
     private readonly ServiceLogFileWriter _logFileWriter;
     private IDisposable? _triggerTimer;
@@ -227,9 +228,12 @@ public sealed class MessageLoggerNode : TargetNode
     {
         base.PreStart();
 
-        State = CanMessageLoggerState.Stopped;
-        // The first file of a measurement uses 0 as its reference time.
-        StartNewLoggerIfStopped(stopTimeInUs: 0);
+        lock (_stateLock)
+        {
+            State = CanMessageLoggerState.Stopped;
+            // The first file of a measurement uses 0 as its reference time.
+            StartNewLoggerIfStopped(stopTimeInUs: 0);
+        }
     }
 
     public override void PostStop()
@@ -243,12 +247,15 @@ public sealed class MessageLoggerNode : TargetNode
         }
 
         base.PostStop();
-        if (State == CanMessageLoggerState.Started)
-            _logger.LogInformation("{message}", MeasurementManager.StringsService["CanMessageLoggerStopped", Name]);
-        // The state is set to Stopped before the close, because CloseFileIfLoggerHasStopped acts
-        // only in that state.
-        State = CanMessageLoggerState.Stopped;
-        CloseFileIfLoggerHasStopped();
+        lock (_stateLock)
+        {
+            if (State == CanMessageLoggerState.Started)
+                _logger.LogInformation("{message}", MeasurementManager.StringsService["CanMessageLoggerStopped", Name]);
+            // The state is set to Stopped before the close, because CloseFileIfLoggerHasStopped acts
+            // only in that state.
+            State = CanMessageLoggerState.Stopped;
+            CloseFileIfLoggerHasStopped();
+        }
     }
 
     protected override void Dispose(bool disposing)
@@ -263,6 +270,7 @@ public sealed class MessageLoggerNode : TargetNode
     public override IList<Frame> OnFrames(IList<Frame> frames)
     {
         var framesOut = new List<Frame>();
+        lock (_stateLock)
         foreach (var frame in frames)
         {
             var frameOut = CheckTriggersAndLogMessage(frame);
@@ -429,6 +437,7 @@ public sealed class MessageLoggerNode : TargetNode
                             // A frame trigger may already have moved the state to Started, or a
                             // stop may have happened, before this callback ran. The timeout only
                             // takes effect while the logger is still waiting in PreStart.
+                            lock (_stateLock)
                             if (State == CanMessageLoggerState.PreStart)
                             {
                                 var timeUs = (ulong)_timestampService.ElapsedMicroseconds;
@@ -454,29 +463,37 @@ public sealed class MessageLoggerNode : TargetNode
                 _triggerTimer = null;
                 _triggerTimer = HighPerformanceTimer.StartOneShotTimer(() =>
                         {
-                            var startTimeUs = (ulong)_timestampService.ElapsedMicroseconds;
-                            // The timeout stop sets Stopped before queuing its event, so frames
-                            // arriving concurrently are dropped rather than logged after the stop.
-                            State = CanMessageLoggerState.Stopped;
-                            _logger.LogInformation("{message}",MeasurementManager.StringsService["CanMessageLoggerStopped", Name]);
-
-                            _logFileWriter.EnqueueTriggerEvent(TRIGVAR_TYPE_TIMER, startTimeUs);
-
-                            using (_triggerTimerLock.Lock())
+                            lock (_stateLock)
                             {
-                                _triggerTimer?.Dispose();
-                                _triggerTimer = null;
-                            }
+                                // A stop by a trigger frame before the timeout leaves the state other
+                                // than Started, so a late callback does nothing.
+                                if (State != CanMessageLoggerState.Started)
+                                    return;
 
-                            CloseFileIfLoggerHasStopped();
+                                var startTimeUs = (ulong)_timestampService.ElapsedMicroseconds;
+                                // The timeout stop sets Stopped before queuing its event, so frames
+                                // arriving concurrently are dropped rather than logged after the stop.
+                                State = CanMessageLoggerState.Stopped;
+                                _logger.LogInformation("{message}",MeasurementManager.StringsService["CanMessageLoggerStopped", Name]);
 
-                            // An automatic restart uses the stop time as the reference for the
-                            // next file's RTC event and start timeout.
-                            if (State == CanMessageLoggerState.Stopped && MessageLoggerSettings.AutoRestartAfterStop &&
-                                (MessageLoggerSettings.StartTriggerSettings.Any(static trg => trg.TriggerCase != TriggerSettings.TriggerOneofCase.None) ||
-                                 MessageLoggerSettings.StopTriggerSettings.Any(static trg => trg.TriggerCase != TriggerSettings.TriggerOneofCase.None)))
-                            {
-                                StartNewLoggerIfStopped(startTimeUs);
+                                _logFileWriter.EnqueueTriggerEvent(TRIGVAR_TYPE_TIMER, startTimeUs);
+
+                                using (_triggerTimerLock.Lock())
+                                {
+                                    _triggerTimer?.Dispose();
+                                    _triggerTimer = null;
+                                }
+
+                                CloseFileIfLoggerHasStopped();
+
+                                // An automatic restart uses the stop time as the reference for the
+                                // next file's RTC event and start timeout.
+                                if (State == CanMessageLoggerState.Stopped && MessageLoggerSettings.AutoRestartAfterStop &&
+                                    (MessageLoggerSettings.StartTriggerSettings.Any(static trg => trg.TriggerCase != TriggerSettings.TriggerOneofCase.None) ||
+                                     MessageLoggerSettings.StopTriggerSettings.Any(static trg => trg.TriggerCase != TriggerSettings.TriggerOneofCase.None)))
+                                {
+                                    StartNewLoggerIfStopped(startTimeUs);
+                                }
                             }
                         },
                         TimeSpan.FromMilliseconds(timeoutTrigger.TimeoutTrigger -
