@@ -232,6 +232,15 @@ internal sealed class CanXLInputChannel : ICanInputChannel
         Logging.LogCanlibWarning(_logger, errorMsg);
       }
 
+      // Add the handle to the timestamp time domain
+      if (timeDomain is not null)
+      {
+        if (Canlib.kvTimeDomainAddHandle(timeDomain, handle).HasError(_canChannel.Number, "kvTimeDomainAddHandle", null, out errorMsg))
+        {
+          Logging.LogCanlibWarning(_logger, errorMsg);
+        }
+      }
+
       // store channel handle
       _handle = handle;
       return true;
@@ -239,6 +248,8 @@ internal sealed class CanXLInputChannel : ICanInputChannel
 
     public void Close(object? timeDomain)
     {
+      Stop();
+
       if (_handle < 0)
       {
         return;
