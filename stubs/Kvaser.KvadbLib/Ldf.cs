@@ -54,9 +54,9 @@ public static partial class Kvadblib
             var th = new ScheduleTableHnd(dh, table.Head[0]);
             foreach (var entry in table.Body ?? [])
             {
-                int delay = entry.Head.IndexOf("delay");
-                if (delay > 0 && dh.Messages.Find(msg => msg.Name == entry.Head[0]) is { } msg)
-                    th.Entries.Add(new ScheduleTableEntryHnd(msg, Double(entry.Head[delay + 1])));
+                int delayAt = entry.Head.IndexOf("delay");
+                if (delayAt > 0 && dh.Messages.Find(msg => msg.Name == entry.Head[0]) is { } msg)
+                    th.Entries.Add(new ScheduleTableEntryHnd(msg, Double(entry.Head[delayAt + 1])));
             }
             dh.Tables.Add(th);
         }

@@ -292,7 +292,7 @@ int canGetErrorText(int err, char *buf, unsigned size)
                                    "Unknown error", "Handle is invalid", "Buffer too small" };
     if (!buf || !size)
         return ERR_PARAM;
-    snprintf(buf, size, "%s", err <= 0 && err >= -11 ? texts[-err] : "Unknown error");
+    snprintf(buf, size, "%s", err <= 0 && err >= ERR_BUFFER_TOO_SMALL ? texts[-err] : "Unknown error");
     return OK;
 }
 
