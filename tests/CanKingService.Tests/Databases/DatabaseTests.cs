@@ -104,9 +104,9 @@ public class DatabaseTests
         var tables = cluster.GetScheduleTables().Select(t => $"{t!.QualifiedName}: {string.Join(", ", t.Entries.Select(e => $"{e.Message.Name} {e.Delay}"))}");
         Assert.Equal(["seats.Normal: SeatControl 10, SeatStatus 20.5", "seats.Fast: SeatControl 5"], tables);
 
-        var status = cluster.GetScheduleTable("Normal")!.Entries[1].Message;
-        Assert.Equal((0x21, 3), (status.Id, status.DataLength));
-        var seatPos = status.Signals.Single(s => s.Name == "SeatPos");
+        var seatStatus = cluster.GetScheduleTable("Normal")!.Entries[1].Message;
+        Assert.Equal((0x21, 3), (seatStatus.Id, seatStatus.DataLength));
+        var seatPos = seatStatus.Signals.Single(s => s.Name == "SeatPos");
         Assert.Equal((0.5, "mm", 100.0), (seatPos.Factor, seatPos.Unit, seatPos.Maximum));
         var heater = cluster.GetMessages().Single(m => m.Name == "SeatControl").Signals.Single(s => s.Name == "Heater");
         Assert.Equal("High", heater.EnumValues[2]);

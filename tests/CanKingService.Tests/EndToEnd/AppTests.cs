@@ -49,16 +49,16 @@ public sealed class AppTests(ServiceFixture service)
             await _app.SetLogLevelAsync(new SetLogLevelRequest { Level = LogLevel.Debug });
             await measurement.ClearStatusAsync(clearStream);
             await NextLog(call.ResponseStream, seen, m => m.Message.Contains("Cleared the status"));
-            var idle = 0;
+            var messagesWhileIdle = 0;
             var reading = Task.Run(async () =>
             {
                 while (await call.ResponseStream.MoveNext())
                 {
-                    Interlocked.Add(ref idle, call.ResponseStream.Current.Items.Count);
+                    Interlocked.Add(ref messagesWhileIdle, call.ResponseStream.Current.Items.Count);
                 }
             });
             await Task.Delay(1000);
-            Assert.InRange(Volatile.Read(ref idle), 0, 199);
+            Assert.InRange(Volatile.Read(ref messagesWhileIdle), 0, 199);
 
             await _app.UnsubscribeFromLogAsync(new Empty(), client);
             await reading.WaitAsync(TimeSpan.FromSeconds(10));

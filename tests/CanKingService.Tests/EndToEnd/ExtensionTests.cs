@@ -150,26 +150,26 @@ public sealed class ExtensionTests(ServiceFixture service) : IDisposable
     {
         await _app.InstallExtensionAsync(new InstallExtensionRequest { Path = Component(_name, Section) });
         var analysis = new DataAnalysisService.DataAnalysisServiceClient(service.Channel);
-        var session = (await analysis.OpenAnalysisSessionAsync(new OpenAnalysisSessionRequest { LogFile = LogFile() })).SessionId;
+        var sessionId = (await analysis.OpenAnalysisSessionAsync(new OpenAnalysisSessionRequest { LogFile = LogFile() })).SessionId;
         try
         {
             var processing = await analysis.SetAnalysisProcessingAsync(new SetAnalysisProcessingRequest
             {
-                SessionId = session,
+                SessionId = sessionId,
                 Steps = { new AnalysisProcessingStep { ExtensionSettings = Settings() } },
             });
             Assert.Empty(processing.StepErrors);
             Assert.Equal("Speed", processing.FrameDefinitions.Single().MessageName);
             Assert.Equal(["seq"], processing.FramePropertyNamesByExtension["Counter"].Names);
 
-            using var call = analysis.GetAnalysisFramesAfterTimestamp(new GetAnalysisFramesAfterTimestampRequest { SessionId = session, MaxCount = 10 });
+            using var call = analysis.GetAnalysisFramesAfterTimestamp(new GetAnalysisFramesAfterTimestampRequest { SessionId = sessionId, MaxCount = 10 });
             var frames = (await call.ResponseStream.ReadAllAsync().ToListAsync()).SelectMany(f => f.Items).ToList();
             Assert.Equal([1.0, 2.0, 3.0], frames.Select(f => f.Properties["seq"].DoubleValue));
             Assert.Equal([0.0, 0.5, 1.0], frames.Select(f => f.SignalValues.Single().DoubleValue));
         }
         finally
         {
-            await analysis.CloseAnalysisSessionAsync(new CloseAnalysisSessionRequest { SessionId = session });
+            await analysis.CloseAnalysisSessionAsync(new CloseAnalysisSessionRequest { SessionId = sessionId });
         }
     }
 

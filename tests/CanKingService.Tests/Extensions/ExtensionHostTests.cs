@@ -25,7 +25,7 @@ public sealed unsafe class ExtensionHostTests : IDisposable
         filter=0,0,0,0,0
         block=0x200
         """;
-    private const HostResult Ok = 0;
+    private const HostResult Ok = HostResult.Success;
     private static bool _grant;
     private static readonly List<string> _calls = [];
     private readonly string _dir = Directory.CreateTempSubdirectory().FullName;
@@ -88,11 +88,11 @@ public sealed unsafe class ExtensionHostTests : IDisposable
         {
             frames[i] = new ServiceFrame
             {
-                struct_version = 1, struct_size = 48, protocol = 1, flags = Host.CAN_MSG_STD,
+                struct_version = Host.SERVICE_FRAME_VERSION, struct_size = 48, protocol = (byte)FrameProtocol.Can, flags = Host.CAN_MSG_STD,
                 frame_handle = i, id = i == 0 ? 0x100u : 0x200u, data_ptr = payload, data_len = 2, data_cap = 2,
             };
         }
-        var batch = new ServiceFrameBatch { struct_version = 1, struct_size = 24, frames_ptr = frames, frames_count = 2 };
+        var batch = new ServiceFrameBatch { struct_version = Host.SERVICE_FRAMEBATCH_VERSION, struct_size = 24, frames_ptr = frames, frames_count = 2 };
         Assert.Equal(Ok, Host.on_frames(handle, batch));
         Assert.Equal(["seq 0 1", "kmh 0 8", "block 1"], _calls);
         Host.destroy(handle);
@@ -134,7 +134,7 @@ public sealed unsafe class ExtensionHostTests : IDisposable
     {
         var callbacks = new ServiceCallbacks
         {
-            struct_version = 1,
+            struct_version = Host.SERVICE_CALLBACKS_VERSION,
             struct_size = (ushort)sizeof(ServiceCallbacks),
             set_error = &SetError,
             block_frame = &BlockFrame,
@@ -146,7 +146,7 @@ public sealed unsafe class ExtensionHostTests : IDisposable
         fixed (byte* file = Encoding.UTF8.GetBytes(path + "\0"))
         fixed (byte* folder = Encoding.UTF8.GetBytes(_dir + "\0"))
         {
-            return Host.setup(0, file, folder, callbacks);
+            return Host.setup(ExtensionType.DataProcessor, file, folder, callbacks);
         }
     }
 
@@ -155,7 +155,7 @@ public sealed unsafe class ExtensionHostTests : IDisposable
     private static CallbackResult Record(string call, bool ok = true)
     {
         _calls.Add(call);
-        return ok ? 0 : (CallbackResult)2;
+        return ok ? CallbackResult.Success : CallbackResult.Fatal;
     }
 
     [UnmanagedCallersOnly(CallConvs = [typeof(CallConvCdecl)])]
