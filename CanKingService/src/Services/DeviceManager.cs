@@ -119,14 +119,14 @@ namespace CanKingService.Services
                         {
                             while (!exit &&
                                    !linkedCts.Token.IsCancellationRequested &&
-                                   reader.TryRead(out var address))
+                                   reader.TryRead(out var deviceEvent))
                             {
                                 try
                                 {
                                     // A failed write means the stream can no longer be used, so
                                     // the loop stops and the subscription is torn down instead of
                                     // retrying.
-                                    await streamWriter.WriteAsync(address);
+                                    await streamWriter.WriteAsync(deviceEvent);
                                 }
                                 catch (Exception)
                                 {
@@ -226,15 +226,15 @@ namespace CanKingService.Services
                 if (canChannel.CanChannelCapabilities.HasFlag(CanChannelCapabilities.CanFd) ||
                     canChannel.CanChannelCapabilities.HasFlag(CanChannelCapabilities.CanFdNoniso))
                 {
-                    var cf = canChannel.ClockFrequency;
+                    var clockFrequency = canChannel.ClockFrequency;
                     // The reported clock accuracy is doubled before being passed on; without a
                     // reported accuracy no value is given.
-                    var cc = canChannel.ClockAccuracy.HasValue ? 2 * canChannel.ClockAccuracy.Value : (int?)null;
-                    var ct = (int?)null;
+                    var clockTolerance = canChannel.ClockAccuracy.HasValue ? 2 * canChannel.ClockAccuracy.Value : (int?)null;
+                    var nodeDelay = (int?)null;
 
-                    var combs = BusSpeedCalculatorFD.GetBusSpeedCombinations(cf,
-                                                                             cc,
-                                                                             ct,
+                    var combs = BusSpeedCalculatorFD.GetBusSpeedCombinations(clockFrequency,
+                                                                             clockTolerance,
+                                                                             nodeDelay,
                                                                              canChannel.CanBusParamLimits,
                                                                              request.HasBitRateArbitrationPhase ? request.BitRateArbitrationPhase : null,
                                                                              request.HasBitRateDataPhase ? request.BitRateDataPhase : null);
@@ -327,17 +327,17 @@ namespace CanKingService.Services
                     if (canChannel.CanChannelCapabilities.HasFlag(CanChannelCapabilities.CanFd) ||
                         canChannel.CanChannelCapabilities.HasFlag(CanChannelCapabilities.CanFdNoniso))
                     {
-                        var bitRates1 = request.BitRatesArbitrationPhase;
-                        var bitRates2 = request.BitRatesDataPhase;
-                        var cf = canChannel.ClockFrequency;
-                        var cc = canChannel.ClockAccuracy.HasValue ? 2 * canChannel.ClockAccuracy.Value : (int?)null;
-                        var ct = (int?)null;
+                        var arbitrationBitRates = request.BitRatesArbitrationPhase;
+                        var dataBitRates = request.BitRatesDataPhase;
+                        var clockFrequency = canChannel.ClockFrequency;
+                        var clockTolerance = canChannel.ClockAccuracy.HasValue ? 2 * canChannel.ClockAccuracy.Value : (int?)null;
+                        var nodeDelay = (int?)null;
 
-                        var combs = BusSpeedCalculatorFD.GetBusSpeedCombinations(bitRates1,
-                                                                                 bitRates2,
-                                                                                 cf,
-                                                                                 cc,
-                                                                                 ct,
+                        var combs = BusSpeedCalculatorFD.GetBusSpeedCombinations(arbitrationBitRates,
+                                                                                 dataBitRates,
+                                                                                 clockFrequency,
+                                                                                 clockTolerance,
+                                                                                 nodeDelay,
                                                                                  canChannel.CanBusParamLimits,
                                                                                  false);
 
@@ -355,9 +355,9 @@ namespace CanKingService.Services
                             // up. Example: 4,500,000 bytes and 1,000 combinations give 1000
                             // / 2 + 1 = 501 per chunk, so two responses are sent.
                             var chunkSize = response.AvailableBusSpeedsFd.Count / (messageSize / 4_000_000 + 1) + 1;
-                            var chucks = bsCombs.Chunk(chunkSize).ToList();
+                            var chunks = bsCombs.Chunk(chunkSize).ToList();
 
-                            foreach (var chunk in chucks)
+                            foreach (var chunk in chunks)
                             {
                                 var r = new GetCanFdBusSpeedsResponse();
                                 r.AvailableBusSpeedsFd.Add(chunk);
