@@ -555,16 +555,15 @@ public sealed class MeasurementService : Kvaser.CanKing.Protos.Measurement.Measu
         }
         else
         {
-            // Despite its name, this counts envelopes, not frames. It advances only when an
-            // envelope stays in the current batch.
-            int framesWritten = 0;
-            while (framesWritten < envelopes.Length)
+            // It advances only when an envelope stays in the current batch.
+            int envelopesWritten = 0;
+            while (envelopesWritten < envelopes.Length)
             {
                 // Construct and send a batch that does not exceed the maximum batch size
                 responseBatch = new GetFrameEnvelopesResponse();
-                while (framesWritten < envelopes.Length)
+                while (envelopesWritten < envelopes.Length)
                 {
-                    responseBatch.Envelopes.Add(envelopes[framesWritten]);
+                    responseBatch.Envelopes.Add(envelopes[envelopesWritten]);
                     // Any single envelope larger than the limit would be removed from an empty
                     // batch forever, and the loop would never finish.
                     if (responseBatch.CalculateSize() > FrameResponseBatchMaxSize)
@@ -572,7 +571,7 @@ public sealed class MeasurementService : Kvaser.CanKing.Protos.Measurement.Measu
                         responseBatch.Envelopes.RemoveAt(responseBatch.Envelopes.Count - 1); // Remove the last envelope, we don't want to send too much data in one batch
                         break; // Max batch size reached, send it
                     }
-                    framesWritten += 1; // One more envelope written in this batch
+                    envelopesWritten += 1; // One more envelope written in this batch
                 }
 
                 await responseStream.WriteAsync(responseBatch);
@@ -597,14 +596,14 @@ public sealed class MeasurementService : Kvaser.CanKing.Protos.Measurement.Measu
         }
         else
         {
-            int framesWritten = 0;
-            while (framesWritten < envelopes.Length)
+            int envelopesWritten = 0;
+            while (envelopesWritten < envelopes.Length)
             {
                 // Construct and send a batch that does not exceed the maximum batch size
                 responseBatch = new GetFrameEnvelopesResponse();
-                while (framesWritten < envelopes.Length)
+                while (envelopesWritten < envelopes.Length)
                 {
-                    responseBatch.SignalEnvelopes.Add(envelopes[framesWritten]);
+                    responseBatch.SignalEnvelopes.Add(envelopes[envelopesWritten]);
                     // Any single signal envelope larger than the limit would be removed from an
                     // empty batch forever, and the loop would keep writing empty batches.
                     if (responseBatch.CalculateSize() > FrameResponseBatchMaxSize)
@@ -613,7 +612,7 @@ public sealed class MeasurementService : Kvaser.CanKing.Protos.Measurement.Measu
                         break; // Max batch size reached, send it
                     }
 
-                    framesWritten += 1; // One more envelope written in this batch
+                    envelopesWritten += 1; // One more envelope written in this batch
                 }
 
                 await responseStream.WriteAsync(responseBatch);
@@ -623,17 +622,17 @@ public sealed class MeasurementService : Kvaser.CanKing.Protos.Measurement.Measu
 
     public override Task<GetAvailableFramePropertyNamesResponse> GetAvailableFramePropertyNames(Empty request, ServerCallContext context)
     {
-        var response = _measurementManager.GetAvailableFramePropertyNames();
-        var grpcResponse = new GetAvailableFramePropertyNamesResponse();
+        var framePropertyNames = _measurementManager.GetAvailableFramePropertyNames();
+        var response = new GetAvailableFramePropertyNamesResponse();
         // Converts the manager's map of node type to names into the protobuf map. Map.Add throws
         // on a duplicate key, so keys must be unique; a dictionary source guarantees this.
-        foreach (var kvp in response)
+        foreach (var kvp in framePropertyNames)
         {
             var names = new FramePropertyNames();
             names.Names.AddRange(kvp.Value);
-            grpcResponse.FramePropertyNamesByNodeType.Add(kvp.Key, names);
+            response.FramePropertyNamesByNodeType.Add(kvp.Key, names);
         }
-        return Task.FromResult(grpcResponse);
+        return Task.FromResult(response);
     }
 
     public override Task<GetProtocolsInDatabaseFilesResponse> GetProtocolsInDatabaseFiles(GetProtocolsInDatabaseFilesRequest request, ServerCallContext context)
