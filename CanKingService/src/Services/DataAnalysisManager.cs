@@ -207,11 +207,11 @@ public sealed class DataAnalysisManager(
                 .SelectMany(step => step.GetFramePropertyNames())
                 .ToList());
 
-        foreach ((string filename, string[] propertyNames) in perStepNames)
+        foreach ((string extensionName, string[] propertyNames) in perStepNames)
         {
             FramePropertyNames frameProperties = new();
             frameProperties.Names.AddRange(propertyNames);
-            response.FramePropertyNamesByExtension.Add(filename, frameProperties);
+            response.FramePropertyNamesByExtension.Add(extensionName, frameProperties);
         }
 
         return response;
