@@ -797,16 +797,15 @@ namespace CanKingService.Services
                     }
                 }
 
-                var extensionDir2 = GetSafeExtensionFolder(extensionName);
-                var extensionFileToUse = Path.Combine(extensionDir2, extensionName + ".wasm");
+                var extensionFileToUse = Path.Combine(extensionDir, extensionName + ".wasm");
 
                 if (!File.Exists(extensionFileToUse))
                 {
-                    if (!Directory.Exists(extensionDir2))
+                    if (!Directory.Exists(extensionDir))
                         return null;
                     // Fallback: find any .wasm file in the extension directory whose
                     // name starts with the extension name (e.g. "ExampleWasmModule-3.2.0.wasm").
-                    extensionFileToUse = Directory.GetFiles(extensionDir2, extensionName + "-*.wasm").FirstOrDefault() ?? string.Empty;
+                    extensionFileToUse = Directory.GetFiles(extensionDir, extensionName + "-*.wasm").FirstOrDefault() ?? string.Empty;
                     if (string.IsNullOrEmpty(extensionFileToUse))
                         return null;
                 }
