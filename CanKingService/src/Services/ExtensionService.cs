@@ -385,11 +385,11 @@ namespace CanKingService.Services
         private ExtensionInformation? InstallExtensionCore(string extensionPath, bool replaceExisting)
         {
             var extensionPathToInstall = Path.GetFullPath(extensionPath);
-            var extension = Path.GetExtension(extensionPathToInstall);
+            var fileExtension = Path.GetExtension(extensionPathToInstall);
 
             string? generatedExtensionPath = null;
-            if (string.Equals(extension, ".wasm", StringComparison.OrdinalIgnoreCase) ||
-                string.Equals(extension, ".tgz", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(fileExtension, ".wasm", StringComparison.OrdinalIgnoreCase) ||
+                string.Equals(fileExtension, ".tgz", StringComparison.OrdinalIgnoreCase))
             {
                 if (!PackExtension(extensionPathToInstall))
                     return null;
@@ -405,12 +405,11 @@ namespace CanKingService.Services
             {
                 _logger.LogError(AppLogEvents.Error,
                     "Unsupported extension file type '{ext}' at path {path}. Only .ckext bundles are accepted.",
-                    extension, extensionPath);
+                    fileExtension, extensionPath);
                 return null;
             }
 
-            extension = Path.GetExtension(extensionPathToInstall);
-            var tempExtensionFileName = Path.GetFileName(extensionPathToInstall);
+            var bundleFileName = Path.GetFileName(extensionPathToInstall);
 
             var tempTarCreated = false;
             // This is only a placeholder until the real temp file exists. tempTarCreated guards
@@ -528,7 +527,7 @@ namespace CanKingService.Services
 
                 // The original bundle is kept in the extension folder under its source file name,
                 // next to the extracted files.
-                File.Copy(extensionPathToInstall, Path.Combine(extractPath, tempExtensionFileName), overwrite: true);
+                File.Copy(extensionPathToInstall, Path.Combine(extractPath, bundleFileName), overwrite: true);
 
                 foreach (var filePath in Directory.GetFiles(tempExtractDir, "*", SearchOption.AllDirectories))
                 {
