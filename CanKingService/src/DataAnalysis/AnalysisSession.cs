@@ -221,8 +221,8 @@ internal sealed class AnalysisSession : IAsyncDisposable
             // Also cancels a running read-ahead, which would otherwise append frames from the old
             // pipeline.
             DiscardCacheLocked();
-            foreach (var shared in _pipeline.OfType<IFrameDefinitionsProvider>()) {
-                shared.ResetObservedSources();
+            foreach (var provider in _pipeline.OfType<IFrameDefinitionsProvider>()) {
+                provider.ResetObservedSources();
             }
         }
 
@@ -429,8 +429,8 @@ internal sealed class AnalysisSession : IAsyncDisposable
         if (anchor >= _cache.EndIndex && !_readerAtEndOfFile) {
             // Stops at the first batch holding a frame at or after the timestamp; that batch is
             // already in the cache when the callback sees it.
-            ReadFramesFromIndexLocked(anchor, _ => {
-                foreach (var frame in _) {
+            ReadFramesFromIndexLocked(anchor, batch => {
+                foreach (var frame in batch) {
                     if (frame.TimeUs >= timestampUs) {
                         return false;
                     }
