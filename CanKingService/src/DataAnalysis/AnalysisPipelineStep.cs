@@ -77,21 +77,21 @@ internal sealed class DatabasesPipelineStep : AnalysisPipelineStep, IFrameDefini
     public override AnalysisProcessingStep Settings { get; }
 
     public FrameDefinitions GetFrameDefinitions(string[] sourceIdentifiers, bool observedSourcesOnly) {
-        FrameDefinitions msg = _messages!.ToFrameDefinitions(sourceIdentifiers);
+        FrameDefinitions definitions = _messages!.ToFrameDefinitions(sourceIdentifiers);
 
         if (!observedSourcesOnly) {
-            return msg;
+            return definitions;
         }
 
         // Each source list is replaced with the sources actually seen since the last reset. A
         // message never seen gets an empty list.
-        foreach (FrameDefinition frameDef in msg.Items) {
+        foreach (FrameDefinition frameDef in definitions.Items) {
             frameDef.SourceIdentifiers.Clear();
             frameDef.SourceIdentifiers.AddRange(
                     _observedSources.GetSources(frameDef.MessageQualifiedName));
         }
 
-        return msg;
+        return definitions;
     }
 
     public void ResetObservedSources() => _observedSources.Reset();
@@ -193,20 +193,20 @@ internal sealed class ExtensionPipelineStep : AnalysisPipelineStep, IFrameDefini
 
     public FrameDefinitions GetFrameDefinitions(string[] sourceIdentifiers, bool observedSourcesOnly) {
         try {
-            FrameDefinitions msg = new();
+            FrameDefinitions definitions = new();
             if (_wasmExtension is null) {
-                return msg;
+                return definitions;
             }
 
             IList<WasmFrameDefinition> wasmDefs = _wasmExtension.GetFrameDefinitions();
             if (wasmDefs.Count == 0) {
-                return msg;
+                return definitions;
             }
 
             // With no explicit sources and no observed-source filtering, no definitions are
             // returned at all.
             if (sourceIdentifiers.Length == 0 && !observedSourcesOnly) {
-                return msg;
+                return definitions;
             }
 
             foreach (WasmFrameDefinition wasmFrameDef in wasmDefs) {
@@ -214,10 +214,10 @@ internal sealed class ExtensionPipelineStep : AnalysisPipelineStep, IFrameDefini
                         ? ObservedSourcesFor(wasmFrameDef)
                         : sourceIdentifiers;
 
-                msg.Items.Add(wasmFrameDef.ToProtoFormat(frameSources));
+                definitions.Items.Add(wasmFrameDef.ToProtoFormat(frameSources));
             }
 
-            return msg;
+            return definitions;
         } catch (Exception exception) {
             _hostNode.Log($"{nameof(ExtensionPipelineStep)}.{nameof(GetFrameDefinitions)} failed: {exception}",
                     Microsoft.Extensions.Logging.LogLevel.Error);
