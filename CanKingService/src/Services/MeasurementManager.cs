@@ -236,7 +236,7 @@ public sealed partial class MeasurementManager : PropertyChangedNotifier
             // Identifiers are tried across all node lists before names. A name lookup uses
             // SingleOrDefault, so a name shared by two nodes in one list throws instead of
             // choosing one.
-            var sn =
+            var node =
                 Sources.OfType<IDataFlowNode>().FirstOrDefault(s => s.Identifier == identifier) ??
                 DataProcessors.OfType<IDataFlowNode>().FirstOrDefault(dp => dp.Identifier == identifier) ??
                 Targets.OfType<IDataFlowNode>().FirstOrDefault(t => t.Identifier == identifier) ??
@@ -245,9 +245,9 @@ public sealed partial class MeasurementManager : PropertyChangedNotifier
                 Targets.OfType<IDataFlowNode>().SingleOrDefault(t => t.Name == identifier) ??
                 throw _commandExceptionsService.IdentifierNotFound();
 
-            sn.ClearStatus();
+            node.ClearStatus();
 
-            _logger.LogInformation("{message}", _stringsService["StatusCleared", sn.Name]);
+            _logger.LogInformation("{message}", _stringsService["StatusCleared", node.Name]);
 
             return CommandResult.Success();
         }
