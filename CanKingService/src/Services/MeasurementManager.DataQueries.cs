@@ -358,7 +358,7 @@ namespace CanKingService.Services
             // the path of one of endNode's branches. The match is a plain string prefix, so an
             // identifier that is a prefix of another identifier also matches.
             var branchesFromStreamNodeThatContainsEndNode = streamNodeBranchesToSource
-                .Where(b1 => branchesFromEndToSource.Any(b2 => string.Join("/", b1.Select(n => n.Identifier)).StartsWith(string.Join("/", b2.Select(n => n.Identifier)))))
+                .Where(streamBranch => branchesFromEndToSource.Any(endBranch => string.Join("/", streamBranch.Select(n => n.Identifier)).StartsWith(string.Join("/", endBranch.Select(n => n.Identifier)))))
                 .ToArray();
 
             foreach (var branch in branchesFromStreamNodeThatContainsEndNode)
@@ -497,11 +497,11 @@ namespace CanKingService.Services
 
         public void RaiseMeasurementEvent(MeasurementEventArgs e)
         {
-            foreach (var RequestSubscriber in _eventSubscribers.Values)
+            foreach (var subscriber in _eventSubscribers.Values)
             {
                 // TryWrite never blocks. When a subscriber's channel refuses the event, that event
                 // is dropped for that subscriber and only logged at debug level.
-                if (RequestSubscriber.Item1.TryWrite(e))
+                if (subscriber.Writer.TryWrite(e))
                 {
                     _logger.LogDebug("Successfully sent MeasurementEvent ({type})", e.EventType);
                 }
