@@ -170,9 +170,9 @@ internal sealed class TargetNodeComparer : IComparer<ITargetNode>
         }
         if (x.GetType() == y.GetType())
         {
-            if (x is OutChannelNode xCan && y is OutChannelNode yCan)
+            if (x is OutChannelNode xOut && y is OutChannelNode yOut)
             {
-                return xCan.ChannelNode.ChannelSettings.ChannelNumber.CompareTo(yCan.ChannelNode.ChannelSettings.ChannelNumber);
+                return xOut.ChannelNode.ChannelSettings.ChannelNumber.CompareTo(yOut.ChannelNode.ChannelSettings.ChannelNumber);
             }
             return x.Name.CompareTo(y.Name);
         }
