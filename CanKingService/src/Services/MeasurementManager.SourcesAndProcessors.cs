@@ -138,9 +138,9 @@ public sealed partial class MeasurementManager : PropertyChangedNotifier
                 t.DataSources.Remove(source);
             }
 
-            if (source is CanChannelNode cnn && cnn.OutChannelNode != null)
+            if (source is CanChannelNode canChannelNode && canChannelNode.OutChannelNode != null)
             {
-                Targets.Remove(cnn.OutChannelNode);
+                Targets.Remove(canChannelNode.OutChannelNode);
             }
 
             Sources.Remove(source);
