@@ -188,9 +188,9 @@ internal sealed class AnalysisSignalSummary
                     continue;
                 }
                 var bucketStartUs = _baseTimeUs + (ulong)bucket * _bucketWidthUs;
-                var gapFromViewUs = (ulong)(bucketStartUs > startTimestampUs
+                var gapFromViewUs = bucketStartUs > startTimestampUs
                     ? bucketStartUs - startTimestampUs
-                    : 0UL);
+                    : 0UL;
                 // Maps a stored bucket onto a view pixel, clamped to the last pixel; buckets
                 // starting before the view start go to pixel zero.
                 var viewIndex = Math.Min(viewWidthPx - 1, (uint)(gapFromViewUs / requestBucketWidthUs));
