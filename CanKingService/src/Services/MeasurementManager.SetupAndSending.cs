@@ -256,13 +256,11 @@ public sealed partial class MeasurementManager : PropertyChangedNotifier
     {
         using var _ = _syncObject.Lock();
 
-        var res = new OnlineStatus
+        return new OnlineStatus
         {
             IsOnline = IsStarted,
             OnlineCounter = _onlineCounter
         };
-
-        return res;
     }
 
     /// <summary>

@@ -298,9 +298,7 @@ public sealed partial class MeasurementManager : PropertyChangedNotifier
             ?? DataProcessors.SingleOrDefault(dp => dp.Name == dataProcessorId)
             ?? throw _commandExceptionsService.IdentifierNotFound();
 
-        var getDataProcessorResponse = new GetDataProcessorResponse() { DataProcessor = dataProcessor.DataProcessorNodeProperties };
-
-        return getDataProcessorResponse;
+        return new GetDataProcessorResponse() { DataProcessor = dataProcessor.DataProcessorNodeProperties };
     }
     public CommandResult UpdateDataProcessor(DataProcessorNodeProperties nodeProperties, bool updateSetup = true)
     {

@@ -170,11 +170,10 @@ public sealed partial class MeasurementManager : PropertyChangedNotifier
                  Targets.SingleOrDefault(t => t.Name == targetId) ??
                  throw _commandExceptionsService.IdentifierNotFound();
 
-    var resp = new GetTargetResponse
+    return new GetTargetResponse
     {
       Target = target.TargetNodeProperties
     };
-    return resp;
   }
 
   /// <summary>

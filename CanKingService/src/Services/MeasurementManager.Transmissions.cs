@@ -215,10 +215,9 @@ namespace CanKingService.Services
 
         private LinChannelNode ResolveLinWriteTarget(string channelIdentifier)
         {
-            var linWriteTarget = Sources.OfType<LinChannelNode>().FirstOrDefault(ch => ch.Identifier == channelIdentifier)
-                ?? Sources.OfType<LinChannelNode>().SingleOrDefault(ch => ch.Name == channelIdentifier);
-
-            return linWriteTarget ?? throw _commandExceptionsService.IdentifierNotFound();
+            return Sources.OfType<LinChannelNode>().FirstOrDefault(ch => ch.Identifier == channelIdentifier)
+                ?? Sources.OfType<LinChannelNode>().SingleOrDefault(ch => ch.Name == channelIdentifier)
+                ?? throw _commandExceptionsService.IdentifierNotFound();
         }
 
         public CommandResult SendLinWakeupFrame(string channelIdentifier, int count, int interval)

@@ -434,11 +434,9 @@ public sealed partial class MeasurementManager : PropertyChangedNotifier
 
                     // Any configuration other than CAN, including none, produces a LIN channel
                     // node.
-                    ISourceNode channelNode = nodeProperties.ChannelSettings.ConfigurationCase != ChannelSettings.ConfigurationOneofCase.CanConfiguration
+                    node = nodeProperties.ChannelSettings.ConfigurationCase != ChannelSettings.ConfigurationOneofCase.CanConfiguration
                         ? new LinChannelNode(_loggerFactory, this, nodeProperties, _deviceManager, _timestampService)
                         : new CanChannelNode(_loggerFactory, this, nodeProperties, _deviceManager, _timestampService);
-
-                    node = channelNode;
                     break;
                 case SourceNodeProperties.SettingsOneofCase.TrafficGeneratorSettings:
                     var trafficGeneratorNode = new TrafficGeneratorNode(_loggerFactory, this, _timestampService, nodeProperties);
