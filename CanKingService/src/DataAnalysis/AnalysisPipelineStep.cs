@@ -239,11 +239,9 @@ internal sealed class ExtensionPipelineStep : AnalysisPipelineStep, IFrameDefini
             }
 
             // The property names are grouped under the extension's display name.
-            Dictionary<string, string[]> framePropertyNames = new() {
+            return new Dictionary<string, string[]> {
                 { _wasmExtension.DisplayName, propertyNames }
             };
-
-            return framePropertyNames;
         } catch (Exception exception) {
             _hostNode.Log($"{nameof(ExtensionPipelineStep)}.{nameof(GetFramePropertyNames)} failed: {exception}",
                     Microsoft.Extensions.Logging.LogLevel.Error);
