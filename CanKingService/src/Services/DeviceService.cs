@@ -126,14 +126,12 @@ public sealed class DeviceService(DeviceManager deviceManager) : Kvaser.CanKing.
 
     public override Task<GetCanChannelBusSpeedsResponse> GetCanChannelBusSpeeds(GetCanChannelBusSpeedsRequest request, ServerCallContext context)
     {
-        var resp = _deviceManager.GetCanChannelBusSpeeds(request);
-        return Task.FromResult(resp);
+        return Task.FromResult(_deviceManager.GetCanChannelBusSpeeds(request));
     }
 
     public override Task<GetClassicCanBusSpeedsResponse> GetClassicCanBusSpeeds(GetClassicCanBusSpeedsRequest request, ServerCallContext context)
     {
-        var resp = _deviceManager.GetClassicCanBusSpeeds(request);
-        return Task.FromResult(resp);
+        return Task.FromResult(_deviceManager.GetClassicCanBusSpeeds(request));
     }
 
     public override async Task GetCanFdBusSpeeds(GetCanFdBusSpeedsRequest request, IServerStreamWriter<GetCanFdBusSpeedsResponse> responseStream, ServerCallContext context)
