@@ -1,3 +1,5 @@
+using CanKingService.DataAnalysis;
+
 namespace CanKingService;
 
 /// <summary>
@@ -33,7 +35,7 @@ public sealed class CanKingServiceOptions
     public string LicenseServerUrl { get; set; } = "https://localhost:1/";
 
     /// <summary>Maximum number of frames an analysis session keeps in memory.</summary>
-    public int AnalysisCacheMaxFrames { get; set; } = 50000;
+    public int AnalysisCacheMaxFrames { get; set; } = AnalysisCacheOptions.DefaultMaxFrames;
 
     /// <summary>Prefetch frames in the background for analysis sessions.</summary>
     public bool EnableAnalysisCachePrefetch { get; set; } = true;
@@ -42,7 +44,7 @@ public sealed class CanKingServiceOptions
     public bool EnableAnalysisSignalSummary { get; set; } = true;
 
     /// <summary>Number of summary buckets per signal series.</summary>
-    public int AnalysisSignalSummaryBuckets { get; set; } = 16384;
+    public int AnalysisSignalSummaryBuckets { get; set; } = AnalysisCacheOptions.DefaultSignalSummaryBuckets;
 
     /// <summary>Maximum number of signal series in the summary; 0 derives it from memory.</summary>
     public int MaxAnalysisSignalSummarySeries { get; set; }

@@ -55,12 +55,12 @@ public sealed class DataAnalysisManager(
         {
             MaxFrames = options.AnalysisCacheMaxFrames > 0
                 ? options.AnalysisCacheMaxFrames
-                : 50000,
+                : AnalysisCacheOptions.DefaultMaxFrames,
             PrefetchEnabled = options.EnableAnalysisCachePrefetch,
             SignalSummaryEnabled = options.EnableAnalysisSignalSummary,
             SignalSummaryBuckets = options.AnalysisSignalSummaryBuckets > 1
                 ? options.AnalysisSignalSummaryBuckets
-                : 16384,
+                : AnalysisCacheOptions.DefaultSignalSummaryBuckets,
             MaxSignalSummarySeries = options.MaxAnalysisSignalSummarySeries > 0
                 ? options.MaxAnalysisSignalSummarySeries
                 : null,
