@@ -154,7 +154,7 @@ public sealed class DataAnalysisService : Kvaser.CanKing.Protos.DataAnalysis.Dat
         // Each repeated element is encoded as its field tag followed by the length-prefixed
         // message, so the tag cost for field number 1 is counted once per frame. For example, a
         // 1-byte tag plus a 1-byte length prefix plus a 20-byte body comes to 22 bytes.
-        int frameTagSize = CodedOutputStream.ComputeTagSize(1);
+        int frameTagSize = CodedOutputStream.ComputeTagSize(AnalysisFrames.ItemsFieldNumber);
         int index = 0;
         while (index < allItems.Count)
         {
