@@ -237,7 +237,7 @@ internal sealed class AnalysisSession : IAsyncDisposable
     // Read all frames from the start of the file, batched, honouring pipeline and channel filters.
     // 'batchSize' batches bigger amounts of frames to outputting them. 
     // Out: 'true' if read whole file, 'false' if 'onBatch' stopped the read.
-    public bool ReadAllFrames(Func<IReadOnlyList<Frame>, bool> onBatch, int batchSize = 1000, CancellationToken cancellationToken = default)
+    public bool ReadAllFrames(Func<IReadOnlyList<Frame>, bool> onBatch, int batchSize = DefaultBatchSize, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(onBatch);
 
@@ -266,7 +266,7 @@ internal sealed class AnalysisSession : IAsyncDisposable
     // seamlessly with the results of a previous batch when called with the next higher timestamp.
     // 'batchSize' batches bigger amounts of frames to outputting them. 
     // Out: 'true' if read reached end of file or frames it was looking for, and false if 'onBatch' stopped the read.
-    public bool ReadFramesAfter(ulong timestampUs, Func<IReadOnlyList<Frame>, bool> onBatch, int batchSize = 1000, CancellationToken cancellationToken = default)
+    public bool ReadFramesAfter(ulong timestampUs, Func<IReadOnlyList<Frame>, bool> onBatch, int batchSize = DefaultBatchSize, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(onBatch);
 
@@ -293,7 +293,7 @@ internal sealed class AnalysisSession : IAsyncDisposable
         return ok;
     }
 
-    public bool ReadFramesAtOrAfter(ulong timestampUs, Func<IReadOnlyList<Frame>, bool> onBatch, int batchSize = 1000, CancellationToken cancellationToken = default)
+    public bool ReadFramesAtOrAfter(ulong timestampUs, Func<IReadOnlyList<Frame>, bool> onBatch, int batchSize = DefaultBatchSize, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(onBatch);
 
@@ -327,7 +327,7 @@ internal sealed class AnalysisSession : IAsyncDisposable
     public bool TryReadFramesInCachedRange(
         ulong timestampUs,
         Func<IReadOnlyList<Frame>, bool> onBatch,
-        int batchSize = 1000,
+        int batchSize = DefaultBatchSize,
         CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(onBatch);
