@@ -512,40 +512,40 @@ public sealed class WasmExtension : IDisposable
 
             for (uint i = 0; i < dataPtr->items_count; i++)
             {
-                var framePtr = dataPtr->items_ptr[i];
-                var name = Marshal.PtrToStringUTF8((nint)framePtr.name) ?? string.Empty;
+                var frameDefinition = dataPtr->items_ptr[i];
+                var name = Marshal.PtrToStringUTF8((nint)frameDefinition.name) ?? string.Empty;
                 if (string.IsNullOrEmpty(name))
                 {
                     _hostNode?.Log("Skipped frame definition, all frame definitions must provide a frame name.", Microsoft.Extensions.Logging.LogLevel.Warning);
                     continue;
                 }
                 var qualifiedFrameName = $"{(_hostNode?.Name ?? string.Empty)}.{name}";
-                var signalDefinitions = new List<WasmSignalDefinition>((int)framePtr.signals_count);
-                for (uint j = 0; j < framePtr.signals_count; j++)
+                var signalDefinitions = new List<WasmSignalDefinition>((int)frameDefinition.signals_count);
+                for (uint j = 0; j < frameDefinition.signals_count; j++)
                 {
-                    var signalDefinitionPtr = framePtr.signals_ptr[j];
-                    var dataLayout = signalDefinitionPtr.has_layout != 0
-                        ? new WasmDataLayout(signalDefinitionPtr.start_bit, signalDefinitionPtr.length, signalDefinitionPtr.byte_order, signalDefinitionPtr.data_type)
+                    var signalDefinition = frameDefinition.signals_ptr[j];
+                    var dataLayout = signalDefinition.has_layout != 0
+                        ? new WasmDataLayout(signalDefinition.start_bit, signalDefinition.length, signalDefinition.byte_order, signalDefinition.data_type)
                         : null;
                     WasmLinearConversion? linearConversion = null;
                     WasmStateConversion? stateConversion = null;
-                    if (signalDefinitionPtr.conversion_kind == 2) // State conversion
+                    if (signalDefinition.conversion_kind == 2) // State conversion
                     {
-                        var enumList = new List<WasmEnumEntry>((int)signalDefinitionPtr.enum_definitions_count);
-                        for (uint k = 0; k < signalDefinitionPtr.enum_definitions_count; k++)
+                        var enumList = new List<WasmEnumEntry>((int)signalDefinition.enum_definitions_count);
+                        for (uint k = 0; k < signalDefinition.enum_definitions_count; k++)
                         {
-                            var enumPtr = signalDefinitionPtr.enum_definitions_ptr[k];
-                            var enumName = enumPtr.name is not null ? Marshal.PtrToStringUTF8((nint)enumPtr.name) ?? string.Empty : string.Empty;
-                            enumList.Add(new WasmEnumEntry(enumName, enumPtr.value));
+                            var enumEntry = signalDefinition.enum_definitions_ptr[k];
+                            var enumName = enumEntry.name is not null ? Marshal.PtrToStringUTF8((nint)enumEntry.name) ?? string.Empty : string.Empty;
+                            enumList.Add(new WasmEnumEntry(enumName, enumEntry.value));
                         }
                         stateConversion = new WasmStateConversion(enumList);
                     }
-                    else if (signalDefinitionPtr.conversion_kind == 1) // Value conversion
+                    else if (signalDefinition.conversion_kind == 1) // Value conversion
                     {
-                        linearConversion = new WasmLinearConversion(signalDefinitionPtr.factor, signalDefinitionPtr.offset);
+                        linearConversion = new WasmLinearConversion(signalDefinition.factor, signalDefinition.offset);
                     }
 
-                    var signalName = Marshal.PtrToStringUTF8((nint)signalDefinitionPtr.name) ?? string.Empty;
+                    var signalName = Marshal.PtrToStringUTF8((nint)signalDefinition.name) ?? string.Empty;
                     if (string.IsNullOrEmpty(signalName))
                     {
                         _hostNode?.Log("Skipped signal definition, all signal definitions must provide a signal name.", Microsoft.Extensions.Logging.LogLevel.Warning);
@@ -557,15 +557,15 @@ public sealed class WasmExtension : IDisposable
                         {
                             Name = signalName,
                             QualifiedName = qualifiedSignalName,
-                            Comment = Marshal.PtrToStringUTF8((nint)signalDefinitionPtr.comment) ?? string.Empty,
-                            Unit = Marshal.PtrToStringUTF8((nint)signalDefinitionPtr.unit) ?? string.Empty,
-                            MinValue = signalDefinitionPtr.has_min_value == 1 ? signalDefinitionPtr.min_value : null,
-                            MaxValue = signalDefinitionPtr.has_max_value == 1 ? signalDefinitionPtr.max_value : null,
-                            Multiplexor = Marshal.PtrToStringUTF8((nint)signalDefinitionPtr.multiplexor),
-                            IsMultiplexor = signalDefinitionPtr.is_multiplexor == 1,
-                            MultiplexValue = signalDefinitionPtr.has_multiplex_value
+                            Comment = Marshal.PtrToStringUTF8((nint)signalDefinition.comment) ?? string.Empty,
+                            Unit = Marshal.PtrToStringUTF8((nint)signalDefinition.unit) ?? string.Empty,
+                            MinValue = signalDefinition.has_min_value == 1 ? signalDefinition.min_value : null,
+                            MaxValue = signalDefinition.has_max_value == 1 ? signalDefinition.max_value : null,
+                            Multiplexor = Marshal.PtrToStringUTF8((nint)signalDefinition.multiplexor),
+                            IsMultiplexor = signalDefinition.is_multiplexor == 1,
+                            MultiplexValue = signalDefinition.has_multiplex_value
                                                 == 1
-                                ? signalDefinitionPtr.multiplex_value
+                                ? signalDefinition.multiplex_value
                                 : null,
                             Layout = dataLayout,
                             LinearConversion = linearConversion,
@@ -576,12 +576,12 @@ public sealed class WasmExtension : IDisposable
                 {
                     Name = name,
                     QualifiedName = qualifiedFrameName,
-                    Comment = Marshal.PtrToStringUTF8((nint)framePtr.comment) ?? string.Empty,
-                    Id = framePtr.id,
-                    IsExtendedId = framePtr.is_extended_id == 1,
-                    IsCanFd = framePtr.is_can_fd == 1,
-                    IsCanFdWithBRS = framePtr.is_can_fd_with_brs == 1,
-                    DataLength = (uint)(framePtr.has_data_length == 1 ? framePtr.data_length : 0),
+                    Comment = Marshal.PtrToStringUTF8((nint)frameDefinition.comment) ?? string.Empty,
+                    Id = frameDefinition.id,
+                    IsExtendedId = frameDefinition.is_extended_id == 1,
+                    IsCanFd = frameDefinition.is_can_fd == 1,
+                    IsCanFdWithBRS = frameDefinition.is_can_fd_with_brs == 1,
+                    DataLength = (uint)(frameDefinition.has_data_length == 1 ? frameDefinition.data_length : 0),
                     Signals = signalDefinitions
                 });
             }
@@ -742,27 +742,27 @@ public sealed class WasmExtension : IDisposable
     private unsafe bool SendSetupChange()
     {
         var allChannelNodes = _measurementManager?.GetAllChannelNodes() ?? [];
-        using var channelInfoPtr = new ChannelInfoContainerCollection(allChannelNodes);
+        using var channelInfos = new ChannelInfoContainerCollection(allChannelNodes);
         _channelNumberToIdentifier = allChannelNodes
             .Where(n => n?.Channel != null)
             .ToDictionary(
                 n => n.Channel!.Number,
                 n => n.Identifier);
-        var channelNumberToIdentifiers = allChannelNodes
+        var sourceIdToChannelNumber = allChannelNodes
             .Where(n => n?.Channel != null)
             .ToDictionary(
                 n => n.Identifier,
                 n => n.Channel!.Number);
         var frameDefinitions = _measurementManager?.GetFrameDefinitionsLocked(_hostNode?.Identifier ?? string.Empty) ?? new FrameDefinitions();
-        _signalDefinitions = new SignalDefinitionCollection(frameDefinitions, channelNumberToIdentifiers);
+        _signalDefinitions = new SignalDefinitionCollection(frameDefinitions, sourceIdToChannelNumber);
         using var signalInfoArray = new SignalInfoContainerCollection(_signalDefinitions.AsSpan());
 
         var setupInfo = new CankingSetupInfo
         {
             struct_version = 1,
             struct_size = (ushort)Marshal.SizeOf<CankingSetupInfo>(),
-            channels_ptr = channelInfoPtr.ChannelInfoPtr,
-            channels_count = channelInfoPtr.Count,
+            channels_ptr = channelInfos.ChannelInfoPtr,
+            channels_count = channelInfos.Count,
             signals_ptr = signalInfoArray.SignalInfoPtr,
             signals_count = signalInfoArray.Count,
             _reserved0 = 0,

@@ -18,7 +18,7 @@ public sealed class WasmFrameDefinition
 
     public FrameDefinition ToProtoFormat(IEnumerable<string> sourceIdentifiers)
     {
-        var signalDefinitions = new FrameDefinition
+        var frameDefinition = new FrameDefinition
         {
             Id = (int)Id,
             MessageName = Name,
@@ -26,20 +26,20 @@ public sealed class WasmFrameDefinition
             DataLength = (int)DataLength,
             CanFrameFlags = new CanFrameFlags()
         };
-        signalDefinitions.CanFrameFlags.Flags.Add(IsExtendedId ? CanFrameFlag.Extended : CanFrameFlag.Standard);
+        frameDefinition.CanFrameFlags.Flags.Add(IsExtendedId ? CanFrameFlag.Extended : CanFrameFlag.Standard);
 
         if (IsCanFd)
         {
-            signalDefinitions.CanFrameFlags.Flags.Add(CanFrameFlag.Fd);
+            frameDefinition.CanFrameFlags.Flags.Add(CanFrameFlag.Fd);
             if (IsCanFdWithBRS)
-                signalDefinitions.CanFrameFlags.Flags.Add(CanFrameFlag.FdBrs);
+                frameDefinition.CanFrameFlags.Flags.Add(CanFrameFlag.FdBrs);
         }
 
-        signalDefinitions.SourceIdentifiers.Add(sourceIdentifiers);
+        frameDefinition.SourceIdentifiers.Add(sourceIdentifiers);
 
         foreach (var wasmSignal in Signals)
-            signalDefinitions.Signals.Add(wasmSignal.ToProtoFormat());
+            frameDefinition.Signals.Add(wasmSignal.ToProtoFormat());
 
-        return signalDefinitions;
+        return frameDefinition;
     }
 }
