@@ -47,9 +47,9 @@ namespace CanKingService.DataFlows
             }
 
             // Any, not All: one selected signal in the frame is enough to pass it.
-            var allKeysAreIn = allKeys.Any(signalKey => possibleSignals.Contains(signalKey));
+            var anyKeySelected = allKeys.Any(signalKey => possibleSignals.Contains(signalKey));
 
-            if (!allKeysAreIn)
+            if (!anyKeySelected)
             {
                 return false;
             }

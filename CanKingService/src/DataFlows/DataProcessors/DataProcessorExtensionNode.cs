@@ -580,7 +580,7 @@ public sealed class DataProcessorExtensionNode : DataProcessorNode, IExtensionNo
             }
 
 
-            List<(Signal, double, string?)> encodedValues = [];
+            List<(Signal, double, string?)> valuesToEncode = [];
             foreach (SignalValue value in values)
             {
                 // Values naming signals absent from the message are silently skipped rather than
@@ -590,14 +590,14 @@ public sealed class DataProcessorExtensionNode : DataProcessorNode, IExtensionNo
 
                 if (signal is not null)
                 {
-                    encodedValues.Add((signal, value.DoubleValue, value.HasStringValue ? value.StringValue : null));
+                    valuesToEncode.Add((signal, value.DoubleValue, value.HasStringValue ? value.StringValue : null));
                 }
             }
 
 
             newValues = [];
             // Returns the values as actually encoded, which may differ from the requested ones.
-            foreach ((Signal signal, double physValue, string? enumValue) in encodedValues.EncodeSignalValues(data, dataLength))
+            foreach ((Signal signal, double physValue, string? enumValue) in valuesToEncode.EncodeSignalValues(data, dataLength))
             {
                 newValues.Add(signal.ToProtobufSignalValue(physValue, enumValue));
             }
@@ -613,8 +613,8 @@ public sealed class DataProcessorExtensionNode : DataProcessorNode, IExtensionNo
 
         // Same database-name filter as the message lookups, applied to the signal's qualified
         // name.
-        string messageDatabaseName = Signal.GetDatabaseName(qualifiedSignalName);
-        if (!string.Equals(messageDatabaseName, Name))
+        string signalDatabaseName = Signal.GetDatabaseName(qualifiedSignalName);
+        if (!string.Equals(signalDatabaseName, Name))
         {
             return false;
         }
@@ -641,8 +641,8 @@ public sealed class DataProcessorExtensionNode : DataProcessorNode, IExtensionNo
         newValue = 0;
 
 
-        string messageDatabaseName = Signal.GetDatabaseName(qualifiedSignalName);
-        if (!string.Equals(messageDatabaseName, Name))
+        string signalDatabaseName = Signal.GetDatabaseName(qualifiedSignalName);
+        if (!string.Equals(signalDatabaseName, Name))
         {
             return false;
         }
@@ -670,8 +670,8 @@ public sealed class DataProcessorExtensionNode : DataProcessorNode, IExtensionNo
         value = null;
 
 
-        string messageDatabaseName = Signal.GetDatabaseName(qualifiedSignalName);
-        if (!string.Equals(messageDatabaseName, Name))
+        string signalDatabaseName = Signal.GetDatabaseName(qualifiedSignalName);
+        if (!string.Equals(signalDatabaseName, Name))
         {
             return false;
         }
@@ -699,8 +699,8 @@ public sealed class DataProcessorExtensionNode : DataProcessorNode, IExtensionNo
         newValue = null;
 
 
-        string messageDatabaseName = Signal.GetDatabaseName(qualifiedSignalName);
-        if (!string.Equals(messageDatabaseName, Name))
+        string signalDatabaseName = Signal.GetDatabaseName(qualifiedSignalName);
+        if (!string.Equals(signalDatabaseName, Name))
         {
             return false;
         }

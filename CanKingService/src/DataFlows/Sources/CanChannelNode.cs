@@ -351,12 +351,12 @@ public sealed class CanChannelNode : SourceNode, ICanChannelNode
 
             // A channel already used elsewhere is never taken. This is checked against the given
             // ID list, or otherwise against the other CanChannelNode sources.
-            var usedChannel = channel is not null &&
+            var channelAlreadyInUse = channel is not null &&
                               (usedChannels is not null
                                   ? usedChannels.Contains(channel.Id)
                                   : MeasurementManager.FindSource(src =>
                                       src is CanChannelNode n && n != this && n.Channel == channel) is not null);
-            if (channel is not null && !usedChannel)
+            if (channel is not null && !channelAlreadyInUse)
             {
                 Channel = channel;
                 // Bit timing is checked against the new channel only when the measurement manager
@@ -680,12 +680,12 @@ public sealed class CanChannelNode : SourceNode, ICanChannelNode
 
             // The data-phase rate comes from the explicit FD rate if set, otherwise from the FD
             // timing. Without either, CAN FD cannot be verified, so the check returns false.
-            int arbBitRateBr = canChannelConfiguration.HasBusParamsBitRateFd
+            int dataBitRate = canChannelConfiguration.HasBusParamsBitRateFd
                 ? canChannelConfiguration.BusParamsBitRateFd
                 : HasBitTimingParameters(canChannelConfiguration.BusParamsFd)
                     ? (int)(clockFrequency / canChannelConfiguration.BusParamsFd.Prescaler / (double)canChannelConfiguration.BusParamsFd.Tq)
                     : 0;
-            if (arbBitRateBr == 0)
+            if (dataBitRate == 0)
                 return false;
 
             if (arbBitRateTq is > 0 and <= 1000000)
@@ -700,7 +700,7 @@ public sealed class CanChannelNode : SourceNode, ICanChannelNode
                         arbBitRateTq
                     }, new []
                     {
-                        arbBitRateBr
+                        dataBitRate
                     }, Channel.ClockFrequency, (2*Channel.ClockAccuracy), null, Channel.CanBusParamLimits, true);
                     var matchingBusSpeedCombination =
                         canBusSpeedCombinations
@@ -714,7 +714,7 @@ public sealed class CanChannelNode : SourceNode, ICanChannelNode
                             matchingBusSpeedCombination.ArbitrationBusSpeed.BitRate;
                         canChannelConfiguration.BusParamsSamplePoint =
                             (float)(matchingBusSpeedCombination.ArbitrationBusSpeed.SamplePoint);
-                        return FindMatchingDataPhaseBusSpeed(canChannelConfiguration, matchingBusSpeedCombination, arbBitRateBr);
+                        return FindMatchingDataPhaseBusSpeed(canChannelConfiguration, matchingBusSpeedCombination, dataBitRate);
                     }
 
                     

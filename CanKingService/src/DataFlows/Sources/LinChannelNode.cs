@@ -621,7 +621,7 @@ public sealed class LinChannelNode : SourceNode, ILinChannelNode, IPeriodicTrans
             return false;
         }
 
-        List<(Signal signal, double physValue, string? enumString)> list = [];
+        List<(Signal signal, double physValue, string? enumString)> valuesToEncode = [];
         foreach (var value in values)
         {
             // Find the signal, could be made faster by sorting on signal.
@@ -630,12 +630,12 @@ public sealed class LinChannelNode : SourceNode, ILinChannelNode, IPeriodicTrans
             // encoding.
             if (signal is not null)
             {
-                list.Add((signal, value.DoubleValue, value.HasStringValue ? value.StringValue : null));
+                valuesToEncode.Add((signal, value.DoubleValue, value.HasStringValue ? value.StringValue : null));
             }
         }
 
         newValues = [];
-        foreach (var (signal, value, enumString) in list.EncodeSignalValues(data, dataLength))
+        foreach (var (signal, value, enumString) in valuesToEncode.EncodeSignalValues(data, dataLength))
         {
             newValues.Add(signal.ToProtobufSignalValue(value, enumString));
         }

@@ -43,8 +43,8 @@ namespace CanKingService.DataFlows.Sources
     private bool _firstMessageSent;
     private readonly Random _rnd;
     private double _timeFactor;
-    private double _minValue;
-    private double _maxValue;
+    private double _minTimeFactor;
+    private double _maxTimeFactor;
 
     public LogReplayNode(ILoggerFactory loggerFactory, MeasurementManager measurementManager, ITimestampService timestampService, SourceNodeProperties nodeProperties) : base(loggerFactory, measurementManager, nodeProperties)
     {
@@ -285,19 +285,19 @@ namespace CanKingService.DataFlows.Sources
         // The variances widen the factor range around _timeFactor, for example 0.8 with 0.1 below
         // and 0.2 above gives 0.7 to 1.0.
         var lowerVariance = LogReplaySettings.HasLowerVariance ? LogReplaySettings.LowerVariance : 0;
-        _minValue = _timeFactor - lowerVariance;
+        _minTimeFactor = _timeFactor - lowerVariance;
 
         var higherVariance = LogReplaySettings.HasHigherVariance ? LogReplaySettings.HigherVariance : 0;
-        _maxValue = _timeFactor + higherVariance;
+        _maxTimeFactor = _timeFactor + higherVariance;
       }
       else
       {
         _timeFactor = 0;
-        _minValue = 0;
-        _maxValue = 0;
+        _minTimeFactor = 0;
+        _maxTimeFactor = 0;
       }
 
-      if (_minValue > _maxValue)
+      if (_minTimeFactor > _maxTimeFactor)
       {
         Errors = MeasurementManager.StringsService[nameof(StringsResources.InvalidNodeSettings)];
         _logger.LogError(AppLogEvents.Error, "{ErrorDescription}", Errors);
@@ -345,7 +345,7 @@ namespace CanKingService.DataFlows.Sources
 
     public override void PreStart()
     {
-      // Passes count from 1; ReadNextCanMessage raises this each time the reader hits end of file.
+      // Passes count from 1; ReadNextMessage raises this each time the reader hits end of file.
       _iterations = 1;
       _firstMessageSent = false;
       State = LogReplayNodeState.Stopped;
@@ -401,13 +401,13 @@ namespace CanKingService.DataFlows.Sources
         return;
       }
 
-      if (!ReadNextCanMessage())
+      if (!ReadNextMessage())
       {
         PostStop();
         return;
       }
 
-      // Reached when reading stopped without a frame but ReadNextCanMessage still reported
+      // Reached when reading stopped without a frame but ReadNextMessage still reported
       // success; the node stays Started and sends nothing.
       if (_currentMessage == null)
         return;
@@ -469,7 +469,7 @@ namespace CanKingService.DataFlows.Sources
       Description = new List<string>(1) { LogReplaySettings.LogFile };
     }
 
-    private bool ReadNextCanMessage()
+    private bool ReadNextMessage()
     {
       _currentMessage = null;
 
@@ -531,8 +531,8 @@ namespace CanKingService.DataFlows.Sources
           continue;
         }
 
-        var m = (Kvmlib.LogMsg)log;
-        if (m.channel < 0 || m.dlc < 0 || m.timeStamp < 0)
+        var logMessage = (Kvmlib.LogMsg)log;
+        if (logMessage.channel < 0 || logMessage.dlc < 0 || logMessage.timeStamp < 0)
         {
           Errors = MeasurementManager.StringsService[nameof(StringsResources.FileContainedInvalidData), LogReplaySettings.LogFile ?? string.Empty];
           _logger.LogWarning(AppLogEvents.Warning, "{ErrorDescription}", Errors);
@@ -541,20 +541,20 @@ namespace CanKingService.DataFlows.Sources
 
         // The top bit of the logged id marks an extended identifier; it is cleared from the id and
         // moved to flag bit 0x04.
-        if ((m.id & 0x80000000L) != 0)
+        if ((logMessage.id & 0x80000000L) != 0)
         {
-          m.id &= 0x7FFFFFFF;
-          m.flags |= 0x04;
+          logMessage.id &= 0x7FFFFFFF;
+          logMessage.flags |= 0x04;
         }
 
         // Frames on log channels with no mapped output are dropped.
-        if (!_outChannelNodes.ContainsKey(m.channel.ToString()))
+        if (!_outChannelNodes.ContainsKey(logMessage.channel.ToString()))
           continue;
 
         // Local and error frames use different flag bits for LIN records than for CAN records.
-        var isLocalFrame = log is Kvmlib.LogLinMsg && (m.flags & 0x01) != 0 || (m.flags & 0x40) != 0;
-        var isErrorFrame = log is Kvmlib.LogLinMsg && ((m.flags & 0x10) != 0 || (m.flags & 0x20) != 0 || (m.flags & 0x40) != 0 || (m.flags & 0x80) != 0) ||
-                           (m.flags & 0x20) != 0;
+        var isLocalFrame = log is Kvmlib.LogLinMsg && (logMessage.flags & 0x01) != 0 || (logMessage.flags & 0x40) != 0;
+        var isErrorFrame = log is Kvmlib.LogLinMsg && ((logMessage.flags & 0x10) != 0 || (logMessage.flags & 0x20) != 0 || (logMessage.flags & 0x40) != 0 || (logMessage.flags & 0x80) != 0) ||
+                           (logMessage.flags & 0x20) != 0;
 
         if (isErrorFrame && !LogReplaySettings.IncludeErrorFrames)
           continue;
@@ -565,7 +565,7 @@ namespace CanKingService.DataFlows.Sources
         if (LogReplaySettings.TransceiverMode == LogReplaySettings.Types.TransceiverMode.Transmit && !isLocalFrame)
           continue;
 
-        _currentMessage = m;
+        _currentMessage = logMessage;
         Errors = string.Empty;
         _firstMessageSent = true;
         break;
@@ -576,7 +576,7 @@ namespace CanKingService.DataFlows.Sources
 
     private TimeSpan WriteMessage()
     {
-      var t = Stopwatch.GetTimestamp();
+      var callbackStart = Stopwatch.GetTimestamp();
 
       // With no frame pending the timer is polled again after 100 ms.
       if (_currentMessage == null)
@@ -600,7 +600,7 @@ namespace CanKingService.DataFlows.Sources
           linChannelNode.Write(_currentMessage.id, _currentMessage.data, _currentMessage.dlc);
       }
 
-      if (!ReadNextCanMessage())
+      if (!ReadNextMessage())
         return TimeSpan.FromMilliseconds(100);
 
       double delay = LogReplaySettings.SampleRateMs != 0 ?
@@ -608,17 +608,17 @@ namespace CanKingService.DataFlows.Sources
 
       if (LogReplaySettings.HasTimeFactor)
       {
-        // Draws a factor evenly in [_minValue, _maxValue); taking off _timeFactor and adding it
+        // Draws a factor evenly in [_minTimeFactor, _maxTimeFactor); taking off _timeFactor and adding it
         // back keeps that range, so a 10 ms gap at factors 0.7 to 1.0 becomes 7 to 10 ms.
-        var random = (_rnd.NextDouble() * (_maxValue - _minValue) + _minValue) - _timeFactor;
+        var random = (_rnd.NextDouble() * (_maxTimeFactor - _minTimeFactor) + _minTimeFactor) - _timeFactor;
         delay *= _timeFactor + random;
       }
 
-      var ts = Stopwatch.GetElapsedTime(t);
+      var callbackDuration = Stopwatch.GetElapsedTime(callbackStart);
 
       // Time spent in this callback is taken off the delay, floored at zero, so replay timing does
       // not drift.
-      delay = delay - ts.TotalMilliseconds >= 0 ? delay - ts.TotalMilliseconds : 0;
+      delay = delay - callbackDuration.TotalMilliseconds >= 0 ? delay - callbackDuration.TotalMilliseconds : 0;
 
       return TimeSpan.FromMilliseconds(delay);
     }

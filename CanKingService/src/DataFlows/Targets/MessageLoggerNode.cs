@@ -470,13 +470,13 @@ public sealed class MessageLoggerNode : TargetNode
                                 if (State != CanMessageLoggerState.Started)
                                     return;
 
-                                var startTimeUs = (ulong)_timestampService.ElapsedMicroseconds;
+                                var stopTimeUs = (ulong)_timestampService.ElapsedMicroseconds;
                                 // The timeout stop sets Stopped before queuing its event, so frames
                                 // arriving concurrently are dropped rather than logged after the stop.
                                 State = CanMessageLoggerState.Stopped;
                                 _logger.LogInformation("{message}",MeasurementManager.StringsService["CanMessageLoggerStopped", Name]);
 
-                                _logFileWriter.EnqueueTriggerEvent(TRIGVAR_TYPE_TIMER, startTimeUs);
+                                _logFileWriter.EnqueueTriggerEvent(TRIGVAR_TYPE_TIMER, stopTimeUs);
 
                                 using (_triggerTimerLock.Lock())
                                 {
@@ -492,7 +492,7 @@ public sealed class MessageLoggerNode : TargetNode
                                     (MessageLoggerSettings.StartTriggerSettings.Any(static trg => trg.TriggerCase != TriggerSettings.TriggerOneofCase.None) ||
                                      MessageLoggerSettings.StopTriggerSettings.Any(static trg => trg.TriggerCase != TriggerSettings.TriggerOneofCase.None)))
                                 {
-                                    StartNewLoggerIfStopped(startTimeUs);
+                                    StartNewLoggerIfStopped(stopTimeUs);
                                 }
                             }
                         },

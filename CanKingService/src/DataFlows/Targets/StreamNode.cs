@@ -73,9 +73,9 @@ namespace CanKingService.DataFlows.Targets
 
                 _logger = loggerFactory.CreateLogger<StreamNode>();
 
-                foreach (var en in GetEndPoints(sources, dataProcessors))
+                foreach (var endPoint in GetEndPoints(sources, dataProcessors))
                 {
-                    DataSources.Add(en);
+                    DataSources.Add(endPoint);
                 }
 
                 UpdateDescription();
@@ -131,9 +131,9 @@ namespace CanKingService.DataFlows.Targets
             lock (_dataEnvelopeCaches)
             {
                 // Dispose each per-signal cache
-                foreach (var level0SignalCaches in _dataEnvelopeCaches.Values)
+                foreach (var signalCaches in _dataEnvelopeCaches.Values)
                 {
-                    foreach (var envelopeCache in level0SignalCaches.Values)
+                    foreach (var envelopeCache in signalCaches.Values)
                     {
                         envelopeCache.Dispose();
                     }
@@ -211,17 +211,17 @@ namespace CanKingService.DataFlows.Targets
                 // Pick the right cache key based on whether this signal is multiplexed or not
                 string resolvedCacheKey = kvp.Value.IsMultiplexed ? cacheKey : nonMuxCacheKey;
 
-                if (!_dataEnvelopeCaches.TryGetValue(resolvedCacheKey, out var level0SignalCaches))
+                if (!_dataEnvelopeCaches.TryGetValue(resolvedCacheKey, out var signalCaches))
                 {
-                    level0SignalCaches = [];
-                    _dataEnvelopeCaches[resolvedCacheKey] = level0SignalCaches;
+                    signalCaches = [];
+                    _dataEnvelopeCaches[resolvedCacheKey] = signalCaches;
                 }
 
                 // Get or create a per-signal envelope cache for this frame cache key
-                if (!level0SignalCaches.TryGetValue(kvp.Key, out var signalCache))
+                if (!signalCaches.TryGetValue(kvp.Key, out var signalCache))
                 {
                     signalCache = new SignalDataEnvelopeCache(kvp.Key, _signalEnvelopeCacheBaseBinSize, _signalEnvelopeCacheCapacity, _signalEnvelopeCacheLevelFactor);
-                    level0SignalCaches[kvp.Key] = signalCache;
+                    signalCaches[kvp.Key] = signalCache;
                     // The index entry is added only when the cache is created. This keeps exactly
                     // one index reference per cache, and the index and the frame-keyed dictionary
                     // point at the same instance.
@@ -241,13 +241,13 @@ namespace CanKingService.DataFlows.Targets
 
         private bool IsSignalSubscribed(string signalQualifiedName)
         {
-            foreach (var hs in _subscribedSignalNames.Values)
+            foreach (var clientSignalNames in _subscribedSignalNames.Values)
             {
                 // Each client's set is locked while reading, so the lookup coordinates with any
                 // code that locks the same set when it changes.
-                lock (hs)
+                lock (clientSignalNames)
                 {
-                    if (hs.Contains(signalQualifiedName))
+                    if (clientSignalNames.Contains(signalQualifiedName))
                     {
                         return true;
                     }
@@ -861,9 +861,9 @@ namespace CanKingService.DataFlows.Targets
             // Inputs are rebuilt from the new setup so this target follows source and processor
             // changes without being recreated.
             DataSources.Clear();
-            foreach (var en in GetEndPoints(e.Sources, e.DataProcessors))
+            foreach (var endPoint in GetEndPoints(e.Sources, e.DataProcessors))
             {
-                DataSources.Add(en);
+                DataSources.Add(endPoint);
             }
 
             base.MeasurementManager_SetupChanged(sender, e);
