@@ -92,9 +92,9 @@ public sealed class Frame
             StringProperties.TryAdd("LINMessageInfo.ByteTimes", byteTimes);
             
             var synchEdgeTimes = "";
-            foreach (var bt  in linFrame.MsgInfo.synchEdgeTime)
+            foreach (var edgeTime  in linFrame.MsgInfo.synchEdgeTime)
             {
-                synchEdgeTimes += bt + " ";
+                synchEdgeTimes += edgeTime + " ";
             }
             StringProperties.TryAdd("LINMessageInfo.SynchEdgeTimes", synchEdgeTimes);
         }
@@ -309,39 +309,39 @@ public static class FrameExtensions
         var data = frame.Data.Select(d => (byte)d).ToArray();
         // The DLC is rebuilt as the index of the payload length in the valid CAN FD lengths table,
         // and is -1 when the length is not in the table.
-        var index = Array.IndexOf(CanFrame.ValidCanFdDataLengths, data.Length);
+        var dlc = Array.IndexOf(CanFrame.ValidCanFdDataLengths, data.Length);
         // When Brs is set the DLC is instead taken as the data length minus one, which overrides
         // the table lookup.
         if (canFrameFlags != null && (canFrameFlags.Value.HasFlag(CanFrameFlags.FdBrs)) == true)
-            index = data.Length - 1;
+            dlc = data.Length - 1;
         // An id of -1 from the remote format marks an error frame, as written by ToProtobufFrame,
         // and is mapped back to 0. The channel is unknown here and is set to -1.
-        var x = new Frame(sourceId, sourceName, -1, frame.Id == -1 ? 0 : frame.Id, data, data.Length, index, canFrameFlags, linFrameFlags, frame.HasProtocol ? frame.Protocol : null, frame.TimeUs) { MessageName = frame.MessageName, MatchedMessageQualifiedName = frame.HasMatchedMessageQualifiedName ? frame.MatchedMessageQualifiedName : string.Empty  };
-        x.DeltaTimeUs = frame.HasDeltaTimeUs ? frame.DeltaTimeUs : null;
-        x.MuxValue = frame.HasMuxValue ? frame.MuxValue : null;
+        var serviceFrame = new Frame(sourceId, sourceName, -1, frame.Id == -1 ? 0 : frame.Id, data, data.Length, dlc, canFrameFlags, linFrameFlags, frame.HasProtocol ? frame.Protocol : null, frame.TimeUs) { MessageName = frame.MessageName, MatchedMessageQualifiedName = frame.HasMatchedMessageQualifiedName ? frame.MatchedMessageQualifiedName : string.Empty  };
+        serviceFrame.DeltaTimeUs = frame.HasDeltaTimeUs ? frame.DeltaTimeUs : null;
+        serviceFrame.MuxValue = frame.HasMuxValue ? frame.MuxValue : null;
 
         foreach (var prop in frame.Properties)
         {
             switch (prop.Value.ValueCase)
             {
                 case FramePropertyValue.ValueOneofCase.StringValue: 
-                    x.StringProperties[prop.Key] = prop.Value.StringValue;
+                    serviceFrame.StringProperties[prop.Key] = prop.Value.StringValue;
                     break;
                 case FramePropertyValue.ValueOneofCase.DoubleValue: 
-                    x.DoubleProperties[prop.Key] = prop.Value.DoubleValue;
+                    serviceFrame.DoubleProperties[prop.Key] = prop.Value.DoubleValue;
                     break;
             }
         }
 
         foreach (var signal in frame.SignalValues)
         {
-            x.DoubleSignalValues[signal.QualifiedName] = new DoubleValue(signal.Name, signal.Unit, signal.DoubleValue) { Decimals = signal.HasDecimals ? signal.Decimals : null };
+            serviceFrame.DoubleSignalValues[signal.QualifiedName] = new DoubleValue(signal.Name, signal.Unit, signal.DoubleValue) { Decimals = signal.HasDecimals ? signal.Decimals : null };
             if (signal.HasStringValue)
             {
-                x.StringSignalValues[signal.QualifiedName] = new StringValue(signal.Name, signal.Unit, signal.StringValue ?? string.Empty);
+                serviceFrame.StringSignalValues[signal.QualifiedName] = new StringValue(signal.Name, signal.Unit, signal.StringValue ?? string.Empty);
             }
         }
-        return x;
+        return serviceFrame;
     }
 
     public static CanFrameFlags ToServiceFlags(this CanFrameFlagsProtobuf thisFlags)
