@@ -268,14 +268,14 @@ namespace CanKingService.Misc
                     }
                     else
                     {
-                        KeyValuePair<int, string> firstOrDefault = signal.EnumValues
+                        KeyValuePair<int, string> matchingEnumEntry = signal.EnumValues
                             .FirstOrDefault(x => x.Value == stringValue);
                         // FirstOrDefault yields a default pair (key 0, null value) on no match;
                         // comparing the value separates a real hit from that default, and an
                         // unknown label leaves physToWrite null.
-                        if (firstOrDefault.Value == stringValue)
+                        if (matchingEnumEntry.Value == stringValue)
                         {
-                            physToWrite = firstOrDefault.Key;
+                            physToWrite = matchingEnumEntry.Key;
                         }
                     }
                 }

@@ -271,9 +271,9 @@ public class SignalDataEnvelopeCache : IDisposable
         // Relative bin after any eviction, e.g. offset 25 000 with 10 000 bins goes to the third
         // slot past the cursor.
         int rel = (int)Math.Floor((double)(t - baseLevel.StartTimeUs) / binSize);
-        int idx2 = (baseLevel.Cursor + rel) % arrayLength;
-        minArr[idx2] = Math.Min(minArr[idx2], v);
-        maxArr[idx2] = Math.Max(maxArr[idx2], v);
+        int binIndex = (baseLevel.Cursor + rel) % arrayLength;
+        minArr[binIndex] = Math.Min(minArr[binIndex], v);
+        maxArr[binIndex] = Math.Max(maxArr[binIndex], v);
     }
 
     private ulong SelectBinSize(ulong viewStartUs, ulong viewEndUs, uint canvasWidth)
@@ -337,9 +337,9 @@ public class SignalDataEnvelopeCache : IDisposable
 
         // Hierarchical aggregation: read from the base level to compute an approximate envelope for this bin width
         // Cloning a view of the base-level data could improve performance, though it's unlikely to be very slow
-        ulong fstart = (viewStartUs / binSizeUs) * binSizeUs;
-        ulong fend = ((viewEndUs + binSizeUs - 1) / binSizeUs) * binSizeUs;
-        for (ulong binStart = fstart; binStart <= fend; binStart += binSizeUs)
+        ulong alignedStart = (viewStartUs / binSizeUs) * binSizeUs;
+        ulong alignedEnd = ((viewEndUs + binSizeUs - 1) / binSizeUs) * binSizeUs;
+        for (ulong binStart = alignedStart; binStart <= alignedEnd; binStart += binSizeUs)
         {
             var binEnd = binStart + binSizeUs; // exclusive
 
