@@ -6,7 +6,7 @@ namespace CanKingService.Misc;
 public static class FileAccessRoot
 {
     /// <summary>
-    /// Used when <see cref="ServiceSettings.FileAccessRootPath"/> is not configured.
+    /// Used when <see cref="CanKingServiceOptions.FileAccessRootPath"/> is not configured.
     /// </summary>
     public static readonly string DefaultPath = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
@@ -52,7 +52,7 @@ public static class FileAccessRoot
 
     /// <summary>
     /// Checks that <paramref name="path"/> lies under the current
-    /// <see cref="ServiceSettings.FileAccessRootPath"/>.
+    /// <see cref="CanKingServiceOptions.FileAccessRootPath"/>.
     /// Unlike the lexical <see cref="IsUnderRoot"/>, this first resolves symbolic
     /// links along the path and the root, so a link under the shared directory
     /// that points elsewhere is refused as well.

@@ -286,7 +286,7 @@ internal static class UnixIpcSocketSecurity
 
     /// <summary>
     /// The folder to use for this session's long-running processes, and so
-    /// for the file the FileSystemService listens on: the runtime folder
+    /// for the file the CanKingFileService listens on: the runtime folder
     /// when <c>/run/user/&lt;uid&gt;</c> exists and is owned by this user,
     /// otherwise the user's own short folder under
     /// <c>/tmp/canking-&lt;name&gt;</c>
