@@ -189,7 +189,7 @@ public sealed class CanMessageFilterNode : DataProcessorNode
             strIds += _messageFilter.ExtCanIdsString;
         }
 
-        // Only the Block type shows "BLOCK". Every other FilterType value is shown as "PASS".
+        // Only the Match type shows "BLOCK". Every other FilterType value is shown as "PASS".
         string filterType = _messageFilter.FilterType == CanMessageFilterType.Match ? "BLOCK" : "PASS";
 
         Description =
