@@ -180,7 +180,7 @@ namespace CanKingService.DataFlows
                     // raised once, when the tenth error is reached, not on every later one.
                     if (DebugData.ErrorCounter == 10)
                     {
-                        Errors = (string)MeasurementManager.StringsService["DataProcessingFailedTooManyTimes"];
+                        Errors = MeasurementManager.StringsService["DataProcessingFailedTooManyTimes"];
                         _logger.LogError(AppLogEvents.Error, ex, "Exception thrown while processing data: {message}", ex.Message);
                     }
                     MeasurementManager.StreamNode.SendStatus(DebugData);
@@ -283,7 +283,7 @@ namespace CanKingService.DataFlows
                     DebugData.ErrorCounter++;
                     if (DebugData.ErrorCounter == 10)
                     {
-                        Errors = (string)MeasurementManager.StringsService["DataProcessingFailedTooManyTimes"];
+                        Errors = MeasurementManager.StringsService["DataProcessingFailedTooManyTimes"];
                         _logger.LogError(AppLogEvents.Error, ex, "Exception thrown while processing data: {message}", ex.Message);
                     }
                     MeasurementManager.StreamNode.SendStatus(DebugData);

@@ -250,7 +250,7 @@ public sealed class DataProcessorExtensionNode : DataProcessorNode, IExtensionNo
     {
         if (_wasmExtension is null)
         {
-            return (false, (string)MeasurementManager.StringsService["CouldNotLoadExtension", ExtensionSettings.ExtensionName]!);
+            return (false, MeasurementManager.StringsService["CouldNotLoadExtension", ExtensionSettings.ExtensionName]);
         }
 
 
@@ -302,7 +302,7 @@ public sealed class DataProcessorExtensionNode : DataProcessorNode, IExtensionNo
     {
         if (_wasmExtension is null)
         {
-            Errors = (string)MeasurementManager.StringsService["CouldNotLoadExtension", ExtensionSettings.ExtensionName]!;
+            Errors = MeasurementManager.StringsService["CouldNotLoadExtension", ExtensionSettings.ExtensionName];
 
 
             return false;
@@ -403,7 +403,7 @@ public sealed class DataProcessorExtensionNode : DataProcessorNode, IExtensionNo
             _extensionInformation = null;
 
 
-            Errors = (string)MeasurementManager.StringsService["CouldNotLoadExtension", ExtensionSettings.ExtensionName]!;
+            Errors = MeasurementManager.StringsService["CouldNotLoadExtension", ExtensionSettings.ExtensionName];
         }
     }
 
@@ -448,7 +448,7 @@ public sealed class DataProcessorExtensionNode : DataProcessorNode, IExtensionNo
         _wasmExtension = _extensionService.CreateWasmExtension(ExtensionSettings.ExtensionName, ExtensionType.DataProcessor, MeasurementManager, this);
         if (_wasmExtension is null)
         {
-            Errors = (string)MeasurementManager.StringsService["CouldNotLoadExtension", ExtensionSettings.ExtensionName]!;
+            Errors = MeasurementManager.StringsService["CouldNotLoadExtension", ExtensionSettings.ExtensionName];
             return;
         }
 

@@ -105,7 +105,7 @@ public sealed class DatabasesNode : DataProcessorNode, IDatabaseNode
                 if (DatabasesSettings.DatabaseFiles.ToArray() is not { Length: > 0 } databaseFiles ||
                     databaseFiles.Any(f => !FileSystemHelper.FileExists(f, _logger, null)))
                 {
-                    Errors = (string)MeasurementManager.StringsService["FileNotFound"];
+                    Errors = MeasurementManager.StringsService["FileNotFound"];
                     return false;
                 }
 
@@ -146,7 +146,7 @@ public sealed class DatabasesNode : DataProcessorNode, IDatabaseNode
                             fileHandle.Dispose();
                         _fileHandles = [];
 
-                        Errors = (string)MeasurementManager.StringsService["CouldNotOpenFile", file];
+                        Errors = MeasurementManager.StringsService["CouldNotOpenFile", file];
                         return false;
                     }
                 }

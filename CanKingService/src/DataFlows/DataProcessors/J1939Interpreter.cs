@@ -62,7 +62,7 @@ internal sealed class J1939Interpreter : IProtocolInterpreter
             {
                 // The destination is a localized text property, not a number, so consumers must
                 // check both property kinds.
-                message.StringProperties.TryAdd("J1939.Destination", (string)_measurementManager.StringsService["InterpreterJ1939All"]!);
+                message.StringProperties.TryAdd("J1939.Destination", _measurementManager.StringsService["InterpreterJ1939All"]);
             }
 
 

@@ -163,7 +163,7 @@ public sealed class MessageLoggerNode : TargetNode
     {
         if (string.IsNullOrWhiteSpace(MessageLoggerSettings.FileName))
         {
-            Errors = (string)MeasurementManager.StringsService["NoLogFileSpecified"];
+            Errors = MeasurementManager.StringsService["NoLogFileSpecified"];
             _logger.LogError(AppLogEvents.Error, "{ErrorDescription}", Errors);
 
             if (throwOnError)
@@ -193,7 +193,7 @@ public sealed class MessageLoggerNode : TargetNode
 
         if (string.IsNullOrEmpty(directory))
         {
-            Errors = (string)MeasurementManager.StringsService["MissingPathToLogFile"];
+            Errors = MeasurementManager.StringsService["MissingPathToLogFile"];
             _logger.LogError(AppLogEvents.Error, "{ErrorDescription}", Errors);
 
             if (throwOnError)
@@ -204,7 +204,7 @@ public sealed class MessageLoggerNode : TargetNode
 
         if (!FileSystemHelper.DirectoryExists(directory, _logger))
         {
-            Errors = (string)MeasurementManager.StringsService["MissingPathToLogFile"];
+            Errors = MeasurementManager.StringsService["MissingPathToLogFile"];
             _logger.LogError(AppLogEvents.Error, "{ErrorDescription}", Errors);
             return false;
         }
@@ -212,7 +212,7 @@ public sealed class MessageLoggerNode : TargetNode
         // Only write permission is checked here; free space is not.
         if (!FileSystemHelper.IsDirectoryOfFileWritable(MessageLoggerSettings.FileName))
         {
-            Errors = (string)MeasurementManager.StringsService["MissingPermissionsToCreateFile"];
+            Errors = MeasurementManager.StringsService["MissingPermissionsToCreateFile"];
             _logger.LogError(AppLogEvents.Error, "{ErrorDescription}", Errors);
 
             if (throwOnError)

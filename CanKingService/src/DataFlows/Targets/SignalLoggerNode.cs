@@ -147,7 +147,7 @@ public sealed class SignalLoggerNode : TargetNode
     {
         if (string.IsNullOrWhiteSpace(SignalLoggerSettings.FileName))
         {
-            Errors = (string)MeasurementManager.StringsService["NoLogFileSpecified"];
+            Errors = MeasurementManager.StringsService["NoLogFileSpecified"];
             _logger.LogError(AppLogEvents.Error, "{ErrorDescription}", Errors);
             if (throwOnError) { throw MeasurementManager.CommandExceptionsService.InvalidSettings(); }
 
@@ -171,7 +171,7 @@ public sealed class SignalLoggerNode : TargetNode
 
         if (string.IsNullOrEmpty(parentDirectory))
         {
-            Errors = (string)MeasurementManager.StringsService["MissingPathToLogFile"];
+            Errors = MeasurementManager.StringsService["MissingPathToLogFile"];
             _logger.LogError(AppLogEvents.Error, "{ErrorDescription}", Errors);
             if (throwOnError) { throw MeasurementManager.CommandExceptionsService.InvalidSettings(); }
 
@@ -180,14 +180,14 @@ public sealed class SignalLoggerNode : TargetNode
 
         if (FileSystemHelper.DirectoryExists(parentDirectory, _logger) is false)
         {
-            Errors = (string)MeasurementManager.StringsService["MissingPathToLogFile"];
+            Errors = MeasurementManager.StringsService["MissingPathToLogFile"];
             _logger.LogError(AppLogEvents.Error, "{ErrorDescription}", Errors);
             return false;
         }
 
         if (FileSystemHelper.IsDirectoryOfFileWritable(SignalLoggerSettings.FileName) is false)
         {
-            Errors = (string)MeasurementManager.StringsService["MissingPermissionsToCreateFile"];
+            Errors = MeasurementManager.StringsService["MissingPermissionsToCreateFile"];
             _logger.LogError(AppLogEvents.Error, "{ErrorDescription}", Errors);
             if (throwOnError) { throw MeasurementManager.CommandExceptionsService.InvalidSettings(); }
 
@@ -384,7 +384,7 @@ public sealed class SignalLoggerNode : TargetNode
             if (!writer.AddDatabaseFile(dbFileName, int.MaxValue, out var errorMessage))
             {
                 _logger.LogError(AppLogEvents.Error, "Kvlclib error: {error}", errorMessage);
-                Errors = (string)MeasurementManager.StringsService["CouldNotOpenFile", errorMessage];
+                Errors = MeasurementManager.StringsService["CouldNotOpenFile", errorMessage];
                 // If a database file cannot be added, the writer stays open but the state stays
                 // Stopped, so nothing is logged.
                 return;
