@@ -281,7 +281,7 @@ public class PeriodicTransmissionData : IDisposable
             // do not flood the stream or the log.
             if (sendStatus != (_prevSendStatus ?? true))
             {
-                string errorStatus = sendStatus ? string.Empty : (string)_measurementManager.StringsService["FailedSendMessage"];
+                string errorStatus = sendStatus ? string.Empty : _measurementManager.StringsService["FailedSendMessage"];
 
                 _measurementManager.StreamNode?.SendStatus(new Kvaser.CanKing.Protos.Status.NodeStatus
                 {
