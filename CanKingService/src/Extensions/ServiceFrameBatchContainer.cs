@@ -70,7 +70,7 @@ namespace CanKingService.Extensions
         {
             ServiceFrameBatch sfb = new()
             {
-                struct_version = 1,
+                struct_version = CkServiceExtensionsHost.SERVICE_FRAMEBATCH_VERSION,
                 struct_size = (ushort)Marshal.SizeOf<ServiceFrameBatch>(),
                 frames_ptr = ServiceFramePtr,
                 frames_count = Count,

@@ -25,11 +25,11 @@ internal sealed class ServiceFrameContainer : IDisposable
 
         ServiceFrame = new ServiceFrame
         {
-            struct_version = 1,
+            struct_version = CkServiceExtensionsHost.SERVICE_FRAME_VERSION,
             struct_size = (ushort)Marshal.SizeOf<ServiceFrame>(),
 
             protocol = (byte)DetermineProtocol(frame),
-            direction = (byte)(frame.Tx ? 1 : 0),
+            direction = (byte)(frame.Tx ? FrameDirection.Tx : FrameDirection.Rx),
 
             // we store flags as uint, since they can be either CAN or LIN flags
             flags = GetFrameFlags(frame),

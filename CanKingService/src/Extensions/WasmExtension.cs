@@ -127,7 +127,7 @@ public sealed class WasmExtension : IDisposable
 
         _serviceCallbacks = new ServiceCallbacks
         {
-            struct_version = 1,
+            struct_version = CkServiceExtensionsHost.SERVICE_CALLBACKS_VERSION,
             struct_size = (ushort)Marshal.SizeOf<ServiceCallbacks>(),
             set_error = (delegate* unmanaged[Cdecl]<byte*, void>)Marshal.GetFunctionPointerForDelegate(setErrorFn),
             log = (delegate* unmanaged[Cdecl]<byte*, int, void>)Marshal.GetFunctionPointerForDelegate(logFn),
@@ -529,7 +529,7 @@ public sealed class WasmExtension : IDisposable
                         : null;
                     WasmLinearConversion? linearConversion = null;
                     WasmStateConversion? stateConversion = null;
-                    if (signalDefinition.conversion_kind == 2) // State conversion
+                    if (signalDefinition.conversion_kind == CkServiceExtensionsHost.CONVERSION_KIND_STATE) // State conversion
                     {
                         var enumList = new List<WasmEnumEntry>((int)signalDefinition.enum_definitions_count);
                         for (uint k = 0; k < signalDefinition.enum_definitions_count; k++)
@@ -540,7 +540,7 @@ public sealed class WasmExtension : IDisposable
                         }
                         stateConversion = new WasmStateConversion(enumList);
                     }
-                    else if (signalDefinition.conversion_kind == 1) // Value conversion
+                    else if (signalDefinition.conversion_kind == CkServiceExtensionsHost.CONVERSION_KIND_LINEAR) // Value conversion
                     {
                         linearConversion = new WasmLinearConversion(signalDefinition.factor, signalDefinition.offset);
                     }
@@ -581,7 +581,7 @@ public sealed class WasmExtension : IDisposable
                     IsExtendedId = frameDefinition.is_extended_id == 1,
                     IsCanFd = frameDefinition.is_can_fd == 1,
                     IsCanFdWithBRS = frameDefinition.is_can_fd_with_brs == 1,
-                    DataLength = (uint)(frameDefinition.has_data_length == 1 ? frameDefinition.data_length : 0),
+                    DataLength = frameDefinition.has_data_length == 1 ? frameDefinition.data_length : 0,
                     Signals = signalDefinitions
                 });
             }
@@ -759,7 +759,7 @@ public sealed class WasmExtension : IDisposable
 
         var setupInfo = new CankingSetupInfo
         {
-            struct_version = 1,
+            struct_version = CkServiceExtensionsHost.CANKING_SETUPINFO_VERSION,
             struct_size = (ushort)Marshal.SizeOf<CankingSetupInfo>(),
             channels_ptr = channelInfos.ChannelInfoPtr,
             channels_count = channelInfos.Count,
@@ -1018,7 +1018,7 @@ public sealed class WasmExtension : IDisposable
             _hostNode?.Log("NULL frame received in SendFrame callback.", Microsoft.Extensions.Logging.LogLevel.Error);
             return CallbackResult.Fatal;
         }
-        if (frame->struct_version != 1 ||
+        if (frame->struct_version != CkServiceExtensionsHost.SERVICE_FRAME_VERSION ||
             frame->struct_size != (ushort)Marshal.SizeOf<ServiceFrame>())
         {
             _hostNode?.Log($"Invalid frame structure received in SendFrame callback. Version: {frame->struct_version}, Size: {frame->struct_size}", Microsoft.Extensions.Logging.LogLevel.Error);
@@ -1227,19 +1227,19 @@ public sealed class WasmExtension : IDisposable
                 SendCan(channelIdentifier, id, data, dataLength, (int)flags);
                 break;
             case FrameProtocol.Lin:
-                if ((flags & 0x4u) != 0)
+                if ((flags & CkServiceExtensionsHost.LIN_WAKEUP_FRAME) != 0)
                 {
                     SendLinWakeup(channelIdentifier);
                 }
-                else if ((flags & 0x8u) != 0)
+                else if ((flags & CkServiceExtensionsHost.LIN_NODATA) != 0)
                 {
                     SendLinRequest(channelIdentifier, id);
                 }
-                else if ((flags & 0x10000000u) != 0)
+                else if ((flags & CkServiceExtensionsHost.LIN_UPDATE_FRAME) != 0)
                 {
                     SendLinUpdate(channelIdentifier, id, data, dataLength);
                 }
-                else if ((flags & 0x20000000u) != 0)
+                else if ((flags & CkServiceExtensionsHost.LIN_CLEAR_FRAME) != 0)
                 {
                     SendLinClear(channelIdentifier, id);
                 }
