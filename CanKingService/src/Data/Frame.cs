@@ -172,7 +172,7 @@ public sealed class Frame
         {
             proto.CanFrameFlags = new CanFrameFlagsProtobuf();
             // The zero flag value is skipped because HasFlag(0) is always true.
-            foreach (var flag in Enum.GetValues<Kvaser.Sdk.Can.CanFrameFlags>().Where(f => (uint)f != 0))
+            foreach (var flag in Enum.GetValues<Kvaser.Sdk.Can.CanFrameFlags>().Where(f => f != Kvaser.Sdk.Can.CanFrameFlags.None))
             {
                 if (CanFrameFlags is not null &&  CanFrameFlags.Value.HasFlag(flag))
                     proto.CanFrameFlags.Flags.Add((CanFrameFlag)flag);
@@ -181,7 +181,7 @@ public sealed class Frame
         else if (LinFrameFlags is not null)
         {
             proto.LinFrameFlags = new LinFrameFlagsProtobuf();
-            foreach (var flag in Enum.GetValues<Kvaser.Sdk.Lin.LinFrameFlags>().Where(f => (uint)f != 0))
+            foreach (var flag in Enum.GetValues<Kvaser.Sdk.Lin.LinFrameFlags>().Where(f => f != Kvaser.Sdk.Lin.LinFrameFlags.None))
             {
                 if (LinFrameFlags is not null && LinFrameFlags.Value.HasFlag(flag))
                     proto.LinFrameFlags.Flags.Add((LinFrameFlag)flag);

@@ -25,11 +25,11 @@ public sealed class FrameDeltaTimeTracker
             // These flag bits are masked out so frames that differ only in them still count as the
             // same identity; -1 marks a frame with no CAN flags.
             int canFlags = frame.CanFrameFlags is { } flags
-                ? (int)flags & ~0x10040040
+                ? (int)flags & ~(int)(Kvaser.Sdk.Can.CanFrameFlags.TxAck | Kvaser.Sdk.Can.CanFrameFlags.LocalTxAck | Kvaser.Sdk.Can.CanFrameFlags.FdEsi)
                 : -1;
             // Bit 0 of the LIN flags is ignored for identity; -1 marks a frame with no LIN flags.
             int linFlags = frame.LinFrameFlags is { } lflags
-                ? (int)lflags & ~1
+                ? (int)lflags & ~(int)Kvaser.Sdk.Lin.LinFrameFlags.Tx
                 : -1;
 
             return new FrameIdentity(

@@ -29,9 +29,9 @@ public class PeriodicTransmissionData : IDisposable
     private const int MaxLinIdentifier = 0x3F;
     private const int MaxLinDataLength = 8;
     private const int MaxCanDataLength = 8;
-    private const int MaxFdDataLength = 64;
+    private const int MaxFdDataLength = Kvaser.Sdk.Can.CanFrame.MaxCanFdDataLength;
     private const int MinXlDataLength = 1;
-    private const int MaxXlDataLength = 2048;
+    private const int MaxXlDataLength = Kvaser.Sdk.Can.CanFrame.MaxCanXlDataLength;
     private const int MaxStandardIdentifier = 0x7FF;
     private const int MaxExtendedIdentifier = 0x1FFFFFFF;
     private int _lastIdentifier = -1;
