@@ -512,7 +512,7 @@ public sealed class LinChannelNode : SourceNode, ILinChannelNode, IPeriodicTrans
 
                 // Zero is skipped because every value would report HasFlag(0) as true. Underscores
                 // in the enum names become spaces in the stored protocol names.
-                foreach (var flag in Enum.GetValues<Protocols>().Where((f) => (uint)f != 0))
+                foreach (var flag in Enum.GetValues<Protocols>().Where((f) => f != Protocols.None))
                 {
                     if (Channel!.Protocols.HasFlag(flag))
                     {

@@ -16,6 +16,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using LinFrameFlags = Kvaser.Sdk.Lin.LinFrameFlags;
 using StringsResources = CanKingService.Strings;
 
 namespace CanKingService.DataFlows.Sources
@@ -544,7 +545,7 @@ namespace CanKingService.DataFlows.Sources
         if ((logMessage.id & 0x80000000L) != 0)
         {
           logMessage.id &= 0x7FFFFFFF;
-          logMessage.flags |= 0x04;
+          logMessage.flags |= (int)CanFrameFlags.Ext;
         }
 
         // Frames on log channels with no mapped output are dropped.
@@ -552,9 +553,9 @@ namespace CanKingService.DataFlows.Sources
           continue;
 
         // Local and error frames use different flag bits for LIN records than for CAN records.
-        var isLocalFrame = log is Kvmlib.LogLinMsg && (logMessage.flags & 0x01) != 0 || (logMessage.flags & 0x40) != 0;
-        var isErrorFrame = log is Kvmlib.LogLinMsg && ((logMessage.flags & 0x10) != 0 || (logMessage.flags & 0x20) != 0 || (logMessage.flags & 0x40) != 0 || (logMessage.flags & 0x80) != 0) ||
-                           (logMessage.flags & 0x20) != 0;
+        var isLocalFrame = log is Kvmlib.LogLinMsg && (logMessage.flags & (int)LinFrameFlags.Tx) != 0 || (logMessage.flags & 0x40) != 0;
+        var isErrorFrame = log is Kvmlib.LogLinMsg && ((logMessage.flags & (int)LinFrameFlags.ChecksumError) != 0 || (logMessage.flags & (int)LinFrameFlags.ParityError) != 0 || (logMessage.flags & (int)LinFrameFlags.SynchError) != 0 || (logMessage.flags & (int)LinFrameFlags.BitError) != 0) ||
+                           (logMessage.flags & (int)CanFrameFlags.ErrorFrame) != 0;
 
         if (isErrorFrame && !LogReplaySettings.IncludeErrorFrames)
           continue;
