@@ -328,11 +328,11 @@ namespace CanKingService.Misc
                 frameDefinition.SourceIdentifiers.AddRange(sourceIdentifiers);
                 foreach (var flag in Enum.GetValues<Kvaser.Sdk.Can.CanFrameFlags>())
                 {
-                    // Zero is the standard-frame value, which has no bit of its own; testing it
+                    // Zero is the None value, which has no bit of its own; testing it
                     // with & would never match anyway.
-                    if (flag == 0)
+                    if (flag == Kvaser.Sdk.Can.CanFrameFlags.None)
                     {
-                        continue; // Skip Std as it is not a flag visible on the frame but set by default.
+                        continue; // Skip None as it is not a flag visible on the frame but set by default.
                     }
 
                     if ((message.CanFlags & (int)flag) != 0)
@@ -396,9 +396,9 @@ namespace CanKingService.Misc
                 int canFlags = 0;
                 foreach (var flag in Enum.GetValues<CanFrameFlag>())
                 {
-                    if (flag == 0)
+                    if (flag == CanFrameFlag.None)
                     {
-                        continue; // Skip Std as it is not a flag visible on the frame but set by default.
+                        continue; // Skip None as it is not a flag visible on the frame but set by default.
                     }
 
                     if (frameDefinition.CanFrameFlags.Flags.Contains(flag))
