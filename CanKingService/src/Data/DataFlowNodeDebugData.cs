@@ -60,7 +60,7 @@ public sealed class DataFlowNodeDebugData
 
     public NodeStatus ToNodeStatus(string streamId)
     {
-        var nodeStatus = new NodeStatus
+        return new NodeStatus
         {
             NodeId = NodeId,
             NodeName = NodeName,
@@ -73,6 +73,5 @@ public sealed class DataFlowNodeDebugData
                 MaxExecutionTime = MaxExecutionTime
             }
         };
-        return nodeStatus;
     }
 }

@@ -276,8 +276,7 @@ public sealed class Frame
         // Key layout is fixed-width: id, CAN flags, LIN flags and mux as 8 hex digits each, then
         // one tx character, then the source id with dashes removed. For example id 0x123 with no
         // mux gives "00000123" then mux "ffffffff", since a missing value becomes -1.
-        var key = $"{id:x8}{canFlags:x8}{linFlags:x8}{mux:x8}{txValue:x1}{sourceId.Replace("-", "")}";
-        return key;
+        return $"{id:x8}{canFlags:x8}{linFlags:x8}{mux:x8}{txValue:x1}{sourceId.Replace("-", "")}";
     }
 
     public static string CalculateMessageIdentityKey(string messageQualifiedName, int? muxValue, bool? tx, string sourceId)

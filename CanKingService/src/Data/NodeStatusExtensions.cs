@@ -12,7 +12,7 @@ public static class NodeStatusExtensions
         // from one consistent moment.
         using(thisStatus.SyncObject.EnterScope())
         {
-            var nodeStatus = new NodeStatus
+            return new NodeStatus
             {
                 NodeId = nodeId,
                 NodeName = nodeName,
@@ -36,7 +36,6 @@ public static class NodeStatusExtensions
                     BusLoad = thisStatus.BusLoad
                 }
             };
-            return nodeStatus;
         }
     }
 
@@ -63,7 +62,7 @@ public static class NodeStatusExtensions
     {
         // Only BusStatus is read, so a NodeStatus without a bus status cannot be converted this
         // way.
-        BusStatusData busStatus = new BusStatusData(-1)
+        return new BusStatusData(-1)
         {
             RxMessageCounter = status.BusStatus.RxMessageCounter,
             RxMessagesPerSecond = status.BusStatus.RxMessagesPerSecond,
@@ -81,7 +80,6 @@ public static class NodeStatusExtensions
             OverrunStatus = ToStatusLevel(status.BusStatus.OverrunStatus),
             BusLoad = status.BusStatus.BusLoad
         };
-        return busStatus;
     }
 
     /// <summary>
@@ -89,14 +87,13 @@ public static class NodeStatusExtensions
     /// </summary>
     public static NodeStatus ToNodeStatus(this LogReplayStatus logReplayStatus, string nodeId, string nodeName, string streamId)
     {
-        NodeStatus status = new NodeStatus
+        return new NodeStatus
         {
             NodeId = nodeId,
             NodeName = nodeName,
             StreamId = streamId,
             LogReplayStatus = logReplayStatus
         };
-        return status;
     }
 
     /// <summary>
@@ -104,14 +101,13 @@ public static class NodeStatusExtensions
     /// </summary>
     public static NodeStatus ToNodeStatus(this LoggerStatus loggerStatus, string nodeId, string nodeName, string streamId)
     {
-        NodeStatus status = new NodeStatus
+        return new NodeStatus
         {
             NodeId = nodeId,
             NodeName = nodeName,
             StreamId = streamId,
             LoggerStatus = loggerStatus
         };
-        return status;
     }
 
     /// <summary>
