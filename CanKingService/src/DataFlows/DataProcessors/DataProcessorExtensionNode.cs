@@ -171,10 +171,7 @@ public sealed class DataProcessorExtensionNode : DataProcessorNode, IExtensionNo
             }
 
 
-            Dictionary<string, string[]> result = new() { { _wasmExtension.DisplayName, names } };
-
-
-            return result;
+            return new Dictionary<string, string[]>() { { _wasmExtension.DisplayName, names } };
         }
     }
 

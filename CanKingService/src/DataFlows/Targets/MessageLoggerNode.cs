@@ -634,7 +634,7 @@ public sealed class MessageLoggerNode : TargetNode
             return false;
 
         // An unrecognised operator never matches.
-        var result = trigger.Operator switch
+        return trigger.Operator switch
         {
             SignalValueTriggerOperator.Eq => value.Value == trigger.SignalValue,
             SignalValueTriggerOperator.Ne => !(value.Value == trigger.SignalValue),
@@ -644,7 +644,6 @@ public sealed class MessageLoggerNode : TargetNode
             SignalValueTriggerOperator.Gt => value.Value > trigger.SignalValue,
             _ => false,
         };
-        return result;
     }
 
     public override void UpdateDescription()

@@ -687,15 +687,13 @@ namespace CanKingService.DataFlows.Targets
             // matching frames, and only those are then sorted by time. At equal timestamps
             // transmitted frames come first, because !Tx is false for them and false sorts before
             // true.
-            var result = framesSnapshot
+            return framesSnapshot
                 .Where(f => f.TimeUs < timestampUs)
                 .TakeLast(maxCount)
                 .OrderBy(item => item.TimeUs)
                 .ThenBy(item => !item.Tx)
                 .Select(item => item.ToProtobufFrame(Identifier, false))
                 .ToArray();
-
-            return result;
         }
 
         /// <summary>
@@ -705,13 +703,11 @@ namespace CanKingService.DataFlows.Targets
         public ProtoFrame[] GetDataFramesBetweenTimestamps(UInt64 startTimestampUs, UInt64 endTimestampUs, FixedPosFrameIdentifier[] frameIdentifiers)
         {
             var framesSnapshot = _dataBuffer.ToArray();
-            var result = framesSnapshot.Where(f => f.TimeUs >= startTimestampUs && f.TimeUs < endTimestampUs && frameIdentifiers.Any(fi => fi.MatchesFrame(f)))
+            return framesSnapshot.Where(f => f.TimeUs >= startTimestampUs && f.TimeUs < endTimestampUs && frameIdentifiers.Any(fi => fi.MatchesFrame(f)))
                 .OrderBy(item => item.TimeUs)
                 .ThenBy(item => !item.Tx)
                 .Select(item => item.ToProtobufFrame(Identifier, false))
                 .ToArray();
-
-            return result;
         }
 
         /// <summary>

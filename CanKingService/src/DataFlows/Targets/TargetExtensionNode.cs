@@ -81,12 +81,10 @@ namespace CanKingService.DataFlows.Targets
 				if (frameProperties.Length == 0)
 					return new Dictionary<string, string[]>();
 
-				Dictionary<string, string[]> result = new()
+				return new Dictionary<string, string[]>()
 				{
 					{ _wasmExtension.DisplayName, frameProperties },
 				};
-
-				return result;
 			}
 		}
 
