@@ -68,7 +68,7 @@ namespace CanKingService.Extensions
 
         public unsafe ServiceFrameBatch ToServiceFrameBatch()
         {
-            ServiceFrameBatch sfb = new()
+            return new ServiceFrameBatch()
             {
                 struct_version = CkServiceExtensionsHost.SERVICE_FRAMEBATCH_VERSION,
                 struct_size = (ushort)Marshal.SizeOf<ServiceFrameBatch>(),
@@ -76,7 +76,6 @@ namespace CanKingService.Extensions
                 frames_count = Count,
                 _reserved = 0
             };
-            return sfb;
         }
 
         private void Dispose(bool disposing)
