@@ -128,14 +128,12 @@ public sealed class FileHandle : IDisposable
     public void StopWatching()
     {
         CancellationTokenSource? watchCts;
-        FileStateSnapshot? state = null;
 
         using (_watchLock.EnterScope())
         {
             // State is taken inside the lock so that a concurrent reconciliation cannot consume a
             // stale snapshot.
-            state = CaptureState(FilePath);
-            _stateWhenWatchingStopped = state;
+            _stateWhenWatchingStopped = CaptureState(FilePath);
             watchCts = _watchCts;
             _watchCts = null;
         }
