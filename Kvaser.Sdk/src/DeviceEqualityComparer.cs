@@ -10,8 +10,8 @@ namespace Kvaser.Sdk;
 /// </summary>
 public sealed class DeviceEqualityComparer : IEqualityComparer<IDevice>
 {
-    private static readonly CanChannelEqualityComparer CanChannels = new();
-    private static readonly LinChannelEqualityComparer LinChannels = new();
+    private static readonly CanChannelEqualityComparer CanChannelComparer = new();
+    private static readonly LinChannelEqualityComparer LinChannelComparer = new();
 
     public bool Equals(IDevice? x, IDevice? y)
     {
@@ -40,7 +40,7 @@ public sealed class DeviceEqualityComparer : IEqualityComparer<IDevice>
     private static bool ChannelEquals(IChannel x, IChannel y)
     {
         return x.GetType() == y.GetType() &&
-               (x is not ICanChannel can || CanChannels.Equals(can, (ICanChannel)y)) &&
-               (x is not ILinChannel lin || LinChannels.Equals(lin, (ILinChannel)y));
+               (x is not ICanChannel can || CanChannelComparer.Equals(can, (ICanChannel)y)) &&
+               (x is not ILinChannel lin || LinChannelComparer.Equals(lin, (ILinChannel)y));
     }
 }

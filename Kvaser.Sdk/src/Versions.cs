@@ -11,16 +11,16 @@ public static class Versions
     public static string CanlibVersion()
     {
         int canlibVer = Canlib.canGetVersionEx(Canlib.canVERSION_CANLIB32_PRODVER32);
-        int autoIdx = (canlibVer >> 16) & 0xff;
-        int major = (canlibVer >> 8) & 0xff;
-        int minor = canlibVer & 0xff;
+        int major = (canlibVer >> 16) & 0xff;
+        int minor = (canlibVer >> 8) & 0xff;
+        int suffix = canlibVer & 0xff;
 
         // A zero low byte means there is no letter suffix, so only the two numbers are shown.
-        if (minor != 0)
+        if (suffix != 0)
         {
-            char ch = Convert.ToChar(minor);
-            return $"{autoIdx}.{major}{ch}";
+            char ch = Convert.ToChar(suffix);
+            return $"{major}.{minor}{ch}";
         }
-        return $"{autoIdx}.{major}";
+        return $"{major}.{minor}";
     }
 }

@@ -28,13 +28,13 @@ public sealed class CanChannelEqualityComparer : IEqualityComparer<ICanChannel>
         // them, the final HasValue check returns false.
         if (x.CanBusParamLimits.HasValue && y.CanBusParamLimits.HasValue)
         {
-            var xx = x.CanBusParamLimits.Value;
-            var yy = y.CanBusParamLimits.Value;
-            if (xx.version != yy.version ||
-                !BusParamsTqEquals(xx.arbitration_min, yy.arbitration_min) ||
-                !BusParamsTqEquals(xx.arbitration_max, yy.arbitration_max) ||
-                !BusParamsTqEquals(xx.data_min, yy.data_min) ||
-                !BusParamsTqEquals(xx.data_max, yy.data_max))
+            var xLimits = x.CanBusParamLimits.Value;
+            var yLimits = y.CanBusParamLimits.Value;
+            if (xLimits.version != yLimits.version ||
+                !BusParamsTqEquals(xLimits.arbitration_min, yLimits.arbitration_min) ||
+                !BusParamsTqEquals(xLimits.arbitration_max, yLimits.arbitration_max) ||
+                !BusParamsTqEquals(xLimits.data_min, yLimits.data_min) ||
+                !BusParamsTqEquals(xLimits.data_max, yLimits.data_max))
             {
                 return false;
             }
