@@ -439,17 +439,17 @@ internal sealed class CanXLInputChannel : ICanInputChannel
             var canReceiveFrames = new List<CanFrame>();
 
             // Poll for event
-            Canlib.canStatus s = Event.PollEvent(_handle);
+            Canlib.canStatus status = Event.PollEvent(_handle);
             // If nothing is pending, the loop waits up to 50 ms and polls once more. This bounds
             // how long it takes to notice cancellation.
-            if (s == Canlib.canStatus.canERR_NOMSG)
+            if (status == Canlib.canStatus.canERR_NOMSG)
             {
               // Wait for event or 50 ms timeout
               Canlib.canWaitForEvent(_handle, 50);
-              s = Event.PollEvent(_handle);
+              status = Event.PollEvent(_handle);
             }
 
-            while (s == Canlib.canStatus.canOK && !cancellationToken.IsCancellationRequested && _handle >= 0)
+            while (status == Canlib.canStatus.canOK && !cancellationToken.IsCancellationRequested && _handle >= 0)
             {
               Logging.LogDebugMsg(_logger, $"Received event on channel {_canChannel.Number}: ID=0x{Event.CleanId:X}, Length={Event.Length}, Timestamp={Event.Header.timestamp}, Flags=0x{Event.Header.flags:X}");
 
@@ -457,7 +457,7 @@ internal sealed class CanXLInputChannel : ICanInputChannel
               if (!Event.IsValidEvent)
               {
                 Logging.LogDebugMsg(_logger, $"Invalid event received on channel {_canChannel.Number}, skipping.");
-                s = Event.PollEvent(_handle);
+                status = Event.PollEvent(_handle);
                 continue;
               }
 
@@ -559,7 +559,7 @@ internal sealed class CanXLInputChannel : ICanInputChannel
               canReceiveFrames.Add(frame);
 
               // Get next message if any
-              s = Event.PollEvent(_handle);
+              status = Event.PollEvent(_handle);
             }
 
 
@@ -573,7 +573,7 @@ internal sealed class CanXLInputChannel : ICanInputChannel
             }
 
             // Handle read errors
-            if (s != Canlib.canStatus.canERR_NOMSG && s.HasError(_canChannel.Number, "canReadWait", null, out var errorMsg))
+            if (status != Canlib.canStatus.canERR_NOMSG && status.HasError(_canChannel.Number, "canReadWait", null, out var errorMsg))
             {
               if (!readWaitError)
               {
@@ -598,8 +598,8 @@ internal sealed class CanXLInputChannel : ICanInputChannel
 
                 #region Read Bus Load %
                 Canlib.canBusStatistics stat;
-                s = Canlib.canGetBusStatistics(_handle, out stat);
-                if (s == Canlib.canStatus.canOK)
+                status = Canlib.canGetBusStatistics(_handle, out stat);
+                if (status == Canlib.canStatus.canOK)
                 {
                   _canChannel.BusStatus.BusOnStatus = StatusLevel.Ok;
                   // Dividing by 100 and capping at 100 gives a whole percent. For example, 4550
@@ -619,8 +619,8 @@ internal sealed class CanXLInputChannel : ICanInputChannel
 
                 #region Error and Overrun Counters
                 int txErrorCounter, rxErrorCounter, overrunErrorCounter;
-                s = Canlib.canReadErrorCounters(_handle, out txErrorCounter, out rxErrorCounter, out overrunErrorCounter);
-                if (s == Canlib.canStatus.canOK)
+                status = Canlib.canReadErrorCounters(_handle, out txErrorCounter, out rxErrorCounter, out overrunErrorCounter);
+                if (status == Canlib.canStatus.canOK)
                 {
                   _canChannel.BusStatus.BusOnStatus = StatusLevel.Ok;
                   _canChannel.BusStatus.RxErrorCounter = rxErrorCounter;
@@ -637,11 +637,11 @@ internal sealed class CanXLInputChannel : ICanInputChannel
                 #endregion
 
                 #region Read Chip Status
-                long status;
-                s = Canlib.canReadStatus(_handle, out status);
-                if (s == Canlib.canStatus.canOK)
+                long statusFlags;
+                status = Canlib.canReadStatus(_handle, out statusFlags);
+                if (status == Canlib.canStatus.canOK)
                 {
-                  if ((status & (Canlib.canSTAT_ERROR_PASSIVE | Canlib.canSTAT_ERROR_WARNING)) != 0)
+                  if ((statusFlags & (Canlib.canSTAT_ERROR_PASSIVE | Canlib.canSTAT_ERROR_WARNING)) != 0)
                   {
                     _canChannel.BusStatus.ErrorStatus = StatusLevel.Warning;
                   }
@@ -651,7 +651,7 @@ internal sealed class CanXLInputChannel : ICanInputChannel
                   }
                   // The reported bus-on state follows the chip status. A read failure counts as
                   // off.
-                  IsBusOn = (status & Canlib.canSTAT_BUS_OFF) != Canlib.canSTAT_BUS_OFF;
+                  IsBusOn = (statusFlags & Canlib.canSTAT_BUS_OFF) != Canlib.canSTAT_BUS_OFF;
                 }
                 else
                 {

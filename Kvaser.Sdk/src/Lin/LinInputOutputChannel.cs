@@ -476,7 +476,7 @@ internal sealed class LinInputOutputChannel
             var saveMsgInfo = (_channel as ILinChannel)?.SaveMsgInfo ?? false;
             var upperTimestamp = 0.0;
             var latestTimestamp = -1L;
-            var readTimestampsDisabled = false;
+            var readErrorLogged = false;
             var lastBusStatusUpdate = -1.0;
             var lastRxMsgCount = 0;
             var lastTxMsgCount = 0;
@@ -636,15 +636,15 @@ internal sealed class LinInputOutputChannel
                 // once and not again until a pass ends without an error.
                 if (linStatus != LinStatus.linERR_NOMSG && linStatus.HasError(_channel.Number, nameof(Linlib.linReadMessage), null, out var message))
                 {
-                    if (!readTimestampsDisabled)
+                    if (!readErrorLogged)
                     {
                         Logging.LogLinlibError(_logger, message);
-                        readTimestampsDisabled = true;
+                        readErrorLogged = true;
                     }
                 }
                 else
                 {
-                    readTimestampsDisabled = false;
+                    readErrorLogged = false;
                 }
 
                 // At most one scheduled request is sent per loop pass.
