@@ -42,13 +42,13 @@ namespace Kvaser.Sdk.Can
 			var clockFreq = clockFrequency > 0 ? clockFrequency.Value : _defaultClockFrequency;
 			var maxPresc = limits?.arbitration_max.prescaler > 0 ? limits.Value.arbitration_max.prescaler : _defaultMaxPrescaler;
 
-			var allBitrates = new List<CanBusSpeedInfo>();
+			var busSpeeds = new List<CanBusSpeedInfo>();
 			foreach (var bitRate in bitRates)
 			{
-				allBitrates.AddRange(GetBusSpeeds(clockFreq, maxPresc, bitRate, limits));
+				busSpeeds.AddRange(GetBusSpeeds(clockFreq, maxPresc, bitRate, limits));
 			}
 
-			return allBitrates;
+			return busSpeeds;
 		}
 
 		private static IList<CanBusSpeedInfo> GetBusSpeeds(double clockFreq, int maxPrescaler, int bitRate, kvBusParamLimits? limits)

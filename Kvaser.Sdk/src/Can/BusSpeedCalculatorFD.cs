@@ -142,7 +142,7 @@ public static class BusSpeedCalculatorFD
 
     private static BitTimeConfiguration CreateBtc(int clockFreq, int clockTolerance, int nodeDelay, int rate)
     {
-        var currNominalBtc = new BitTimeConfiguration()
+        var btc = new BitTimeConfiguration()
         {
             freq = clockFreq,
             tolerance = clockTolerance,
@@ -150,14 +150,14 @@ public static class BusSpeedCalculatorFD
             rate = rate,
         };
 
-        currNominalBtc.bit_time = currNominalBtc.freq / (currNominalBtc.rate / 1000);
+        btc.bit_time = btc.freq / (btc.rate / 1000);
         // Uses the kHz clock: 1 / 80000 * 1e6 = 12.5 ns, truncated to 12.
-        currNominalBtc.Tq_ns = (int)((1.0 / currNominalBtc.freq) * 1E+6);
-        currNominalBtc.Tsync_seg = 1;
+        btc.Tq_ns = (int)((1.0 / btc.freq) * 1E+6);
+        btc.Tsync_seg = 1;
 
-        currNominalBtc.prescaler = 1;
+        btc.prescaler = 1;
 
-        return currNominalBtc;
+        return btc;
     }
 
     private static List<CanFDBusSpeedCombination>? GetBusSpeedCombinations(int nominalBitRate, int dataBitRate, int clockFreq, int clockTolerance, int nodeDelay, Canlib.kvBusParamLimits? busParamLimits = null, bool acceptDifferentPrescalerForDataPhase = false)
@@ -312,11 +312,11 @@ public static class BusSpeedCalculatorFD
                         // phase1 15.
                         if (busParamLimits != null && busParamLimits.Value.data_max.prop > 0)
                         {
-                            var old_prop = dataBusSpeed.BusParams.prop + dataBusSpeed.BusParams.phase1;
+                            var propPlusPhase1 = dataBusSpeed.BusParams.prop + dataBusSpeed.BusParams.phase1;
                             var old_phase1 = dataBusSpeed.BusParams.phase1;
 
                             var new_phase1 = Math.Min(old_phase1, busParamLimits.Value.data_max.phase1);
-                            var new_prop = old_prop - new_phase1;
+                            var new_prop = propPlusPhase1 - new_phase1;
 
                             busSpeedCombination.DataBusSpeeds.Add(new CanFDBusSpeedInfo(dataBusSpeed.BitRate, dataBusSpeed.SamplePoint,
                                 new Canlib.kvBusParamsTq

@@ -95,9 +95,9 @@ public sealed class MessageCollection : Collection<Message>
         signal = null;
         // Everything before the last dot is the message's qualified name. A name with no dot gives
         // an empty message name, and the lookup then fails.
-        var split = qualifiedName.Split('.');
-        var subset = string.Join('.', split[..^1]);
-        if (!_messagesByQualifiedName.TryGetValue(subset, out var message))
+        var parts = qualifiedName.Split('.');
+        var messageQualifiedName = string.Join('.', parts[..^1]);
+        if (!_messagesByQualifiedName.TryGetValue(messageQualifiedName, out var message))
             return false;
 
         signal = message.Signals.FirstOrDefault(s => s.QualifiedName == qualifiedName);
@@ -121,7 +121,7 @@ public sealed class MessageCollection : Collection<Message>
         {
             // Signal filters are reduced to database and message names so that whole files and
             // messages can be skipped before any handle is opened.
-            var signalNames = signals
+            var databaseNames = signals
                 .Select(static s => Signal.GetDatabaseName(s))
                 .Distinct()
                 .ToArray();
@@ -137,7 +137,7 @@ public sealed class MessageCollection : Collection<Message>
             foreach (var message in this)
             {
                 var databaseName = Message.GetDatabaseName(message.QualifiedName);
-                if (signalNames.Length > 0 && !signalNames.Contains(databaseName))
+                if (databaseNames.Length > 0 && !databaseNames.Contains(databaseName))
                     continue;
                 if (messageNames.Length > 0 && !messageNames.Contains(message.Name))
                     continue;
@@ -530,10 +530,10 @@ public sealed class MessageCollection : Collection<Message>
         // address and is masked off, from 0xF0 up (PDU2) it is the group extension and is kept.
         // Example: id 0x18EF1234 gives PF 0xEF, so the PGN is 0xEF1200 & 0x3FF00 = 0xEF00; id
         // 0x18FEF100 gives PF 0xFE and PGN 0xFEF1.
-        var sourceLookup = ((id >> 16) & 0xFF) < 0xF0 ? 0x3FF00 : 0x3FFFF;
+        var pgnMask = ((id >> 16) & 0xFF) < 0xF0 ? 0x3FF00 : 0x3FFFF;
         // Shifting by 8 drops the source address byte, and the 0x3 in the mask keeps the data page
         // and extended data page bits above the PDU format byte.
-        return (id >> 8) & sourceLookup;
+        return (id >> 8) & pgnMask;
     }
 
     private static int MessageHashCode(Message item)
