@@ -275,8 +275,8 @@ namespace Kvaser.Sdk.Can
 
                             // The buffer is sized to the header plus the data length, and it is
                             // freed after each frame by using.
-                            using var xlTxArray = new CanlibXL.EventMsg(frame.DataLength);
-                            var hdr = xlTxArray.Header;
+                            using var txEvent = new CanlibXL.EventMsg(frame.DataLength);
+                            var hdr = txEvent.Header;
                             hdr.tag = CanlibXL.kvEventTag.kvEVENT_TRANSMIT_XL_MSG;
                             CanlibXL.kvEventHdrFlags flags = CanlibXL.kvEventHdrFlags.kvEVENT_FLAG_NONE;
                             if (frame.Flags.HasFlag(CanFrameFlags.Rtr))
@@ -313,36 +313,36 @@ namespace Kvaser.Sdk.Can
                             // The timestamp is zeroed on transmit. The buffer is already
                             // zero-filled when allocated.
                             hdr.timestamp = 0;
-                            xlTxArray.Header = hdr;
+                            txEvent.Header = hdr;
 
-                            xlTxArray.Id = (uint)frame.Id;
+                            txEvent.Id = (uint)frame.Id;
                             if (frame.ExtendedId)
                             {
                                 // EFF sets bit 31 of the id field, which marks an extended
                                 // identifier.
-                                xlTxArray.Id |= (uint)CanlibXL.kvEventIdFlags.kvEVENT_EFF; //Extended identifier
+                                txEvent.Id |= (uint)CanlibXL.kvEventIdFlags.kvEVENT_EFF; //Extended identifier
                             }
                             if (frame.Flags.HasFlag(CanFrameFlags.XlVcid))
                             {
-                                xlTxArray.Id |= (uint)CanlibXL.kvEventIdFlags.kvEVENT_VCID; //VCID
+                                txEvent.Id |= (uint)CanlibXL.kvEventIdFlags.kvEVENT_VCID; //VCID
                             }
 
                             // The length is cut to 16 bits.
-                            xlTxArray.Length = (ushort)frame.DataLength;
+                            txEvent.Length = (ushort)frame.DataLength;
 
                             // Only DataLength bytes: the pooled Data array may be longer than the buffer.
-                            xlTxArray.SetData(frame.Data.AsSpan(0, frame.DataLength));
+                            txEvent.SetData(frame.Data.AsSpan(0, frame.DataLength));
 
-                            var stat = xlTxArray.WriteXL(_handle);
+                            var stat = txEvent.WriteXL(_handle);
 
-                            if (stat.HasError(_canChannel.Number, "canWriteXL", null, out var output))
+                            if (stat.HasError(_canChannel.Number, "canWriteXL", null, out var errorText))
                             {
                                 // Logging is throttled. A repeat of the same error status is
                                 // logged at most once every 2000 ms, while a different status is
                                 // logged at once.
                                 if (stat != lastError || (sw.ElapsedMilliseconds - lastErrorTime) > 2000)
                                 {
-                                    Logging.LogCanlibError(_logger, output);
+                                    Logging.LogCanlibError(_logger, errorText);
                                     lastError = stat;
                                     lastErrorTime = sw.ElapsedMilliseconds;
                                 }
@@ -359,8 +359,8 @@ namespace Kvaser.Sdk.Can
                         break;
                     }
 
-                    using var xlTxArray = new CanlibXL.EventMsg(frame.DataLength);
-                    var hdr = xlTxArray.Header;
+                    using var txEvent = new CanlibXL.EventMsg(frame.DataLength);
+                    var hdr = txEvent.Header;
                     hdr.tag = CanlibXL.kvEventTag.kvEVENT_TRANSMIT_XL_MSG;
                     CanlibXL.kvEventHdrFlags flags = CanlibXL.kvEventHdrFlags.kvEVENT_FLAG_NONE;
                     if (frame.Flags.HasFlag(CanFrameFlags.Rtr))
@@ -395,29 +395,29 @@ namespace Kvaser.Sdk.Can
 
                     hdr.flags = flags;
                     hdr.timestamp = 0;
-                    xlTxArray.Header = hdr;
+                    txEvent.Header = hdr;
 
-                    xlTxArray.Id = (uint)frame.Id;
+                    txEvent.Id = (uint)frame.Id;
                     if (frame.ExtendedId)
                     {
-                        xlTxArray.Id |= (uint)CanlibXL.kvEventIdFlags.kvEVENT_EFF; //Extended identifier
+                        txEvent.Id |= (uint)CanlibXL.kvEventIdFlags.kvEVENT_EFF; //Extended identifier
                     }
                     if (frame.Flags.HasFlag(CanFrameFlags.XlVcid))
                     {
-                        xlTxArray.Id |= (uint)CanlibXL.kvEventIdFlags.kvEVENT_VCID; //VCID
+                        txEvent.Id |= (uint)CanlibXL.kvEventIdFlags.kvEVENT_VCID; //VCID
                     }
 
-                    xlTxArray.Length = (ushort)frame.DataLength;
+                    txEvent.Length = (ushort)frame.DataLength;
 
-                    xlTxArray.SetData(frame.Data.AsSpan(0, frame.DataLength));
+                    txEvent.SetData(frame.Data.AsSpan(0, frame.DataLength));
 
-                    var stat = xlTxArray.WriteXL(_handle);
+                    var stat = txEvent.WriteXL(_handle);
 
-                    if (stat.HasError(_canChannel.Number, "canWriteXL", null, out var output))
+                    if (stat.HasError(_canChannel.Number, "canWriteXL", null, out var errorText))
                     {
                         if (stat != lastError || (sw.ElapsedMilliseconds - lastErrorTime) > 2000)
                         {
-                            Logging.LogCanlibError(_logger, output);
+                            Logging.LogCanlibError(_logger, errorText);
                             lastError = stat;
                             lastErrorTime = sw.ElapsedMilliseconds;
                         }
