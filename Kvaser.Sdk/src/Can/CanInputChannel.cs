@@ -11,9 +11,6 @@ namespace Kvaser.Sdk.Can;
 /// </summary>
 internal sealed class CanInputChannel : ICanInputChannel
 {
-    private const int IoctlSetTimerScale = 6;
-    private const int IoctlSetBustimeAutoReset = 30;
-    private const int IoctlSetLocalTxack = 46;
     private readonly ILogger<CanInputChannel> _logger;
 
     private readonly CanChannel _canChannel;
@@ -149,7 +146,7 @@ internal sealed class CanInputChannel : ICanInputChannel
         // Local tx-ack makes frames sent by this process come back as Tx frames, which the
         // statistics count separately from Rx.
         object ioctlValue = (uint)1;
-        status = canIoCtl(handle, IoctlSetLocalTxack, ref ioctlValue);
+        status = canIoCtl(handle, Canlib.canIOCTL_SET_LOCAL_TXACK, ref ioctlValue);
         if (status.HasError(_canChannel.Number, $"{nameof(canIoCtl)}", "canIOCTL_SET_LOCAL_TXACK", out message))
         {
             Logging.LogCanlibWarning(_logger, message);
@@ -249,14 +246,14 @@ internal sealed class CanInputChannel : ICanInputChannel
 
         // The timestamp are zeroed when the bus goes on and timer format is absolute (microseconds), default.
         ioctlValue = (uint)(timeDomain == null ? 1 : 0);
-        status = canIoCtl(handle, IoctlSetBustimeAutoReset, ref ioctlValue);
+        status = canIoCtl(handle, Canlib.canIOCTL_SET_BUSON_TIME_AUTO_RESET, ref ioctlValue);
         if (status.HasError(_canChannel.Number, $"{nameof(canIoCtl)}", "canIOCTL_SET_BUSON_TIME_AUTO_RESET", out message))
         {
             Logging.LogCanlibWarning(_logger, message);
         }
 
         ioctlValue = (uint)1; // set to microsecond-resolution
-        status = canIoCtl(handle, IoctlSetTimerScale, ref ioctlValue);
+        status = canIoCtl(handle, Canlib.canIOCTL_SET_TIMER_SCALE, ref ioctlValue);
         if (status.HasError(_canChannel.Number, $"{nameof(canIoCtl)}", "canIOCTL_SET_TIMER_SCALE", out message))
         {
             Logging.LogCanlibWarning(_logger, message);

@@ -68,8 +68,6 @@ internal sealed class CanOutputChannel : ICanOutputChannel
             return false;
         }
 
-        const int ioctlSetBustimeAutoReset = 30;
-
         // Output opens without init access and overrides exclusivity, so it can share a channel
         // that an input channel configured and may hold exclusively.
         var flags = Canlib.canOPEN_NO_INIT_ACCESS | Canlib.canOPEN_OVERRIDE_EXCLUSIVE;
@@ -102,7 +100,7 @@ internal sealed class CanOutputChannel : ICanOutputChannel
         }
 
         object initialValue = (uint)1;
-        if (canIoCtl(handle, ioctlSetBustimeAutoReset, ref initialValue).HasError(_canChannel.Number, $"{nameof(canIoCtl)}", "canIOCTL_SET_BUSON_TIME_AUTO_RESET", out message))
+        if (canIoCtl(handle, Canlib.canIOCTL_SET_BUSON_TIME_AUTO_RESET, ref initialValue).HasError(_canChannel.Number, $"{nameof(canIoCtl)}", "canIOCTL_SET_BUSON_TIME_AUTO_RESET", out message))
         {
             Logging.LogCanlibWarning(_logger, message);
         }

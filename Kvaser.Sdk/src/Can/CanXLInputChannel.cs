@@ -80,7 +80,7 @@ internal sealed class CanXLInputChannel : ICanInputChannel
         return false;
       }
 
-      var flags = 0x2000;
+      var flags = CanlibXL.canOPEN_CAN_XL;
       // CanXlOnly leaves out the FD open flag. Only CanXl also accepts classic FD traffic.
       if (canMode == CanMode.CanXl)
       {
@@ -432,7 +432,7 @@ internal sealed class CanXLInputChannel : ICanInputChannel
         bool overrunDetected = false;
 
         // One reusable event buffer with a capacity of 2048 serves every poll in this loop.
-        using (CanlibXL.EventMsg Event = new CanlibXL.EventMsg(2048))
+        using (CanlibXL.EventMsg Event = new CanlibXL.EventMsg(CanFrame.MaxCanXlDataLength))
         {
           while (!cancellationToken.IsCancellationRequested && _handle >= 0)
           {

@@ -257,7 +257,7 @@ namespace Kvaser.Sdk.Can
 
             try
             {
-                var lastError = (Canlib.canStatus)0;
+                var lastError = Canlib.canStatus.canOK;
                 var lastErrorTime = 0L;
                 var sw = Stopwatch.StartNew();
 
