@@ -91,7 +91,7 @@ public sealed class CanFrame : IDisposable
         {
             // Transmitted frames get the value 64 added to the log flags on top of the frame
             // flags.
-            log.flags |= 64;
+            log.flags |= (int)CanFrameFlags.TxAck;
         }
 
         if (DataLength > 0)

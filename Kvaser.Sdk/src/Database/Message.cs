@@ -1,6 +1,7 @@
 using System;
 
 using Kvaser.KvadbLib;
+using Kvaser.Sdk.Can;
 
 namespace Kvaser.Sdk.Database
 {
@@ -24,17 +25,17 @@ namespace Kvaser.Sdk.Database
         /// <summary>
         /// True if the message is extended CAN.
         /// </summary>
-        public bool IsExtended => (CanFlags & 0x4) != 0;
+        public bool IsExtended => (CanFlags & (int)CanFrameFlags.Ext) != 0;
 
         /// <summary>
         /// True if the message is CAN FD.
         /// </summary>
-        public bool IsCanFd => (CanFlags & 0x10000) != 0;
+        public bool IsCanFd => (CanFlags & (int)CanFrameFlags.FdFdf) != 0;
 
         /// <summary>
         /// True if the message uses a BRS (Bit Rate Switch).
         /// </summary>
-        public bool IsBitrateSwitch => (CanFlags & 0x20000) != 0;
+        public bool IsBitrateSwitch => (CanFlags & (int)CanFrameFlags.FdBrs) != 0;
 
         public SignalCollection Signals { get; }
 
