@@ -89,87 +89,87 @@ public static unsafe class CkServiceExtensionsHost
     /// Returns a handle on success; every other entry point takes that handle, and destroy releases
     /// it. Paths are NUL-terminated UTF-8 byte strings.
     /// </summary>
-    [DllImport("ck_service_extensions_host", CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
+    [DllImport(__DllName, CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
     public static extern int setup(ExtensionType extension_type, byte* wasm_component_path, byte* wasm_temp_folder, ServiceCallbacks service_callbacks);
 
-    [DllImport("ck_service_extensions_host", CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
+    [DllImport(__DllName, CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
     public static extern HostResult destroy(int handle);
 
     /// <summary>
     /// Each get_* call hands out an opaque handle whose data pointer is only valid until the
     /// matching free_* call, so copy strings out before freeing.
     /// </summary>
-    [DllImport("ck_service_extensions_host", CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
+    [DllImport(__DllName, CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
     public static extern HostResult get_extension_info(int handle, void** out_info_handle);
 
-    [DllImport("ck_service_extensions_host", CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
+    [DllImport(__DllName, CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
     public static extern ExtensionInfo* get_extension_info_data(void* info_handle);
 
-    [DllImport("ck_service_extensions_host", CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
+    [DllImport(__DllName, CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
     public static extern void free_extension_info(void* info_handle);
 
-    [DllImport("ck_service_extensions_host", CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
+    [DllImport(__DllName, CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
     public static extern HostResult get_frame_property_names(int handle, void** out_names_handle);
 
-    [DllImport("ck_service_extensions_host", CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
+    [DllImport(__DllName, CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
     public static extern StringList* get_frame_property_names_data(void* names_handle);
 
-    [DllImport("ck_service_extensions_host", CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
+    [DllImport(__DllName, CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
     public static extern void free_frame_property_names(void* names_handle);
 
-    [DllImport("ck_service_extensions_host", CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
+    [DllImport(__DllName, CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
     public static extern HostResult get_frame_definitions(int handle, void** out_definitions_handle);
 
-    [DllImport("ck_service_extensions_host", CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
+    [DllImport(__DllName, CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
     public static extern FrameDefinitionList* get_frame_definitions_data(void* definitions_handle);
 
-    [DllImport("ck_service_extensions_host", CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
+    [DllImport(__DllName, CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
     public static extern void free_frame_definitions(void* definitions_handle);
 
     /// <summary>
     /// The result handle must be released with free_command_result once value_ptr has been read.
     /// </summary>
-    [DllImport("ck_service_extensions_host", CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
+    [DllImport(__DllName, CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
     public static extern HostResult on_command(int handle, byte* command_id, byte* command_args, void** out_result_handle);
 
-    [DllImport("ck_service_extensions_host", CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
+    [DllImport(__DllName, CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
     public static extern CommandResult* get_command_result_data(void* result_handle);
 
-    [DllImport("ck_service_extensions_host", CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
+    [DllImport(__DllName, CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
     public static extern void free_command_result(void* result_handle);
 
-    [DllImport("ck_service_extensions_host", CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
+    [DllImport(__DllName, CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
     public static extern HostResult on_config_change(int handle, byte* config);
 
-    [DllImport("ck_service_extensions_host", CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
+    [DllImport(__DllName, CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
     public static extern HostResult on_setup_change(int handle, CankingSetupInfo setup);
 
-    [DllImport("ck_service_extensions_host", CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
+    [DllImport(__DllName, CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
     public static extern HostResult on_start_measurement(int handle);
 
-    [DllImport("ck_service_extensions_host", CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
+    [DllImport(__DllName, CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
     public static extern HostResult on_stop_measurement(int handle);
 
-    [DllImport("ck_service_extensions_host", CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
+    [DllImport(__DllName, CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
     public static extern HostResult get_subscription(int handle, void** out_subscription_handle);
 
-    [DllImport("ck_service_extensions_host", CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
+    [DllImport(__DllName, CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
     public static extern DataSubscription* get_subscription_data(void* subscription_handle);
 
-    [DllImport("ck_service_extensions_host", CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
+    [DllImport(__DllName, CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
     public static extern void free_subscription(void* subscription_handle);
 
     /// <summary>
     /// The batch is passed by value but frames_ptr points at caller memory, which must stay pinned
     /// or unmanaged for the duration of the call.
     /// </summary>
-    [DllImport("ck_service_extensions_host", CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
+    [DllImport(__DllName, CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
     public static extern HostResult on_frames(int handle, ServiceFrameBatch frames);
 
     /// <summary>
     /// signal_count is the number of SignalValue entries at signals, not a byte length.
     /// </summary>
-    [DllImport("ck_service_extensions_host", CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
+    [DllImport(__DllName, CallingConvention = CallingConvention.Cdecl, ExactSpelling = true)]
     public static extern HostResult on_signals(int handle, SignalValue* signals, uint signal_count);
 
     /// <summary>
