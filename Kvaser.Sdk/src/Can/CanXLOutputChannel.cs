@@ -148,8 +148,7 @@ namespace Kvaser.Sdk.Can
                     Logging.LogCanlibWarning(_logger, errorText);
                 }
             }
-            var canStatus = Canlib.canClose(_handle);
-            if (canStatus.HasError(_canChannel.Number, "canClose", null, out errorText))
+            if (Canlib.canClose(_handle).HasError(_canChannel.Number, "canClose", null, out errorText))
             {
                 Logging.LogCanlibError(_logger, errorText);
             }

@@ -242,16 +242,14 @@ internal sealed class LinInputOutputChannel
             return false;
         }
 
-        var linBitrateStatus = Linlib.linSetBitrate(handle, bitRate);
-        if (linBitrateStatus.HasError(_channel.Number, nameof(Linlib.linSetBitrate), bitRate.ToString(), out message))
+        if (Linlib.linSetBitrate(handle, bitRate).HasError(_channel.Number, nameof(Linlib.linSetBitrate), bitRate.ToString(), out message))
         {
             Logging.LogLinlibError(_logger, message);
             Linlib.linClose(handle);
             return false;
         }
 
-        var linCanHandleStatus = Linlib.linGetCanHandle(handle, out var canHandle);
-        if (linCanHandleStatus.HasError(_channel.Number, nameof(Linlib.linGetCanHandle), null, out message))
+        if (Linlib.linGetCanHandle(handle, out var canHandle).HasError(_channel.Number, nameof(Linlib.linGetCanHandle), null, out message))
         {
             Logging.LogLinlibError(_logger, message);
             Linlib.linClose(handle);
