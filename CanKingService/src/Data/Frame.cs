@@ -309,9 +309,9 @@ public static class FrameExtensions
         // The DLC is rebuilt as the index of the payload length in the valid CAN FD lengths table,
         // and is -1 when the length is not in the table.
         var dlc = Array.IndexOf(CanFrame.ValidCanFdDataLengths, data.Length);
-        // When Brs is set the DLC is instead taken as the data length minus one, which overrides
+        // A CAN XL frame (Xlf set) instead takes the data length minus one, which overrides
         // the table lookup.
-        if (canFrameFlags != null && (canFrameFlags.Value.HasFlag(CanFrameFlags.FdBrs)) == true)
+        if (canFrameFlags != null && (canFrameFlags.Value.HasFlag(CanFrameFlags.XlXlf)) == true)
             dlc = data.Length - 1;
         // An id of -1 from the remote format marks an error frame, as written by ToProtobufFrame,
         // and is mapped back to 0. The channel is unknown here and is set to -1.
