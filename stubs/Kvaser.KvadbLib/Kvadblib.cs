@@ -117,7 +117,10 @@ public static partial class Kvadblib
         internal readonly double Delay = delay;
     }
 
-    private static string _lastParseError = "";
+    // Kept per thread: a read and the query of its parse error run on one thread, and reads on
+    // other threads do not overwrite it.
+    [ThreadStatic]
+    private static string? _lastParseError;
 
     /// <summary>Gives the text of a status.</summary>
     public static Status GetErrorText(Status status, out string text)
@@ -198,7 +201,7 @@ public static partial class Kvadblib
     /// <summary>Gives the text of the last parse error.</summary>
     public static Status GetLastParseError(out string text)
     {
-        text = _lastParseError;
+        text = _lastParseError ?? "";
         return Status.OK;
     }
 
