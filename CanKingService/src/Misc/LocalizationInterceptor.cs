@@ -211,7 +211,7 @@ public class LocalizationInterceptor : Interceptor
 
         var useHexNumericBase = metadata.FirstOrDefault(e => e.Key == "x-ck-use-hex-numeric-base");
         // Hex is the default: a missing header means hex, and any value other than "true" means
-        // decimal. The value is a static shared by all concurrent calls.
+        // decimal. The value holds for this call's flow only.
         StringToIntConverter.UseHexNumericBase = useHexNumericBase is null || useHexNumericBase?.Value == "true";
     }
 

@@ -2,6 +2,7 @@ using CanKingService.Data;
 using CanKingService.DataFlows;
 using CanKingService.DataFlows.DataProcessors;
 using CanKingService.Exceptions;
+using CanKingService.Misc;
 using CanKingService.Services;
 using Kvaser.CanKing.Protos.Frame;
 using Kvaser.CanKing.Protos.Measurement;
@@ -31,7 +32,7 @@ public sealed class FrameProcessingTests : IDisposable
     }
 
     [Fact]
-    public void The_CAN_message_filter_passes_or_blocks_listed_ids_per_id_kind()
+    public async Task The_CAN_message_filter_passes_or_blocks_listed_ids_per_id_kind()
     {
         var commands = _services.GetRequiredService<CommandExceptionsService>();
         var pass = new CanMessageFilter(commands, new CanMessageFilterSettings { FilterType = CanMessageFilterType.NotMatch, StdCanIds = "1-5, 0x10" });
@@ -45,6 +46,13 @@ public sealed class FrameProcessingTests : IDisposable
         var block = new CanMessageFilter(commands, new CanMessageFilterSettings { FilterType = CanMessageFilterType.Match, ExtCanIds = "0x18FEF100" });
         Assert.False(block.PassFilter(Can(0x18FEF100, CanFrameFlags.Ext)));
         Assert.True(block.PassFilter(Can(0x18FEF101, CanFrameFlags.Ext)));
+
+        // A call that asked for hex reads ids without a prefix as hex, whatever base another call asks for.
+        StringToIntConverter.UseHexNumericBase = true;
+        await Task.Run(() => StringToIntConverter.UseHexNumericBase = false);
+        var hex = new CanMessageFilter(commands, new CanMessageFilterSettings { FilterType = CanMessageFilterType.NotMatch, StdCanIds = "10-1F" });
+        Assert.Equal("10-1F", hex.StdCanIdsString);
+        Assert.True(hex.PassFilter(Can(0x1F)));
 
         foreach (var bad in new[] { new CanMessageFilterSettings(), new() { StdCanIds = "0x800" }, new() { StdCanIds = "5-1" }, new() { StdCanIds = "x" } })
         {
@@ -103,6 +111,7 @@ public sealed class FrameProcessingTests : IDisposable
         Assert.Contains(CanFrameFlag.FdBrs, proto.CanFrameFlags.Flags);
         var back = proto.ToServiceFrame(Source, "src");
         Assert.Equal(fd.CanFrameFlags, back.CanFrameFlags);
+        Assert.Equal(fd.Dlc, back.Dlc);
         Assert.Equal(fd.CalculateFixedModeSortableKey(), proto.FixedPosIdentifier);
 
         var error = Can(0x55, CanFrameFlags.ErrorFrame).ToProtobufFrame("stream");
