@@ -10,12 +10,18 @@ public sealed class AsyncLock
 {
     private readonly SemaphoreSlim _semaphore = new(1, 1);
     private readonly AsyncLocal<int> _recursionDepth = new();
+    // A flow started while the lock was held inherits its depth, so the depth counts only while
+    // the flow's token is still the holder's.
+    private readonly AsyncLocal<object?> _flowToken = new();
+    private volatile object? _holderToken;
+
+    private bool HeldByThisFlow => _recursionDepth.Value > 0 && _flowToken.Value == _holderToken;
 
     public IDisposable Lock()
     {
         // The depth lives in an AsyncLocal, so only the flow that took the lock (and flows started
-        // from it) sees a nonzero depth here.
-        if (_recursionDepth.Value > 0)
+        // from it while it is held) sees a nonzero depth here.
+        if (HeldByThisFlow)
         {
             _recursionDepth.Value++;
             return new Releaser(this, ownsSemaphore: false);
@@ -25,6 +31,7 @@ public sealed class AsyncLock
         // semaphore.
         _semaphore.Wait();
         _recursionDepth.Value = 1;
+        _flowToken.Value = _holderToken = new object();
         return new Releaser(this, ownsSemaphore: true);
     }
 
@@ -62,7 +69,7 @@ public sealed class AsyncLock
         {
             _asyncLock = asyncLock;
             // Reentrancy is decided when the awaiter is created, not when it completes.
-            _reentrant = asyncLock._recursionDepth.Value > 0;
+            _reentrant = asyncLock.HeldByThisFlow;
             // ConfigureAwait(false) lets the continuation run on any thread; the lock is tied to
             // the async flow, not to a thread.
             _semaphoreAwaiter = _reentrant ? default : asyncLock._semaphore.WaitAsync().ConfigureAwait(false).GetAwaiter();
@@ -89,6 +96,7 @@ public sealed class AsyncLock
             // Set after the wait completes, inside the awaiting flow, so the AsyncLocal change is
             // visible to the code after the await.
             _asyncLock._recursionDepth.Value = 1;
+            _asyncLock._flowToken.Value = _asyncLock._holderToken = new object();
             return new Releaser(_asyncLock, ownsSemaphore: true);
         }
     }
@@ -114,6 +122,7 @@ public sealed class AsyncLock
                 // The outermost releaser sets the depth back to zero, whatever it was, before
                 // freeing the semaphore for other flows.
                 _lockToRelease._recursionDepth.Value = 0;
+                _lockToRelease._holderToken = null;
                 _lockToRelease._semaphore.Release();
             }
             else

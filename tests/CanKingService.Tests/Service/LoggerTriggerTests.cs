@@ -35,9 +35,7 @@ public sealed class LoggerTriggerTests
                 },
             },
         };
-        await using var node = new MessageLoggerNode(services.GetRequiredService<ILoggerFactory>(), services.GetRequiredService<MeasurementManager>(),
-            new TargetNodeProperties { BaseNode = new BaseNodeProperties { Identifier = "log", Name = "log" }, MessageLoggerSettings = settings },
-            services.GetRequiredService<ITimestampService>());
+        await using var node = CreateNode(services, settings);
         try
         {
             node.PreStart();
@@ -63,4 +61,67 @@ public sealed class LoggerTriggerTests
             folder.Delete(true);
         }
     }
+
+    [Fact]
+    public async Task Start_triggers_joined_by_AND_all_have_to_match_one_frame()
+    {
+        using var services = ServiceHost.Create();
+        var folder = Directory.CreateTempSubdirectory();
+        FileSystemHelper.CurrentCaller = FileAccessCaller.ServiceProcess;
+        var settings = new MessageLoggerSettings
+        {
+            FileName = Path.Combine(folder.FullName, "log.kme50"),
+            FileFormat = LogFileFormat.Kme50,
+            StartTriggersOperator = TriggerOperator.And,
+            StartTriggerSettings =
+            {
+                new TriggerSettings { FrameReceivedTrigger = new FrameReceivedTrigger { FrameId = "0x100" } },
+                new TriggerSettings
+                {
+                    SignalValueTrigger = new SignalValueTrigger { FrameId = "0x100", SignalQualifiedName = "db.Engine.Speed", Operator = SignalValueTriggerOperator.Gt, SignalValue = 5 },
+                },
+            },
+        };
+        await using var node = CreateNode(services, settings);
+        try
+        {
+            node.PreStart();
+            var frames = new[]
+            {
+                WithSignal(Can(0x100, timeUs: 1), "db.Engine.Speed", 5),
+                WithSignal(Can(0x100, timeUs: 2), "db.Engine.Speed", 6),
+            };
+
+            Assert.Equal([2ul], node.OnFrames(frames).Select(f => f.TimeUs));
+            node.PostStop();
+            await EndToEnd.LogTests.WaitForFileAsync(settings.FileName);
+        }
+        finally
+        {
+            folder.Delete(true);
+        }
+    }
+
+    [Fact]
+    public async Task A_trigger_timer_started_under_the_lock_waits_for_it_once_the_lock_has_changed_hands()
+    {
+        var triggerTimerLock = new AsyncLock();
+        using var go = new ManualResetEventSlim();
+        using var entered = new ManualResetEventSlim();
+        Task timer;
+        using (triggerTimerLock.Lock())
+            timer = Task.Run(() => { go.Wait(); using (triggerTimerLock.Lock()) entered.Set(); });
+        using (triggerTimerLock.Lock())
+        {
+            go.Set();
+            Assert.False(entered.Wait(200));
+        }
+        await timer;
+        Assert.True(entered.IsSet);
+    }
+
+    private static MessageLoggerNode CreateNode(ServiceProvider services, MessageLoggerSettings settings) =>
+        new(services.GetRequiredService<ILoggerFactory>(), services.GetRequiredService<MeasurementManager>(),
+            new TargetNodeProperties { BaseNode = new BaseNodeProperties { Identifier = "log", Name = "log" }, MessageLoggerSettings = settings },
+            services.GetRequiredService<ITimestampService>());
 }

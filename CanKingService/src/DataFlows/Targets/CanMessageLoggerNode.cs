@@ -576,6 +576,16 @@ public sealed class CanMessageLoggerNode : TargetNode
 
     private bool CheckTriggers(CanFrameRecord message, TriggerOperator triggersOperator, IList<TriggerSettings> triggers)
     {
+        // With AND, every frame and signal trigger must match this frame before the first match
+        // below decides; the other triggers do not take part.
+        if (triggersOperator == TriggerOperator.And && !triggers.All(trg => trg.TriggerCase switch
+            {
+                TriggerSettings.TriggerOneofCase.FrameReceivedTrigger => CheckFrameReceivedTrigger(message, trg.FrameReceivedTrigger),
+                TriggerSettings.TriggerOneofCase.SignalValueTrigger => CheckSignalValueTrigger(message, trg.SignalValueTrigger),
+                _ => true,
+            }))
+            return false;
+
         // The loop returns at the first trigger that decides the result. None counts as a match
         // and NeverTrigger as no match, so list order matters.
         foreach (var triggerSettings in triggers)

@@ -538,6 +538,16 @@ public sealed class MessageLoggerNode : TargetNode
     {
         triggerType = null;
 
+        // With AND, every frame and signal trigger must match this frame before the first match
+        // below decides; the other triggers do not take part.
+        if (triggersOperator == TriggerOperator.And && !triggers.All(trg => trg.TriggerCase switch
+            {
+                TriggerSettings.TriggerOneofCase.FrameReceivedTrigger => CheckFrameReceivedTrigger(message, trg.FrameReceivedTrigger),
+                TriggerSettings.TriggerOneofCase.SignalValueTrigger => CheckSignalValueTrigger(message, trg.SignalValueTrigger),
+                _ => true,
+            }))
+            return false;
+
         foreach (var trigger in triggers)
         {
             switch (trigger.TriggerCase)

@@ -565,7 +565,16 @@ public sealed class SignalLoggerNode : TargetNode
 
     private bool CheckTriggers(Frame message, TriggerOperator triggersOperator, IList<TriggerSettings> triggers)
     {
-        // Currently only OR is suppported
+        // With AND, every frame and signal trigger must match this frame before the first match
+        // below decides; the other triggers do not take part.
+        if (triggersOperator == TriggerOperator.And && !triggers.All(trg => trg.TriggerCase switch
+            {
+                TriggerSettings.TriggerOneofCase.FrameReceivedTrigger => CheckFrameReceivedTrigger(message, trg.FrameReceivedTrigger),
+                TriggerSettings.TriggerOneofCase.SignalValueTrigger => CheckSignalValueTrigger(message, trg.SignalValueTrigger),
+                _ => true,
+            }))
+            return false;
+
         foreach (var trigger in triggers)
         {
             switch (trigger.TriggerCase)
