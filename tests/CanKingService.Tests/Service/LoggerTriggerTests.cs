@@ -5,6 +5,7 @@ using Kvaser.CanKing.Protos.Measurement;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using CanFrameFlags = Kvaser.Sdk.Can.CanFrameFlags;
+using Frame = CanKingService.Data.Frame;
 using static CanKingService.Tests.Service.FrameProcessingTests;
 
 namespace CanKingService.Tests.Service;
@@ -15,13 +16,8 @@ public sealed class LoggerTriggerTests
     [Fact]
     public async Task A_message_logger_logs_from_its_start_trigger_through_its_stop_trigger()
     {
-        using var services = ServiceHost.Create();
-        var folder = Directory.CreateTempSubdirectory();
-        FileSystemHelper.CurrentCaller = FileAccessCaller.ServiceProcess;
         var settings = new MessageLoggerSettings
         {
-            FileName = Path.Combine(folder.FullName, "log.kme50"),
-            FileFormat = LogFileFormat.Kme50,
             StartTriggerSettings = { new TriggerSettings { FrameReceivedTrigger = new FrameReceivedTrigger { FrameId = "0x100" } } },
             StopTriggerSettings =
             {
@@ -35,43 +31,23 @@ public sealed class LoggerTriggerTests
                 },
             },
         };
-        await using var node = CreateNode(services, settings);
-        try
-        {
-            node.PreStart();
-            var frames = new[]
-            {
-                Can(0x50, timeUs: 1),
-                Can(0x100, CanFrameFlags.Ext, timeUs: 2),
-                Can(0x100, timeUs: 3),
-                Can(0x50, timeUs: 4),
-                WithSignal(Can(0x18FEF100, CanFrameFlags.Ext, timeUs: 5), "db.Engine.Speed", 5),
-                WithSignal(Can(0x18FEF100, CanFrameFlags.Ext, timeUs: 6), "db.Engine.Speed", 6),
-                Can(0x50, timeUs: 7),
-            };
 
-            Assert.Equal([3ul, 4, 5, 6], node.OnFrames(frames).Select(f => f.TimeUs));
-            node.PostStop();
-            // The file is written in the background.
-            await EndToEnd.LogTests.WaitForFileAsync(settings.FileName);
-            Assert.True(new FileInfo(settings.FileName).Length > 0);
-        }
-        finally
-        {
-            folder.Delete(true);
-        }
+        var logged = await LogAsync(settings,
+            Can(0x50, timeUs: 1),
+            Can(0x100, CanFrameFlags.Ext, timeUs: 2),
+            Can(0x100, timeUs: 3),
+            Can(0x50, timeUs: 4),
+            WithSignal(Can(0x18FEF100, CanFrameFlags.Ext, timeUs: 5), "db.Engine.Speed", 5),
+            WithSignal(Can(0x18FEF100, CanFrameFlags.Ext, timeUs: 6), "db.Engine.Speed", 6),
+            Can(0x50, timeUs: 7));
+        Assert.Equal([3ul, 4, 5, 6], logged);
     }
 
     [Fact]
     public async Task Start_triggers_joined_by_AND_all_have_to_match_one_frame()
     {
-        using var services = ServiceHost.Create();
-        var folder = Directory.CreateTempSubdirectory();
-        FileSystemHelper.CurrentCaller = FileAccessCaller.ServiceProcess;
         var settings = new MessageLoggerSettings
         {
-            FileName = Path.Combine(folder.FullName, "log.kme50"),
-            FileFormat = LogFileFormat.Kme50,
             StartTriggersOperator = TriggerOperator.And,
             StartTriggerSettings =
             {
@@ -82,24 +58,11 @@ public sealed class LoggerTriggerTests
                 },
             },
         };
-        await using var node = CreateNode(services, settings);
-        try
-        {
-            node.PreStart();
-            var frames = new[]
-            {
-                WithSignal(Can(0x100, timeUs: 1), "db.Engine.Speed", 5),
-                WithSignal(Can(0x100, timeUs: 2), "db.Engine.Speed", 6),
-            };
 
-            Assert.Equal([2ul], node.OnFrames(frames).Select(f => f.TimeUs));
-            node.PostStop();
-            await EndToEnd.LogTests.WaitForFileAsync(settings.FileName);
-        }
-        finally
-        {
-            folder.Delete(true);
-        }
+        var logged = await LogAsync(settings,
+            WithSignal(Can(0x100, timeUs: 1), "db.Engine.Speed", 5),
+            WithSignal(Can(0x100, timeUs: 2), "db.Engine.Speed", 6));
+        Assert.Equal([2ul], logged);
     }
 
     [Fact]
@@ -120,8 +83,33 @@ public sealed class LoggerTriggerTests
         Assert.True(entered.IsSet);
     }
 
-    private static MessageLoggerNode CreateNode(ServiceProvider services, MessageLoggerSettings settings) =>
-        new(services.GetRequiredService<ILoggerFactory>(), services.GetRequiredService<MeasurementManager>(),
+    /// <summary>
+    /// Runs the frames through a KME50 message logger with these triggers and gives the times of
+    /// the frames it logged.
+    /// </summary>
+    private static async Task<ulong[]> LogAsync(MessageLoggerSettings settings, params Frame[] frames)
+    {
+        using var services = ServiceHost.Create();
+        var folder = Directory.CreateTempSubdirectory();
+        FileSystemHelper.CurrentCaller = FileAccessCaller.ServiceProcess;
+        settings.FileName = Path.Combine(folder.FullName, "log.kme50");
+        settings.FileFormat = LogFileFormat.Kme50;
+        await using var node = new MessageLoggerNode(services.GetRequiredService<ILoggerFactory>(), services.GetRequiredService<MeasurementManager>(),
             new TargetNodeProperties { BaseNode = new BaseNodeProperties { Identifier = "log", Name = "log" }, MessageLoggerSettings = settings },
             services.GetRequiredService<ITimestampService>());
+        try
+        {
+            node.PreStart();
+            var logged = node.OnFrames(frames).Select(f => f.TimeUs).ToArray();
+            node.PostStop();
+            // The file is written in the background.
+            await EndToEnd.LogTests.WaitForFileAsync(settings.FileName);
+            Assert.True(new FileInfo(settings.FileName).Length > 0);
+            return logged;
+        }
+        finally
+        {
+            folder.Delete(true);
+        }
+    }
 }
